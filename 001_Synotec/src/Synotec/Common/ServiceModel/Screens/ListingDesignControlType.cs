@@ -1,0 +1,12 @@
+namespace Synotec.Common.ServiceModel.Screens
+{
+    /// <summary>
+    /// Controls on a listing screen.
+    /// </summary>
+    public enum ListingDesignControlType
+    {
+        titleBar,
+        filterBar,
+        rowLine
+    }
+}

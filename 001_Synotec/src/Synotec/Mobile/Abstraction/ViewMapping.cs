@@ -1,0 +1,16 @@
+using System;
+using Synotec.Mobile.Presenters;
+using Synotec.Mobile.Views;
+
+namespace Synotec.Mobile.Abstraction
+{
+	/// <summary>
+	/// Links an AppView to the presenter and view types that display it.
+	/// </summary>
+	public class ViewMapping
+	{
+		public AppView AppView { get; set; }
+		public Type PresenterType { get; set; }
+		public Type ViewType { get; set; }
+	}
+}

@@ -1,0 +1,22 @@
+using Synotec.Mobile.Pages.FormWidgets;
+using Synotec.Mobile.Presenters.Widgets;
+using NRosa.Form.Api;
+using NRosa.Core;
+using NRosa.Core.Model;
+using NRosa.Core.Model.Condition;
+using NRosa.Core.Model.Data;
+using NRosa.Formmanager.View;
+using Synotec.Common;
+using ServiceStack;
+using Synotec.Mobile.UI;
+using Synotec.Common.Model.Enumerations;
+
+namespace Synotec.Mobile.Presenters.FormWidgets
+{
+    /// <summary>
+    /// View for this widget type; it adds nothing to FormVWidget.
+    /// </summary>
+    public class RestVWidget : FormVWidget
+    {
+    }
+}
