@@ -4,7 +4,6 @@ using Android.Widget;
 using Android.Graphics;
 using Android.OS;
 using Android.Views;
-using Synotec.Common.Logic;
 using Synotec.Common.Utils;
 using SyneLix.Utils;
 using Boolean = System.Boolean;

@@ -10,7 +10,6 @@ using ZXing.Common;
 using Synotec.Mobile.UI;
 using Android.App;
 using SyneLix.Utils;
-using Synotec.Mobile.Services;
 using ServiceStack;
 using System.Collections.Generic;
 using Synotec.Mobile.Utils;

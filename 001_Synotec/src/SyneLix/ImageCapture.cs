@@ -12,7 +12,6 @@ using Synotec.Mobile.Utils;
 using Android.Content.PM;
 using Android.Hardware;
 using Android.Runtime;
-using SyneLix.FileOpeners;
 using Camera = Android.Hardware.Camera;
 
 namespace SyneLix {

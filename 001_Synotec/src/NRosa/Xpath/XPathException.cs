@@ -12,7 +12,7 @@ namespace NRosa.Xpath
         /// <summary>
         /// Strips every "/data/" from the message, so "/data/age" reads as "age".
         /// </summary>
-        public XPathException(string s) : base(s.Replace("/data/", string.Empty)) {
+        public XPathException(string message) : base(message.Replace("/data/", string.Empty)) {
         }
     }
     public static class XPathExceptionExtensions

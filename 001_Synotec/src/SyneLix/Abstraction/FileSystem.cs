@@ -13,7 +13,7 @@ using static Android.Provider.MediaStore;
 
 namespace SyneLix.Abstraction;
 
-public class FileSystem : Mobile.Abstraction.FileSystemBase
+public class FileSystem : Synotec.Mobile.Abstraction.FileSystemBase
 {
 	readonly string _pubDir;
 	public FileSystem(Context context)

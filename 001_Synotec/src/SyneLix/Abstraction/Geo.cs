@@ -6,7 +6,6 @@ using Android.Locations;
 using Android.Media;
 using Newtonsoft.Json.Linq;
 using Synotec.Common;
-using Synotec.Common.Drawing;
 using Synotec.Common.Utils;
 using SyneLix.Utils;
 using Synotec.Mobile;

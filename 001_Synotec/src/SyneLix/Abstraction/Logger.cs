@@ -22,7 +22,7 @@ namespace SyneLix.Abstraction
 				var ex = e.ExceptionObject as Exception;
 				if (ex != null)
 				{
-					Mobile.Utils.CrashLog.Write(ex);
+					Synotec.Mobile.Utils.CrashLog.Write(ex);
 				}
 			};
 
@@ -30,7 +30,7 @@ namespace SyneLix.Abstraction
 			AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => {
 				if (e.Exception != null)
 				{
-					Mobile.Utils.CrashLog.Write(e.Exception);
+					Synotec.Mobile.Utils.CrashLog.Write(e.Exception);
 				}
 			};
 		}

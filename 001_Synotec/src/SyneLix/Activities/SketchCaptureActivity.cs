@@ -16,14 +16,12 @@ using Rect = System.Drawing.Rectangle;
 using Path = System.IO.Path;
 using Object = System.Object;
 using Process = Android.OS.Process;
-using Res = Synotec.Mobile.Common.Res;
 using SyneLix.Abstraction;
 using SkiaSharp.Views.Android;
 using Math = System.Math;
 using Canvas = Android.Graphics.Canvas;
 using Synotec.Common.Utils;
 using Android.Runtime;
-using Synotec.Mobile.Presenters.Base;
 
 namespace SyneLix.Activities
 {

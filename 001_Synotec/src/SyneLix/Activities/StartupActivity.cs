@@ -10,8 +10,6 @@ using Android.Graphics;
 using Synotec.Mobile;
 using Synotec.Mobile.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.UI.Cells;
-using Synotec.Mobile.Interfaces;
 using Synotec.Mobile.UI;
 using SyneLix.Abstraction;
 using SyneLix.Utils;
@@ -95,7 +93,7 @@ namespace SyneLix.Activities
       AppConfig.IoC.Register<DeviceBase>(new Device(this));
       AppConfig.IoC.Register<GeoBase>(new Geo());
       AppConfig.IoC.Register<LoggerBase>(new Logger());
-      Synotec.Common.AppStrings.SetCurrent(new Mobile.UI.AppStringsWrapper());
+      Synotec.Common.AppStrings.SetCurrent(new Synotec.Mobile.UI.AppStringsWrapper());
       AppConfig.IoC.Register<StylesBase>(new SyneLix.Abstraction.Styles());
       AppConfig.IoC.Register<NavigationBase>(new Navigation { CurrentView = this });
       AppConfig.Initialise();

@@ -7,7 +7,6 @@ using NRosa.Core.Model.Utils;
 using NRosa.Xform.Util;
 using Newtonsoft.Json.Linq;
 using ServiceStack;
-using Synotec.Common.Utils.Exceptions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,8 +19,6 @@ using NRosa.Core.Model.Data;
 using NRosa.Interfaces.Model.Instance.Interfaces;
 using NRosa.Interfaces.Model.Instance;
 using System.Globalization;
-using Synotec.Common.RelevantData;
-using CodeContractEncoder;
 using NRosa.Interfaces.Model.Condition;
 
 #endregion

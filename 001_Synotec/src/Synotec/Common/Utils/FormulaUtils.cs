@@ -318,7 +318,7 @@ namespace Synotec.Common.Utils
 			return EvalRegex.IsMatch(text) || DataNameRegex.IsMatch(text);
 		}
 
-		public static string ReplaceWithRowValues(string expr, RowData row, List<HeaderConfig> headers, FormulaPlaceholderType forType, bool forEval)
+		public static string ReplaceWithRowValues(string expr, RowData row, List<HeaderConfig> headers, FormulaPlaceholderType forType = FormulaPlaceholderType.This, bool forEval = false)
 		{
 			var regex = GetRegexForPlaceholderType(forType);
 

@@ -115,12 +115,12 @@ namespace Synotec.Common.Utils
             return lonDegrees;
         }
 
-        public static MapRegion CalculateRegion(ILatLng point, double minRegionKms)
+        public static MapRegion CalculateRegion(ILatLng point, double minRegionKms = 2.0)
         {
             return CalculateRegion(new List<ILatLng> { point }, minRegionKms);
         }
 
-        public static MapRegion CalculateRegion(System.Collections.IEnumerable points, double minRegionKms)
+        public static MapRegion CalculateRegion(System.Collections.IEnumerable points, double minRegionKms = 2.0)
         { 
             // The seeds start outside the valid coordinate range, so the first point overwrites
             // all four; despite the names, minLat and minLong end up holding the largest values

@@ -1,5 +1,4 @@
 using Synotec.Common;
-using Synotec.Logging;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Presenters;
 using Synotec.Mobile.Utils;

@@ -1,7 +1,5 @@
 using Synotec.Common.Utils;
-using Synotec.Logging;
 using Synotec.Mobile.Models;
-using Synotec.Mobile.Ui;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Synotec.Common;
-using Synotec.Common.ServiceModel.Mobile.v2;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Workers;
 

@@ -1,6 +1,5 @@
 using System;
 using Synotec.Mobile.Presenters;
-using Synotec.Mobile.Views;
 
 namespace Synotec.Mobile.Abstraction
 {

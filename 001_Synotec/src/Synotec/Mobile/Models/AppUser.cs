@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Pages.Home;
 using Synotec.Mobile.Utils;
 using Synotec.Mobile.Workers;
 using LiteDB;

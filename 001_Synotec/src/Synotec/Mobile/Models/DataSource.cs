@@ -15,7 +15,6 @@ using ServiceStack.Text;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Workers.TransferServices;
 
 namespace Synotec.Mobile.Models
 {
@@ -241,7 +240,7 @@ namespace Synotec.Mobile.Models
         // (display formats, interaction, default columns, plus any columns used in style rules)
         /// </summary>
         /// <param name="usedCols"></param>
-        public void LoadRows(List<int> usedCols, bool applySortOrderIfAny, List<RowFormula> filters = null)
+        public void LoadRows(List<int> usedCols, bool applySortOrderIfAny = true, List<RowFormula> filters = null)
         {
             if (usedCols == null)
             {

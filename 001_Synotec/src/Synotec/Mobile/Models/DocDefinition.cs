@@ -209,7 +209,7 @@ namespace Synotec.Mobile.Models
 		/// The transfer writes to DocFilePath, so an unsafe FileName throws here before anything is
 		/// queued.
 		/// </summary>
-		public void ScheduleFileDownload(int priority)
+		public void ScheduleFileDownload(int priority = 1)
 		{
 			var docFileTransfer = new Transfer
 			{

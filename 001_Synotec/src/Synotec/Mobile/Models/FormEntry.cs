@@ -437,6 +437,15 @@ public class FormEntry : IDisplayable
             .Find(e => e.FormId == formId && e.IsComplete == isComplete).ToList());
     }
 
+    /// <summary>
+    /// Every entry of the form, draft or complete, task entries included.
+    /// </summary>
+    public static List<FormEntry> GetForForm(Guid formId)
+    {
+        return DbHelper.App.Execute(conn => conn.Collection<FormEntry>()
+            .Find(e => e.FormId == formId).ToList());
+    }
+
     public static List<FormEntry> GetForTask(Guid taskId, int activitySeqNo)
     {
         return DbHelper.App.Execute(conn => conn.Collection<FormEntry>()

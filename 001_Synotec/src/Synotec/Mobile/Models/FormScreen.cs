@@ -4,8 +4,6 @@ using System.IO;
 using LiteDB;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
-using Synotec.Mobile.PlatformUtility;
-using Synotec.Mobile.Services;
 using Synotec.Mobile.Utils;
 using ServiceStack.Text;
 

@@ -2,8 +2,6 @@ using System.IO;
 using LiteDB;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.ServiceModel.Screens;
-using Synotec.Mobile.PlatformUtility;
-using Synotec.Mobile.Services;
 using Synotec.Mobile.Utils;
 using ServiceStack;
 using ServiceStack.Text;

@@ -5,8 +5,6 @@ using LiteDB;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Mobile.PlatformUtility;
-using Synotec.Mobile.Services;
 using Synotec.Mobile.Utils;
 using ServiceStack;
 using ServiceStack.Text;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LiteDB;
-using ServiceStack.DataAnnotations;
 
 namespace Synotec.Mobile.Models
 {

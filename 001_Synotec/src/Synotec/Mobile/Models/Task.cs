@@ -7,14 +7,10 @@ using Synotec.Common;
 using ServiceStack.Text;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Mobile.Utils;
-using Synotec.Mobile.Services;
 using Synotec.Common.ServiceModel;
 using System.Collections.Generic;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Workers;
-using Synotec.Common.ServiceModel.Admin;
-using Synotec.Mobile.Models.Admin;
-using Synotec.Mobile.Services.Admin;
 
 namespace Synotec.Mobile.Models
 {

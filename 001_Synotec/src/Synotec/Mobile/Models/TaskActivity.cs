@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using LiteDB;
 using Synotec.Mobile.Utils;
-using Synotec.Mobile.Services;
 using ServiceStack;
 using Synotec.Common;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Services.Admin;
-using Synotec.Common.ServiceModel.Admin;
 using System.IO;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.ServiceModel;
-using Synotec.Mobile.Models.Admin;
 using Synotec.Common.ServiceModel.Mobile;
 
 namespace Synotec.Mobile.Models

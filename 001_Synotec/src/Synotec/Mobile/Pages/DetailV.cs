@@ -1,4 +1,3 @@
-using Synotec.Mobile.FormModules;
 using Synotec.Mobile.UI;
 
 namespace Synotec.Mobile.Pages

@@ -1,8 +1,6 @@
 using Synotec.Mobile.UI;
-using VirtualNative;
 using static Synotec.Mobile.UI.VirtualUI;
 using static Synotec.Mobile.UI.HtmlVirtualLayoutCommands;
-using MenuItem = Synotec.Mobile.UI.MenuItem;
 
 namespace Synotec.Mobile.Pages;
 

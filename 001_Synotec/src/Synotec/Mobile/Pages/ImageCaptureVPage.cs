@@ -1,6 +1,5 @@
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Bindings;
 using Synotec.Mobile.UI;
 using Android.Content;
 using Synotec.Mobile.Utils;

@@ -1,5 +1,4 @@
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.VirtualUI;
 
 namespace Synotec.Mobile.Pages
 {

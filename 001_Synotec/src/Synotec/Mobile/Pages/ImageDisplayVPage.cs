@@ -1,7 +1,5 @@
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.IO;
-using Synotec.Mobile.UI.VirtualUI;
 
 namespace Synotec.Mobile.Pages
 {

@@ -1,5 +1,4 @@
 using Synotec.Mobile.UI;
-using VirtualNative;
 using static Synotec.Mobile.UI.VirtualUI;
 using static Synotec.Mobile.UI.HtmlVirtualLayoutCommands;
 

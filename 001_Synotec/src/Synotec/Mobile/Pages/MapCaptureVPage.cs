@@ -2,8 +2,6 @@ using Android.Content;
 using Android.Locations;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Bindings;
-using Synotec.Mobile.FormWidgets;
 using Synotec.Mobile.UI;
 using Intent = Android.Content.Intent;
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
-using VirtualNative;
 using static Synotec.Mobile.UI.VirtualUI;
 using static Synotec.Mobile.UI.HtmlVirtualLayoutCommands;
 

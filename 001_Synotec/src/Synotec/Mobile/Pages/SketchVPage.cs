@@ -1,5 +1,4 @@
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.ItemRows;
 using ServiceStack;
 
 namespace Synotec.Mobile.Pages;

@@ -1,6 +1,5 @@
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.ItemRows;
 
 namespace Synotec.Mobile.Pages;
 

@@ -1,5 +1,4 @@
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.ItemRows;
 
 namespace Synotec.Mobile.Pages;
 

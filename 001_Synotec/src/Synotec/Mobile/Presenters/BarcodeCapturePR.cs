@@ -4,7 +4,6 @@ using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages;
 using Synotec.Mobile.Presenters.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.VirtualUI;
 using ZXing;
 
 namespace Synotec.Mobile.Presenters

@@ -2,7 +2,6 @@ using Synotec.Common;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Pages;
-using Synotec.Mobile.UI.VirtualUI;
 using NRosa.Xpath;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using System;
 using Synotec.Common;
 using Synotec.Common.ServiceModel;
-using Synotec.Common.ServiceModel.Wires;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Abstraction.FormEngine;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.UI;
 using NRosa.Core;

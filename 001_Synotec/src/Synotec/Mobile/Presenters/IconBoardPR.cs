@@ -297,7 +297,7 @@ namespace Synotec.Mobile.Presenters
 						{
 							// Only incomplete entries count, so the badge shows open drafts for
 							// the screen this icon opens.
-							var drafts = FormEntry.GetForFormKey(interaction.GetOpenKey(), includeCompleted: false);
+							var drafts = FormEntry.GetForFormKey(interaction.GetOpenKey(), isComplete: false);
 
 							if (drafts != null && drafts.Count > 0)
 							{

@@ -9,7 +9,6 @@ using Synotec.Mobile.Pages;
 using Synotec.Mobile.Presenters.Widgets;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
-using static Synotec.Common.AppConstants;
 
 #pragma warning disable CS8618
 namespace Synotec.Mobile.Presenters

@@ -1,4 +1,3 @@
-using Synotec.Common.ServiceInterface;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Mobile.Presenters.FormWidgets;
 using Synotec.Mobile.UI;
@@ -6,14 +5,10 @@ using Synotec.Mobile.Workers;
 using Synotec.Common.Utils;
 using Synotec.Common;
 using System.Collections.Concurrent;
-using Synotec.Mobile.Workers.AppPlugins;
-using Synotec.Mobile.Workers.Gallery;
 using ServiceStack.Text;
 using static Android.Provider.MediaStore;
-using Synotec.Mobile.Models.Views;
 using Synotec.Mobile.Pages;
 using System.Text.Json;
-using Synotec.Mobile.Presenters.FormScreens;
 using Android.Views;
 
 namespace Synotec.Mobile.Presenters

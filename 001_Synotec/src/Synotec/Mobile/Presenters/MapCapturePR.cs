@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Synotec.Common;
-using Synotec.Common.ServiceInterface;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Models;
-using Synotec.Mobile.Presenters.FormScreens;
 using Synotec.Mobile.Presenters.FormWidgets;
 using Synotec.Mobile.UI;
 using Synotec.Common.Utils;
@@ -94,13 +92,13 @@ namespace Synotec.Mobile.Presenters
 
             if (Page.Map.UserLocation.Latitude != 0 && Page.Map.UserLocation.Longitude != 0)
             {
-                Page.Map.Region = MappingUtils.CalculateRegion(Page.Map.UserLocation, maxZoomFactor: 10);
+                Page.Map.Region = MappingUtils.CalculateRegion(Page.Map.UserLocation, minRegionKms: 10);
             }
             else
             {
                 // With no known location, a very large zoom factor around the default point shows
                 // the whole map.
-                Page.Map.Region = MappingUtils.CalculateRegion(new GeoPoint(), maxZoomFactor: 20000); //to show the whole map
+                Page.Map.Region = MappingUtils.CalculateRegion(new GeoPoint(), minRegionKms: 20000); //to show the whole map
             }
 
             SetMapAnnotations();
@@ -277,7 +275,7 @@ namespace Synotec.Mobile.Presenters
             var annotation = Page.Map.Annotations.FirstOrDefault(v => v.Index == CurrentWidgetIndex);
             if (annotation != null)
             {
-                Page.Map.Region = MappingUtils.CalculateRegion(annotation, maxZoomFactor: 3);
+                Page.Map.Region = MappingUtils.CalculateRegion(annotation, minRegionKms: 3);
             }
 
             if (ShouldReroute)

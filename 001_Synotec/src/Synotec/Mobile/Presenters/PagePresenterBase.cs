@@ -5,7 +5,6 @@ using Synotec.Mobile.Pages;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
 using Synotec.Mobile.Workers;
-using Synotec.Common.ServiceModel.Services;
 using Synotec.Common.Utils;
 using Synotec.Common.ServiceModel.Screens;
 using System.Timers;
@@ -238,7 +237,7 @@ namespace Synotec.Mobile.Presenters
         }
 
         public bool HasCriticalError { get; set; }
-        public void ShowCriticalError(string message, Exception e)
+        public void ShowCriticalError(string message, Exception e = null)
         {
             if (e != null)
                 AppConfig.Logger.Error(e); 

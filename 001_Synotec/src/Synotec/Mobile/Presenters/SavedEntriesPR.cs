@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Helpers;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Pages;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.Base;
-using Synotec.Mobile.UI.VirtualUI;
 
 
 namespace Synotec.Mobile.Presenters

@@ -1,14 +1,9 @@
 using System;
 using System.Linq;
 using Synotec.Common;
-using Synotec.Common.ServiceModel.Common;
-using Synotec.Common.ServiceModel.Input;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Common.ServiceModel.Issues;
-using Synotec.Common.SqlQueries;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Messaging;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.UI;
 using NRosa.Core.Data;
@@ -327,16 +322,6 @@ public abstract class ScreenPresenterBase<M, V> : PagePresenterBase<M, V>, IScre
     protected bool CanDisplayButton(ScreenDesignButton btn)
     {
         return btn != null && EvalBoolean(btn.Visibility) && btn.IsDisplayable();
-    }
-
-    public bool IsExiting { get; set; }
-
-    protected void SetExit()
-    {
-        // The flag is set before the go-back is queued so code running in between sees the screen
-        // as exiting.
-        IsExiting = true;
-        AppConfig.Navigation.QueueGoBack();
     }
 
     protected DateTime _lastRefresh = CoreTime.UtcNow;

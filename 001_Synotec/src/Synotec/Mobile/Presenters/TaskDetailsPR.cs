@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Synotec.Common;
-using Synotec.Common.Interfaces;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;

@@ -4,17 +4,14 @@ using System.Linq;
 using System.Threading.Tasks;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
-using Synotec.Common.ServiceModel.Requests;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 using Synotec.Mobile;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Pages;
-using Synotec.Mobile.ServiceModel;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
-using Synotec.Mobile.Views.Generated;
 using System.IO;
 
 #pragma warning disable CS8618

@@ -1,6 +1,5 @@
 using System;
 using Synotec.Common;
-using Synotec.Common.ServiceInterface;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Pages;
 using Synotec.Mobile.Workers;

@@ -2,7 +2,6 @@ using Synotec.Common;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Models;
-using Synotec.Mobile.Services;
 using Android.Graphics;
 using Size = Synotec.Common.ServiceModel.Screens.Size;
 

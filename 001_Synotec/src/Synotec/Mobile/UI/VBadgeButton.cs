@@ -1,5 +1,4 @@
 using System;
-using Synotec.Mobile.Common;
 namespace Synotec.Mobile.UI
 {
     public partial class VBadgeButton : VButton

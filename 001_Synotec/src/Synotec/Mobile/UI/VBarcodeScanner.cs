@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Android.Content;
 using Android.Widget;
 using SyneLix;
-using SyneLix.Models;
 using SyneLix.UI;
 using SyneLix.Utils;
 using ZXing;

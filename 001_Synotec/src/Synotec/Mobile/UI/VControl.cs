@@ -1,7 +1,6 @@
 using System;
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
-using static Synotec.Mobile.UI.FlexEngine;
 
 namespace Synotec.Mobile.UI
 {

@@ -1,6 +1,4 @@
-using Synotec.Common.Models;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Interfaces.Screens;
 
 namespace Synotec.Mobile.UI
 {

@@ -8,7 +8,6 @@ using Android.Content;
 using SyneLix.Activities;
 using SyneLix.UI;
 using SyneLix.Utils;
-using Synotec.Mobile.Activities;
 using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.UI

@@ -6,7 +6,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Android.Widget;
-using VirtualUI;
 
 namespace Synotec.Mobile.UI
 {

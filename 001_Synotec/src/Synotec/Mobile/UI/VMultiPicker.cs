@@ -6,13 +6,10 @@ using Android.Widget;
 using Android.Runtime;
 using Android.Views.InputMethods;
 using Synotec.Mobile.UI;
-using VirtualUI;
-using FlexEngine;
 using Android.Views;
 using Synotec.Common.Utils;
 using Android.Graphics;
 using SyneLix.UI;
-using Connectivity.Common.Extensions;
 
 namespace Synotec.Mobile.UI
 {

@@ -1,5 +1,4 @@
 using Synotec.Common;
-using Synotec.Common.ServiceInterface;
 using Synotec.Common.ServiceModel.Screens;
 
 namespace Synotec.Mobile.UI

@@ -1,5 +1,4 @@
 using System;
-using Synotec.Common.Functional;
 using Synotec.Common.Utils;
 using System.Collections.Generic;
 

@@ -5,8 +5,6 @@ using Android.Widget;
 using Android.Runtime;
 using Android.Views.InputMethods;
 using Synotec.Mobile.UI;
-using VirtualUI;
-using FlexEngine;
 using Android.Views;
 using Synotec.Common.Utils;
 using Android.Graphics;

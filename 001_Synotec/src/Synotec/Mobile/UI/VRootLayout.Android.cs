@@ -7,7 +7,6 @@ using Android.Widget;
 using Synotec.Common.Utils;
 using SyneLix.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Common;
 
 namespace Synotec.Mobile.UI
 {

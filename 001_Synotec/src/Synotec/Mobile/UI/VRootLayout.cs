@@ -1,6 +1,5 @@
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Common;
 using Synotec.Mobile.UI;
 
 using System.Collections.Generic;

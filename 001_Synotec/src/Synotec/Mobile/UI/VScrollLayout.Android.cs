@@ -13,12 +13,10 @@ using SyneLix.UI;
 using SyneLix.Utils;
 using Synotec.Mobile;
 using System;
-using Synotec.Mobile.Common;
 using System.Linq;
 using Java.Lang;
 using Exception = System.Exception;
 using Android.Util;
-using SyneLix.Native;
 
 namespace Synotec.Mobile.UI
 {

@@ -1,6 +1,5 @@
 using System.CodeDom;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Common;
 using Synotec.Mobile.UI;
 
 namespace Synotec.Mobile.UI

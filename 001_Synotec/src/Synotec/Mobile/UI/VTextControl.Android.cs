@@ -18,7 +18,7 @@ namespace Synotec.Mobile.UI;
 public partial class VTextControl
 {
     private static readonly TextPaint TextPaintInstance = new(PaintFlags.AntiAlias);
-    protected Droid.UI.FendavexTextView? _textView;
+    protected SyneLix.UI.FendavexTextView? _textView;
 
     public override bool SetNativeProperty([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
     {

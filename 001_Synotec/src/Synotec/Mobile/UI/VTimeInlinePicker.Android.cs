@@ -43,7 +43,7 @@ public class VTimeInlinePicker : VTimePickerBase
             nv.TimeChanged += HandleTimeChanged;
 
             // Set minute interval
-            Droid.Utils.DroidUtils.SetMinuteIntervals(nv, MinuteInterval);
+            SyneLix.Utils.DroidUtils.SetMinuteIntervals(nv, MinuteInterval);
         }
     }
 

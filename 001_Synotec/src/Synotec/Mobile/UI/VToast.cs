@@ -9,9 +9,7 @@ using Android.Widget;
 using SyneLix.Activities;
 using SyneLix.UI;
 using SyneLix.Utils;
-using Synotec.Mobile.Activities;
 
-using ManagedDroid = SyneLix.Utils.ManagedDroid;
 
 namespace Synotec.Mobile.UI
 {

@@ -6,7 +6,6 @@ using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Global;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Utils;
 using ServiceStack.Text;

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Global;
 namespace Synotec.Mobile.Workers
 {
 	/// <summary>

@@ -19,11 +19,8 @@ using ODKCollect.Logic;
 using ServiceStack;
 using ServiceStack.Text;
 using Synotec.Common;
-using Synotec.Common.ServiceModel.Common;
 using Synotec.Common.Utils;
-using Synotec.Common.Serialization;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Global;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Utils;
 

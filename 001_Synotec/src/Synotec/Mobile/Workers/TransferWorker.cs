@@ -61,7 +61,7 @@ namespace Synotec.Mobile.Workers {
     /// An optional callback that's invoked when the specific updates have completed, but before any background
     /// transfers necessary to get data changes to the user are initiated.
     /// </param>
-    public static void CheckForUpdates(Action callback = null, bool isForce = false, bool isSilent = false) {
+    public static void CheckForUpdates(Action callback = null, bool forceCheck = false, bool isSilent = false) {
       // A user with UserIdSecure set skips all scheduling here. Only the stored callback is
       // rotated.
       if (AppConfig.User != null && AppConfig.User.UserIdSecure.HasValue()) {
@@ -74,7 +74,7 @@ namespace Synotec.Mobile.Workers {
       AppConfig.DownloadService.Run();
       // Upload and download services are kicked even when an existing run makes this call return
       // early.
-      if (IsRunning && !isForce) {
+      if (IsRunning && !forceCheck) {
         if (callback != null) {
           HandleCompleteCallback(callback);
         }
@@ -99,7 +99,7 @@ namespace Synotec.Mobile.Workers {
 
         // Reached only when forced. New transfers were queued above, but a run that is already in
         // progress keeps going and no second worker starts.
-        if (IsRunning & isForce) {
+        if (IsRunning & forceCheck) {
           if (callback != null) {
             HandleCompleteCallback(callback);
           }
@@ -117,6 +117,13 @@ namespace Synotec.Mobile.Workers {
     /// </summary>
     public static void StartSilent() {
       Start(null, 0, true);
+    }
+
+    /// <summary>
+    /// Starts the transfer worker processing transfers of every priority, with no callback.
+    /// </summary>
+    public static void Start() {
+      Start(null, 0);
     }
 
     /// <summary>
@@ -570,7 +577,7 @@ namespace Synotec.Mobile.Workers {
       }
 
       bool excludeExtraData = !(AppConfig.Provider.MasterId.In(new[] { 43304 }) || AppConfig.Provider.Id.In(new[] { 46849 }));
-      var screens = Screen.GetAll<Screen>(excludeExtraData: excludeExtraData);
+      var screens = Screen.GetAll<Screen>(ignoreMarkForDeleted: excludeExtraData);
       foreach (var s in screens) {
         request.ScreenTags.Add(new EntityTag { Id = s.Id, ETag = s.ETag });
       }
@@ -611,7 +618,7 @@ namespace Synotec.Mobile.Workers {
       }
 
       // Delete missing screens
-      foreach (var screen in Screen.GetAll<Screen>(excludeExtraData: false)) {
+      foreach (var screen in Screen.GetAll<Screen>(ignoreMarkForDeleted: false)) {
         // Delete Screens that no longer exist on the server
         if (r.ScreenIds == null || !r.ScreenIds.Contains(screen.Id)) {
           screen.Delete();

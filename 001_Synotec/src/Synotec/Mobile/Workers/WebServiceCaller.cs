@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
-using Synotec.Common.ServiceModel.Mobile.v2;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Utils;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using ServiceStack.DataAnnotations;
 
 namespace Synotec.Common.ServiceModel.Mobile
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using ServiceStack;
-using Synotec.Common.Services.Types;
 using Synotec.Common.Utils;
 
 namespace Synotec.Common.ServiceModel.Mobile

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Synotec.Common.Utils;
-using ServiceStack.Model;
 
 namespace Synotec.Common.ServiceModel.Screens
 {

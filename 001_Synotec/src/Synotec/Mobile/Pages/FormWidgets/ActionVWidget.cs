@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Synotec.Common.Entities;
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
 

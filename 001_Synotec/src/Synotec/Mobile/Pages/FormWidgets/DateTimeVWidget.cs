@@ -1,5 +1,4 @@
 using Android.Content;
-using Synotec.Common.Entities;
 using AndroidX.Core.Location;
 
 namespace Synotec.Mobile.Pages.FormWidgets

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Synotec.Common.Entities;
 using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.Pages.FormWidgets

@@ -1,6 +1,5 @@
 using System.Linq;
 using Android.Graphics;
-using Synotec.Common.Entities;
 
 
 namespace Synotec.Mobile.Pages.FormWidgets

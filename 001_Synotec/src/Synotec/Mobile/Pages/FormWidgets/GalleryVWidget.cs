@@ -1,5 +1,4 @@
 using Android.Graphics;
-using Synotec.Common.Entities;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Synotec.Mobile.Pages.AppPages;
 using Synotec.Mobile.UI;
 using ServiceStack;
 

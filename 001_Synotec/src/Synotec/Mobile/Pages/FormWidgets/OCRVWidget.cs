@@ -1,5 +1,4 @@
 using Synotec.Common;
-using Synotec.Mobile.Bindings;
 using Synotec.Mobile.UI;
 
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using ServiceStack;
 using ServiceStack.Text;
 using SkiaSharp;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.VImageModule;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

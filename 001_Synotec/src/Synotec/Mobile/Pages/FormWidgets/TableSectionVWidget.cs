@@ -1,4 +1,3 @@
-using Synotec.Common.Entities;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

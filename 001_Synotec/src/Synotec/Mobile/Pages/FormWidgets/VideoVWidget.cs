@@ -4,7 +4,6 @@ using ServiceStack;
 using ServiceStack.Text;
 using SkiaSharp;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.VImageModule;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

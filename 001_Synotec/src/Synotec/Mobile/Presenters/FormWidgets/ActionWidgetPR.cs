@@ -1,7 +1,6 @@
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.Infrastructure.Utils;
 using NRosa.Core.Model;
 using NRosa.Form.Api;
 using System;

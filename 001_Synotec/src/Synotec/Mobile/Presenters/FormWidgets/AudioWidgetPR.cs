@@ -4,7 +4,6 @@ using NRosa.Form.Api;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages.FormWidgets;
-using Synotec.Mobile.UI.VirtualUI;
 using ServiceStack;
 
 namespace Synotec.Mobile.Presenters.FormWidgets

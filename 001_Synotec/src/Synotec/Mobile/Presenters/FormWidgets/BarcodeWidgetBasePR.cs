@@ -6,10 +6,8 @@ using NRosa.Core.Model.Data;
 using NRosa.Form.Api;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Common.ViewPresenter;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages.FormWidgets;
-using Synotec.Mobile.UI.VirtualUI;
 using ServiceStack;
 using ZXing;
 

@@ -260,7 +260,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 VView.HelpText.SelfSize(ref helpSize[0], ref helpSize[1]);
                 float halfScreenWidth = (VirtualUI.D.IsWide ? 0.6F : 0.5F) * AppConfig.DeviceInfo.ScreenWidth;
                 float neededWidth = Math.Max(titleSize[0], helpSize[0]);
-                return Math.Min(halfScreenWidth, neededWidth) + VView.QuestionLayout.Flex.Padding.Thickness();
+                return Math.Min(halfScreenWidth, neededWidth) + VView.QuestionLayout.Flex.Padding.Horizontal();
             };
 
             var wrap = new VLayout<VButton>("OptionBtns")

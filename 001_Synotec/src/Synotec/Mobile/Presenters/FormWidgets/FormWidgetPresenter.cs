@@ -9,7 +9,6 @@ using NRosa.Form.Api;
 using Synotec.Mobile.Presenters.Widgets;
 using NRosa.Core;
 using Synotec.Common;
-using Synotec.Common.Model;
 using ServiceStack;
 using Synotec.Common.Utils;
 
@@ -28,6 +27,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		void HandleAnswerChangedOnBgWorker(bool updateUI = true, bool forceTrigger = false, bool? validateConstraintsInline = null, bool showConstraintMessage = true, bool runInline = false, bool clearHotData = false);
 
 		bool IsFilteringData { get; }
+
+		FormEntryPrompt Model { get; }
+		int RepeatCount { get; }
+		void Initialise();
+		void Dispose();
 	}
 
 	/// <summary>

@@ -3,19 +3,15 @@
 using System;
 using System.Collections.Generic;
 using Synotec.Common;
-using Synotec.Common.Settings;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Managers;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.Dialogs;
 using Java.Interop;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
 using NRosa.Form.Api;
 using View = Android.Views.View;
-using Theme = Synotec.Mobile.UI.Theme;
 #endregion
 
 namespace Synotec.Mobile.Presenters.FormWidgets

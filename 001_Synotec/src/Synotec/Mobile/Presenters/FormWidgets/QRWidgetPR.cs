@@ -1,25 +1,14 @@
 using System.Security.Cryptography;
 using Synotec.Common;
-using Synotec.Common.Query;
-using Synotec.Common.ServiceModel.Domain.Qr;
-using Synotec.Common.ServiceModel.EntityEvent.Domain;
-using Synotec.Common.ServiceModel.Generics;
-using Synotec.Common.ServiceModel.Rest.ServiceModel.SmartData.Service;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
-using Synotec.Mobile.Abstraction.DataQueries;
 using Synotec.Mobile.Pages.FormWidgets;
-using Synotec.Mobile.PageServices;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.IO;
-using Synotec.Mobile.UI.VirtualUI;
-using Synotec.Mobile.UI.VirtualUI.FormWidgets;
 using NRosa.Core.Data;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
 using NRosa.Form.Api;
 using ServiceStack;
-using QrService = Synotec.Common.ServiceModel.EntityEvent.Domain.Qr.QrService;
 
 namespace Synotec.Mobile.Presenters.FormWidgets;
 

@@ -9,9 +9,8 @@ using NRosa.Formmanager.View;
 using Synotec.Common;
 using ServiceStack;
 using Synotec.Mobile.UI;
-using Synotec.Common.Model.Enumerations;
 
-namespace Synotec.Mobile.Presenters.FormWidgets
+namespace Synotec.Mobile.Pages.FormWidgets
 {
     /// <summary>
     /// View for this widget type; it adds nothing to FormVWidget.

@@ -8,7 +8,6 @@ using Synotec.Common;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Pages;
-using Synotec.Mobile.UI.VirtualUI;
 using LegacyServiceStack.NotForNewDevelopment.HttpUtils;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;

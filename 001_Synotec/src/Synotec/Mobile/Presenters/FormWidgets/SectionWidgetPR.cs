@@ -6,7 +6,6 @@ using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.VirtualUI;
 using Synotec.Mobile.Workers;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;

@@ -11,7 +11,6 @@ using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.ViewProperties;
 using Synotec.Mobile.Workers;
 
 namespace Synotec.Mobile.Presenters.FormWidgets

@@ -2,7 +2,6 @@ using Synotec.Common;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.Flex;
 using BackgroundUploaderBinding;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;

@@ -1,8 +1,6 @@
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Pages.FormWidgets;
-using Synotec.Mobile.UI.FormWidgets;
-using Synotec.Mobile.UI.VirtualUI;
 using NRosa.Core.Api;
 using NRosa.Core.Model.Data;
 using System;

@@ -5,12 +5,7 @@ using Android.Views;
 using AndroidX.AppCompat.Widget;
 using AndroidX.RecyclerView.Widget;
 using Synotec.Common;
-using Synotec.Common.Geo;
 using Synotec.Common.Utils;
-using Synotec.Core;
-using Synotec.Mobile.Adapters;
-using Synotec.Mobile.Common;
-using Synotec.Mobile.Data;
 using Synotec.Mobile.Pages;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
@@ -22,7 +17,6 @@ using NRosa.Form;
 using NRosa.Form.Api;
 using Org.Json;
 using ZXing;
-using _Xamarin.Utils;
 
 namespace Synotec.Mobile.Presenters.FormWidgets;
 

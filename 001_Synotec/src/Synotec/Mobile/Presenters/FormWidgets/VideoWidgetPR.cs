@@ -1,15 +1,9 @@
 using Synotec.Common;
-using Synotec.Common.ServiceModel.Generics;
 using Synotec.Common.ServiceModel.Screens;
-using Synotec.Common.ServiceModel.XForms.Interfaces;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
-using Synotec.Mobile.Abstraction.Attributes;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using Synotec.Mobile.UI.IO;
-using Synotec.Mobile.UI.VirtualUI;
-using Synotec.Mobile.UI.VirtualUI.FormWidgets;
 using NRosa.Core.Data;
 using NRosa.Core.Model;
 using NRosa.Form.Api;
