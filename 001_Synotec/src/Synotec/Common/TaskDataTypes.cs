@@ -13,7 +13,8 @@ namespace Synotec.Common
         FillOutForm,
         [Display(Name = "Read Doc")]
         ReadDoc,
-        Instruction
+        Instruction,
+        ScreenEntry
     }
     
     /// <summary>

@@ -352,7 +352,7 @@ namespace Synotec.Mobile.Presenters
 					},
 					Name = $"TrayIcon{iconIdx}",
 					Text = ctrl.IconBtn.GetTitleText(EvalContext),
-					Size = UI.Size.Small,
+					Size = Size.Small,
 					FontStyle = ctrl.IconBtn.Style.ToVTextStyle(),
 					IconTint = ctrl.IconBtn.BgColor,
 					Icon = ctrl.IconBtn.Icon,
@@ -515,7 +515,7 @@ namespace Synotec.Mobile.Presenters
 				// The banner is shown only on Android with an OS version below 34 when battery use
 				// is restricted; a non-numeric version gives null, and the comparison is then
 				// false.
-				banner.Visible = VirtualUI.D.OS == DeviceOs.Android
+				banner.Visible = VirtualUI.D.OS == DeviceOS.Android
 				                 && AppConfig.DeviceInfo.OSVersion.ToIntOrNull() < 34
 				                 && !AppConfig.DeviceInfo.IsBatteryUnrestricted
 				                 && !"APPRAZR".FastEqualsIgnoreCase("exampleclient");

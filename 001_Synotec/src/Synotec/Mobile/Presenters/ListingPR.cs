@@ -270,7 +270,7 @@ namespace Synotec.Mobile.Presenters
             ThumbColumnIndex = DataSource.GetColumnIndexIfInRange(RowLine.DSThumbnailBind);
             // Without a thumbnail column, the type defaults to Text so the icon branch is never
             // taken.
-            ThumbColumnType = ThumbColumnIndex != -1 ? DataSource.Headers[ThumbColumnIndex].DataType : ItemDataType.Text;
+            ThumbColumnType = ThumbColumnIndex != -1 ? DataSource.Headers[ThumbColumnIndex].DataType : ItemDataType.String;
 
             OrderBy = FilterBar.DSOrderBind ?? RowLine.DSOrderBind;
             if (OrderBy == null) {

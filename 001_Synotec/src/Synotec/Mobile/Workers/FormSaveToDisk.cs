@@ -667,7 +667,7 @@ public class FormAnswerVisitor : XFormSerializingVisitor
 					if (gRef != null)
 					{
 						fa.QuestionText = GetGroupText(gRef);
-						fa.Type = instanceNode.Repeatable ? FormElementType.Repeat : FormElementType.Group;
+						fa.Type = instanceNode.Repeatable ? FormElementType.RepeatGroup : FormElementType.Group;
 					}
 				}
 

@@ -9,6 +9,7 @@ namespace Synotec.Common.ServiceModel.Screens
     {
         titleBar,
         sectionHeader,
-        detailLine
+        detailLine,
+        spacer
     }
 }

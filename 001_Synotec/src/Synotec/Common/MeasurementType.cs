@@ -1,0 +1,11 @@
+namespace Synotec.Common
+{
+    /// <summary>
+    /// Unit system for distances shown to the user.
+    /// </summary>
+    public enum MeasurementType
+    {
+        Metric,
+        Imperial
+    }
+}

@@ -1,0 +1,13 @@
+namespace Synotec.Common
+{
+    /// <summary>
+    /// Processing state of a queued transfer.
+    /// </summary>
+    public enum TransferStatus
+    {
+        Pending,
+        InProgress,
+        Complete,
+        Error
+    }
+}

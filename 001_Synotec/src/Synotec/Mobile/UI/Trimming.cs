@@ -1,0 +1,10 @@
+namespace Synotec.Mobile.UI
+{
+    /// <summary>
+    /// Where text that does not fit is cut.
+    /// </summary>
+    public enum Trimming
+    {
+        End
+    }
+}
