@@ -9,6 +9,8 @@ namespace Synotec.Mobile.Pages.FormWidgets
         Horizontal,
         Vertical,
         FlowLayout,
-        FlowUnwrapped
+        FlowUnwrapped,
+        Inline,
+        FormReview
     }
 }

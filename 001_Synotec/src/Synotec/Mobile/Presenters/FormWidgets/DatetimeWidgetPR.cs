@@ -35,7 +35,7 @@ public class DateTimeWidgetPR :
         base.InitialiseView();
 
         // Form review mode keeps the container's existing corner radius.
-        if (DisplayType != DateTimeDisplayType.FormReview)
+        if (DisplayType != WidgetDisplayType.FormReview)
         {
             VView.Container.CornerRadius =
                 ControlRadius(

@@ -36,11 +36,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             base.InitialiseView();
 
             // Capture and choose are hidden once an answer exists or the field is read-only.
-            VView.CaptureBtn.Set(DisplayType==DisplayKind.Standard?T.Capture:T.CaptureImage, size:ButtonSize,
+            VView.CaptureBtn.Set(DisplayType==WidgetDisplayType.Standard?T.Capture:T.CaptureImage, size:ButtonSize,
                 visible: v=> !Model.AnswerText.HasValue() && !IsReadOnly,
                 click: CaptureTapped);
 
-            VView.ChooseBtn.Set(DisplayType==DisplayKind.Standard?T.Choose:T.ChooseImage, size: ButtonSize, 
+            VView.ChooseBtn.Set(DisplayType==WidgetDisplayType.Standard?T.Choose:T.ChooseImage, size: ButtonSize, 
                 visible:v=> !ForceCapture && !Model.AnswerText.HasValue() && !IsReadOnly,
                 click: ChooseTapped);
 

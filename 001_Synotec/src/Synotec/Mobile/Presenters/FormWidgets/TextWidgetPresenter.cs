@@ -46,7 +46,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             
             // Inline questions put a right-aligned box in the header row; other layouts give it a
             // full-width row below.
-            if (DisplayType == QuestionDisplayType.Inline)
+            if (DisplayType == WidgetDisplayType.Inline)
             {
                 answerBox.Flex.Width = AnswerWidth;
                 answerBox.Flex.Padding = 10.All();
@@ -102,7 +102,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             VTextBox answerBox = VView.GetAnswerBox();
             // While editing, inline text is left-aligned for typing; it goes back to right-aligned
             // when focus is lost.
-            if (DisplayType == QuestionDisplayType.Inline && answerBox.Enabled)
+            if (DisplayType == WidgetDisplayType.Inline && answerBox.Enabled)
                 answerBox.TextAlign = Align.Left;
         }
 
@@ -110,7 +110,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         {
             _editInProgress = false;
             VTextBox answerBox = VView.GetAnswerBox();
-            if (DisplayType == QuestionDisplayType.Inline && answerBox.Enabled)
+            if (DisplayType == WidgetDisplayType.Inline && answerBox.Enabled)
                 answerBox.TextAlign = Align.Right;
 
             // The full validation runs once editing ends, after the per-keystroke checks.
