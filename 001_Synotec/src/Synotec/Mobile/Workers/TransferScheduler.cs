@@ -11,7 +11,7 @@ using Synotec.Mobile.Models;
 using Java.Util;
 using ServiceStack;
 using ServiceStack.Text;
-using TaskModel = Synotec.Common.TaskModel;
+using TaskModel = Synotec.Mobile.Models.Task;
 
 namespace Synotec.Mobile.Workers;
 
