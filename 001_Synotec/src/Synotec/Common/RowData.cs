@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using NRosa.Core.Model.Utils;
-using Synotec.Common.Utils;
 
 namespace Synotec.Common
 {
@@ -65,9 +64,13 @@ namespace Synotec.Common
             return ParseDate(CellString(colIdx), null) ?? defaultValue;
         }
 
+        /// <summary>
+        /// The cell read as "lat lon [...]" text; null when it holds no position.
+        /// </summary>
         public GeoPosition ToGeoPosition(int colIdx)
         {
-            return GeoUtils.ToGeoPosition(CellString(colIdx));
+            var point = GeoPoint.FromDataString(CellString(colIdx));
+            return point == null ? null : new GeoPosition { Latitude = point.Latitude, Longitude = point.Longitude };
         }
 
         /// <summary>
