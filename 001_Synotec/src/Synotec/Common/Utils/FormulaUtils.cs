@@ -487,7 +487,7 @@ namespace Synotec.Common.Utils
 			return ItemDataType.String;
 		}
 
-		public static bool IsInternal(string dataName)
+		public static bool IsInternal(this string dataName)
 		{
 			return InternalSuffixRegex.IsMatch(dataName);
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
+using ServiceStack;
 
 namespace Synotec.Common.Utils {
     public static class DateUtils {
@@ -235,7 +236,7 @@ namespace Synotec.Common.Utils {
             return dbColour.ToLowerSafe();
         }
 
-        public static string GetColorForFileType(string filename, string defaultColor) {
+        public static string GetColorForFileType(this string filename, string defaultColor) {
             if (filename.IsImageFile())
                 return "#ffb300";
             if (filename.IsVideoFile())
@@ -371,11 +372,11 @@ namespace Synotec.Common.Utils {
             }
         }
 
-        public static bool IsLightColor(string rgbHex) {
+        public static bool IsLightColor(this string rgbHex) {
             return ColorUtils.ToRGB(rgbHex).PerceivedBrightness() > 165;
         }
 
-        public static RGB ToRGB(string? rgbHex) {
+        public static RGB ToRGB(this string? rgbHex) {
             // Expects six hex digits after the optional '#'. Shorter strings throw and null
             // throws; "#abc" must be normalised first.
             rgbHex = rgbHex.Replace("#", string.Empty);

@@ -12,6 +12,7 @@ using Synotec.Mobile.Utils;
 using LiteDB;
 using SkiaSharp;
 using ServiceStack.Text;
+using ServiceStack;
 
 namespace Synotec.Mobile.Models {
     public class Screen : IDisplayable

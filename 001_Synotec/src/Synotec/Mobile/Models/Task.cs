@@ -5,6 +5,7 @@ using LiteDB;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common;
 using ServiceStack.Text;
+using ServiceStack;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Mobile.Utils;
 using Synotec.Common.ServiceModel;

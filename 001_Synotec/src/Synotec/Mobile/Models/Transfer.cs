@@ -1,5 +1,6 @@
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
+using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Utils;
 using LiteDB;

@@ -11,6 +11,7 @@ using Synotec.Mobile.Pages;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Workers;
 using TinyMessenger;
+using ServiceStack;
 
 namespace Synotec.Mobile.Presenters
 {

@@ -15,6 +15,7 @@ using NRosa.Core.Services.Messaging;
 using NRosa.Core.Services.Modules;
 using NRosa.Core.Services.Web;
 using NRosa.Core.Utils;
+using ServiceStack;
 
 namespace Synotec.Mobile.Presenters;
 

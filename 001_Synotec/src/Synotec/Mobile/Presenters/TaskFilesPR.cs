@@ -13,6 +13,7 @@ using Synotec.Mobile.Pages;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
 using System.IO;
+using ServiceStack;
 
 #pragma warning disable CS8618
 namespace Synotec.Mobile.Presenters

@@ -6,6 +6,7 @@ using Java.Lang;
 using System;
 using View = Android.Views.View;
 using SyneLix.Utils;
+using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.UI;
 

@@ -1,6 +1,7 @@
 using System;
 using SyneLix.UI;
 using View = Android.Views.View;
+using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.UI;
 

@@ -6,6 +6,7 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Android.Widget;
+using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.UI
 {

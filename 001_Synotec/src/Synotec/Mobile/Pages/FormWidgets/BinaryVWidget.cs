@@ -1,5 +1,6 @@
 using System.Linq;
 using Android.Graphics;
+using static Synotec.Mobile.UI.FlexExtensions;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -1,5 +1,6 @@
 using Android.Content;
 using AndroidX.Core.Location;
+using static Synotec.Mobile.UI.FlexExtensions;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Synotec.Common.Utils;
+using static Synotec.Mobile.UI.FlexExtensions;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -1,5 +1,7 @@
 using System.Linq;
 using Android.Graphics;
+using ServiceStack;
+using static Synotec.Mobile.UI.FlexExtensions;
 
 
 namespace Synotec.Mobile.Pages.FormWidgets

@@ -1,4 +1,6 @@
 using Android.Graphics;
+using ServiceStack;
+using static Synotec.Mobile.UI.FlexExtensions;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -1,3 +1,5 @@
+using static Synotec.Mobile.UI.FlexExtensions;
+
 namespace Synotec.Mobile.Pages.FormWidgets
 {
     /*

@@ -1,3 +1,4 @@
+using static Synotec.Mobile.UI.FlexExtensions;
 
 namespace Synotec.Mobile.Pages.FormWidgets
 {

@@ -20,6 +20,7 @@ using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.UI;
+using ServiceStack;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {

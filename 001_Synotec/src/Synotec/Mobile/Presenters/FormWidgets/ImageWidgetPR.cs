@@ -15,6 +15,7 @@ using NRosa.Xpath;
 using NRosa.Core.Model.Condition;
 using Synotec.Mobile.Workers;
 using System.Linq;
+using ServiceStack;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {

@@ -11,6 +11,7 @@ using NRosa.Form.Api;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using ServiceStack;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {
