@@ -21,7 +21,25 @@ namespace Synotec.Common.ServiceModel.Mobile
         public string TitleColor1 { get; set; }
 
         [DataMember]
+        public string TitleColor2 { get; set; }
+
+        [DataMember]
+        public string TitleColor3 { get; set; }
+
+        /// <summary>
+        /// Page background gradient, top to bottom.
+        /// </summary>
+        [DataMember]
+        public string BgColor1 { get; set; }
+
+        [DataMember]
+        public string BgColor2 { get; set; }
+
+        [DataMember]
         public string IconColor { get; set; }
+
+        [DataMember]
+        public IconSet IconSet { get; set; }
 
         [DataMember]
         public ScreenDesignFontStyle NavStyle { get; set; }
