@@ -183,9 +183,7 @@ public abstract class FileSystemBase
                 }
                 else
                 {
-                    // OpenWrite does not truncate, so a shorter new payload leaves old bytes at
-                    // the end of the file.
-                    using (var stream = File.OpenWrite(filePath))
+                    using (var stream = File.Create(filePath))
                     {
                         AppConfig.Crypto.EncryptTextFile(contents, stream);
                     }
@@ -218,7 +216,7 @@ public abstract class FileSystemBase
                 }
                 else
                 {
-                    using (var stream = File.OpenWrite(filePath))
+                    using (var stream = File.Create(filePath))
                     {
                         AppConfig.Crypto.EncryptBytesFile(contents, stream);
                     }
