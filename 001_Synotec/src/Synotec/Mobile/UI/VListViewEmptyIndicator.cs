@@ -12,7 +12,7 @@ namespace Synotec.Mobile.UI
 
     public VListViewEmptyIndicator()
     {
-      CornerRadius = VS.CornersBottom;
+      CornerRadius = VirtualUI.S.CornersBottom;
       Visible = false;
       Flex = new FlexSettings {
         Direction = FlexDirection.Column,
@@ -26,14 +26,14 @@ namespace Synotec.Mobile.UI
           // Name matches the property so Find can locate this child; the Title and Icon properties
           // depend on it.
           Name = nameof(Icon),
-          IconTint = VS.Color_TextMediumDark,
+          IconTint = VirtualUI.S.Color_TextMediumDark,
           Flex = { Height = 96 },
         },
         new VLabel
         {
           Name = nameof(Title),
-          FontColor = VS.Color_TextMediumDark,
-          FontSize = VS.FontSize_L,
+          FontColor = VirtualUI.S.Color_TextMediumDark,
+          FontSize = VirtualUI.S.FontSize_L,
           TextAlign = Align.Middle,
           Flex = { Height = 80, Margin = new(0, 5.Fx()) }
         }

@@ -10,7 +10,6 @@ using NRosa.Form.Api;
 using ServiceStack;
 using System;
 using System.Linq;
-using VS = Synotec.Mobile.UI.VirtualUI.S;
 
 
 namespace Synotec.Mobile.Presenters.FormWidgets
@@ -80,7 +79,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                         Visible = OptionVisible(index),
                         Tapped = () => BtnTapped(index)
                     };
-                    vbtn.ApplyDesignStyle(Model.BtnStyles[index], DisplaySmall ? VS.FontSize_S : VS.FontSize_L, DisplaySmall ? 1 : 2);
+                    vbtn.ApplyDesignStyle(Model.BtnStyles[index], DisplaySmall ? VirtualUI.S.FontSize_S : VirtualUI.S.FontSize_L, DisplaySmall ? 1 : 2);
                     VView.OptionBtns.Add(vbtn);
                 }
                 SetOptionBgColors();
@@ -110,7 +109,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     return 10.TopBottom( VView.OptionBtns.Children.LastOrDefault() == vbtn ? 10 : 0 );
                 };
 
-                vbtn.ApplyDesignStyle(Model.BtnStyles[index], DisplaySmall ? VS.FontSize_S : VS.FontSize_L, DisplaySmall ? 1 : 2);
+                vbtn.ApplyDesignStyle(Model.BtnStyles[index], DisplaySmall ? VirtualUI.S.FontSize_S : VirtualUI.S.FontSize_L, DisplaySmall ? 1 : 2);
                 VView.OptionBtns.Add(vbtn);
             }
             SetOptionBgColors();
