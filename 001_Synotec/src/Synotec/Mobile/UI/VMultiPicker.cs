@@ -6,6 +6,7 @@ using Android.Widget;
 using Android.Runtime;
 using Android.Views.InputMethods;
 using Synotec.Mobile.UI;
+using static Synotec.Mobile.UI.FlexEngine;
 using Android.Views;
 using Synotec.Common.Utils;
 using Android.Graphics;

@@ -610,7 +610,7 @@ public abstract class VVisualElement : VElement, IFlexItem
 
    }
 
-   public string DumpElementTreeTest => DumpElementTree(0, true);
+   public override string DumpElementTreeTest => DumpElementTree(0, true);
 
    #endregion
 
