@@ -1,0 +1,22 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
+
+namespace Android.Content.PM
+{
+    /// <summary>ScreenOrientation values of the Android API.</summary>
+    public enum ScreenOrientation
+    {
+        Unspecified = -1,
+        Landscape = 0,
+        Portrait = 1,
+        User = 2,
+        Behind = 3,
+        Sensor = 4,
+        Nosensor = 5,
+        SensorLandscape = 6,
+        SensorPortrait = 7,
+        ReverseLandscape = 8,
+        ReversePortrait = 9,
+        FullSensor = 10,
+        Locked = 14,
+    }
+}

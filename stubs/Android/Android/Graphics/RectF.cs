@@ -1,0 +1,45 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
+
+namespace Android.Graphics
+{
+    /// <summary>A float rectangle (left, top, right, bottom).</summary>
+    public class RectF : Java.Lang.Object
+    {
+        public RectF()
+        {
+        }
+
+        public RectF(float left, float top, float right, float bottom)
+        {
+            Set(left, top, right, bottom);
+        }
+
+        public float Left { get; set; }
+
+        public float Top { get; set; }
+
+        public float Right { get; set; }
+
+        public float Bottom { get; set; }
+
+        public float Width() => Right - Left;
+
+        public float Height() => Bottom - Top;
+
+        public float CenterX() => (Left + Right) / 2;
+
+        public float CenterY() => (Top + Bottom) / 2;
+
+        public void Set(float left, float top, float right, float bottom)
+        {
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+        }
+
+        public bool Contains(float x, float y) => Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
+
+        public override string ToString() => "RectF(" + Left + ", " + Top + ", " + Right + ", " + Bottom + ")";
+    }
+}

@@ -1,0 +1,37 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
+
+namespace Android.Views
+{
+    /// <summary>Key codes.</summary>
+    public enum Keycode
+    {
+        Unknown = 0,
+        Back = 4,
+        Num0 = 7,
+        Num1 = 8,
+        Num2 = 9,
+        Num3 = 10,
+        Num4 = 11,
+        Num5 = 12,
+        Num6 = 13,
+        Num7 = 14,
+        Num8 = 15,
+        Num9 = 16,
+        DpadUp = 19,
+        DpadDown = 20,
+        DpadLeft = 21,
+        DpadRight = 22,
+        DpadCenter = 23,
+        Comma = 55,
+        Period = 56,
+        Tab = 61,
+        Space = 62,
+        Enter = 66,
+        Del = 67,
+        Minus = 69,
+        Menu = 82,
+        Search = 84,
+        Escape = 111,
+        NumpadEnter = 160,
+    }
+}
