@@ -197,7 +197,16 @@ namespace Android.StandIn
             if (top != null && top.State == Activity.LifecycleState.Resumed)
                 top.PerformPause();
 
-            var activity = (Activity)Activator.CreateInstance(type);
+            Activity activity;
+            try
+            {
+                activity = (Activity)Activator.CreateInstance(type);
+            }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
             activity.Intent = intent;
             if (requestCode >= 0 && caller != null)
                 activity.SetResultTarget(caller, requestCode);
@@ -272,6 +281,50 @@ namespace Android.StandIn
             if (activity.State == Activity.LifecycleState.Started || activity.State == Activity.LifecycleState.Paused)
                 activity.PerformStop();
             activity.PerformDestroy();
+        }
+
+        // ---- input ----
+
+        [ThreadStatic]
+        static Android.Views.View touchTarget;
+
+        internal static Android.Views.View TouchTarget => touchTarget;
+
+        /// <summary>
+        /// Taps the view the way a finger does, on the UI thread: a down and an up touch event at the view's centre go
+        /// through its activity's DispatchTouchEvent and down the view's ancestors to the view (whatever the layout
+        /// geometry), so touch listeners, Touch handlers, focus-on-touch and Click (or an adapter view's ItemClick) all
+        /// happen as on a phone. Returns whether the up event was handled. Call it on the UI thread.
+        /// </summary>
+        public static bool Tap(Android.Views.View view)
+        {
+            if (view == null)
+                throw new ArgumentNullException(nameof(view));
+            var loc = new int[2];
+            view.GetLocationOnScreen(loc);
+            float x = loc[0] + view.Width / 2f, y = loc[1] + view.Height / 2f;
+            var activity = CurrentActivity;
+            var now = MainThread.UptimeMillis;
+            var saved = touchTarget;
+            touchTarget = view;
+            try
+            {
+                bool Send(Android.Views.MotionEventActions action)
+                {
+                    var e = Android.Views.MotionEvent.Obtain(now, MainThread.UptimeMillis, action, x, y, 0);
+                    if (activity != null && view.OwnerWindow == activity.Window)
+                        return activity.DispatchTouchEvent(e);
+                    var root = view.RootView;
+                    e.SetLocation(x - root.Left, y - root.Top);
+                    return root.DispatchTouchEvent(e);
+                }
+                Send(Android.Views.MotionEventActions.Down);
+                return Send(Android.Views.MotionEventActions.Up);
+            }
+            finally
+            {
+                touchTarget = saved;
+            }
         }
 
         // ---- outside apps ----

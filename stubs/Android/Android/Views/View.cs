@@ -584,10 +584,15 @@ namespace Android.Views
         /// <summary>A clickable, enabled view clicks on the up of a touch.</summary>
         public virtual bool OnTouchEvent(MotionEvent e)
         {
-            if (!Clickable && !LongClickable)
+            if (!Clickable && !LongClickable && !(Focusable && FocusableInTouchMode))
                 return false;
             if (enabled && e.Action == MotionEventActions.Up)
-                PerformClick();
+            {
+                // as on Android: a touch that gives the view focus does not also click it
+                bool focusTaken = Focusable && FocusableInTouchMode && !focused && RequestFocus();
+                if (!focusTaken)
+                    PerformClick();
+            }
             return true;
         }
 

@@ -248,6 +248,9 @@ namespace Android.Views
         /// <summary>Hands the touch to the topmost visible child under it (coordinates made relative), else handles it itself.</summary>
         public override bool DispatchTouchEvent(MotionEvent e)
         {
+            var routed = RouteTouch(e);
+            if (routed.HasValue)
+                return routed.Value || base.DispatchTouchEvent(e);
             for (int i = children.Count - 1; i >= 0; i--)
             {
                 var c = children[i];
@@ -256,12 +259,32 @@ namespace Android.Views
                 float x = e.GetX() + ScrollX - c.Left, y = e.GetY() + ScrollY - c.Top;
                 if (x < 0 || y < 0 || x >= c.Width || y >= c.Height)
                     continue;
-                var local = MotionEvent.ObtainNoHistory(e);
-                local.SetLocation(x, y);
-                if (c.DispatchTouchEvent(local))
+                if (DispatchToChild(c, e))
                     return true;
             }
             return base.DispatchTouchEvent(e);
+        }
+
+        internal bool DispatchToChild(View c, MotionEvent e)
+        {
+            var local = MotionEvent.ObtainNoHistory(e);
+            local.SetLocation(e.GetX() + ScrollX - c.Left, e.GetY() + ScrollY - c.Top);
+            return c.DispatchTouchEvent(local);
+        }
+
+        /// <summary>
+        /// During Android.StandIn.Host.Tap the touch goes down the ancestor path of the tapped view whatever the geometry:
+        /// returns the child's answer, or null when no tap is routed through this group.
+        /// </summary>
+        internal bool? RouteTouch(MotionEvent e)
+        {
+            var target = Android.StandIn.Host.TouchTarget;
+            if (target == null)
+                return null;
+            for (View v = target; v != null; v = v.Parent as View)
+                if (v.Parent == this)
+                    return v.Visibility == ViewStates.Visible && DispatchToChild(v, e);
+            return null;
         }
 
         // ---- layout ----

@@ -222,23 +222,35 @@ namespace Android.Widget
             return true;
         }
 
+        /// <summary>A touch on a row goes to the row; when the row does not take it, the up of the touch clicks the item.</summary>
         public override bool DispatchTouchEvent(MotionEvent e)
         {
-            if (e.Action == MotionEventActions.Up)
-                for (int i = ChildCount - 1; i >= 0; i--)
+            View row = null;
+            var target = Host.TouchTarget;
+            if (target != null)
+            {
+                for (View v = target; v != null; v = v.Parent as View)
+                    if (v.Parent == this)
+                        row = v;
+            }
+            else
+                for (int i = ChildCount - 1; i >= 0 && row == null; i--)
                 {
                     var c = GetChildAt(i);
                     float x = e.GetX() + ScrollX - c.Left, y = e.GetY() + ScrollY - c.Top;
                     if (x >= 0 && y >= 0 && x < c.Width && y < c.Height)
-                    {
-                        var local = MotionEvent.ObtainNoHistory(e);
-                        local.SetLocation(x, y);
-                        if (c.DispatchTouchEvent(local))
-                            return true;
-                        return PerformItemClick(c, i, GetItemIdAtPosition(i));
-                    }
+                        row = c;
                 }
-            return base.DispatchTouchEvent(e);
+            if (row == null || !Enabled)
+                return base.DispatchTouchEvent(e);
+            if (DispatchToChild(row, e))
+                return true;
+            int position = IndexOfChild(row);
+            if (e.Action == MotionEventActions.Up && RawAdapter is IListAdapter la && !la.IsEnabled(position))
+                return true;
+            if (e.Action == MotionEventActions.Up)
+                PerformItemClick(row, position, GetItemIdAtPosition(position));
+            return true;
         }
 
         /// <summary>An item was clicked.</summary>
