@@ -23,6 +23,9 @@ namespace Android.Graphics
 
         public bool IsRecycled => pixels == null;
 
+        /// <summary>Bytes of pixel memory (4 per pixel).</summary>
+        public int ByteCount => Pixels.ByteCount;
+
         public void Recycle()
         {
             pixels?.Dispose();

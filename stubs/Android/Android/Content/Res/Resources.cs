@@ -7,7 +7,8 @@ namespace Android.Content.Res
     /// <summary>The app's resources: display metrics of the stand-in phone, its configuration, and the app's resource ids.</summary>
     public class Resources : Java.Lang.Object
     {
-        internal static readonly Resources System = new Resources(null);
+        /// <summary>The system resources (display metrics, default configuration).</summary>
+        public static Resources System { get; } = new Resources(null);
 
         internal Resources(Configuration configuration)
         {
