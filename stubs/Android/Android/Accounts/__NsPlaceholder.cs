@@ -1,0 +1,9 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android / AndroidX bindings for .NET here).
+
+namespace Android.Accounts
+{
+    /// <summary>Keeps the namespace Android.Accounts declared: the app imports it but calls nothing in it.</summary>
+    public static class __NsPlaceholder
+    {
+    }
+}

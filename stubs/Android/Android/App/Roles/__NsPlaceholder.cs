@@ -1,0 +1,9 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android / AndroidX bindings for .NET here).
+
+namespace Android.App.Roles
+{
+    /// <summary>Keeps the namespace Android.App.Roles declared: the app imports it but calls nothing in it.</summary>
+    public static class __NsPlaceholder
+    {
+    }
+}
