@@ -1,0 +1,30 @@
+// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using NRosa.Core.Model;
+using NRosa.Core.Model.Condition;
+using NRosa.Core.Model.Data;
+using NRosa.Core.Model.Data.Helper;
+using NRosa.Core.Model.Instance;
+using NRosa.Core.Services.Locale;
+using NRosa.Core.Util.Externalizable;
+using NRosa.Form.Api;
+using NRosa.Model.Xform;
+using NRosa.Xpath;
+using NRosa.Xpath.Expr;
+using Synotec.Common;
+
+namespace NRosa.Core.Services.Locale
+{
+    public class Localizer
+    {
+        public string[] GetAvailableLocales() => throw null;
+        public string GetLocale() => throw null;
+        public void SetLocale(string l) => throw null;
+        public string GetDefaultLocale() => throw null;
+        public string GetRawText(string locale, string id) => throw null;
+    }
+}

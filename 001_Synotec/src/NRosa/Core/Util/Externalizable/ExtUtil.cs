@@ -1,0 +1,34 @@
+// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using NRosa.Core.Model;
+using NRosa.Core.Model.Condition;
+using NRosa.Core.Model.Data;
+using NRosa.Core.Model.Data.Helper;
+using NRosa.Core.Model.Instance;
+using NRosa.Core.Services.Locale;
+using NRosa.Core.Util.Externalizable;
+using NRosa.Form.Api;
+using NRosa.Model.Xform;
+using NRosa.Xpath;
+using NRosa.Xpath.Expr;
+using Synotec.Common;
+
+namespace NRosa.Core.Util.Externalizable
+{
+    public class ExtUtil
+    {
+        public static string ReadString(BinaryReader r) => throw null;
+        public static void WriteString(BinaryWriter w, string s) => throw null;
+        public static object Read(BinaryReader r, Type t) => throw null;
+        public static object Read(BinaryReader r, object wrapper) => throw null;
+        public static object Read(BinaryReader r, object wrapper, PrototypeFactory pf) => throw null;
+        public static void Write(BinaryWriter w, object o) => throw null;
+        public static bool ArrayEquals(object[] a, object[] b) => throw null;
+        public static string NullIfEmpty(string s) => throw null;
+        public static string EmptyIfNull(string s) => throw null;
+    }
+}
