@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Synotec.Common.Utils;
-using NRosa.Core.Extensions;
 
 namespace NRosa.Xpath
 {

@@ -1,23 +1,19 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
 using NRosa.Xpath.Expr;
-using Synotec.Common;
+using NRosa.Xpath.Parser;
 
 namespace NRosa.Xpath
 {
-    public class XPathParseTool { public static XPathExpression ParseXPath(string s) => throw null; }
+    /// <summary>
+    /// Entry point for parsing formulas and bind expressions.
+    /// </summary>
+    public class XPathParseTool
+    {
+        /// <summary>
+        /// Parses an XPath expression; throws XPathSyntaxException when it is not well formed.
+        /// </summary>
+        public static XPathExpression ParseXPath(string xpath)
+        {
+            return XPathParser.Parse(xpath);
+        }
+    }
 }

@@ -1,27 +1,31 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
 using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
 using NRosa.Xpath;
 using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Model.Xform
 {
+    /// <summary>
+    /// A bind or submission reference given as an XPath path. TreeRef is the absolute reference
+    /// it names (see XPathPathExpr.GetReference): null for "/" (the whole instance) and for
+    /// relative paths.
+    /// </summary>
     public class XPathReference
     {
-        public XPathReference(string xpath) { }
+        /// <summary>
+        /// Throws XPathSyntaxException for a malformed path and XPathTypeMismatchException when
+        /// the expression is not a path.
+        /// </summary>
+        public XPathReference(string xpath)
+        {
+            var path = XPathParseTool.ParseXPath(xpath) as XPathPathExpr;
+            if (path == null)
+            {
+                throw new XPathTypeMismatchException("Expected a path, found '" + xpath + "'");
+            }
+
+            TreeRef = path.GetReference();
+        }
+
         public TreeReference TreeRef { get; set; }
     }
 }

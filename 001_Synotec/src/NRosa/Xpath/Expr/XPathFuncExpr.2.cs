@@ -10,7 +10,6 @@ using Synotec.Common;
 using Synotec.Common.Utils;
 
 using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Fdl;
 using NRosa.Core.Model.Instance;
 using NRosa.Core.Model.Utils;
 

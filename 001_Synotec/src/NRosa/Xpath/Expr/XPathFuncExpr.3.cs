@@ -16,10 +16,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using NRosa.Core.Model.Condition;
 using NRosa.Core.Model.Data;
-using NRosa.Interfaces.Model.Instance.Interfaces;
-using NRosa.Interfaces.Model.Instance;
 using System.Globalization;
-using NRosa.Interfaces.Model.Condition;
 
 #endregion
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Synotec.Common;
 using Synotec.Common.Utils;
-using NRosa.Core.Interfaces;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Condition;
 using NRosa.Core.Model.Instance;

@@ -1,23 +1,41 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
-
 namespace NRosa.Xpath.Expr
 {
-    public class XPathQName { /* used: ToString() (variable name without '$'), Equals(object); read via ExtUtil.Read(typeof(XPathQName)) */ }
+    /// <summary>
+    /// A name with an optional namespace prefix, as written in the expression (variables). Its
+    /// string form is prefix:name, or just the name.
+    /// </summary>
+    public class XPathQName
+    {
+        public string Namespace { get; }
+        public string Name { get; }
+
+        public XPathQName(string qname)
+        {
+            var sep = qname?.IndexOf(':') ?? -1;
+            if (sep > 0)
+            {
+                Namespace = qname.Substring(0, sep);
+                Name = qname.Substring(sep + 1);
+            }
+            else
+            {
+                Name = qname;
+            }
+        }
+
+        public override string ToString()
+        {
+            return Namespace == null ? Name : Namespace + ":" + Name;
+        }
+
+        public override int GetHashCode()
+        {
+            return ToString()?.GetHashCode() ?? 0;
+        }
+
+        public override bool Equals(object o)
+        {
+            return o is XPathQName q && Namespace == q.Namespace && Name == q.Name;
+        }
+    }
 }

@@ -1,28 +1,16 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Model.Condition
 {
+    /// <summary>
+    /// A custom XPath function registered in EvaluationContext.GetFunctionHandlers(). Each
+    /// prototype is a Type[] the arguments are converted to; when none fits, RawArgs decides
+    /// whether Eval still gets the unconverted arguments.
+    /// </summary>
     public interface IFunctionHandler
     {
         string GetName();
-        IEnumerable GetPrototypes();   // elements cast to Type[]
+        IEnumerable GetPrototypes();
         bool RawArgs();
         object Eval(object[] args);
     }
