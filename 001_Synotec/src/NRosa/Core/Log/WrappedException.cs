@@ -1,28 +1,32 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Log
 {
+    /// <summary>
+    /// An exception carrying another one: the message is the given one, or else the wrapped
+    /// exception's type and message.
+    /// </summary>
     public class WrappedException : Exception
     {
-        public WrappedException(string message) { }
-        public WrappedException(Exception child) { }
-        public WrappedException(string message, Exception child) { }
+        public WrappedException(string message) : base(message)
+        {
+        }
+
+        public WrappedException(Exception child) : this(null, child)
+        {
+        }
+
+        public WrappedException(string message, Exception child) : base(BuildMessage(message, child), child)
+        {
+        }
+
+        private static string BuildMessage(string message, Exception child)
+        {
+            if (child == null || !string.IsNullOrEmpty(message))
+            {
+                return message;
+            }
+            return child.GetType().Name + ": " + child.Message;
+        }
     }
 }

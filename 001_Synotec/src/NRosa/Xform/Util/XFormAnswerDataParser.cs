@@ -37,6 +37,7 @@ namespace NRosa.Xform.Util
                     // null.
                     return new StringData(text);
                 case 2:
+                case 13:
                     try
                     {
                         if (!SharedUtils.HasValue(t))

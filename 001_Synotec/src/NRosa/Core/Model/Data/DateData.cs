@@ -1,23 +1,39 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
+using Synotec.Common.Utils;
 
 namespace NRosa.Core.Model.Data
 {
-    public class DateData : IAnswerData { public static string DisplayFormat; public DateData(DateTime v) { } public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A date answer: Value is a boxed DateTime at midnight.
+    /// </summary>
+    public class DateData : IAnswerData
+    {
+        /// <summary>
+        /// .NET format of the displayed date, for every form (FormLoader sets it per load).
+        /// </summary>
+        public static string DisplayFormat;
+
+        private DateTime _value;
+
+        public DateData(DateTime v)
+        {
+            _value = v.Date;
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = ((DateTime)value).Date; }
+        }
+
+        public string GetDisplayText()
+        {
+            return _value.ToString(DisplayFormat ?? "dd-MM-yyyy", SharedUtils.CurrentCulture);
+        }
+
+        public object UnPack()
+        {
+            return _value;
+        }
+    }
 }

@@ -1,23 +1,50 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
+using System.Globalization;
+using Synotec.Common.Utils;
 
 namespace NRosa.Core.Model.Data
 {
-    public class DecimalData : IAnswerData { public DecimalData(double v) { } public static DecimalData ParseCultureSpecificText(string s) => throw null; public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A decimal answer (a double). Shown in the user's culture; stored in the invariant one.
+    /// </summary>
+    public class DecimalData : IAnswerData
+    {
+        private double _value;
+
+        public DecimalData(double v)
+        {
+            _value = v;
+        }
+
+        /// <summary>
+        /// Reads text typed by the user: in the user's culture first, then in the invariant one.
+        /// Thousands separators are not accepted. Throws FormatException when neither reads it.
+        /// </summary>
+        public static DecimalData ParseCultureSpecificText(string s)
+        {
+            string text = s?.Trim();
+            if (double.TryParse(text, NumberStyles.Float, SharedUtils.CurrentCulture, out double d) ||
+                double.TryParse(text, NumberStyles.Float, SharedUtils.FormatCulture, out d))
+            {
+                return new DecimalData(d);
+            }
+            throw new FormatException("Not a decimal number: '" + s + "'");
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = Convert.ToDouble(value, CultureInfo.InvariantCulture); }
+        }
+
+        public string GetDisplayText()
+        {
+            return _value.ToString(SharedUtils.CurrentCulture);
+        }
+
+        public object UnPack()
+        {
+            return _value;
+        }
+    }
 }

@@ -1,23 +1,97 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
+using System.Linq;
 using Synotec.Common;
+using Synotec.Common.Utils;
 
 namespace NRosa.Core.Model.Data
 {
-    public class GeoPointData : IAnswerData { public GeoPointData() { } public GeoPointData(Synotec.Common.GeoPosition p, Synotec.Common.GeoAddress a) { } public static GeoPointData FromString(string s) => throw null; public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A location answer: one position ("lat lon alt acc heading") optionally followed by "|" and
+    /// an address, or a list of positions separated by ";" (a shape or trace). The text is the
+    /// one GeoPosition/GeoAddress write and GeoUtils reads; Value, UnPack() and GetDisplayText()
+    /// all give it.
+    /// </summary>
+    public class GeoPointData : IAnswerData
+    {
+        private List<GeoPosition> _positions = new List<GeoPosition>();
+        private GeoAddress _address;
+
+        public GeoPointData()
+        {
+        }
+
+        public GeoPointData(GeoPosition p, GeoAddress a)
+        {
+            if (p != null)
+            {
+                _positions.Add(p);
+            }
+            _address = a;
+        }
+
+        /// <summary>
+        /// Reads the stored text. Throws FormatException when it holds neither a position nor an
+        /// address.
+        /// </summary>
+        public static GeoPointData FromString(string s)
+        {
+            if (string.IsNullOrWhiteSpace(s))
+            {
+                throw new FormatException("No location in empty text");
+            }
+            int pipe = s.IndexOf('|');
+            string positionText = pipe < 0 ? s : s.Substring(0, pipe);
+            var data = new GeoPointData();
+            if (positionText.Contains(";"))
+            {
+                data._positions = GeoUtils.ToGeoPositionList(positionText) ?? new List<GeoPosition>();
+            }
+            else
+            {
+                GeoPosition p = GeoUtils.ToGeoPosition(positionText);
+                if (p != null)
+                {
+                    data._positions.Add(p);
+                }
+            }
+            data._address = GeoUtils.ToGeoAddress(s);
+            if (data._positions.Count == 0 && data._address == null)
+            {
+                throw new FormatException("Not a location: '" + s + "'");
+            }
+            return data;
+        }
+
+        private string ToDataString()
+        {
+            string text = string.Join(";", _positions.Select(p => p.ToDataString()));
+            if (_address != null && _positions.Count <= 1)
+            {
+                text += "|" + _address.ToDataString();
+            }
+            return text;
+        }
+
+        public object Value
+        {
+            get { return ToDataString(); }
+            set
+            {
+                GeoPointData parsed = FromString(value?.ToString());
+                _positions = parsed._positions;
+                _address = parsed._address;
+            }
+        }
+
+        public string GetDisplayText()
+        {
+            return ToDataString();
+        }
+
+        public object UnPack()
+        {
+            return ToDataString();
+        }
+    }
 }

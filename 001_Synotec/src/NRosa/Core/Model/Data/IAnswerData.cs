@@ -1,24 +1,11 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
-
 namespace NRosa.Core.Model.Data
 {
+    /// <summary>
+    /// An answer held by an instance node. Value is the typed value (string, int or long,
+    /// double, bool, DateTime, Selection, List&lt;Selection&gt;...), UnPack() the plain value formulas
+    /// work with, GetDisplayText() the text shown to the user. XFormAnswerDataSerializer gives
+    /// the text stored in the instance XML.
+    /// </summary>
     public interface IAnswerData
     {
         object Value { get; set; }

@@ -1,23 +1,44 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
+using System.Globalization;
 
 namespace NRosa.Core.Model.Data
 {
-    public class IntegerData : IAnswerData { public IntegerData(long v) { } public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A whole-number answer. Value is a boxed int whenever the number fits one (so a count can be
+    /// read with (int)data.Value), a boxed long otherwise.
+    /// </summary>
+    public class IntegerData : IAnswerData
+    {
+        private long _value;
+
+        public IntegerData(long v)
+        {
+            _value = v;
+        }
+
+        public object Value
+        {
+            get { return Box(); }
+            set { _value = Convert.ToInt64(value, CultureInfo.InvariantCulture); }
+        }
+
+        private object Box()
+        {
+            if (_value >= int.MinValue && _value <= int.MaxValue)
+            {
+                return (int)_value;
+            }
+            return _value;
+        }
+
+        public string GetDisplayText()
+        {
+            return _value.ToString(CultureInfo.InvariantCulture);
+        }
+
+        public object UnPack()
+        {
+            return Box();
+        }
+    }
 }

@@ -1,23 +1,38 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
+using System.Linq;
 using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
+using NRosa.Xform.Util;
 
 namespace NRosa.Core.Model.Data
 {
-    public class SelectMultiData : IAnswerData { public SelectMultiData(List<Selection> s) { } public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// Several choices: Value is the List&lt;Selection&gt;; UnPack() gives the values joined with
+    /// XFormAnswerDataSerializer.Delimiter (what the multi-select functions split), the display
+    /// text joins them with ", ".
+    /// </summary>
+    public class SelectMultiData : IAnswerData
+    {
+        private List<Selection> _value;
+
+        public SelectMultiData(List<Selection> s)
+        {
+            _value = s ?? new List<Selection>();
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = (List<Selection>)value ?? new List<Selection>(); }
+        }
+
+        public string GetDisplayText()
+        {
+            return string.Join(", ", _value.Select(s => s.GetValue()));
+        }
+
+        public object UnPack()
+        {
+            return string.Join(XFormAnswerDataSerializer.Delimiter.ToString(), _value.Select(s => s.GetValue()));
+        }
+    }
 }

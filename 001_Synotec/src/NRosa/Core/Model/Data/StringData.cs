@@ -1,23 +1,31 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
-
 namespace NRosa.Core.Model.Data
 {
-    public class StringData : IAnswerData { public StringData(string s) { } public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A text answer (also media file names and other text-like answers).
+    /// </summary>
+    public class StringData : IAnswerData
+    {
+        private string _value;
+
+        public StringData(string s)
+        {
+            _value = s;
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = value?.ToString(); }
+        }
+
+        public string GetDisplayText()
+        {
+            return _value;
+        }
+
+        public object UnPack()
+        {
+            return _value;
+        }
+    }
 }

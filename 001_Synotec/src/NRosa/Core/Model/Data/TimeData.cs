@@ -1,23 +1,46 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
+using Synotec.Common.Utils;
 
 namespace NRosa.Core.Model.Data
 {
-    public class TimeData : IAnswerData { public static string DisplayFormat; public TimeData(DateTime v) { } public object Value { get; set; } public string GetDisplayText() => throw null; public object UnPack() => throw null; }
+    /// <summary>
+    /// A time-of-day answer: Value is a boxed DateTime on DateUtils.IrrelevantDateTime's day, so
+    /// formulas read it as minutes since midnight.
+    /// </summary>
+    public class TimeData : IAnswerData
+    {
+        /// <summary>
+        /// .NET format of the displayed time, for every form (FormLoader sets it per load).
+        /// </summary>
+        public static string DisplayFormat;
+
+        private DateTime _value;
+
+        public TimeData(DateTime v)
+        {
+            _value = ToTimeOfDay(v);
+        }
+
+        private static DateTime ToTimeOfDay(DateTime v)
+        {
+            DateTime day = DateUtils.IrrelevantDateTime;
+            return new DateTime(day.Year, day.Month, day.Day, v.Hour, v.Minute, v.Second, v.Millisecond, v.Kind);
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = ToTimeOfDay((DateTime)value); }
+        }
+
+        public string GetDisplayText()
+        {
+            return _value.ToString(DisplayFormat ?? "HH:mm", SharedUtils.CurrentCulture);
+        }
+
+        public object UnPack()
+        {
+            return _value;
+        }
+    }
 }

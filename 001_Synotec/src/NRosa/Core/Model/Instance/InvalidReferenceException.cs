@@ -1,23 +1,15 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Model.Instance
 {
-    public class InvalidReferenceException : Exception { }
+    /// <summary>
+    /// A reference that does not point where an operation needs it to, such as a repeat instance
+    /// that cannot be created.
+    /// </summary>
+    public class InvalidReferenceException : Exception
+    {
+        public InvalidReferenceException(string message) : base(message)
+        {
+        }
+    }
 }

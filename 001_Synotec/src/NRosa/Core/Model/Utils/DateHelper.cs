@@ -94,8 +94,8 @@ namespace NRosa.Core.Model.Utils
             }
             if (ind != -1)
             {
-                date = ParseDate(JavaCompat.Substring(str, 0, ind));
-                time = ParseTime(JavaCompat.Substring(str, ind + 1));
+                date = ParseDate(str.Substring(0, ind));
+                time = ParseTime(str.Substring(ind + 1));
                 if (!date.HasValue || !time.HasValue)
                 {
                     return null;
@@ -214,7 +214,7 @@ namespace NRosa.Core.Model.Utils
             /* strip TZ descriptors and deal w/them */
             if (timeStr[timeStr.Length - 1] == 'Z')
             {
-                timeStr = JavaCompat.Substring(timeStr, 0, timeStr.Length - 1);
+                timeStr = timeStr.Substring(0, timeStr.Length - 1);
             }
             else if (timeStr.IndexOf(PDELIM) != -1 || timeStr.IndexOf(HDELIM) != -1)
             {
@@ -294,7 +294,7 @@ namespace NRosa.Core.Model.Utils
                             break;
                         }
                     }
-                    seconds = JavaCompat.Substring(seconds, 0, i);
+                    seconds = seconds.Substring(0, i);
                     // "07.250" gives 7 seconds and 250 ms when FormatCulture reads '.' as the
                     // decimal point.
                     double d = double.Parse(seconds, SharedUtils.FormatCulture);
@@ -361,8 +361,8 @@ namespace NRosa.Core.Model.Utils
             int loc = str.IndexOf(delimiter);
             while (loc >= 0)
             {
-                ret.Add(JavaCompat.Substring(str, 0, loc));
-                str = JavaCompat.Substring(str, loc + 1);
+                ret.Add(str.Substring(0, loc));
+                str = str.Substring(loc + 1);
                 loc = str.IndexOf(delimiter);
             }
             ret.Add(str);

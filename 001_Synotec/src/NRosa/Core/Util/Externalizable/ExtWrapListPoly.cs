@@ -1,23 +1,27 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Util.Externalizable
 {
-    public class ExtWrapListPoly { public ExtWrapListPoly() { } public ExtWrapListPoly(List<object> v) { } }
+    /// <summary>
+    /// Wraps a list whose items may be of different types; each item is written tagged.
+    /// </summary>
+    public class ExtWrapListPoly
+    {
+        /// <summary>
+        /// For reading.
+        /// </summary>
+        public ExtWrapListPoly()
+        {
+        }
+
+        /// <summary>
+        /// For writing.
+        /// </summary>
+        public ExtWrapListPoly(List<object> v)
+        {
+            Value = v;
+        }
+
+        public List<object> Value { get; }
+    }
 }

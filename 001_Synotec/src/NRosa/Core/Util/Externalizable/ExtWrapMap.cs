@@ -1,23 +1,34 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Util.Externalizable
 {
-    public class ExtWrapMap { public ExtWrapMap(Type k, Type v) { } public ExtWrapMap(IDictionary d) { } }
+    /// <summary>
+    /// Wraps a dictionary whose keys and values are of one known type each.
+    /// </summary>
+    public class ExtWrapMap
+    {
+        /// <summary>
+        /// For reading: the key and value types; reading gives a Dictionary of them.
+        /// </summary>
+        public ExtWrapMap(Type k, Type v)
+        {
+            KeyType = k;
+            ValueType = v;
+        }
+
+        /// <summary>
+        /// For writing.
+        /// </summary>
+        public ExtWrapMap(IDictionary d)
+        {
+            Value = d;
+        }
+
+        public Type KeyType { get; }
+
+        public Type ValueType { get; }
+
+        public IDictionary Value { get; }
+    }
 }

@@ -1,23 +1,30 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Util.Externalizable
 {
-    public class ExtWrapTagged { public ExtWrapTagged(Type t) { } public ExtWrapTagged(object o) { } }
+    /// <summary>
+    /// Wraps a value written with its type tag, so it can be read back without knowing its type.
+    /// </summary>
+    public class ExtWrapTagged
+    {
+        /// <summary>
+        /// For reading: the expected type (informative, the tag decides).
+        /// </summary>
+        public ExtWrapTagged(Type t)
+        {
+            ExpectedType = t;
+        }
+
+        /// <summary>
+        /// For writing.
+        /// </summary>
+        public ExtWrapTagged(object o)
+        {
+            Value = o;
+        }
+
+        public Type ExpectedType { get; }
+
+        public object Value { get; }
+    }
 }

@@ -1,23 +1,45 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Util.Externalizable
 {
-    public class PrototypeFactory { }
+    /// <summary>
+    /// Makes objects back from the type tags of serialized data (ExtWrapTagged, ExtWrapListPoly).
+    /// Types are registered once for the whole app (XFormsModule registers the engine's); .NET
+    /// types such as System.String are found by name.
+    /// </summary>
+    public class PrototypeFactory
+    {
+        private static readonly Dictionary<string, Type> Prototypes = new Dictionary<string, Type>();
+
+        public static void RegisterPrototype(Type type)
+        {
+            lock (Prototypes)
+            {
+                Prototypes[GetTag(type)] = type;
+            }
+        }
+
+        public static string GetTag(Type type)
+        {
+            return type.FullName;
+        }
+
+        public Type GetClass(string tag)
+        {
+            lock (Prototypes)
+            {
+                if (Prototypes.TryGetValue(tag, out Type type))
+                {
+                    return type;
+                }
+            }
+            Type system = Type.GetType(tag);
+            if (system == null)
+            {
+                throw new InvalidOperationException("No prototype registered for '" + tag + "'");
+            }
+            return system;
+        }
+    }
 }

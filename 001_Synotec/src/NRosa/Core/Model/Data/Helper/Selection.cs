@@ -1,30 +1,41 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
 using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Core.Model.Data.Helper
 {
+    /// <summary>
+    /// One selected choice: its value, and the choice itself once known (attached from the
+    /// question's list; a value restored from text may have none).
+    /// </summary>
     public class Selection
     {
         public SelectChoice choice;
-        public Selection(string value) { }
-        public Selection(SelectChoice choice) { }
-        public string GetValue() => throw null;
-        public void AttachChoice(SelectChoice c) => throw null;
+        private string _value;
+
+        public Selection(string value)
+        {
+            _value = value;
+        }
+
+        public Selection(SelectChoice choice)
+        {
+            AttachChoice(choice);
+        }
+
+        public string GetValue()
+        {
+            return _value;
+        }
+
+        /// <summary>
+        /// Links the choice; the selection's value becomes the choice's value.
+        /// </summary>
+        public void AttachChoice(SelectChoice c)
+        {
+            choice = c;
+            if (c != null)
+            {
+                _value = c.Value();
+            }
+        }
     }
 }
