@@ -36,6 +36,18 @@ namespace Synotec.Common
 		private List<FormulaColumnDefinition> _columnDefinitions;
 		private List<HeaderConfig> _headers;
 
+		/// <summary>
+		/// A formula data source of the form; the parser registers its questions and columns.
+		/// </summary>
+		public FormulaDataSource(FormDef formDef, Guid id)
+		{
+			_formDef = formDef;
+			Id = id;
+			_targets = new List<QuestionDef>();
+			_columnDefinitions = new List<FormulaColumnDefinition>();
+			_headers = new List<HeaderConfig>();
+		}
+
 		public Guid Id { get; set; }
 		public List<SelectChoice> Choices { get { return _owner.Choices; } }
 		public List<RowSortOrder> SortOrder { get; private set; }

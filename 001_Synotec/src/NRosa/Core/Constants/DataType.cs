@@ -1,23 +1,13 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
-using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
-
 namespace NRosa.Core.Constants
 {
-    public static class DataType { public const int Text = 1, Integer = 2, Decimal = 3; }
+    /// <summary>
+    /// Data type codes reached by their full name (NRosa.Core.Constants.DataType.X). They are the
+    /// same numbers as the DATATYPE_* codes of NRosa.Core.Model.Constants.
+    /// </summary>
+    public static class DataType
+    {
+        public const int Text = 1;
+        public const int Integer = 2;
+        public const int Decimal = 3;
+    }
 }

@@ -29,6 +29,12 @@ namespace NRosa.Core.Model
 
         public virtual int ControlType { get; set; }
 
+        /// <summary>
+        /// The hint: its itext id, or its plain text when not translated.
+        /// </summary>
+        public string HelpTextID { get; set; }
+        public string HelpInnerText { get; set; }
+
         public virtual string AlwaysShowValueAttr
         {
             get
