@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NRosa.Core;
-using NRosa.Core.Extensions;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
 using NRosa.Core.Model.Instance;

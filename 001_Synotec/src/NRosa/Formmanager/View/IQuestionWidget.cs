@@ -1,23 +1,13 @@
-// NRosa ENGINE SKELETON (placeholder signatures from gaps/nrosa.md Appendix A): replace with the real implementation.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Xml.Linq;
 using NRosa.Core.Model;
-using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Data;
-using NRosa.Core.Model.Data.Helper;
-using NRosa.Core.Model.Instance;
-using NRosa.Core.Services.Locale;
-using NRosa.Core.Util.Externalizable;
-using NRosa.Form.Api;
-using NRosa.Model.Xform;
-using NRosa.Xpath;
-using NRosa.Xpath.Expr;
-using Synotec.Common;
 
 namespace NRosa.Formmanager.View
 {
-    public interface IQuestionWidget { void RefreshWidget(FormElementStateChange changeFlag); }
+    /// <summary>
+    /// A widget showing one question; its prompt passes on the state changes of the question's
+    /// node (see FormEntryPrompt.Register).
+    /// </summary>
+    public interface IQuestionWidget
+    {
+        void RefreshWidget(FormElementStateChange changeFlag);
+    }
 }

@@ -6,10 +6,8 @@ using System.Collections.Generic;
 
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
-using NRosa.Core.Model.DataModel;
 using NRosa.Core.Model.Condition;
 using NRosa.Core.Model.Instance;
-using NRosa.Core.Model.Locale;
 using NRosa.Core.Model.Utils;
 using NRosa.Form.Api;
 using NRosa.Xform.Parse;
