@@ -1,8 +1,4 @@
-using NRosa.Core.Model.Common;
-using NRosa.Core.Model.Common.Enums;
 using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Condition.Templates;
-using NRosa.Core.Model.Entities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Synotec.Common;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NRosa.Core.Services.Locale;
-using NRosa.Core.Acr;
 using System.Diagnostics;
 using Synotec.Common;
 using Synotec.Common.Utils;

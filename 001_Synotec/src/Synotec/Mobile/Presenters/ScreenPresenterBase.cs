@@ -6,15 +6,8 @@ using Synotec.Common.Utils;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Models;
 using Synotec.Mobile.UI;
-using NRosa.Core.Data;
 using NRosa.Core.Model.Condition;
-using NRosa.Core.Model.Scripts;
 using NRosa.Core.Model.Utils;
-using NRosa.Core.PageElements;
-using NRosa.Core.Services.Messaging;
-using NRosa.Core.Services.Modules;
-using NRosa.Core.Services.Web;
-using NRosa.Core.Utils;
 using ServiceStack;
 
 namespace Synotec.Mobile.Presenters;

@@ -6,7 +6,6 @@ using Synotec.Mobile.Models;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using NRosa.Core.UI;
 using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.Utils

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Synotec.Mobile.UI;
-using NRosa.Core.UI;
 using ServiceStack;
 using ServiceStack.Text;
 

@@ -8,7 +8,6 @@ using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
 using Synotec.Mobile.Workers;
-using NRosa.Core.Formatter.Hierarchy;
 using NRosa.Core.Model.Data;
 using NRosa.Form.Api;
 

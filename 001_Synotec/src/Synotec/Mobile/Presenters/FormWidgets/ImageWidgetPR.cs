@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using NRosa.Core.Client.Widgets;
 using NRosa.Form.Api;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Pages.FormWidgets;

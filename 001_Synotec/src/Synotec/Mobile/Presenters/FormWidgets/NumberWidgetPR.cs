@@ -1,5 +1,4 @@
 using System;
-using NRosa.Core.Client.Widgets;
 using NRosa.Form.Api;
 using Synotec.Common;
 using Synotec.Common.Utils;

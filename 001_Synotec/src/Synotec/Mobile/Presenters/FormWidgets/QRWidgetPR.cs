@@ -4,7 +4,6 @@ using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using NRosa.Core.Data;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
 using NRosa.Form.Api;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
-using NRosa.Core.Model.FormQuestions;
-using NRosa.Core.Screens;
 using NRosa.Form.Api;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Common;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Data;
-using NRosa.Core.Model.FormQuestions;
 using NRosa.Form.Api;
 using ServiceStack;
 using Synotec.Mobile.Pages.FormWidgets;

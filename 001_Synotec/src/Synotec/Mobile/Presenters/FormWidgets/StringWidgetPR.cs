@@ -1,12 +1,10 @@
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Pages.FormWidgets;
-using NRosa.Core.Api;
 using NRosa.Core.Model.Data;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using NRosa.Core.Parse;
 using NRosa.Form.Api;
 
 namespace Synotec.Mobile.Presenters.FormWidgets

@@ -4,7 +4,6 @@ using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
-using NRosa.Core.Data;
 using NRosa.Core.Model;
 using NRosa.Form.Api;
 using NRosa.Xpath;

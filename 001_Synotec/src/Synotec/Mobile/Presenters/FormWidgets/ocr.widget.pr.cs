@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using NRosa.Common.Utils;
 using NRosa.Core;
 using NRosa.Core.Model;
 using NRosa.Core.Model.Condition;
