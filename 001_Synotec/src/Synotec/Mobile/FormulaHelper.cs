@@ -25,6 +25,8 @@ namespace Synotec.Mobile
 
 		protected override List<FormAnswer> FormAnswers => Entry.Answers;
 
+		protected override IDateTimeFormatter DateTimeFormatter { get; } = new ProviderDateTimeFormatter();
+
 		/// <summary>
 		/// Adds to BuiltIns on each call, so calling it twice on one helper may hit keys already
 		/// added.

@@ -1,6 +1,7 @@
 using System;
 using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 namespace Synotec.Mobile.UI
 {
     public partial class VButton : VLabel

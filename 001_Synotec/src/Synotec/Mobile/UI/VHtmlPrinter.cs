@@ -3,6 +3,7 @@ using Android.Print;
 using Android.Webkit;
 using System;
 using System.Runtime.CompilerServices;
+using AVView = Android.Views.View;
 
 namespace Synotec.Mobile.UI;
 

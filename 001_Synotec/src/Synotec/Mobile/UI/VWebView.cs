@@ -2,6 +2,7 @@ using Android.Content;
 using Android.Webkit;
 using System;
 using System.Runtime.CompilerServices;
+using AVView = Android.Views.View;
 
 namespace Synotec.Mobile.UI;
 

@@ -11,6 +11,7 @@ using NRosa.Core;
 using Synotec.Common;
 using ServiceStack;
 using Synotec.Common.Utils;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {
