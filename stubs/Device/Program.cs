@@ -1,0 +1,251 @@
+// Stand-in for the phone: Android does not run here, so this console program plays the device the app runs on,
+// over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
+// and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
+// screen as text and turns the commands read from standard input into the user's taps, typing and back key and the
+// answers of outside apps (camera, file picker).
+using System.Globalization;
+using Android.App;
+using Android.Content;
+using Android.StandIn;
+using Android.Views.InputMethods;
+using Android.Widget;
+
+namespace Synotec.Stubs.Device
+{
+    static class Program
+    {
+        const string Usage = "commands: tap N | type N TEXT | back | show | wait SECONDS | result FILE | quit";
+
+        /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
+        const int QuietMillis = 500;
+
+        /// <summary>Longest wait for idle after a command (something may keep posting).</summary>
+        const int SettleLimitMillis = 10000;
+
+        static readonly Screen screen = new Screen();
+
+        static int Main(string[] args)
+        {
+            string data = null, server = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--data" && i + 1 < args.Length)
+                    data = args[++i];
+                else if (args[i] == "--server" && i + 1 < args.Length)
+                    server = args[++i];
+                else
+                {
+                    Console.Error.WriteLine("usage: Synotec.Stubs.Device [--data DIR] [--server http://127.0.0.1:PORT]");
+                    return 2;
+                }
+            }
+
+            // Set before the app starts: its storage, and the backend setting AppConfig.Initialise reads.
+            if (data != null)
+                Host.DataDirectory = data;
+            Environment.SetEnvironmentVariable("SYNOTEC_DATA_DIR", Host.DataDirectory);
+            // On Android the home and documents folders are the app's own files folder; the app keeps its files
+            // there (FileSystem.AppRoot, the crash log).
+            var files = Application.Context.FilesDir.AbsolutePath;
+            Environment.SetEnvironmentVariable("HOME", files);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
+            if (server != null)
+                Environment.SetEnvironmentVariable("SYNOTEC_API_URL", server.TrimEnd('/') + "/api/mobile/v2/");
+
+            // By name until StartupActivity is in the app's build; then typeof(SyneLix.Activities.StartupActivity).
+            var launcher = Type.GetType("SyneLix.Activities.StartupActivity, Synotec");
+            if (launcher == null)
+            {
+                Console.Error.WriteLine("the app's launcher activity SyneLix.Activities.StartupActivity is not in the app's build");
+                return 1;
+            }
+            MainThread.Attach();
+            Host.Launch(launcher);
+            Settle();
+            Console.Write(screen.Render());
+
+            string line;
+            while (!Host.HasExited && (line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0)
+                    continue;
+                if (line == "quit")
+                    break;
+                var error = Run(line);
+                if (error != null)
+                {
+                    Console.WriteLine(error);
+                    continue;
+                }
+                Settle();
+                Console.Write(screen.Render());
+            }
+            return 0;
+        }
+
+        /// <summary>Carries out one command; returns what to tell the user when it can't be done, else null.</summary>
+        static string Run(string line)
+        {
+            var space = line.IndexOfAny(new[] { ' ', '\t' });
+            var word = space < 0 ? line : line.Substring(0, space);
+            var rest = space < 0 ? "" : line.Substring(space + 1).TrimStart();
+            switch (word)
+            {
+                case "show":
+                    return null;
+                case "back":
+                    // the outside app on top closes with "canceled", else the back key goes to the app
+                    if (Screen.WaitingRequest() != null)
+                        Host.DeliverResult(Result.Canceled, null);
+                    else
+                        Host.Back();
+                    return null;
+                case "wait":
+                    if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds < 0)
+                        return Usage;
+                    RunFor((int)(seconds * 1000));
+                    return null;
+                case "tap":
+                {
+                    var entry = Find(rest, out var error);
+                    if (entry == null)
+                        return error;
+                    if (entry.Dialog != null && entry.Item >= 0)
+                        MainThread.Post(() => entry.Dialog.PerformItemClick(entry.Item));
+                    else if (entry.Dialog != null)
+                        MainThread.Post(() => entry.Dialog.PerformButtonClick(entry.Button));
+                    else
+                        MainThread.Post(() => Host.Tap(entry.View));
+                    return null;
+                }
+                case "type":
+                {
+                    var cut = rest.IndexOfAny(new[] { ' ', '\t' });
+                    var entry = Find(cut < 0 ? rest : rest.Substring(0, cut), out var error);
+                    if (entry == null)
+                        return error;
+                    if (!(entry.View is EditText edit))
+                        return "type: " + rest.Split(' ')[0] + " is not an edit box";
+                    var typed = cut < 0 ? "" : rest.Substring(cut + 1);
+                    // as a finger and the keyboard do: tap the box, enter the text, press the keyboard's action key
+                    MainThread.Post(() => Host.Tap(edit));
+                    RunUntilIdle();
+                    MainThread.Post(() =>
+                    {
+                        edit.Text = typed;
+                        edit.SetSelection(edit.Text.Length);
+                    });
+                    RunUntilIdle();
+                    var action = edit.ImeOptions & ImeAction.ImeMaskAction;
+                    MainThread.Post(() => edit.OnEditorAction(action == ImeAction.Unspecified ? ImeAction.Done : action));
+                    return null;
+                }
+                case "result":
+                    return rest.Length == 0 ? Usage : Deliver(rest);
+                default:
+                    return Usage;
+            }
+        }
+
+        /// <summary>The entry numbered N on the last screen shown, if a finger can reach it now.</summary>
+        static Screen.Entry Find(string number, out string error)
+        {
+            error = null;
+            if (!int.TryParse(number, out var n))
+                error = Usage;
+            else if (n < 1 || n > screen.Entries.Count)
+                error = "no " + n + " on the screen";
+            else if (Screen.WaitingRequest() != null)
+                error = "an outside app is on top: result FILE answers it, back cancels it";
+            else if (!screen.Entries[n - 1].InDialog && Host.TopDialog != null)
+                error = "a dialog is on top: tap one of its entries, or back";
+            return error == null ? screen.Entries[n - 1] : null;
+        }
+
+        /// <summary>
+        /// Hands the outside app's answer to the newest request waiting for one: a camera-like request that named an
+        /// output (MediaStore.ExtraOutput, "output") gets the file written there, any other gets the file as the picked
+        /// item (the result's data Uri).
+        /// </summary>
+        static string Deliver(string file)
+        {
+            var request = Screen.WaitingRequest();
+            if (request == null)
+                return "result: no outside app waits for a result";
+            if (!File.Exists(file))
+                return "result: no such file: " + file;
+            var path = Path.GetFullPath(file);
+            var data = new Intent();
+            if (request.Intent.Extras?.Get("output") is Android.Net.Uri output)
+            {
+                try
+                {
+                    using (var from = File.OpenRead(path))
+                    using (var to = Application.Context.ContentResolver.OpenOutputStream(output))
+                        from.CopyTo(to);
+                }
+                catch (Exception e)
+                {
+                    return "result: cannot write " + output + ": " + e.Message;
+                }
+                data.SetData(output);
+            }
+            else
+                data.SetData(Android.Net.Uri.FromFile(new Java.IO.File(path)));
+            Host.DeliverResult(Result.Ok, data);
+            return null;
+        }
+
+        /// <summary>Pumps the main thread until it stays quiet for a while.</summary>
+        static void Settle()
+        {
+            var limit = MainThread.UptimeMillis + SettleLimitMillis;
+            while (RunFor(QuietMillis) > 0 && MainThread.UptimeMillis < limit)
+            {
+            }
+        }
+
+        /// <summary>Pumps the main thread for that long; returns how many actions ran (a crash counts as one).</summary>
+        static int RunFor(int millis)
+        {
+            var until = MainThread.UptimeMillis + millis;
+            int ran = 0;
+            while (true)
+            {
+                try
+                {
+                    return ran + MainThread.RunFor((int)Math.Max(0, until - MainThread.UptimeMillis));
+                }
+                catch (Exception e)
+                {
+                    Crash(e);
+                    ran++;
+                }
+            }
+        }
+
+        static void RunUntilIdle()
+        {
+            while (true)
+            {
+                try
+                {
+                    MainThread.RunUntilIdle();
+                    return;
+                }
+                catch (Exception e)
+                {
+                    Crash(e);
+                }
+            }
+        }
+
+        /// <summary>An exception the app left unhandled on the main thread: written to stderr; the rest of the queue runs on.</summary>
+        static void Crash(Exception e)
+        {
+            Console.Out.Flush();
+            Console.Error.WriteLine("crash: " + e);
+        }
+    }
+}
