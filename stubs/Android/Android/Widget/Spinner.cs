@@ -18,14 +18,17 @@ namespace Android.Widget
     {
         public Spinner(Context context) : base(context)
         {
+            Clickable = true;
         }
 
         public Spinner(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            Clickable = true;
         }
 
         public Spinner(Context context, SpinnerMode mode) : base(context)
         {
+            Clickable = true;
         }
 
         protected Spinner(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
