@@ -235,7 +235,7 @@ namespace Synotec.Mobile
 
 					var entryDir = FormEntry.GetDataDirectory(entryId);
 					var files = FormEntry.GetFileList(entryId);
-					TransferScheduler.EntryFileUploadBackCompat(files, entryId, AppConfig.Provider.Id, entryDir);
+					TransferScheduler.EntryFileUploadBackCompat(files, entryId, AppConfig.Provider.Id, entryDir, TransactionTypes.UploadFile);
 				}
 				catch (Exception)
 				{
@@ -263,7 +263,7 @@ namespace Synotec.Mobile
 					}
 
 					var entryDir = FormEntry.GetDataDirectory(request.EntryId);
-					TransferScheduler.EntryFileUploadBackCompat(request.FileNames, request.EntryId, AppConfig.Provider.Id, entryDir);
+					TransferScheduler.EntryFileUploadBackCompat(request.FileNames, request.EntryId, AppConfig.Provider.Id, entryDir, TransactionTypes.UploadFile);
 					AppConfig.User.CompletedFileRequests.AddRange(request.FileNames);
 				}
 			}

@@ -139,7 +139,7 @@ public abstract class FileSystemBase
             }
         }
     }
-    public virtual byte[] FileReadBytes(string filePath, bool IsEncrypted)
+    public virtual byte[] FileReadBytes(string filePath, bool IsEncrypted = false)
     {
         short attempt = 0;
         while(true)
@@ -170,7 +170,7 @@ public abstract class FileSystemBase
             }
         }
     }
-    public virtual void FileWriteText(string filePath, string contents, bool IsEncrypted)
+    public virtual void FileWriteText(string filePath, string contents, bool IsEncrypted = false)
     {
         short attempt = 0;
         while(true)
@@ -203,7 +203,7 @@ public abstract class FileSystemBase
             
         }
     }
-    public virtual void FileWriteBytes(string filePath, byte[] contents, bool IsEncrypted)
+    public virtual void FileWriteBytes(string filePath, byte[] contents, bool IsEncrypted = false)
     {
         short attempt = 0;
         while(true)

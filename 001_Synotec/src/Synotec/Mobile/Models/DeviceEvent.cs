@@ -175,7 +175,7 @@ public class DeviceEvent
     }
     catch (Exception ex)
     {
-      AppConfig.Logger.Error(ex, forceLog: false, context: "DeleteCollection");
+      AppConfig.Logger.Error(ex, alwaysUploadError: false, location: "DeleteCollection");
     }
   }
 
@@ -194,7 +194,7 @@ public class DeviceEvent
     }
     catch (Exception ex)
     {
-      AppConfig.Logger.Error(ex, forceLog: false, context: "DeleteOlderThanDays");
+      AppConfig.Logger.Error(ex, alwaysUploadError: false, location: "DeleteOlderThanDays");
     }
   }
 

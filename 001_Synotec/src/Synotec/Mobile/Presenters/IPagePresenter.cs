@@ -15,12 +15,14 @@ namespace Synotec.Mobile.Presenters
 		bool IsFromRedirect { get; set; }
 		IPagePresenter PrevPresenter { get; set; }
 		BackgroundWorker BgWorker { get; }
+		bool IsBusy { get; }
 
 		void Initialise(object[] parameters, bool reload = false);
 		void OnResume();
 		void OnBackPressed();
 		bool OnIncomingAppLink(string url);
 		void SetBusy(bool isBusy, string busyMessage = "", bool forceUpdate = false, bool canBeUserCancelled = false, int lockId = 0);
+		void AppendBusy(string appendMessage);
 		void ShowAlert(string alertMessage);
 		void ShowCriticalError(string message, Exception e = null);
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
 
 namespace Synotec.Mobile.UI

@@ -40,7 +40,7 @@ namespace Synotec.Mobile.Utils
 			{
 				throw new Exception("CryptoHelper must be initialised before use");
 			}
-			using (var aes = new FipsCompliantAesManaged())
+			using (var aes = Aes.Create())
 			{
 				aes.Key = CachedAesKey;
 				aes.IV = CachedAesIV;
@@ -66,7 +66,7 @@ namespace Synotec.Mobile.Utils
 			{
 				throw new Exception("CryptoHelper must be initialised before use");
 			}
-			using (var aes = new FipsCompliantAesManaged())
+			using (var aes = Aes.Create())
 			{
 				aes.Key = CachedAesKey;
 				aes.IV = CachedAesIV;
@@ -88,7 +88,7 @@ namespace Synotec.Mobile.Utils
 			{
 				throw new Exception("CryptoHelper must be initialised before use");
 			}
-			using (var aes = new FipsCompliantAesManaged())
+			using (var aes = Aes.Create())
 			{
 				string plaintext = null;
 				aes.Key = CachedAesKey;
@@ -122,7 +122,7 @@ namespace Synotec.Mobile.Utils
 			{
 				throw new Exception("CryptoHelper must be initialised before use");
 			}
-			using (var aes = new FipsCompliantAesManaged())
+			using (var aes = Aes.Create())
 			{
 				aes.Key = CachedAesKey;
 

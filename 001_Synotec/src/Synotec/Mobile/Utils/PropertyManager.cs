@@ -24,7 +24,7 @@ namespace Synotec.Mobile.Utils
                 var properties = type.GetProperties(BindingFlags.Default | BindingFlags.Public | BindingFlags.Instance);
                 foreach (var p in properties)
                 {
-                    if(p.Name == IS_VISIBLE || p.Name == IS_VALID || p.Name == IS_READONLY || p.Name.ParseTarget(out _) != BindTarget.None)
+                    if(p.Name == IS_VISIBLE || p.Name == IS_VALID || p.Name == IS_READONLY || BindingUtils.ParseTarget(p.Name, out _) != BindTarget.None)
                     {
                         map.Add(p.Name, p);
                     }

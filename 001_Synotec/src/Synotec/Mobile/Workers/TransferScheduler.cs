@@ -186,7 +186,7 @@ public static class TransferScheduler
             {
                 if (AppConfig.ApplicationLabel.FastEqualsIgnoreCase("MELVILIA"))
                 {
-                    AppConfig.Logger.Error($"EntryUpload - Transfer Created: {transfer?.Id}, Entry ID: {entry?.Id}", tag: "EntryUpload");
+                    AppConfig.Logger.Error($"EntryUpload - Transfer Created: {transfer?.Id}, Entry ID: {entry?.Id}", location: "EntryUpload");
                 }
             }
         }
@@ -255,7 +255,7 @@ public static class TransferScheduler
         }
     }
 
-    public static void FileDownload(string filePath, Guid relatedId, TransferType type, int priority, int attempts = 0)
+    public static void FileDownload(string filePath, Guid relatedId, TransferType type, int priority = 3, int attempts = 0)
     {
         new Transfer()
         {

@@ -1051,7 +1051,7 @@ namespace Synotec.Mobile.Workers {
         }
       }
 
-      TransferScheduler.EntryFileUpload(transfer.TypeId, transfer.ProviderId, 2, filenames: filterFileNames);
+      TransferScheduler.EntryFileUpload(transfer.TypeId, transfer.ProviderId, 2, filterFileNames: filterFileNames);
       CompleteTransfer(transfer);
     }
 
