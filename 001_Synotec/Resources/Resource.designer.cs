@@ -1,5 +1,5 @@
 // Made from Resources/ (layouts, drawables, styles) and Properties/AndroidManifest.xml by Debian's aapt
-// ("aapt package -m -J gen -M Properties/AndroidManifest.xml -S Resources -I framework-res.apk", layout files
+// ("aapt package -m -J gen -M Properties/AndroidManifest.xml -S Resources -I framework-res.apk", layout and drawable files
 // named in lower case for it), the way the Xamarin build makes it: the ints of its R class.
 
 /// <summary>
@@ -9,9 +9,32 @@ public partial class Resource
 {
     public static class Drawable
     {
-        public const int background = 0x7f020000;
-        public const int icon = 0x7f020001;
-        public const int icon_circle = 0x7f020002;
+        public const int AnnoText = 0x7f020000;
+        public const int ArrowLeft = 0x7f020001;
+        public const int ArrowRight = 0x7f020002;
+        public const int Back = 0x7f020003;
+        public const int background = 0x7f020004;
+        public const int Documents = 0x7f020005;
+        public const int Filter = 0x7f020006;
+        public const int Flag = 0x7f020007;
+        public const int Form = 0x7f020008;
+        public const int Forward = 0x7f020009;
+        public const int History = 0x7f02000a;
+        public const int icon = 0x7f02000b;
+        public const int icon_circle = 0x7f02000c;
+        public const int Info = 0x7f02000d;
+        public const int List = 0x7f02000e;
+        public const int Loading = 0x7f02000f;
+        public const int NotFound = 0x7f020010;
+        public const int PageFirst = 0x7f020011;
+        public const int PageLast = 0x7f020012;
+        public const int PageNext = 0x7f020013;
+        public const int PagePrevious = 0x7f020014;
+        public const int Settings = 0x7f020015;
+        public const int Stop = 0x7f020016;
+        public const int Sync = 0x7f020017;
+        public const int SyncCross = 0x7f020018;
+        public const int SyncTick = 0x7f020019;
     }
     public static class Id
     {

@@ -14,6 +14,7 @@ using ServiceStack;
 using System.Collections.Generic;
 using Synotec.Mobile.Utils;
 using Camera = Android.Hardware.Camera;
+using Result = ZXing.Result;
 
 namespace SyneLix {
 	/// <summary>

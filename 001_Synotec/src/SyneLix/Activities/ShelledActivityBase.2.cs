@@ -336,7 +336,7 @@ namespace SyneLix.Activities
                     }
                     catch (Exception e)
                     {
-                        AppConfig.Logger.Error("DispatchTouchEvent", e, logCentrally:false);
+                        AppConfig.Logger.Error("DispatchTouchEvent", e, alwaysUploadError: false);
                         return base.DispatchTouchEvent(me);
                     }
                 default:

@@ -54,7 +54,7 @@ namespace SyneLix.Activities
       {
         // The crash log path is set before anything else so failures during setup below can still
         // be written.
-        CrashLog.SetLogPath(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+        CrashLog.SetLogPath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments));
         AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
 
         // Services must be registered before navigation starts, since Start relies on them.

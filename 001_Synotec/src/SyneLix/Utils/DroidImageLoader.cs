@@ -109,7 +109,7 @@ namespace SyneLix.Utils
 		/// </summary>
 		/// <param name="iconName">SystemIcon Name</param>
 		/// <param name="noCache">Disable icon cache</param>
-		public static BitmapDrawable GetIconImage(string iconName, bool noCache = false, Color? overrideColor = null)
+		public static BitmapDrawable GetIconImage(string iconName, bool noCache = false, Color? tint = null)
 		{
 			// An empty name falls back to the Form icon.
 			if (string.IsNullOrEmpty(iconName)) iconName = SystemIcon.Form.ToString();
@@ -140,9 +140,9 @@ namespace SyneLix.Utils
 
 			// Create the bitmap object
 			var bitmapDrawable = new BitmapDrawable(btitmap);
-			if (AppUtils.CanColorIcon(iconName, overrideColor.HasValue))
+			if (AppUtils.CanColorIcon(iconName, tint.HasValue))
 			{
-				bitmapDrawable.ApplyIconColor(overrideColor);
+				bitmapDrawable.ApplyIconColor(tint);
 			}
 			return bitmapDrawable;
 		}

@@ -95,8 +95,8 @@ namespace SyneLix.Utils
         {
             // Radii and border width are converted to device pixels here; the orientation overload
             // takes them already converted.
-            return GetCustomBackground(GradientDrawable.Orientation.TopBottom, bgColors, corner.TopLeft.Dps(), corner.TopRight.Dps(),
-                                        corner.BottomRight.Dps(), corner.BottomLeft.Dps(), borderColor, borderWidth.Dps());
+            return GetCustomBackground(GradientDrawable.Orientation.TopBottom, bgColors, corner.TopLeftValue.Dps(), corner.TopRightValue.Dps(),
+                                        corner.BottomRightValue.Dps(), corner.BottomLeftValue.Dps(), borderColor, borderWidth.Dps());
         }
 
         public static GradientDrawable GetCustomBackground(int bgColor, CornerRadius corner, Color borderColor, int borderWidth)
@@ -113,8 +113,8 @@ namespace SyneLix.Utils
         /// </summary>
         public static StateListDrawable GetGradientBtnBackground(Color baseColor, CornerRadius radius)
         {
-            return GetGradientBtnBackground(baseColor, radius.TopLeft.Dps(), radius.TopRight.Dps(),
-                                        radius.BottomRight.Dps(), radius.BottomLeft.Dps());
+            return GetGradientBtnBackground(baseColor, radius.TopLeftValue.Dps(), radius.TopRightValue.Dps(),
+                                        radius.BottomRightValue.Dps(), radius.BottomLeftValue.Dps());
         }
 
         private static StateListDrawable GetGradientBtnBackground(Color baseColor, float radiusTopLeftDps, float radiusTopRightDps, float radiusBotRightDps, float radiusBotLeftDps)

@@ -180,7 +180,7 @@ public abstract class ImageWatermarker
     public ScreenDesignAlignment Alignment { get; set; }
     public bool EnableWatermarkStrokeOutline { get; set; }
 
-    public abstract void ApplyToFile(string filePath, bool hypotenuseScaling = false, bool createFile = false);
+    public abstract void ApplyToFile(string filePath, bool considerPortraitInverted = true, bool saveImagePath = false, bool silent = true);
     public abstract void ClearInstance();
 }
 public abstract class QrCode

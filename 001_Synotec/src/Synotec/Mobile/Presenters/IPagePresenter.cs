@@ -18,6 +18,7 @@ namespace Synotec.Mobile.Presenters
 
 		void Initialise(object[] parameters, bool reload = false);
 		void OnResume();
+		void SetPageDimensions();
 		void OnBackPressed();
 		bool OnIncomingAppLink(string url);
 		void SetBusy(bool isBusy, string busyMessage = "", bool forceUpdate = false, bool canBeUserCancelled = false, int lockId = 0);

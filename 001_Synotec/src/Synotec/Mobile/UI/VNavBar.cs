@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Synotec.Common.Utils;
+using SyneLix.Utils;
 
 namespace Synotec.Mobile.UI
 {

@@ -24,5 +24,10 @@ namespace Synotec.Mobile.UI
                 return size;
             return size * screenHeight / DESIGN_SCREEN_HEIGHT;
         }
+
+        /// <summary>
+        /// An element that is not visible takes no room: Gone.
+        /// </summary>
+        public static Visibility ToVisibility(this bool visible) => visible ? UI.Visibility.Visible : UI.Visibility.Gone;
     }
 }
