@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Common.Utils;
+using SyneLix.Utils;
 
 namespace Synotec.Mobile.UI
 {
