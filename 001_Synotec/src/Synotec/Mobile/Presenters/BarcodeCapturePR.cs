@@ -29,7 +29,7 @@ namespace Synotec.Mobile.Presenters
         protected override void InitialisePage()
         {
             base.InitialisePage();
-            Page.Scanner.Set(resultHandler: HandleResult, supportedFormats: _config.SupportedFormats, allowedLengths: _config.AllowedLengths);
+            Page.Scanner.Set(scanOccurred: HandleResult, supportedFormats: _config.SupportedFormats, allowedLengths: _config.AllowedLengths);
         }
 
         public override void OnResume()

@@ -121,7 +121,7 @@ namespace Synotec.Mobile.Presenters  {
                 line.Set(control.BgColor);
 
                 if (SharedUtils.HasValue(title)) {
-                    line.TitleLeft.Set(title, index);
+                    line.TitleLeft.Set(title, index: index);
                     line.TitleLeft.ApplyDesignStyle(titleStyle);
                 }
 
@@ -130,7 +130,7 @@ namespace Synotec.Mobile.Presenters  {
                 }
 
                 if (SharedUtils.HasValue(rbTitle)) {
-                    line.TitleRight.Set(rbTitle, index);
+                    line.TitleRight.Set(rbTitle, index: index);
                     line.TitleRight.ApplyDesignStyle(rbTitleStyle);
                 }
 
@@ -147,10 +147,10 @@ namespace Synotec.Mobile.Presenters  {
                     // An icon or a primary colour turns the right text into a real button: the
                     // plain right title is hidden and the button shows the same text.
                     if (!string.IsNullOrEmpty(control.RightBtn0.Icon) || isPrimary) {
-                        line.TitleRight.Set(null, inputType: FontStyle.None, visibility: Visibility.Hidden);
+                        line.TitleRight.Set(null, fontStyle: FontStyle.None, visibility: Visibility.Hidden);
                         line.RightBtn.ApplyDesign(control.RightBtn0, Size.Medium, index);
                         line.RightBtn.ApplyDesignStyle(rbTitleStyle);
-                        line.RightBtn.Set(rbTitle, Size: isPrimary ? Size.Medium : Size.Small);
+                        line.RightBtn.Set(rbTitle, size: isPrimary ? Size.Medium : Size.Small);
                     }
                 }
 
@@ -170,8 +170,8 @@ namespace Synotec.Mobile.Presenters  {
                 rbTitle = line.TitleRight?.Text ?? line.RightBtn?.Text;
                 var imageUrl = SharedUtils.GetImageHyperlink(rbTitle);
                 if (SharedUtils.HasValue(imageUrl)) {
-                    line.RightBtn.Set(null, FontStyle.None, Size.Invalid, visibility: Visibility.Hidden, isBold: false);
-                    line.TitleRight.Set(null, FontStyle.None, visibility: Visibility.Hidden, isBold: false);
+                    line.RightBtn.Set(null, fontStyle: FontStyle.None, size: Size.Invalid, visibility: Visibility.Hidden);
+                    line.TitleRight.Set(null, fontStyle: FontStyle.None, visibility: Visibility.Hidden);
 
                     // The callback can run after the screen has moved on. It checks that the model
                     // and image still exist and that the URI matches the latest requested URL, so

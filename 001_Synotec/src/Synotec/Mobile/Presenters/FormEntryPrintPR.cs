@@ -98,7 +98,7 @@ namespace Synotec.Mobile.Presenters
             {
                 if (Model.IsLastTemplateValid())
                 {
-                    GeneratedTemplate = AppConfig.FileSystem.FileReadText(Model.GennedTemplatePath);
+                    GeneratedTemplate = AppConfig.FileSystem.FileReadText(Model.GennedTemplatePath, false);
                     return;
                 }
                 else
@@ -109,7 +109,7 @@ namespace Synotec.Mobile.Presenters
             var helper = new FormulaHelper().InitContext(Model);
 
             var templateCode = AppConfig.FileSystem.FileReadText(Model.FormScreen.AppTemplatePath, false, true);
-            GeneratedTemplate = helper.ReplaceAllPlaceholders(templateCode);
+            GeneratedTemplate = helper.ReplaceAllPlaceholders(templateCode, null);
 
             if (D.OS.In(DeviceOS.Android, DeviceOS.IOS))
             {
@@ -131,7 +131,7 @@ namespace Synotec.Mobile.Presenters
                         continue;
                     }
 
-                    var bytes = AppConfig.FileSystem.FileReadBytes(fileInsideWhitelist);
+                    var bytes = AppConfig.FileSystem.FileReadBytes(fileInsideWhitelist, false);
                     // Inlines the file as a data URI so the printed HTML needs no local file
                     // access.
                     GeneratedTemplate = GeneratedTemplate.Replace(match.Value, @"data:" + SharedUtils.GetFileMimeType(fileInsideWhitelist) + ";base64, " + Convert.ToBase64String(bytes));
@@ -148,7 +148,7 @@ namespace Synotec.Mobile.Presenters
             }
 
             // The cache is written on every platform, even where files are not inlined.
-            AppConfig.FileSystem.FileWriteText(Model.GennedTemplatePath, GeneratedTemplate);
+            AppConfig.FileSystem.FileWriteText(Model.GennedTemplatePath, GeneratedTemplate, false);
             
             // Records which template key this cache was built from so IsLastTemplateValid can
             // detect staleness.

@@ -626,7 +626,7 @@ namespace Synotec.Mobile.Presenters
             {
                 if (AppConfig.User?.Config?.UserType.HasValue ?? false)
                 {
-                    if (!(AppConfig.User.Config.UserType.Value).IsSameOrHigher(this.Model.BaseConfig.UserTypeReqd.Value))
+                    if (AppConfig.User.Config.UserType.Value < this.Model.BaseConfig.UserTypeReqd.Value)
                     {
                         this.SetBusy(false);
                         this.ShowCriticalError(VirtualUI.T.UpgradeUserType);
@@ -639,7 +639,7 @@ namespace Synotec.Mobile.Presenters
 
             if (this.Model.Config.LogUserLocation)
             {
-                AppConfig.Geo.CaptureLocation();
+                AppConfig.Geo.CaptureLocation(null);
             }
 
             string nRosaErrMsg;
@@ -946,17 +946,17 @@ namespace Synotec.Mobile.Presenters
 
             pg.Header.Thumb.Set(
                 icon: SystemIcon.Stop.ToString(),
-                color: "#FFFFFF");
+                iconTint: "#FFFFFF");
 
             pg.Header.TitleLeft.Set(
                 text: string.Format(VirtualUI.T.Errors, this.InvalidFields?.Count ?? 0),
-                color: "#FFFFFF",
-                style: FontStyle.Bold,
+                fontColor: "#FFFFFF",
+                fontStyle: FontStyle.Bold,
                 fontSize: VirtualUI.S.FontSize_L);
 
             pg.Header.SubLeft.Set(
                 text: VirtualUI.T.ErrorsHint,
-                color: "#FFFFFF");
+                fontColor: "#FFFFFF");
             pg.Header.ResolveExcludeds();
 
             // The index is captured per item. The tap checks it again because InvalidFields may
@@ -967,17 +967,17 @@ namespace Synotec.Mobile.Presenters
                 var btnItem = new VButtonListItem();
                 btnItem.TitleLeft.Set(
                     text: field.QuestionText,
-                    style: FontStyle.Bold);
+                    fontStyle: FontStyle.Bold);
 
                 btnItem.SubLeft.Set(
                     text: field.ErrorMessage,
-                    color: "#808080",
+                    fontColor: "#808080",
                     fontSize: VirtualUI.S.FontSize_S);
 
                 btnItem.Button.Set(
                     text: VirtualUI.T.View,
-                    color: "#FFFFFF",
-                    style: FontStyle.Normal,
+                    fontColor: "#FFFFFF",
+                    fontStyle: FontStyle.Normal,
                     size: VirtualUI.D.IsTablet ? Size.Default : Size.Small,
                     bgColor: VirtualUI.S.Color_RedBtnBg);
 
@@ -2897,7 +2897,7 @@ namespace Synotec.Mobile.Presenters
         /// Save the answers for all widgets on the current screen.
         /// </summary>
         /// <param name="evaluateConstraints">Check whether each answer is valid when saving. If false, invalid answers are still saved. Setting this to false ignores validation.</param>
-        public bool SaveAnswersForCurrentScreen(bool evaluateConstraints)
+        public bool SaveAnswersForCurrentScreen(bool evaluateConstraints = false)
         {
             // The flag is reset even when saving throws.
             this.IsSavingCurrentScreen = true;

@@ -60,8 +60,8 @@ namespace Synotec.Mobile.Presenters
         {
             base.SetNavBar();
             
-            Page.NavBar.RightBtn1.Set(T.ClearAll, null, null, null, null, iconTransparent: true, 
-                action: ShowClearHistoryDialog);
+            Page.NavBar.RightBtn1.Set(T.ClearAll, null, null, null, null, 
+                tapped: ShowClearHistoryDialog);
             Page.NavBar.RightBtn1.ApplyDesignStyle(VirtualUI.P.Config.NavStyle);
         }
 

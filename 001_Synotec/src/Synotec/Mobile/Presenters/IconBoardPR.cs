@@ -501,7 +501,7 @@ namespace Synotec.Mobile.Presenters
 			Page.TasksIcon.Set(string.Empty);
 			Page.TasksIcon.Set(alertConfig.Icon);
 			Page.TasksLayout.Tapped = () => RunInteraction(alertConfig.Interaction,
-				alertConfig.Interaction.InteractValue.HasValue() ? Eval(alertConfig.Interaction.InteractValue, alertConfig.Interaction.InteractValue) : null);
+				alertConfig.Interaction.InteractValue.HasValue() ? Eval(alertConfig.Interaction.InteractValue, alertConfig.Interaction.InteractValue) : null, Page.TasksTitle.Text);
 		}
 
 		private void SetBatteryBannerLayout()

@@ -50,9 +50,9 @@ namespace Synotec.Mobile.Presenters
 			base.InitialisePage();
 			Page.NavBar.Excluded = true;
 
-			Page.ImageCapture.Set(resultHandler: HandleResult,
-				overlayPath: _overlayImagePath, quality: _resizeTo,
-				orientationChange: OrientationChange);
+			Page.ImageCapture.Set(imageCaptured: HandleResult,
+				overlayFilePath: _overlayImagePath, resizeTo: _resizeTo,
+				orientationChanged: OrientationChange);
 			Page.ImageOverlayDisplayContainer.Visible = false;
 
 			Page.CaptureBtn.Tapped = Capture;

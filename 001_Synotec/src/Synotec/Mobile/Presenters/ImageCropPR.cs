@@ -37,21 +37,20 @@ namespace Synotec.Mobile.Presenters
         {
             base.InitialisePage();
 
-            Page.ResetBtn.Set(handleTap: () => Reset());
+            Page.ResetBtn.Set(tapped: () => Reset());
 
-            Page.CancelBtn.Set(handleTap: () =>
+            Page.CancelBtn.Set(tapped: () =>
             {
                 // Cancel records that no crop happened before leaving.
                 BinaryPR.HasCropped = false;
                 NavBackBtnTapped();
             });
 
-            Page.ConfirmBtn.Set(handleTap: () => Confirm());
+            Page.ConfirmBtn.Set(tapped: () => Confirm());
 
             Page.DrawView.Set(
-                showCross: true,
-                overwriteFile: ImagePath,
-                handleResult: (v, r) => HandleResult(r)
+                drawBgPath: ImagePath,
+                cropSaveCompleted: (v, r) => HandleResult(r)
             );
 
             Reset();

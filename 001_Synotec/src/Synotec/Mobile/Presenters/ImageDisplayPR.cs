@@ -25,7 +25,7 @@ namespace Synotec.Mobile.Presenters
         {
             base.InitialisePage();
             
-            Page.Image.Set(assetPath:ImagePath);
+            Page.Image.Set(path:ImagePath);
         }
 
         protected override bool CanShowForceSync => false;

@@ -133,7 +133,7 @@ namespace Synotec.Mobile.Presenters
 
 	        page.EmptyListIndicator.BgColor = DefaultRowBg;
 
-	        page.SearchBox.Set(text: null, placeholder: SearchHint, onSubmit: _ => {
+	        page.SearchBox.Set(text: null, placeholderFn: SearchHint, textChanged: _ => {
 		        // Typing is debounced. Each submit reschedules FilterRows FILTER_DELAY_MS (500 ms)
 		        // later.
 		        _filterScheduler.Schedule(FILTER_DELAY_MS);
@@ -143,7 +143,7 @@ namespace Synotec.Mobile.Presenters
 
 	        page.FilterBtn.Set(
 		        visibleFn: v => FilterBar != null && FilterBar.AllowFilter.IsTrue(),
-		        onClick: () => {
+		        tapped: () => {
 			        AppConfig.Navigation.Navigate(
 				        NavigateRequest.To(AppView.Filter, DataSource.Id, new FilterState { Filters = _userFilters })
 			        );
@@ -155,7 +155,7 @@ namespace Synotec.Mobile.Presenters
 				        Page.SearchBox.Text.HasValue() || 
 				        FilterBar.AllowFilter.IsTrue() && _userFilters.HasValues()
 			        ),
-		        onClick: () => {
+		        tapped: () => {
 			        Page.SearchBox.Text = string.Empty;
 
 			        // Saved filters are cleared and the rows reloaded only when filtering is

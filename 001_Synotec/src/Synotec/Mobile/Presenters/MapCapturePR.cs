@@ -116,20 +116,20 @@ namespace Synotec.Mobile.Presenters
         {
             base.SetNavBar();
 
-            Page.NavBar.LeftBtn1.Set(VirtualUI.T.Route, handleTap: () => HandleRoute(), show: (v) => CurrentWidget.Position != null);
+            Page.NavBar.LeftBtn1.Set(VirtualUI.T.Route, tapped: () => HandleRoute(), visibleFn: (v) => CurrentWidget.Position != null);
 
             if (GeoWidgets.Count < 2) return;
 
             // The previous/next arrows only exist for two or more widgets. Each tap handler
             // rechecks the bounds because the show predicate only hides the button.
-            Page.NavBar.RightBtn0.Set(icon: SystemIcon.ArrowLeft.ToString(), show: (v) => CurrentWidgetIndex > 0, handleTap: () =>
+            Page.NavBar.RightBtn0.Set(icon: SystemIcon.ArrowLeft.ToString(), visibleFn: (v) => CurrentWidgetIndex > 0, tapped: () =>
             {
                 if (CurrentWidgetIndex <= 0) return;
                 CurrentWidgetIndex--;
                 MoveToCurrentWidget();
             });
 
-            Page.NavBar.RightBtn1.Set(icon: SystemIcon.ArrowRight.ToString(), show: (v) => CurrentWidgetIndex < GeoWidgets.Count - 1, handleTap: () =>
+            Page.NavBar.RightBtn1.Set(icon: SystemIcon.ArrowRight.ToString(), visibleFn: (v) => CurrentWidgetIndex < GeoWidgets.Count - 1, tapped: () =>
             {
                 if (CurrentWidgetIndex >= GeoWidgets.Count - 1) return;
                 CurrentWidgetIndex++;
@@ -142,7 +142,7 @@ namespace Synotec.Mobile.Presenters
             base.InitialiseNavBar();
 
             Page.NavBar.Title.Set(
-                getText: v => Title + " - " + CurrentWidget?.GetTitle().TrimEnd('*').Trim()
+                textFn: v => Title + " - " + CurrentWidget?.GetTitle().TrimEnd('*').Trim()
             );
         }
 

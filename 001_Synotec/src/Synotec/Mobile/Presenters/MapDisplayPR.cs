@@ -206,7 +206,7 @@ namespace Synotec.Mobile.Presenters
                     AppConfig.Logger.Error(e);
                     SetBusy(false, null);
                 }
-            }, showBusy: false);
+            });
         }
     }
 }

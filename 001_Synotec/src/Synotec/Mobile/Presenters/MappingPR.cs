@@ -509,23 +509,23 @@ namespace Synotec.Mobile.Presenters
         {
             base.InitialisePage();
             var page = Page;
-            page.SearchBox.Set(resource: SearchHintFn, tappedAction: (_) =>
+            page.SearchBox.Set(placeholderFn: SearchHintFn, textChanged: (_) =>
             {
                 //user is filtering
                 _filterScheduler.Schedule(FILTER_DELAY_MS);
                 IsUserInteracting = true;
                 Page.SearchContainer.UpdateUI();
             });
-            page.FilterBtn.Set(image: SystemIcon.Filter.ToString(), size: 32, visibilityRule: (v) => FilterBar != null && FilterBar.AllowFilter.IsTrue(),
-                tappedAction: () =>
+            page.FilterBtn.Set(icon: SystemIcon.Filter.ToString(), iconSize: 32, visibleFn: (v) => FilterBar != null && FilterBar.AllowFilter.IsTrue(),
+                tapped: () =>
                 {
                     AppConfig.Navigation.Navigate(NavigateRequest.To(AppView.Filter, DataSource.Id, new FilterState
                     {
                         Filters = _userFilters
                     }));
                 });
-            page.ClearBtn.Set(visibilityRule: (v) => FilterBar != null && (Page.SearchBox.Text.HasValue() || (FilterBar.AllowFilter.IsTrue() && _userFilters.HasValues())),
-                tappedAction: () =>
+            page.ClearBtn.Set(visibleFn: (v) => FilterBar != null && (Page.SearchBox.Text.HasValue() || (FilterBar.AllowFilter.IsTrue() && _userFilters.HasValues())),
+                tapped: () =>
                 {
                     Page.SearchBox.Text = string.Empty;
                     // The data set is reloaded only when user filters are actually removed. A

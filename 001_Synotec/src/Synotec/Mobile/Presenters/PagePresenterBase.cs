@@ -41,7 +41,7 @@ namespace Synotec.Mobile.Presenters
                 InitialiseModel(parameters);
             InitialisePage();
             InitialiseNavBar();
-            VPage.UpdatePath();
+            VPage.UpdatePath(null);
         }
         protected virtual void InitialisePage()
         {

@@ -37,7 +37,7 @@ namespace Synotec.Mobile.Presenters
             // The list and the empty notice use opposite conditions on the entry count, so exactly
             // one of them is visible.
             p.EntryList.Set(GetListItem, ItemTapped, x => Model.Count > 0);
-            p.EmptyList.Set(present: false, visibilityFunc: x => Model.Count == 0);
+            p.EmptyList.Set(visible: false, visibleFn: x => Model.Count == 0);
             p.EmptyList.Title.Text = T.NoFormsSaved;
             p.EmptyList.Icon.Icon = SystemIcon.List.ToString();
         }
@@ -69,9 +69,9 @@ namespace Synotec.Mobile.Presenters
             IsReady = false;
 
             if (_screenKey != Guid.Empty)
-                Model = FormEntry.GetEntries(_screenKey);
+                Model = FormEntry.GetEntries(_screenKey, false);
             else
-                Model = FormEntry.GetEntries();
+                Model = FormEntry.GetEntries(false);
 
             Page.EntryList.ReloadData(Model);
             base.OnResume();

@@ -53,17 +53,17 @@ namespace Synotec.Mobile.Presenters
             p.LoginId.TextFn = v => User.LoginId ?? User.EmailAddress;
 
             p.ChangePasswordLayout.VisibleFn = v => _canChangePassword;
-            p.ChangePasswordLabel.Set(click: ShowPasswordPolicyDialog);
-            p.PasswordPolicyImg.Set(click: ShowPasswordPolicyDialog, visibleFn: v => AppConfig.Provider.PasswordPolicy.Type != null);
-            p.NewPassword.Set(onChange: text => User.Password = text);
-            p.ConfirmPassword.Set(onChange: text => User.ConfirmPassword = text);
+            p.ChangePasswordLabel.Set(tapped: ShowPasswordPolicyDialog);
+            p.PasswordPolicyImg.Set(tapped: ShowPasswordPolicyDialog, visibleFn: v => AppConfig.Provider.PasswordPolicy.Type != null);
+            p.NewPassword.Set(textChanged: text => User.Password = text);
+            p.ConfirmPassword.Set(textChanged: text => User.ConfirmPassword = text);
             p.ChangePasswordBtn.Set(tapped: ChangePasswordTapped);
 
             p.ShowScrollbars.Set(AppConfig.ShouldShowScrollBars(),
-                onChange: ShowScrollbarsChecked);
+                change: ShowScrollbarsChecked);
 
             p.BasicCamera.Set(AppConfig.User.BasicCamera,
-                onChange: (isChecked) =>
+                change: (isChecked) =>
                 {
                     // Turning basic camera off needs no confirmation; turning it on asks first and
                     // stores nothing until confirmed.
@@ -99,10 +99,10 @@ namespace Synotec.Mobile.Presenters
 
             p.RememberAnswersLayout.VisibleFn = v => _canRememberAnswers;
             p.RememberAnswers.Set(AppConfig.User.RememberAnswers,
-                onChange: RememberAnswerChecked);
+                change: RememberAnswerChecked);
 
             p.CloseOnExit.Set(AppConfig.User.CloseOnExit,
-                onChange: CloseOnExitChecked);
+                change: CloseOnExitChecked);
 
             // The language picker only shows when more than one translation exists.
             p.LanguageLayout.VisibleFn = v => T.GetTranslationNames().Count > 1;
@@ -116,7 +116,7 @@ namespace Synotec.Mobile.Presenters
                         pickerItems.Add(new VPickerItem { Selected = lang == AppConfig.Settings.CurrentTranslation, Index = index++, Text = lang });
                     }
                     return pickerItems;
-                }, onChange: (idx, sel) =>
+                }, selectionChanged: (idx, sel) =>
                 {
                     // A -1 selection, or one equal to the active language, is ignored to avoid a
                     // needless translation switch and redraw.
@@ -253,7 +253,7 @@ namespace Synotec.Mobile.Presenters
             }
             else
             {
-                SetBusy(true, msg: T.UpdatingPasswordOnServer);
+                SetBusy(true, busyMessage: T.UpdatingPasswordOnServer);
 
                 WebServiceCaller.UpdateUserAsync(AppConfig.User, null, User.Password,
                     (r, s) =>
@@ -300,7 +300,7 @@ namespace Synotec.Mobile.Presenters
 
         protected override void SyncStatusBarTapped()
         {
-            SetBusy(true, msg: T.CheckingForUpdates);
+            SetBusy(true, busyMessage: T.CheckingForUpdates);
             TransferWorker.CheckForUpdates(() =>
             {
                 // The page may have closed before the update check finished, so the callback stops
@@ -317,7 +317,7 @@ namespace Synotec.Mobile.Presenters
 
         private void ForceSyncTapped()
         {
-            SetBusy(true, msg: T.CheckingForUpdates);
+            SetBusy(true, busyMessage: T.CheckingForUpdates);
             TransferWorker.CheckForUpdates(() =>
             {
                 if (Page == null)

@@ -38,7 +38,7 @@ public class SketchPR : PagePresenterBase<object, SketchVPage>
 
 		Page.SketchTitle.Set(BinaryPR.GetTitle(), fontColor: S.Color_TextDark, fontStyle: FontStyle.Bold, fontSize: S.FontSize_L);
 
-		Page.ClearBtn.Set(T.Clear, clickAction: () =>
+		Page.ClearBtn.Set(T.Clear, tapped: () =>
 		{
 			if (Page.DrawArea.IsAnnotating)
 			{
@@ -49,7 +49,7 @@ public class SketchPR : PagePresenterBase<object, SketchVPage>
 				Page.DrawArea.Clear();
 		});
 
-		Page.AnnoBtn.Set(T.Annotate, clickAction: () =>
+		Page.AnnoBtn.Set(T.Annotate, tapped: () =>
 		{
 			if (Page.DrawArea.IsAnnotating)
 			{
@@ -60,25 +60,24 @@ public class SketchPR : PagePresenterBase<object, SketchVPage>
 				Page.AnnoImages.Visibility = Visibility.Visible;
 		});
 
-		Page.ScaleModeBtn.Set(null, "#FFFFFF", isCheckbox: false, fontSize: S.FontSize_M, stroke: "#A9A9A9", noRipple: D.OS == Common.DeviceOS.Windows, 
-			clickAction: () =>
+		Page.ScaleModeBtn.Set(null, "#FFFFFF", fontSize: S.FontSize_M, borderColor: "#A9A9A9", borderWidth: 1, 
+			tapped: () =>
 			{
 				Page.DrawArea.InStretchMode = !Page.DrawArea.InStretchMode;
 				Page.ScaleModeBtn.UpdateUI();
 			},
-			textFunc: v => Page.DrawArea.InStretchMode ? T.Scale : T.Stretch);
+			textFn: v => Page.DrawArea.InStretchMode ? T.Scale : T.Stretch);
 
-		Page.AnnoScrollLayout.Set(wrapContent: true);
 		Page.AnnoImages.Set("#FFFFFF", visibility: Visibility.Cloaked);
 
-		Page.ColorBtn.Set(T.Color, clickAction: () => 
+		Page.ColorBtn.Set(T.Color, tapped: () => 
 			Page.DrawArea.PickColor( T.PickAColor, Page.DrawArea.StrokeColor ));
 
-		Page.DrawArea.Set("#FFFFFF", fillParent: true, filename: SketchPath, strokeChanged: v =>
+		Page.DrawArea.Set("#FFFFFF", drawBgPath: SketchPath, colorChanged: v =>
 		{
 			SetAnnoImages(v.StrokeColor);
 			Page.AnnoImages.UpdateUI();
-		}, stroke: "#000000");
+		}, strokeColor: "#000000");
 		
 		SetAnnoImages("#000000");
 	}

@@ -44,18 +44,18 @@ namespace Synotec.Mobile.Presenters
         {
             base.InitialisePage();
             var p = Page;
-            p.TaskIcon.Set(Model.Icon ?? SystemIcon.Flag.ToString(), color: Model.IsOverdue ? VirtualUI.S.Color_Overdue : null);
-            p.TaskName.Set(Model.Name, color: Model.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
-            p.TaskDescription.Set(Model.CompleteByText, color: Model.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
+            p.TaskIcon.Set(Model.Icon ?? SystemIcon.Flag.ToString(), iconTint: Model.IsOverdue ? VirtualUI.S.Color_Overdue : null);
+            p.TaskName.Set(Model.Name, fontColor: Model.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
+            p.TaskDescription.Set(Model.CompleteByText, fontColor: Model.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
 
-            p.ClaimHeader.Set(visible: false, visibleWhen: e => Model.UserMustClaim && Model.Status == TaskStatus.Sent);
+            p.ClaimHeader.Set(visible: false, visibleFn: e => Model.UserMustClaim && Model.Status == TaskStatus.Sent);
             p.Claim.Set(tapped: Claim);
-            p.Complete.Set(enabledWhen: e => !Model.AutoComplete, tapped: Complete);
+            p.Complete.Set(enabledFn: e => !Model.AutoComplete, tapped: Complete);
 
-            p.ReassignLink.Set(VirtualUI.T.ReassignTask + " ➲", enabledWhen: e => Model.UserCanReassign && !_reassignUsers.HasValues(), tapped: ReassignLink);
-            p.ReassignHeader.Set(visible: false, visibleWhen: e => _reassignUsers.HasValues());
-            p.ReassignLabel.Set(VirtualUI.T.ReassignTo, visibleWhen: e => _reassignUsers.HasValues());
-            p.ReassignUsers.Set(selectedIndex: _lastReassignSelected <= -1 ? -1 : _lastReassignSelected, visibleWhen: e => _reassignUsers.HasValues(), itemsCallback: v =>
+            p.ReassignLink.Set(VirtualUI.T.ReassignTask + " ➲", enabledFn: e => Model.UserCanReassign && !_reassignUsers.HasValues(), tapped: ReassignLink);
+            p.ReassignHeader.Set(visible: false, visibleFn: e => _reassignUsers.HasValues());
+            p.ReassignLabel.Set(VirtualUI.T.ReassignTo, visibleFn: e => _reassignUsers.HasValues());
+            p.ReassignUsers.Set(selectedIndex: _lastReassignSelected <= -1 ? -1 : _lastReassignSelected, visibleFn: e => _reassignUsers.HasValues(), itemsFn: v =>
             {
                 var items = new List<VPickerItem>();
                 var x = 0;
@@ -68,7 +68,7 @@ namespace Synotec.Mobile.Presenters
                 }
 
                 return items;
-            }, selectedCallback: (idx, sel) =>
+            }, selectionChanged: (idx, sel) =>
             {
                 if (sel > -1)
                 {
@@ -76,13 +76,13 @@ namespace Synotec.Mobile.Presenters
                     Page.UpdateUI();
                 }
             });
-            p.ReassignCancel.Set(visibleWhen: e => _reassignUsers.HasValues(), tapped: ReassignCancel);
-            p.ReassignApply.Set(visibleWhen: e => _reassignUsers.HasValues(), tapped: ReassignApply);
+            p.ReassignCancel.Set(visibleFn: e => _reassignUsers.HasValues(), tapped: ReassignCancel);
+            p.ReassignApply.Set(visibleFn: e => _reassignUsers.HasValues(), tapped: ReassignApply);
             
-            p.AccepRejectHeader.Set(visible: false, visibleWhen: e => Model.UserCanReject && !Model.Status.In(new[] { TaskStatus.Accepted, TaskStatus.InProgress }));
-            p.Accept.Set(enabledWhen: e => Model.StatusReason.IsNullOrEmpty(), tapped: Accept);
-            p.Reject.Set(enabledWhen: e => Model.StatusReason.IsNullOrEmpty(), tapped: Reject);
-            p.RejectReason.Set(visibleWhen: e => showRejectReason, changed:  (text) => { Model.StatusReason = text; } );
+            p.AccepRejectHeader.Set(visible: false, visibleFn: e => Model.UserCanReject && !Model.Status.In(new[] { TaskStatus.Accepted, TaskStatus.InProgress }));
+            p.Accept.Set(enabledFn: e => Model.StatusReason.IsNullOrEmpty(), tapped: Accept);
+            p.Reject.Set(enabledFn: e => Model.StatusReason.IsNullOrEmpty(), tapped: Reject);
+            p.RejectReason.Set(visibleFn: e => showRejectReason, textChanged:  (text) => { Model.StatusReason = text; } );
 
             p.CompleteAt.Set(Model.CompleteAtText, visible: Model.CompleteAtText.HasValue());
             // PerformWithin is stored in metres and converted only for display when the user
@@ -90,7 +90,7 @@ namespace Synotec.Mobile.Presenters
             p.PerformWithin.Set(string.Format(VirtualUI.P.MeasurementType == MeasurementType.Imperial ? VirtualUI.T.PerformWithinImperial : VirtualUI.T.PerformWithinMetric, VirtualUI.P.MeasurementType == MeasurementType.Imperial ? SharedUtils.MeterToFoot( Model.PerformWithin) : Model.PerformWithin), visible:  Model.PerformWithin > 0);
             p.AdditionalInfo.Set(Model.AdditionalInfo, visible: Model.AdditionalInfo.HasValue());
             p.NotesLabel.Set(VirtualUI.T.NotesAndComments, visible: !Model.DisableNotes);
-            p.Notes.Set(Model.UserNotes, visible: !Model.DisableNotes, changed: (text) =>
+            p.Notes.Set(Model.UserNotes, visible: !Model.DisableNotes, textChanged: (text) =>
             {
                 Model.UserNotes = text;
             });
@@ -334,10 +334,10 @@ namespace Synotec.Mobile.Presenters
                 var layout = new VTaskActivityRow();
                 // Each row's tap handlers capture its own index, so positions refer to the
                 // Activities list as loaded; OnResume rebuilds both together to keep them aligned.
-                layout.Icon.Set(ac.activity.Icon, tranColor: true, tapped: () => ActivitySelected(ac.index));
+                layout.Icon.Set(ac.activity.Icon, tapped: () => ActivitySelected(ac.index));
                 layout.Details.Set(ac.activity.IsOptional ? ac.activity.Details : $"{ac.activity.Details} *", tapped: () => ActivitySelected(ac.index));
                 layout.Subtitle.Set(ac.activity.Subtitle, VirtualUI.S.Color_TextLight, tapped: () => ActivitySelected(ac.index));
-                layout.CheckBox.Set(Activities[ac.index].IsComplete, ac.index, tapped: a => ActivitySelected(ac.index));
+                layout.CheckBox.Set(Activities[ac.index].IsComplete, ac.index, change: a => ActivitySelected(ac.index));
                 
                 // Completed rows other than instructions are locked, matching ActivitySelected
                 // where only instructions can be unticked.

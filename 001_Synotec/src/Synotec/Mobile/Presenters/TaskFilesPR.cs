@@ -46,9 +46,9 @@ namespace Synotec.Mobile.Presenters
 			// The list and the empty-state view use opposite conditions on the file count, so
 			// exactly one of them is visible at a time.
 			Page.ItemsList.Set(GetListItem, ItemTapped, 
-				visible: v => Model.Files.Count() > 0);
+				visibleFn: v => Model.Files.Count() > 0);
 
-			Page.EmptyList.Set(visible: v => Model.Files.Count() == 0);
+			Page.EmptyList.Set(visibleFn: v => Model.Files.Count() == 0);
 
 			Page.EmptyList.Title.Text = string.Format(T.ScreenIsEmpty, Title);
 			Page.EmptyList.Icon.Icon = SystemIcon.List.ToString();
@@ -84,7 +84,7 @@ namespace Synotec.Mobile.Presenters
 
 			// The thumbnail shows the extension without its dot, e.g. "report.pdf" gives "PDF",
 			// coloured by file type.
-			li.ThumbBox.Set(Path.GetExtension(asset.Name).Replace(".", "").ToUpperSafe(), "#FFFFFF", bgColour: asset.Name.GetColorForFileType(AppConfig.Styles.Color_UnSelectedBg), fontSize: AppConfig.Styles.FontSize_S);
+			li.ThumbBox.Set(Path.GetExtension(asset.Name).Replace(".", "").ToUpperSafe(), "#FFFFFF", bgColor: asset.Name.GetColorForFileType(AppConfig.Styles.Color_UnSelectedBg), fontSize: AppConfig.Styles.FontSize_S);
 			li.TitleLeft.Set(Path.GetFileName(asset.Name));
 			li.TitleLeft.Flex.Grow = 1;
 			li.TitleRight.Set(asset.FileSize.ToFileSizeText(), fontSize: AppConfig.Styles.FontSize_S);

@@ -62,15 +62,15 @@ namespace Synotec.Mobile.Presenters
 			});
 
 			Page.ClaimedStatusSelector.Set(selectedIndex: SelectedStatusIndex,
-				values: v => GetChoices(),
-				valueChangedCallback: (idx, sel) =>
+				itemsFn: v => GetChoices(),
+				selectionChanged: (idx, sel) =>
 				{
 					_filterScheduler.Schedule(FILTER_DELAY_MS);
 				});
 
-			Page.TaskList.Set(GetTaskListItem, TaskItemTapped, visible: v => Model.HasValues());
+			Page.TaskList.Set(GetTaskListItem, TaskItemTapped, visibleFn: v => Model.HasValues());
 
-			Page.EmptyList.Set(visible: v => Model != null && Model.Count == 0);
+			Page.EmptyList.Set(visibleFn: v => Model != null && Model.Count == 0);
 			Page.EmptyList.Title.Text = T.TasksNotFound;
 			Page.EmptyList.Icon.Icon = SystemIcon.Documents.ToString();
 		}
@@ -159,11 +159,11 @@ namespace Synotec.Mobile.Presenters
 			subtitle = subtitle.Substring(0, subtitle.Length - 1);
 
 			VListItem li = new VListItem();
-			li.Thumb.Set(task.Icon, colour: task.IsOverdue ? VirtualUI.S.Color_Overdue : null);
-			li.TitleLeft.Set(lines[0], textStyle: FontStyle.Bold, textColour: task.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
-			li.SubLeft.Set(subtitle, fontSize: VirtualUI.S.FontSize_S, lines: 2, textColour: task.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextLight);
-			li.ThumbRight.Set(SystemIcon.Forward.ToString(), 16, colour: VirtualUI.S.Color_TextLight);
-			li.TitleRight.Set(task.ClaimedStatus, textStyle: FontStyle.Bold, textColour: task.ClaimedColour);
+			li.Thumb.Set(task.Icon, iconTint: task.IsOverdue ? VirtualUI.S.Color_Overdue : null);
+			li.TitleLeft.Set(lines[0], fontStyle: FontStyle.Bold, fontColor: task.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextDark);
+			li.SubLeft.Set(subtitle, fontSize: VirtualUI.S.FontSize_S, maxLines: 2, fontColor: task.IsOverdue ? VirtualUI.S.Color_Overdue : VirtualUI.S.Color_TextLight);
+			li.ThumbRight.Set(SystemIcon.Forward.ToString(), 16, iconTint: VirtualUI.S.Color_TextLight);
+			li.TitleRight.Set(task.ClaimedStatus, fontStyle: FontStyle.Bold, fontColor: task.ClaimedColour);
 			li.Flex.AlignItems = FlexAlign.Center;
 			
 			li.ResolveExcludeds();

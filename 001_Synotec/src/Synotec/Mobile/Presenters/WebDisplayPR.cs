@@ -2,6 +2,7 @@ using System;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile.Pages;
+using Synotec.Mobile.UI;
 using Synotec.Mobile.Workers;
 using Synotec.Common.Utils;
 

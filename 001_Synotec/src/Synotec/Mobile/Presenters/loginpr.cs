@@ -85,42 +85,40 @@ namespace Synotec.Mobile.Presenters
             base.InitialisePage();
 
             Page.LoginIdBox.Set(
-                onTextChanged: text => Model.LoginId = text,
-                onDoneClick: LoginTapped,
-                isVisibleIf: v => !_isLoginStep2 && !_isLoginStep2FA && !_isLoginSelectStep,
-                isEnabledIf: v => !_isLoginStep2);
+                textChanged: text => Model.LoginId = text,
+                completed: LoginTapped,
+                visibleFn: v => !_isLoginStep2 && !_isLoginStep2FA && !_isLoginSelectStep,
+                enabledFn: v => !_isLoginStep2);
 
             Page.LoginIdLabel.Set(
-                textIfFn: v => Model.LoginId,
-                isVisibleIf: v => (_isLoginStep2 || _isLoginStep2FA) && !_isLoginSelectStep);
+                textFn: v => Model.LoginId,
+                visibleFn: v => (_isLoginStep2 || _isLoginStep2FA) && !_isLoginSelectStep);
 
             Page.TogglePasswordBox.Set(
-                isPasswordToggle: true,
-                onDoneClick: LoginTapped,
-                onTextChanged: text => Model.Password = text,
-                isVisibleIf: v => _isLoginStep2 && !_oidcSession.HasValue());
+                completed: LoginTapped,
+                textChanged: text => Model.Password = text,
+                visibleFn: v => _isLoginStep2 && !_oidcSession.HasValue());
 
             Page.TOTPBox.Set(
-                onDoneClick: LoginTapped,
-                onTextChanged: text => Totp = text,
-                isVisibleIf: v => _isLoginStep2FA);
+                completed: LoginTapped,
+                textChanged: text => Totp = text,
+                visibleFn: v => _isLoginStep2FA);
 
             Page.LoginBtn.Set(
-                onButtonClick: LoginTapped,
-                textIf: (v) => _isLoginStep2 ? VirtualUI.T.SignIn : VirtualUI.T.Next,
-                isVisibleIf: v => !_isLoginSelectStep);
+                tapped: LoginTapped,
+                textFn: (v) => _isLoginStep2 ? VirtualUI.T.SignIn : VirtualUI.T.Next,
+                visibleFn: v => !_isLoginSelectStep);
 
             Page.DirectLoginBtn.Set(
-                onButtonClick: DirectLoginTapped,
-                textIf: (v) => VirtualUI.T.SignIn);
+                tapped: DirectLoginTapped,
+                textFn: (v) => VirtualUI.T.SignIn);
 
             Page.TypeSelectLayout.Set(
-                isVisibleIf: v => _isLoginSelectStep,
-                isPadded: false);
+                visibleFn: v => _isLoginSelectStep);
 
             Page.SSOLoginImg.Set(
-                onTapped: SSOLoginTapped,
-                textIf: (v) => (Model.OidcConfig?.AuthType) switch
+                tapped: SSOLoginTapped,
+                iconFn: (v) => (Model.OidcConfig?.AuthType) switch
                 {
                     AuthType.Okta => "Okta",
                     AuthType.Ping => "Ping",
@@ -129,8 +127,7 @@ namespace Synotec.Mobile.Presenters
                 });
 
             Page.SSOLoginLayout.Set(
-                isPadded: false,
-                backgroundColorIf: (v) => (Model.OidcConfig?.AuthType) switch
+                bgColorFn: (v) => (Model.OidcConfig?.AuthType) switch
                 {
                     AuthType.Okta => VirtualUI.S.Color_OktaSSOBtnBG,
                     AuthType.Ping => VirtualUI.S.Color_PingIdentitySSOBtnBG,
@@ -139,12 +136,12 @@ namespace Synotec.Mobile.Presenters
                 });
 
             Page.UserBtn.Set(
-                onButtonClick: ShowLoginStep1,
-                isVisibleIf: v => _isLoginStep2 || _isLoginStep2FA);
+                tapped: ShowLoginStep1,
+                visibleFn: v => _isLoginStep2 || _isLoginStep2FA);
 
             Page.DemoBtn.Set(
-                onButtonClick: DemoTapped,
-                isVisibleIf: v =>
+                tapped: DemoTapped,
+                visibleFn: v =>
                 {
                     if ("MELVILIA".ToLower().In("clientalpha", "clientbeta", "clientgamma") || VirtualUI.S.DemoAllowed)
                     {
@@ -158,17 +155,17 @@ namespace Synotec.Mobile.Presenters
                 });
 
             Page.TOTPDownloadBtn.Set(
-                onButtonClick: DownloadAuthenticatorTapped,
-                isVisibleIf: v => _isLoginStep2FA && AuthAppURL.HasValue());
+                tapped: DownloadAuthenticatorTapped,
+                visibleFn: v => _isLoginStep2FA && AuthAppURL.HasValue());
 
             Page.ForgotPasswordBtn.Set(
-                onButtonClick: ForgotPassword,
-                isVisibleIf: e => AppConfig.Settings.ForgotPasswordEnabled && _isLoginStep2 && !_oidcSession.HasValue());
+                tapped: ForgotPassword,
+                visibleFn: e => AppConfig.Settings.ForgotPasswordEnabled && _isLoginStep2 && !_oidcSession.HasValue());
 
             Page.Translations.Set(
-                isVisibleIf: v => !_isLoginStep2FA && !_isLoginSelectStep && VirtualUI.T.GetTranslationNames().Count > 1,
+                visibleFn: v => !_isLoginStep2FA && !_isLoginSelectStep && VirtualUI.T.GetTranslationNames().Count > 1,
                 selectedIndexFn: v => Math.Max(0, VirtualUI.T.GetTranslationNames().IndexOf(AppConfig.Settings.CurrentTranslation)),
-                pickerItemsFn: v =>
+                itemsFn: v =>
                 {
                     var picks = new List<VPickerItem>();
                     var idx = 0;
@@ -184,7 +181,7 @@ namespace Synotec.Mobile.Presenters
 
                     return picks;
                 },
-                onSelectionChanged: (idx, sel) =>
+                selectionChanged: (idx, sel) =>
                 {
                     if (sel > -1 && sel != VirtualUI.T.GetLanguageIndex())
                     {
@@ -195,8 +192,8 @@ namespace Synotec.Mobile.Presenters
 
             Page.Contexts.Set(
                 selectedIndex: _responseProviders.Count == 0 ? 0 : _lastContextSelected,
-                isVisibleIf: v => _isLoginStep2 && _responseProviders.Count > 0,
-                pickerItemsFn: v =>
+                visibleFn: v => _isLoginStep2 && _responseProviders.Count > 0,
+                itemsFn: v =>
                 {
                     var picks = new List<VPickerItem>();
                     var idx = 0;
@@ -212,7 +209,7 @@ namespace Synotec.Mobile.Presenters
 
                     return picks;
                 },
-                onSelectionChanged: (idx, sel) =>
+                selectionChanged: (idx, sel) =>
                 {
                     if (sel > -1)
                     {
@@ -221,8 +218,7 @@ namespace Synotec.Mobile.Presenters
                 });
 
             Page.LoginLogo.Set(
-                alternateTextLimit: 0,
-                onTapped: () =>
+                tapped: () =>
                 {
                     if (_timer == null)
                     {
@@ -529,8 +525,8 @@ namespace Synotec.Mobile.Presenters
                             SelectedContextId > 0 ? SelectedContextId : 0,
                             false,
                             oidcSession: _oidcSession,
-                            mfa: supportLogin,
-                            totpString: Totp);
+                            supportLogin: supportLogin,
+                            totp: Totp);
                     }
                     catch (Exception ex)
                     {
@@ -559,8 +555,8 @@ namespace Synotec.Mobile.Presenters
             Model.Password = string.Empty;
             Model.LogOutUrl = string.Empty;
             _oidcSession = null;
-            Page.UpdateUI(isFullUpdate: false);
-            Page.LoginIdBox.Focus(hide: true);
+            Page.UpdateUI(updateAllProps: false);
+            Page.LoginIdBox.Focus(showKeyboard: false);
         }
 
         private void ShowLoginStep2()
@@ -574,8 +570,8 @@ namespace Synotec.Mobile.Presenters
                 SetBusy(false);
             }
 
-            Page.UpdateUI(isFullUpdate: false);
-            Page.TogglePasswordBox.Focus(hide: true);
+            Page.UpdateUI(updateAllProps: false);
+            Page.TogglePasswordBox.Focus(showKeyboard: false);
         }
 
         private void ShowLoginSelectStep()
@@ -584,7 +580,7 @@ namespace Synotec.Mobile.Presenters
             _isLoginStep2 = false;
             _isLoginSelectStep = true;
             SetBusy(false);
-            Page.UpdateUI(isFullUpdate: false);
+            Page.UpdateUI(updateAllProps: false);
         }
 
         private async void ShowSSOStep(OidcConfig OidcConfig)
@@ -666,8 +662,8 @@ namespace Synotec.Mobile.Presenters
             if (Page != null)
             {
                 Page.TOTPBox.Text = string.Empty;
-                Page.UpdateUI(isFullUpdate: false);
-                Page.TOTPBox.Focus(hide: true);
+                Page.UpdateUI(updateAllProps: false);
+                Page.TOTPBox.Focus(showKeyboard: false);
             }
 
             SetBusy(false);
@@ -819,9 +815,9 @@ namespace Synotec.Mobile.Presenters
 
         private void VerifyAppSettingsSuccess(AppSettingsTxResponse response)
         {
-            Page?.DemoBtn?.UpdateUI(isFullUpdate: false);
-            Page?.ForgotPasswordBtn?.UpdateUI(isFullUpdate: false);
-            Page?.Translations?.UpdateUI(isFullUpdate: true);
+            Page?.DemoBtn?.UpdateUI(updateAllProps: false);
+            Page?.ForgotPasswordBtn?.UpdateUI(updateAllProps: false);
+            Page?.Translations?.UpdateUI(updateAllProps: true);
         }
 
         private void VerifyAppSettingsFail(Exception ex)

@@ -102,7 +102,8 @@ namespace Synotec.Mobile.UI
             bool? visible = null, Func<VVisualElement, bool> visibleFn = null, 
             Func<VControl, bool> enabledFn = null, bool? excluded = null, int? index = null,
             Action tapped = null, Func<VTextControl, string> textFn = null, 
-            string icon = null, int? iconSize = null
+            string icon = null, int? iconSize = null, Visibility? visibility = null,
+            string borderColor = null, int? borderWidth = null
             )
         {
             Text = text ?? _Text;
@@ -114,12 +115,15 @@ namespace Synotec.Mobile.UI
             Size = size ?? _Size;
             // Visibility falls back to the stored field when visible is null.
             Visibility = Visibility = visible.HasValue ? visible.Value.ToVisibility() : _Visibility;
+            Visibility = visibility ?? _Visibility;
             VisibleFn = visibleFn ?? VisibleFn;
             EnabledFn = enabledFn ?? EnabledFn;
             Tapped = tapped ?? Tapped;
             Excluded = excluded ?? Excluded;
             Icon = icon ?? Icon;
             IconSize = iconSize ?? IconSize;
+            BorderColor = borderColor ?? BorderColor;
+            BorderWidth = borderWidth ?? BorderWidth;
             Index = index ?? Index;
             return this;
         }
