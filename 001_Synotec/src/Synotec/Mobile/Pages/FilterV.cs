@@ -1,4 +1,5 @@
 using Synotec.Mobile.UI;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.Pages
 {

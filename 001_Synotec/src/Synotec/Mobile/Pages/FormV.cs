@@ -1,6 +1,7 @@
 using Synotec.Common;
 using Synotec.Mobile.Pages.FormWidgets;
 using Synotec.Mobile.UI;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.Pages
 {

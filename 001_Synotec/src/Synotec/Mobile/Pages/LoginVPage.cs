@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Synotec.Mobile.UI;
 using Synotec.Mobile.Utils;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.Pages
 {
@@ -59,7 +60,7 @@ namespace Synotec.Mobile.Pages
                             Name = "LoginIdLabel",
                             Flex = { Margin = 10f.All() },
                             TextAlign = Align.Middle,
-                            FontColor = VirtualUI.S.Color_ForgotLink ?? VirtualUI.S.Color_DefaultBg1.TextColorForBackground()
+                            FontColor = VirtualUI.S.Color_ForgotLink ?? AppUtils.TextColorForBackground(VirtualUI.S.Color_DefaultBg1)
                         },
 
                         new VLayout
@@ -80,7 +81,7 @@ namespace Synotec.Mobile.Pages
                                 // image stretches to fill it.
                                 Text = VirtualUI.T.MultipleAuthMethods, Flex = { Margin = 20f.LeftRight() },
                                 TextAlign = Align.Middle,
-                                FontColor = VirtualUI.S.Color_ForgotLink ?? VirtualUI.S.Color_DefaultBg1.TextColorForBackground()
+                                FontColor = VirtualUI.S.Color_ForgotLink ?? AppUtils.TextColorForBackground(VirtualUI.S.Color_DefaultBg1)
                             },
 
                             new VButton { Name = "DirectLoginBtn", FontColor = "#FFFFFF", BgColor = VirtualUI.S.Color_SignInBtnBg, Size = Size.Large,
@@ -92,7 +93,7 @@ namespace Synotec.Mobile.Pages
                                 {
                                     new VLayout { Opacity = 0.25, BgColor = "#FFFFFF", Flex = { AlignSelf = FlexAlign.Center, Grow = 1, Margin = 10f.Right(), Height = 2, Direction = FlexDirection.Column } },
                                     new VLabel { Text = VirtualUI.T.OrContinueWith, TextAlign = Align.Middle,
-                                        FontColor = VirtualUI.S.Color_ForgotLink ?? VirtualUI.S.Color_DefaultBg1.TextColorForBackground(),
+                                        FontColor = VirtualUI.S.Color_ForgotLink ?? AppUtils.TextColorForBackground(VirtualUI.S.Color_DefaultBg1),
                                         Flex = { AlignSelf = FlexAlign.Center } },
                                     new VLayout { Opacity = 0.25, BgColor = "#FFFFFF", Flex = { AlignSelf = FlexAlign.Center, Grow = 1, Margin = 10f.Left(), Height = 2 } }
                                 }
@@ -131,11 +132,11 @@ namespace Synotec.Mobile.Pages
                             Flex = { Margin = 10f.Top(), MinWidth = 250 }
                         },
                         new VButton { Name = "TOTPDownloadBtn", TextFn = v => VirtualUI.T.DownloadAuthApp, BgColor = null, Size = Size.Small,
-                            FontColor = VirtualUI.S.Color_ForgotLink ?? VirtualUI.S.Color_DefaultBg1.TextColorForBackground(),
+                            FontColor = VirtualUI.S.Color_ForgotLink ?? AppUtils.TextColorForBackground(VirtualUI.S.Color_DefaultBg1),
                             Flex = { Margin = 30f.Top(), MinWidth = 250 }
                         },
                         new VButton { Name = "ForgotPasswordBtn", TextFn = v => VirtualUI.T.ForgotPassword, BgColor = null, Size = Size.Small,
-                            FontColor = VirtualUI.S.Color_ForgotLink ?? VirtualUI.S.Color_DefaultBg1.TextColorForBackground(),
+                            FontColor = VirtualUI.S.Color_ForgotLink ?? AppUtils.TextColorForBackground(VirtualUI.S.Color_DefaultBg1),
                             Flex = { Margin = 30f.Top(), MinWidth = 250 }
                         },
                     }

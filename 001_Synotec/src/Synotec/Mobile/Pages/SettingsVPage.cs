@@ -4,6 +4,7 @@ using Synotec.Common.Utils;
 using Synotec.Mobile.UI;
 using static Synotec.Mobile.UI.VirtualUI;
 using static Synotec.Mobile.UI.HtmlVirtualLayoutCommands;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.Pages;
 

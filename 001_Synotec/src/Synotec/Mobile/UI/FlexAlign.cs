@@ -12,6 +12,7 @@ namespace Synotec.Mobile.UI
         Start,
         End,
         SpaceBetween,
-        SpaceEvenly
+        SpaceEvenly,
+        SpaceAround
     }
 }

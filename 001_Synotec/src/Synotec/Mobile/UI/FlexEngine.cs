@@ -586,6 +586,11 @@ namespace Synotec.Mobile.UI
                     case FlexAlign.SpaceEvenly:
                         start = gap = free / (count + 1);
                         break;
+                    case FlexAlign.SpaceAround:
+                        if (count > 0)
+                            gap = free / count;
+                        start = gap / 2;
+                        break;
                 }
             }
 

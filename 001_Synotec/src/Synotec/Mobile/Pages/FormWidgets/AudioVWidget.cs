@@ -97,25 +97,25 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
                         new VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.Capture,
-                            cameraBtnText: VirtualUI.T.CaptureAudio
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.Capture,
+                            verticalName: VirtualUI.T.CaptureAudio
                         ) {
                             Name = nameof(CaptureBtn),
                             BgColor = VirtualUI.S.Color_RedBtnBg
                         },
                         new VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.Choose,
-                            cameraBtnText: VirtualUI.T.ChooseSound
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.Choose,
+                            verticalName: VirtualUI.T.ChooseSound
                         ) {
                             Name = nameof(ChooseBtn),
                             BgColor = VirtualUI.S.Color_DefaultBtnBg
                         },
                         new VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.Play,
-                            cameraBtnText: VirtualUI.T.PlayAudio
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.Play,
+                            verticalName: VirtualUI.T.PlayAudio
                         ) {
                             Name = nameof(PlayBtn),
                             BgColor = VirtualUI.S.Color_GreenBtnBg
@@ -153,26 +153,26 @@ namespace Synotec.Mobile.Pages.FormWidgets
                 AddRange(new List<VVisualElement>()
                 {
                     new VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.Capture,
-                        cameraBtnText: VirtualUI.T.CaptureAudio
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.Capture,
+                        verticalName: VirtualUI.T.CaptureAudio
                     ) {
                         // Names must match the accessors below for the lookup to work.
                         Name = nameof(CaptureBtn),
                         BgColor = VirtualUI.S.Color_RedBtnBg
                     },
                     new VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.Choose,
-                        cameraBtnText: VirtualUI.T.ChooseSound
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.Choose,
+                        verticalName: VirtualUI.T.ChooseSound
                     ) {
                         Name = nameof(ChooseBtn),
                         BgColor = VirtualUI.S.Color_DefaultBtnBg
                     },
                     new VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.Play,
-                        cameraBtnText: VirtualUI.T.PlayAudio
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.Play,
+                        verticalName: VirtualUI.T.PlayAudio
                     ) {
                         Name = nameof(PlayBtn),
                         BgColor = VirtualUI.S.Color_GreenBtnBg

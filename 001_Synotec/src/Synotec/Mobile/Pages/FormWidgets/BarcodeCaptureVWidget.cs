@@ -131,9 +131,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
                         new BinaryVWidget.VBinaryButton (
-                            isHorizontal: true,
-                            defaultBtnText: null,
-                            cameraBtnText: null
+                            displayHorizontal: true,
+                            horizontalName: null,
+                            verticalName: null
                         ) {
                             Name = nameof(ExternalScannerSaveBtn),
                             BgColor = VirtualUI.S.Color_PrimaryBtnBg,
@@ -142,9 +142,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             Text = VirtualUI.T.Save,
                         },
                         new BinaryVWidget.VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.Scan,
-                            cameraBtnText: VirtualUI.T.ScanBarcode
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.Scan,
+                            verticalName: VirtualUI.T.ScanBarcode
                         ) {
                             Name = nameof(ScanBtn),
                             BgColor = VirtualUI.S.Color_SecondaryBtnBg,
@@ -198,9 +198,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
                         new BinaryVWidget.VBinaryButton (
-                            isHorizontal: true,
-                            defaultBtnText: null,
-                            cameraBtnText: null
+                            displayHorizontal: true,
+                            horizontalName: null,
+                            verticalName: null
                         ) {
                             Name = nameof(ExternalScannerSaveBtn),
                             BgColor = VirtualUI.S.Color_PrimaryBtnBg,
@@ -215,9 +215,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                 AddRange(new List<VVisualElement>
                 {
                     new BinaryVWidget.VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.Scan,
-                        cameraBtnText: VirtualUI.T.ScanBarcode
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.Scan,
+                        verticalName: VirtualUI.T.ScanBarcode
                     ) {
                         // Added before the result label so the scan button appears above the
                         // result in the body.

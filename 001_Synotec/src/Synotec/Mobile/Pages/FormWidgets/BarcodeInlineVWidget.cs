@@ -49,9 +49,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                         CornerRadius = VirtualUI.S.CornersAll,
                     },
                     new BinaryVWidget.VBinaryButton (
-                        isHorizontal: true,
-                        defaultBtnText: null,
-                        cameraBtnText: null
+                        displayHorizontal: true,
+                        horizontalName: null,
+                        verticalName: null
                     ) {
                         Name = nameof(ExternalScannerSaveBtn),
                         Text = VirtualUI.T.Save,

@@ -99,9 +99,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
                         new VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.Choose,
-                            cameraBtnText: VirtualUI.T.ChooseFile
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.Choose,
+                            verticalName: VirtualUI.T.ChooseFile
                         ) {
                             Name = nameof(ChooseBtn),
                             BgColor = VirtualUI.S.Color_PrimaryBtnBg,
@@ -109,9 +109,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Attachment"] : string.Empty,
                         },
                         new VBinaryButton (
-                            isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                            defaultBtnText: VirtualUI.T.View,
-                            cameraBtnText: VirtualUI.T.ViewFile
+                            displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                            horizontalName: VirtualUI.T.View,
+                            verticalName: VirtualUI.T.ViewFile
                         ) {
                             Name = nameof(ViewBtn),
                             BgColor = VirtualUI.S.Color_TertiaryBtnBg,
@@ -154,9 +154,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                 AddRange(new List<VVisualElement>()
                 {
                     new VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.Choose,
-                        cameraBtnText: VirtualUI.T.ChooseFile
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.Choose,
+                        verticalName: VirtualUI.T.ChooseFile
                     ) {
                         // Named the same as in every other branch so that ChooseBtn resolves
                         // whatever the display type.
@@ -166,9 +166,9 @@ namespace Synotec.Mobile.Pages.FormWidgets
                         Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Attachment"] : string.Empty,
                     },
                     new VBinaryButton (
-                        isHorizontal: displayType == WidgetDisplayType.Horizontal,
-                        defaultBtnText: VirtualUI.T.View,
-                        cameraBtnText: VirtualUI.T.ViewFile
+                        displayHorizontal: displayType == WidgetDisplayType.Horizontal,
+                        horizontalName: VirtualUI.T.View,
+                        verticalName: VirtualUI.T.ViewFile
                     ) {
                         Name = nameof(ViewBtn),
                         BgColor = VirtualUI.S.Color_TertiaryBtnBg,

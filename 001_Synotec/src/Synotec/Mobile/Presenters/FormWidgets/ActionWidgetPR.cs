@@ -42,7 +42,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 return 44;
             };
             VView.Result.Set(
-                valueFn: v => _answerText,
+                textFn: v => _answerText,
                 visibleFn: v => ResultVisible(v)
             );
 

@@ -5,6 +5,7 @@ using Synotec.Common.Utils;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages.FormWidgets;
 using ServiceStack;
+using Synotec.Mobile.UI;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {
@@ -21,11 +22,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		{
 			base.InitialiseView();
 
-			VView.CaptureBtn.Set(isVisible: v => !CanClear && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly, isReadOnly: AppConfig.WebForm != null, size: ButtonSize, onTap: CaptureTapped);
-			VView.ChooseBtn.Set(isVisible: v => !ForceCapture && !CanClear && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly, size: ButtonSize, onTap: ChooseTapped);
+			VView.CaptureBtn.Set(visibleFn: v => !CanClear && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly, excluded: AppConfig.WebForm != null, size: ButtonSize, tapped: CaptureTapped);
+			VView.ChooseBtn.Set(visibleFn: v => !ForceCapture && !CanClear && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly, size: ButtonSize, tapped: ChooseTapped);
 			// Playback stays available while the widget is force read-only and is disabled only
 			// when the element is truly read-only.
-			VView.PlayBtn.Set(isVisible: v => HasValue(_binaryName), isEnabled: v => !Model.IsReadOnlyIgnoreForce, isReadOnly: AppConfig.WebForm != null, size: ButtonSize, onTap: PlayTapped);
+			VView.PlayBtn.Set(visibleFn: v => HasValue(_binaryName), enabledFn: v => !Model.IsReadOnlyIgnoreForce, excluded: AppConfig.WebForm != null, size: ButtonSize, tapped: PlayTapped);
 		}
 
 		public void CaptureTapped()

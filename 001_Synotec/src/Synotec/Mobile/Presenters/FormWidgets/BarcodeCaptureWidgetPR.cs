@@ -18,7 +18,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             base.InitialiseView();
             // Hidden when read-only or when an external scanner supplies input. Reads Scan until
             // an answer exists, then Replace; Standard and FlowLayout use the shorter labels.
-            VView.ScanBtn.Set(size: ButtonSize, onTap: ScanTapped, visible: (v) => !Model.IsReadOnly && (ScannerType != Synotec.Common.ServiceModel.Screens.ScannerType.ExternalScanner), enabled: v => !Model.IsReadOnly, text: v => !SharedUtils.HasValue(_answerText) ? (DisplayType == WidgetDisplayType.Standard || DisplayType == WidgetDisplayType.FlowLayout ? VirtualUI.T.Scan : VirtualUI.T.ScanBarcode) : DisplayType == WidgetDisplayType.Standard || DisplayType == WidgetDisplayType.FlowLayout ? VirtualUI.T.Replace : VirtualUI.T.ReplaceBarcode);
+            VView.ScanBtn.Set(size: ButtonSize, tapped: ScanTapped, visibleFn: (v) => !Model.IsReadOnly && (ScannerType != Synotec.Common.ServiceModel.Screens.ScannerType.ExternalScanner), enabledFn: v => !Model.IsReadOnly, textFn: v => !SharedUtils.HasValue(_answerText) ? (DisplayType == WidgetDisplayType.Standard || DisplayType == WidgetDisplayType.FlowLayout ? VirtualUI.T.Scan : VirtualUI.T.ScanBarcode) : DisplayType == WidgetDisplayType.Standard || DisplayType == WidgetDisplayType.FlowLayout ? VirtualUI.T.Replace : VirtualUI.T.ReplaceBarcode);
         }
 
         public void ScanTapped()

@@ -14,9 +14,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             base.InitialiseView();
             // Shown only for an editable, unanswered field with no external scanner, so an answer
             // hides it.
-            VView.Scanner.Set(visible: v => Model.IsReadOnly == false && SharedUtils.HasValue(_answerText) == false && (ScannerType != Synotec.Common.ServiceModel.Screens.ScannerType.ExternalScanner),
-                onScanSuccess: v => HandleBarCodeResult(v.ScanResult),
-                onScanFailure: v => HandleBarcodeError());
+            VView.Scanner.Set(visibleFn: v => Model.IsReadOnly == false && SharedUtils.HasValue(_answerText) == false && (ScannerType != Synotec.Common.ServiceModel.Screens.ScannerType.ExternalScanner),
+                scanOccurred: v => HandleBarCodeResult(v.ScanResult),
+                errorOccurred: v => HandleBarcodeError());
             VView.Scanner.SupportedFormats = _barcodeConfig.SupportedFormats;
             VView.Scanner.AllowedLengths = _barcodeConfig.AllowedLengths;
         }

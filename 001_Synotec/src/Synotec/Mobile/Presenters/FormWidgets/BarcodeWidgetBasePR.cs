@@ -10,6 +10,7 @@ using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages.FormWidgets;
 using ServiceStack;
 using ZXing;
+using Synotec.Mobile.UI;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {
@@ -107,7 +108,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		{
 			base.InitialiseView();
 
-			VView.Result.Set(monitorText: v => _answerText, isVisible: _ => Model != null && HasValue(_answerText));
+			VView.Result.Set(textFn: v => _answerText, visibleFn: _ => Model != null && HasValue(_answerText));
 
 			var supportedFormats = new List<BarcodeFormat>();
 			int? minLength = null;
@@ -134,16 +135,16 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 			_barcodeConfig = new BarcodeConfig(supportedFormats, minLength);
 
 			VView.ExternalScannerTextBox.Set(
-				onTextChanged: _ => _showSaveButtonScheduler?.Schedule(),
-				onReturnPressed: () => HandleBarCodeResult(VView.ExternalScannerTextBox.Text),
-				isVisible: _ => Model != null && _answerText.IsNullOrEmpty(),
-				isReadOnly: ScannerType != ScannerType.ExternalScanner);
+				textChanged: _ => _showSaveButtonScheduler?.Schedule(),
+				completed: () => HandleBarCodeResult(VView.ExternalScannerTextBox.Text),
+				visibleFn: _ => Model != null && _answerText.IsNullOrEmpty(),
+				excluded: ScannerType != ScannerType.ExternalScanner);
 
 			VView.ExternalScannerSaveBtn.Set(
 				size: ButtonSize,
-				onTap: () => HandleBarCodeResult(VView.ExternalScannerTextBox.Text),
-				isVisible: _ => !CanClear && HasValue(VView.ExternalScannerTextBox.Text),
-				isReadOnly: ScannerType != ScannerType.ExternalScanner);
+				tapped: () => HandleBarCodeResult(VView.ExternalScannerTextBox.Text),
+				visibleFn: _ => !CanClear && HasValue(VView.ExternalScannerTextBox.Text),
+				excluded: ScannerType != ScannerType.ExternalScanner);
 
 			if (ScannerType == ScannerType.ExternalScanner)
 			{
@@ -167,10 +168,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 			SetBinaryData(scannedCode);
 			// The answer is saved before the interaction runs, so the interaction sees the scanned
 			// value.
-			Parent.SaveAnswersForCurrentScreen();
+			Parent.SaveAnswersForCurrentScreen(false);
 
 			if (Model.Interactions != null && Model.Interactions[0] != null)
-				Parent.HandleInteraction(Model.Interactions[0], Model.FormIndex, delayOverride: ScannerType == ScannerType.ExternalScanner ? -1 : ON_SCAN_INTERACTION_DELAY_MS);
+				Parent.HandleInteraction(Model.Interactions[0], Model.FormIndex, delayMilliseconds: ScannerType == ScannerType.ExternalScanner ? -1 : ON_SCAN_INTERACTION_DELAY_MS);
 		}
 
 		public override void ClearAnswer()

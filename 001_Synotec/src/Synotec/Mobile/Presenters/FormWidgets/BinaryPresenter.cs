@@ -43,7 +43,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 VView.ControlLayout.VisibleFn = v => VView is {ControlLayout: { }} && VView.ControlLayout.Children.Any(c => c.Visible);
             }
 
-            VView.ClearBtn.Set(size: VirtualUI.D.IsTablet ? Size.Default : Size.Small, onPress: ClearAnswer, visibleFn: v => CanClear);
+            VView.ClearBtn.Set(size: VirtualUI.D.IsTablet ? Size.Default : Size.Small, tapped: ClearAnswer, visibleFn: v => CanClear);
         }
 
         protected virtual bool CanClear => Model != null && !Model.IsReadOnly && !string.IsNullOrEmpty(_binaryName);
@@ -108,7 +108,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         public override void ClearAnswer()
         {
             DeleteBinary();
-            HandleAnswerChangedOnBgWorker(updateUi: true, validate: false, valid: true);
+            HandleAnswerChangedOnBgWorker(updateUI: true, validateConstraintsInline: false, showConstraintMessage: true);
         }
 
         protected virtual void UpdateBinaryUI()
@@ -201,7 +201,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             IsWaitingForData = false;
 
-            HandleAnswerChangedOnBgWorker(updateUi: true, validate: false, valid: true);
+            HandleAnswerChangedOnBgWorker(updateUI: true, validateConstraintsInline: false, showConstraintMessage: true);
         }
 
         protected MethodResult IsFileTooLarge(string result)

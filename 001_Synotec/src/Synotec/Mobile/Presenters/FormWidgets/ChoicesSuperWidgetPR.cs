@@ -929,7 +929,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 return;
             }
 
-            if (!IsVisible() && !Model.mTreeElement.AlwaysInvisible)
+            if (!IsVisible(VView) && !Model.mTreeElement.AlwaysInvisible)
             {
                 _filterOnVisible = true;
                 return;
@@ -1259,9 +1259,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             }
             else
             {
-                var cachedVisibility = IsVisible();
+                var cachedVisibility = IsVisible(VView);
                 base.RefreshWidget(changeFlag);
-                if (cachedVisibility != IsVisible() && IsVisible() && _filterOnVisible)
+                if (cachedVisibility != IsVisible(VView) && IsVisible(VView) && _filterOnVisible)
                 {
                     // A 5 ms delay lets the visibility change finish before the filter runs.
                     _filterScheduler.ScheduleOrRunNow(Parent.IsSavingCurrentScreen, 5);
@@ -1350,26 +1350,26 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             if (titleLeft.HasValue())
             {
                 option.TitleLeft.Set(titleLeft, VirtualUI.S.Color_TextDark, null,
-                    FontSize: _AnswerFontSize, null, IsEnabled,
-                    Tapped: () => this.ItemLabelTapped(choiceIdx));
+                    fontSize: _AnswerFontSize, null, IsEnabled,
+                    tapped: () => this.ItemLabelTapped(choiceIdx));
             }
 
             var titleRight = Model.GetDisplayTextForChoice(choice, RowDisplayPosition.TitleRight);
             if (titleRight.HasValue())
             {
-                option.TitleRight.Set(titleRight, VirtualUI.S.Color_TextDark, null, FontSize: _AnswerFontSize, null, IsEnabled, Tapped: () => this.ItemLabelTapped(choiceIdx));
+                option.TitleRight.Set(titleRight, VirtualUI.S.Color_TextDark, null, fontSize: _AnswerFontSize, null, IsEnabled, tapped: () => this.ItemLabelTapped(choiceIdx));
             }
 
             var subLeft = Model.GetDisplayTextForChoice(choice, RowDisplayPosition.SubLeft);
             if (subLeft.HasValue())
             {
-                option.SubLeft.Set(subLeft, VirtualUI.S.Color_TextLight, null, FontSize: VirtualUI.S.FontSize_S, null, IsEnabled, Tapped: () => this.ItemLabelTapped(choiceIdx));
+                option.SubLeft.Set(subLeft, VirtualUI.S.Color_TextLight, null, fontSize: VirtualUI.S.FontSize_S, null, IsEnabled, tapped: () => this.ItemLabelTapped(choiceIdx));
             }
 
             var subRight = Model.GetDisplayTextForChoice(choice, RowDisplayPosition.SubRight);
             if (subRight.HasValue())
             {
-                option.SubRight.Set(subRight, VirtualUI.S.Color_TextLight, null, FontSize: VirtualUI.S.FontSize_S, null, IsEnabled, Tapped: () => this.ItemLabelTapped(choiceIdx));
+                option.SubRight.Set(subRight, VirtualUI.S.Color_TextLight, null, fontSize: VirtualUI.S.FontSize_S, null, IsEnabled, tapped: () => this.ItemLabelTapped(choiceIdx));
             }
 
             var thumbUrl = Model.GetDisplayTextForChoice(choice, RowDisplayPosition.Thumb);
@@ -1420,22 +1420,22 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     ScreenDesignFontStyle style;
 
                     headerIdx = ds.GetHeaderIndexForDisplayAt(RowDisplayPosition.Title);
-                    style = ds.GetStyleForRow(choice, headerIdx);
+                    style = ds.GetStyleForRow(choice, headerIdx, null, false);
                     if (titleLeft.HasValue() && headerIdx > -1 && style != null)
                     {
                         option.TitleLeft.Set(titleLeft, style.Color ?? VirtualUI.S.Color_TextDark,
-                            FontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
-                            FontSize: style != null ? style.ToTextSize() : _AnswerFontSize,
+                            fontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
+                            fontSize: style != null ? style.ToTextSize() : _AnswerFontSize,
                             null, IsEnabled);
                     }
 
                     headerIdx = ds.GetHeaderIndexForDisplayAt(RowDisplayPosition.SubLeft);
-                    style = ds.GetStyleForRow(choice, headerIdx);
+                    style = ds.GetStyleForRow(choice, headerIdx, null, false);
                     if (subLeft.HasValue() && headerIdx > -1 && style != null)
                     {
                         option.SubLeft.Set(subLeft, style.Color ?? VirtualUI.S.Color_TextLight,
-                            FontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
-                            FontSize: style != null ? style.ToTextSize() : VirtualUI.S.FontSize_S,
+                            fontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
+                            fontSize: style != null ? style.ToTextSize() : VirtualUI.S.FontSize_S,
                             null, IsEnabled);
                     }
                 }

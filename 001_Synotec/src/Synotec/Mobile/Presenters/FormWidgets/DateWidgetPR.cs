@@ -33,12 +33,12 @@ public class DateWidgetPR
         VView.Date.CornerRadius = ControlRadius(null, null, null, null, null);
         /* Date */
         VView.Date.Set(
-            answerFontSize: _AnswerFontSize,
-            handleDateChange: v =>
+            fontSize: _AnswerFontSize,
+            dateChanged: v =>
             {
                 HandleAnswerChangedOnBgWorker();
             },
-           isEditableCallback: v => !Model.IsReadOnly);
+           enabledFn: v => !Model.IsReadOnly);
         // The default lower bound is 100 years before now. A "minDate" attribute replaces it
         // completely.
         var minDate = CoreTime.Now.AddYears(-100);

@@ -43,23 +43,23 @@ public class DateTimeWidgetPR :
         }
         /* Date */
         VView.Date.Set(
-            answerFontSize: _AnswerFontSize,
-            handleDateChange: v =>
+            fontSize: _AnswerFontSize,
+            dateChanged: v =>
             {
                 HandleAnswerChangedOnBgWorker();
             },
-            isEditableCallback: v => !Model.IsReadOnly);
+            enabledFn: v => !Model.IsReadOnly);
         /* Time */
         VView.Time.Set(
             null,
-            answerFontSize: _AnswerFontSize,
-            is24HourClock: Model.FormElement.GetAttributeValue("displayKind") == "24",
-            interval: MinuteInterval,
-            handleTimeChange: v =>
+            fontSize: _AnswerFontSize,
+            display24Hour: Model.FormElement.GetAttributeValue("displayKind") == "24",
+            minuteInterval: MinuteInterval,
+            timeChanged: v =>
             {
                 HandleAnswerChangedOnBgWorker();
             },
-            isEditableCallback: v => !Model.IsReadOnly);
+            enabledFn: v => !Model.IsReadOnly);
 
         // Runs after both pickers are configured, because OnSetAnswer writes into them.
         SetAnswer();

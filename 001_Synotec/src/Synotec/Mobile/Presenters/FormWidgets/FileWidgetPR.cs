@@ -51,8 +51,8 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		{
 			base.InitialiseView();
 
-			VView.ChooseBtn.Set(isVisible: v => !ForceCapture && !CanClear && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly, size: ButtonSize, onTap: ChooseTapped);
-			VView.ViewBtn.Set(isVisible: v => HasValue(_binaryName), isEnabled: v => true, size: ButtonSize, onTap: ViewTapped);
+			VView.ChooseBtn.Set(visibleFn: v => !ForceCapture && !CanClear && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly, size: ButtonSize, tapped: ChooseTapped);
+			VView.ViewBtn.Set(visibleFn: v => HasValue(_binaryName), enabledFn: v => true, size: ButtonSize, tapped: ViewTapped);
 		}
 
 		/// <summary>

@@ -87,7 +87,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 			if (Model.LongTextRaw.HasValue())
 			{
 				v.TitleText.TextFn = _ => GetTitle();
-				v.TitleText.ApplyDesignStyle(Model.LabelStyle, _QuestionFontSize_M, maxLines: 2);
+				v.TitleText.ApplyDesignStyle(Model.LabelStyle, _QuestionFontSize_M, offset: 2);
 			}
 			else
 			{
@@ -98,7 +98,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 			if (Model.HelpTextRaw.HasValue())
 			{
 				v.HelpText.TextFn = _ => Model.HelpText;
-				v.HelpText.ApplyDesignStyle(Model.HintStyle, _HelpFontSize_M, maxLines: 1);
+				v.HelpText.ApplyDesignStyle(Model.HintStyle, _HelpFontSize_M, offset: 1);
 			}
 			else
 			{
@@ -132,7 +132,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		/// Counts siblings with the same data name, giving the number of repeat instances; 0 with
 		/// no model.
 		/// </summary>
-		public int RepeatCount => Model?.mTreeElement.Parent.GetChildrenWithName(Model?.DataName.RemoveInternal()).Count ?? 0;
+		public int RepeatCount => Model?.mTreeElement.Parent.GetChildrenWithName(FormulaUtils.RemoveInternal(Model.DataName)).Count ?? 0;
 
 		protected virtual bool IsVisible(VVisualElement v)
 		{

@@ -37,20 +37,20 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             // Capture and choose are hidden once an answer exists or the field is read-only.
             VView.CaptureBtn.Set(DisplayType==WidgetDisplayType.Standard?T.Capture:T.CaptureImage, size:ButtonSize,
-                visible: v=> !Model.AnswerText.HasValue() && !IsReadOnly,
-                click: CaptureTapped);
+                visibleFn: v=> !Model.AnswerText.HasValue() && !IsReadOnly,
+                tapped: CaptureTapped);
 
             VView.ChooseBtn.Set(DisplayType==WidgetDisplayType.Standard?T.Choose:T.ChooseImage, size: ButtonSize, 
-                visible:v=> !ForceCapture && !Model.AnswerText.HasValue() && !IsReadOnly,
-                click: ChooseTapped);
+                visibleFn:v=> !ForceCapture && !Model.AnswerText.HasValue() && !IsReadOnly,
+                tapped: ChooseTapped);
 
-            VView.Image.Set(click: ImageTapped, visible: v=> ImageVisible || Icon.HasValue(),
-                imageId: v=> BinaryPath, 
-                depressed:v=> IsReadOnly,
-                icon: v=> Icon);
+            VView.Image.Set(tapped: ImageTapped, visibleFn: v=> ImageVisible || Icon.HasValue(),
+                pathFn: v=> BinaryPath, 
+                isReadOnlyFn:v=> IsReadOnly,
+                iconFn: v=> Icon);
 
-			VView.InfoText.Set( getText: GetInfoText, visible: v=> Model != null && BinaryPath.HasValue() && !Icon.HasValue());
-			VView.GeoText.Set(getText: GetGeoText, visible: v => Model != null && BinaryPath.HasValue() && _geoData.HasValue(), click: GeoTextTapped);
+			VView.InfoText.Set( textFn: GetInfoText, visibleFn: v=> Model != null && BinaryPath.HasValue() && !Icon.HasValue());
+			VView.GeoText.Set(textFn: GetGeoText, visibleFn: v => Model != null && BinaryPath.HasValue() && _geoData.HasValue(), tapped: GeoTextTapped);
 
 		}
 
@@ -375,7 +375,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 				}
 				catch (Exception e)
 				{
-					AppConfig.Logger.Error(e, fnName: "ImageTapped");
+					AppConfig.Logger.Error(e, location: "ImageTapped");
 					Parent.ShowAlert(T.CouldNotDisplayImage);
 				}
 			}
@@ -408,7 +408,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 				}
 				catch (Exception e)
 				{
-					AppConfig.Logger.Error(e, fnName: "ImageTapped");
+					AppConfig.Logger.Error(e, location: "ImageTapped");
 					Parent.ShowAlert(T.CouldNotCaptureImage);
 					IsWaitingForData = false;
 					_cropWhiteSpace = false;

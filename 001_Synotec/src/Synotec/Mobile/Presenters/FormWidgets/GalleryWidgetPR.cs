@@ -101,7 +101,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             get => _currentPage;
             // Every assignment is clamped into FirstPage..LastPage. A remembered page that is out
             // of range after a filter change therefore falls back to the nearest valid page.
-            private set => _currentPage = value.Clamp(FirstPage, LastPage);
+            private set => _currentPage = Math.Clamp(value, FirstPage, LastPage);
         }
 
         public int LastPage
@@ -159,21 +159,21 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             VView.ChooseBtn.Set(size: ButtonSize, visibleFn: v => !Model.IsReadOnly, tapped: ChooseTapped);
             VView.SearchBox.Set(text: SearchBoxVisible ? _rememberedSearch ?? Search : string.Empty,
                 placeholder: Model.PlaceholderText.HasValue() ? Model.PlaceholderText : VirtualUI.T.Search,
-                changed: text =>
+                textChanged: text =>
                 {
                     Search = text;
                     _searchFilterScheduler?.Schedule(SEARCH_FILTER_DELAY_MS);
                 },
                 visibleFn: o => SearchBoxVisible);
 
-            VView.PagingControls.Set(visibleFn: o => PagingAndSearchEnabled && (LastPage > 0), buildRows: false);
+            VView.PagingControls.Set(visibleFn: o => PagingAndSearchEnabled && (LastPage > 0), forceDisableScrollbar: false);
             VView.PagingControls.PageFirst.Set(enabledFn: o => CurrentPage > FirstPage, tapped: () =>
             {
                 if (CurrentPage == FirstPage) return;
                 CurrentPage = FirstPage;
                 PageDirection = PageDirection.Left;
 
-                VView.PagingControls.UpdateUI(skipAnimation: false);
+                VView.PagingControls.UpdateUI(updateAllProps: false);
                 ApplyPaging();
             });
             VView.PagingControls.PagePrevious.Set(enabledFn: o => CurrentPage > FirstPage, tapped: () =>
@@ -182,7 +182,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 CurrentPage--;
                 PageDirection = PageDirection.Left;
 
-                VView.PagingControls.UpdateUI(skipAnimation: false);
+                VView.PagingControls.UpdateUI(updateAllProps: false);
                 ApplyPaging();
             });
             VView.PagingControls.PageLabel.Set(textFn: o => $"{CurrentPage + 1} of {LastPage + 1}");
@@ -192,7 +192,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 CurrentPage++;
                 PageDirection = PageDirection.Right;
 
-                VView.PagingControls.UpdateUI(skipAnimation: false);
+                VView.PagingControls.UpdateUI(updateAllProps: false);
                 ApplyPaging();
             });
             VView.PagingControls.PageLast.Set(enabledFn: o => CurrentPage < LastPage, tapped: () =>
@@ -201,7 +201,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 CurrentPage = LastPage;
                 PageDirection = PageDirection.Right;
 
-                VView.PagingControls.UpdateUI(skipAnimation: false);
+                VView.PagingControls.UpdateUI(updateAllProps: false);
                 ApplyPaging();
             });
         }
@@ -333,7 +333,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                         }
                     };
 
-                    watermarker.ApplyToFile(GetFilePath(filePath.GetMediaFileName()), saveImagePath: false, silent: false);
+                    watermarker.ApplyToFile(GetFilePath(filePath.GetMediaFileName()), hypotenuseScaling: false, createFile: false);
                 }
             }
 
@@ -347,7 +347,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             if (!filePaths.HasValues()) return null;
 
             // The slot count is capped at MAX_IMAGES even when the group limit would allow more.
-            var slots = OpenImageSlots.Min(MAX_IMAGES);
+            var slots = Math.Min(OpenImageSlots, MAX_IMAGES);
 
             // protect against TFO-sent extras
             if (filePaths.Count > slots)
@@ -550,10 +550,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             if (q == null || q.Attributes.ContainsKey("noDisplay")) return false;
 
             // Only input, select, gallery-appearance and trigger questions can be display columns.
-            var isDisplayType = q.ControlType is (int)ControlType.ControlInputType or (int)ControlType.ControlSelectOne
-                or (int)ControlType.ControlSelectMulti
+            var isDisplayType = q.ControlType is Constants.CONTROL_INPUT or Constants.CONTROL_SELECT_ONE
+                or Constants.CONTROL_SELECT_MULTI
                 || q.AppearanceAttr == "gallery"
-                || q.ControlType == (int)ControlType.ControlTrigger;
+                || q.ControlType == Constants.CONTROL_TRIGGER;
 
             // Questions whose appearance mentions "action" or "datasource" are excluded even when
             // their control type qualifies.
@@ -581,7 +581,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
         private void FetchInternalRows(bool resetSearch = false)
         {
-            SourceRows = Parent.GetRowsForTable(Model.TableIndex, COLUMNS_TABLET, includeQuestionImageColumn: true)
+            SourceRows = Parent.GetRowsForTable(Model.TableIndex, COLUMNS_TABLET, isGallery: true)
                 .Select((r, i) => new GalleryRow
                 {
                     RepeatIndex = i,
@@ -746,10 +746,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                                         return;
                                     }
 
-                                    VView.Rows.UpdateUI(skipAnimation: false);
+                                    VView.Rows.UpdateUI(updateAllProps: false);
                                 });
                             });
-                        }, silent: false, ignoreMigrated: false);
+                        }, allowRetryOnFailure: false, noCache: false);
                     }
                     else
                     {

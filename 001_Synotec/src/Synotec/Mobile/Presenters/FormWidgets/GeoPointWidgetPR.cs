@@ -116,12 +116,12 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             // Capture buttons hide once an answer exists, so a new capture requires clearing
             // first.
-            VView.GPSBtn.Set(size: ButtonSize, tap: GPSTapped, isVisible: v => !CanClear && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly);
-            VView.MapBtn.Set(size: ButtonSize, tap: MapTapped, isVisible: v => MapsEnabled && !CanClear && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly);
+            VView.GPSBtn.Set(size: ButtonSize, tapped: GPSTapped, visibleFn: v => !CanClear && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly);
+            VView.MapBtn.Set(size: ButtonSize, tapped: MapTapped, visibleFn: v => MapsEnabled && !CanClear && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly);
 
-            VView.LocationDisplay.Set(text: v => _locationDisplayText, isVisible: v => !string.IsNullOrEmpty(_locationDisplayText), tap: LocationDisplayTapped);
+            VView.LocationDisplay.Set(textFn: v => _locationDisplayText, visibleFn: v => !string.IsNullOrEmpty(_locationDisplayText), tapped: LocationDisplayTapped);
             // The address lookup is offered only when there is a position but no address yet.
-            VView.AddressBtn.Set(tap: AddressTapped, isVisible: v => AddressEnabled && Position != null && Address == null && !Model.IsReadOnly, isEnabled: v => !Model.IsReadOnly);
+            VView.AddressBtn.Set(tapped: AddressTapped, visibleFn: v => AddressEnabled && Position != null && Address == null && !Model.IsReadOnly, enabledFn: v => !Model.IsReadOnly);
         }
 
         #endregion

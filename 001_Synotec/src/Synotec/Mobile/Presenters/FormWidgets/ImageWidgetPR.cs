@@ -31,34 +31,34 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         {
             base.InitialiseView();
 
-            VView.CaptureBtn.Set(controlSize: ButtonSize,
-                isVisibleFn: v => !CanClear && !IsReadOnly,
-                hasTrailingIcon: !(AppConfig.WebForm == null),
-                onTap: CaptureTapped);
+            VView.CaptureBtn.Set(size: ButtonSize,
+                visibleFn: v => !CanClear && !IsReadOnly,
+                excluded: !(AppConfig.WebForm == null),
+                tapped: CaptureTapped);
 
-            VView.ChooseBtn.Set(controlSize: ButtonSize,
-                isVisibleFn: v => !ForceCapture && !CanClear && !IsReadOnly,
-                onTap: ChooseTapped);
+            VView.ChooseBtn.Set(size: ButtonSize,
+                visibleFn: v => !ForceCapture && !CanClear && !IsReadOnly,
+                tapped: ChooseTapped);
 
-            VView.Image.Set(tapTo: ImageTapped,
-                imageName: v => BinaryPath,
-                isVisibleFn: v => ImageVisible || Icon.HasValue(),
-                cacheDelayMs: 1000,
-                useCache: true,
-                isReadOnly: v => IsReadOnly,
-                icon: imageIcon => Icon);
+            VView.Image.Set(tapped: ImageTapped,
+                pathFn: v => BinaryPath,
+                visibleFn: v => ImageVisible || Icon.HasValue(),
+                tappedThrottleTimeoutMsOverride: 1000,
+                autoFitToScreen: true,
+                isReadOnlyFn: v => IsReadOnly,
+                iconFn: imageIcon => Icon);
 
-            VView.InfoText.Set(color: VirtualUI.S.Color_TextMediumDark, 
+            VView.InfoText.Set(fontColor: VirtualUI.S.Color_TextMediumDark, 
                 fontStyle: FontStyle.Italic, 
                 fontSize: VirtualUI.S.FontSize_S, 
                 textFn: GetInfoText,
-                isVisibleFn: v => Model != null && BinaryPath.HasValue() && !Icon.HasValue(), 
-                hasTrailingIcon: !(AppConfig.WebForm == null));
+                visibleFn: v => Model != null && BinaryPath.HasValue() && !Icon.HasValue(), 
+                excluded: !(AppConfig.WebForm == null));
 
-            VView.GeoText.Set(color: VirtualUI.S.Color_Hyperlink,
-                tapTo: GeoTextTapped,
+            VView.GeoText.Set(fontColor: VirtualUI.S.Color_Hyperlink,
+                tapped: GeoTextTapped,
                 textFn: GetGeoText,
-                isVisibleFn: v => Model != null && BinaryPath.HasValue() && _geoData.HasValue());
+                visibleFn: v => Model != null && BinaryPath.HasValue() && _geoData.HasValue());
         }
 
         public override void Initialise()
@@ -163,7 +163,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             if (!VView.InfoText.Visible)
                 return string.Empty;
 
-            if (!IsEnabled())
+            if (!IsEnabled(VView))
                 return VirtualUI.T.TapOnImageHintViewOnly;
 
             return VirtualUI.T.TapOnImageHint;
@@ -576,7 +576,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     _geoData = geo.ToDataString();
             }
 
-            HandleAnswerChangedOnBgWorker(forceUpdateFormElement: true, forceRequestFocus: true);
+            HandleAnswerChangedOnBgWorker(updateUI: true, forceTrigger: true);
         }
 
         protected override void SetFile(string filePath)
@@ -648,7 +648,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
                         HandleImagePath(path);
                     });
-                }, evalFormula: true, isAppFile: true);
+                }, allowRetryOnFailure: true, noCache: true);
 
                 HandleImagePath(fileUri);
             }

@@ -39,13 +39,13 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 		{
 			base.InitialiseView();
 
-			VView.ReadTagBtn.Set(size: ButtonSize, visible: _ => !Model.IsReadOnly, enabled: _ => !Model.IsReadOnly, onTap: ReadTagTapped);
+			VView.ReadTagBtn.Set(size: ButtonSize, visibleFn: _ => !Model.IsReadOnly, enabledFn: _ => !Model.IsReadOnly, tapped: ReadTagTapped);
 
 			// Writing is offered only off iOS, only when editable, and only when a formula is
 			// configured.
-			VView.WriteTagBtn.Set(size: ButtonSize, visible: _ => VirtualUI.D.OS != DeviceOS.IOS && !Model.IsReadOnly && !string.IsNullOrEmpty(FormulaValue), enabled: _ => !Model.IsReadOnly, onTap: WriteTagTapped);
+			VView.WriteTagBtn.Set(size: ButtonSize, visibleFn: _ => VirtualUI.D.OS != DeviceOS.IOS && !Model.IsReadOnly && !string.IsNullOrEmpty(FormulaValue), enabledFn: _ => !Model.IsReadOnly, tapped: WriteTagTapped);
 
-			VView.Result.Set(text: _ => _answerText, visible: _ => !string.IsNullOrEmpty(_answerText));
+			VView.Result.Set(textFn: _ => _answerText, visibleFn: _ => !string.IsNullOrEmpty(_answerText));
 		}
 
 		public string MimeType
@@ -222,7 +222,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 					if (interaction != null)
 					{
 						// The delay lets the result show before the interaction starts.
-						Parent.HandleInteraction(interaction, Model.FormIndex, onCompleted: null, delayInMS: ON_READ_INTERACTION_DELAY_MS);
+						Parent.HandleInteraction(interaction, Model.FormIndex, saveInteractionResult: null, delayMilliseconds: ON_READ_INTERACTION_DELAY_MS);
 					}
 				}
 			}

@@ -4,6 +4,7 @@ using Synotec.Common;
 using Synotec.Common.Utils;
 using NRosa.Core.Model.Data;
 using Synotec.Mobile.Pages.FormWidgets;
+using Synotec.Mobile.UI;
 
 namespace Synotec.Mobile.Presenters.FormWidgets
 {

@@ -39,12 +39,12 @@ public class QRWidgetPR : BinaryWidgetPR<QRVWidget>
         base.InitialiseView();
         
         VView.QRImage.Set(
-            binaryPath: _ => BinaryPath,
-            visibilityReady: _ => true,
-            isReadOnly: _ => IsReadOnly,
-            icon: _ => Icon,
-            rotate: 1000,
-            resizeOnLoad: true);
+            pathFn: _ => BinaryPath,
+            visibleFn: _ => true,
+            isReadOnlyFn: _ => IsReadOnly,
+            iconFn: _ => Icon,
+            tappedThrottleTimeoutMsOverride: 1000,
+            autoFitToScreen: true);
         
         VView.UpdateUI();
     }
@@ -131,7 +131,7 @@ public class QRWidgetPR : BinaryWidgetPR<QRVWidget>
 
         SetFile(result);
         IsWaitingForData = false;
-        HandleAnswerChangedOnBgWorker(true, false, forceValid: true);
+        HandleAnswerChangedOnBgWorker(true, false, validateConstraintsInline: false);
     }
 
     protected override void SetFile(string filePath)

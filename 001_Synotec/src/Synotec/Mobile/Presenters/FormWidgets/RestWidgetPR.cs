@@ -46,7 +46,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             // A missing code is stored as 200, so the answer always begins with a number and a
             // pipe.
             _answerText = $"{(int)(code ?? HttpStatusCode.OK)}|{answer ?? string.Empty}";
-            HandleAnswerChangedOnBgWorker(forceSaveImmediately: false);
+            HandleAnswerChangedOnBgWorker(runInline: false);
         }
 
         string _lastUrl;
@@ -175,7 +175,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     message = T.ReceivingData;
                 }
                 
-                Parent?.SetBusy(true, message, showDialog: true);
+                Parent?.SetBusy(true, message, forceUpdate: true);
 
                 // The form-encoded body comes only from FormData; the evaluated Body text is not
                 // sent here.
@@ -274,7 +274,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         public override void ClearAnswer()
         {
             _answerText = null;
-            HandleAnswerChangedOnBgWorker(forceClear: true);
+            HandleAnswerChangedOnBgWorker(clearHotData: true);
         }
 
         protected override void InitialiseView()

@@ -33,7 +33,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 _dynamicImageScheduler = parent.BgWorker.GetScheduler(() =>
                 {
                     FetchDynamicImage();
-                    VView.UpdateUI(updateLayouts: false);
+                    VView.UpdateUI(updateAllProps: false);
                 });
             }
         }
@@ -52,11 +52,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 VView.Flex.HeightFn = () => !VView.HasHeaderText && !HasImage ? 2 : float.NaN;
             }
 
-            VView.Image.Set(onTap: ImageTapped,
-                filePathFn: _ => Model.MediaFileName.HasValue() ? Parent.Model.GetFilePath(Model.MediaFileName) : _imagePath,
+            VView.Image.Set(tapped: ImageTapped,
+                pathFn: _ => Model.MediaFileName.HasValue() ? Parent.Model.GetFilePath(Model.MediaFileName) : _imagePath,
                 visibleFn: _ => HasImage,
                 iconFn: _ => Icon);
-            VView.HeaderLayout.Set(visibleFn:_ => VView.HasHeaderText, hasTapAnimation: false);
+            VView.HeaderLayout.Set(visibleFn:_ => VView.HasHeaderText, forceDisableScrollbar: false);
             if (IsDynamicImage)
             {
                 FetchDynamicImage();
@@ -173,7 +173,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
                     _imagePath = failed ? null : path;
                     Icon = failed ? SystemIcon.NotFound.ToString() : null;
-                    VView.UpdateUI(updateLayouts: false);
+                    VView.UpdateUI(updateAllProps: false);
                 });
             });
             // The returned path may already exist, in which case the image is shown now and the
@@ -223,16 +223,16 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 AnswerText = Model.AnswerText;
                 // Runs the fetch at once while the screen is saving; otherwise it waits 500 ms.
                 _dynamicImageScheduler?.ScheduleOrRunNow(Parent.IsSavingCurrentScreen, delayMs: DYNAMIC_IMAGE_DELAY_MS);
-                VView.UpdateUI(updateLayouts: false);
+                VView.UpdateUI(updateAllProps: false);
             } 
             else if (changeFlag == FormElementStateChange.QuestionText)
             {
-                VView.UpdateUI(updateLayouts: false);
+                VView.UpdateUI(updateAllProps: false);
                 base.RefreshWidget(changeFlag);
             }
             else if (changeFlag == FormElementStateChange.HintText)
             {
-                VView.UpdateUI(updateLayouts: false);
+                VView.UpdateUI(updateAllProps: false);
                 base.RefreshWidget(changeFlag);
             }
             else

@@ -52,11 +52,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             string setSignatureFileName = SignatureFilePath;
             // The canvas is hidden when the question is read-only, when a loaded image is shown,
             // or while an icon such as the loading or not-found placeholder is set.
-            VView.SignatureCanvas.Set(isVisible:v => !Model.IsReadOnly && !SignatureImageReadOnly && !Icon.HasValue(),
-                imagePath: v => BinaryPath,
-                icon: v => Icon,
-                drawColor: signatureColor,
-                onDrawingUpdated: v =>
+            VView.SignatureCanvas.Set(visibleFn:v => !Model.IsReadOnly && !SignatureImageReadOnly && !Icon.HasValue(),
+                drawBgPathFn: v => BinaryPath,
+                iconFn: v => Icon,
+                strokeColor: signatureColor,
+                drawingUpdated: v =>
                 {
                     if (Model == null) return;
                     // Set before scheduling so that GetAnswer skips cropping and watermarking
@@ -65,7 +65,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     _drawingUpdatedScheduler?.Schedule();
                     return;
                 },
-                saveFilePath: setSignatureFileName);
+                saveFilePathOnDrawingUpdated: setSignatureFileName);
             // A stored answer is resolved to a file when the view is first built; a drawn or
             // downloaded file then becomes the background.
             if (IsDynamicImage && SignatureImageVisible) FetchDynamicImage();

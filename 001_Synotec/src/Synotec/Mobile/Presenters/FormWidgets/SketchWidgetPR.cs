@@ -36,18 +36,18 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         protected override void InitialiseView()
         {
             base.InitialiseView();
-            VView.CaptureBtn.Set(style: ButtonSize,
-                isVisible:v=> !CanClear && !IsReadOnly && !ImageVisible,
-                onTap: CaptureTapped);
+            VView.CaptureBtn.Set(size: ButtonSize,
+                visibleFn:v=> !CanClear && !IsReadOnly && !ImageVisible,
+                tapped: CaptureTapped);
             VView.Image.Set(
-                imagePath: ImagePath,
-                isVisible: v=> ImageVisible || Icon.HasValue(),
-                onTap:ImageTapped,
-                tapEnabled: v=>IsReadOnly,
-                icon: v => Icon);
+                pathFn: ImagePath,
+                visibleFn: v=> ImageVisible || Icon.HasValue(),
+                tapped:ImageTapped,
+                isReadOnlyFn: v=>IsReadOnly,
+                iconFn: v => Icon);
             VView.InfoText.Set(
-                text: v => IsReadOnly ? VirtualUI.T.TapOnImageHintViewOnly : VirtualUI.T.TapOnImageHint,
-                isVisible: v => ImageVisible && !Icon.HasValue()
+                textFn: v => IsReadOnly ? VirtualUI.T.TapOnImageHintViewOnly : VirtualUI.T.TapOnImageHint,
+                visibleFn: v => ImageVisible && !Icon.HasValue()
             );
         }
 

@@ -8,6 +8,8 @@ using NRosa.Form.Api;
 using ServiceStack;
 using System;
 using System.Linq;
+using Synotec.Common.ServiceModel.Screens;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 
 namespace Synotec.Mobile.Presenters.FormWidgets
@@ -205,7 +207,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             {
                 foreach (var vbtn in VView.OptionBtns)
                 {
-                    vbtn.Enabled = IsEnabled();
+                    vbtn.Enabled = IsEnabled(VView);
                 }
             }
             base.RefreshWidget(changeFlag);

@@ -81,7 +81,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             {
                 // Clamping means any assigned value becomes a valid page index. int.MaxValue, or a
                 // remembered page past the end after rows were removed, lands on LastPage.
-                _currentPage = value.Clamp(FirstPage, LastPage);
+                _currentPage = Math.Clamp(value, FirstPage, LastPage);
             }
         }
 
@@ -136,23 +136,23 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             // The box is blank whenever it is hidden.
             VView.SearchBox.Set(SearchBoxVisible ? _rememberedSearch ?? Search : string.Empty,
                 placeholder: Model.PlaceholderText.HasValue() ? Model.PlaceholderText : VirtualUI.T.Search,
-                inputChanged: (string text) =>
+                textChanged: (string text) =>
                     {
                         Search = text;
                         // Each keystroke reschedules the delayed filter, so the search runs only
                         // after typing pauses for SEARCH_FILTER_DELAY_MS.
                         _searchFilterScheduler.Schedule(SEARCH_FILTER_DELAY_MS);
                     },
-                addVisible: (VVisualElement o) => SearchBoxVisible,
-                borderCorners: (VVisualElement _) => ControlRadius(alltl: false, alltr: false)
+                visibleFn: (VVisualElement o) => SearchBoxVisible,
+                cornerRadiusFn: (VVisualElement _) => ControlRadius(topLeft: false, topRight: false)
             );
 
             bool addRowEnabled = true;
             VView.RowAddBtn.Flex.AlignSelfFn = () => VView.RowAddBtn.Text.HasValue() ? FlexAlign.Stretch : FlexAlign.Center;
             VView.RowAddBtn.Set(
-                addVisible: (VVisualElement o) => AddRowButtonVisible,
-                enabled: (VControl o) => AddRowButtonVisible && addRowEnabled,
-                onPress: () =>
+                visibleFn: (VVisualElement o) => AddRowButtonVisible,
+                enabledFn: (VControl o) => AddRowButtonVisible && addRowEnabled,
+                tapped: () =>
                 {
                     // The button is disabled before the background work is queued, so repeated
                     // taps cannot queue several jumps. The finally block re-enables it even if the
@@ -177,14 +177,14 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                         }
                     });
                 },
-                iconStr: Model.Question.FromJsonAttribute<ScreenDesignButton>("btn0")?.Icon
+                icon: Model.Question.FromJsonAttribute<ScreenDesignButton>("btn0")?.Icon
                 );
 
-            VView.PagingControls.Set(addVisible: (VVisualElement o) => PagingEnabled && LastPage > 0,
-                borderEnabled: false
+            VView.PagingControls.Set(visibleFn: (VVisualElement o) => PagingEnabled && LastPage > 0,
+                forceDisableScrollbar: false
                 );
-            VView.PagingControls.PageFirst.Set(enabled: (VControl o) => CurrentPage > FirstPage,
-                onPress: () =>
+            VView.PagingControls.PageFirst.Set(enabledFn: (VControl o) => CurrentPage > FirstPage,
+                tapped: () =>
                 {
                     if (CurrentPage == FirstPage)
                     {
@@ -195,8 +195,8 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     ApplyPaging();
                 }
                 );
-            VView.PagingControls.PagePrevious.Set(enabled: (VControl o) => CurrentPage > FirstPage,
-                onPress: () =>
+            VView.PagingControls.PagePrevious.Set(enabledFn: (VControl o) => CurrentPage > FirstPage,
+                tapped: () =>
                 {
                     if (CurrentPage == FirstPage)
                     {
@@ -207,9 +207,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     ApplyPaging();
                 }
                 );
-            VView.PagingControls.PageLabel.Set(text: (VTextControl o) => $"{CurrentPage + 1} of {LastPage + 1}");
-            VView.PagingControls.PageNext.Set(enabled: (VControl o) => CurrentPage < LastPage,
-                onPress: () =>
+            VView.PagingControls.PageLabel.Set(textFn: (VTextControl o) => $"{CurrentPage + 1} of {LastPage + 1}");
+            VView.PagingControls.PageNext.Set(enabledFn: (VControl o) => CurrentPage < LastPage,
+                tapped: () =>
                 {
                     if (CurrentPage == LastPage)
                     {
@@ -220,8 +220,8 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     ApplyPaging();
                 }
                 );
-            VView.PagingControls.PageLast.Set(enabled: (VControl o) => CurrentPage < LastPage,
-                onPress: () =>
+            VView.PagingControls.PageLast.Set(enabledFn: (VControl o) => CurrentPage < LastPage,
+                tapped: () =>
                 {
                     if (CurrentPage == LastPage)
                     {
@@ -551,10 +551,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 PageSize = PagingEnabled ? PageSize : -1,
             };
 
-            VView.SearchBox.UpdateUI(updateFunc: false);
-            VView.PagingControls.UpdateUI(updateFunc: false);
-            VView.Headers.UpdateUI(updateFunc: false);
-            VView.Rows.UpdateUI(updateFunc: false);
+            VView.SearchBox.UpdateUI(updateAllProps: false);
+            VView.PagingControls.UpdateUI(updateAllProps: false);
+            VView.Headers.UpdateUI(updateAllProps: false);
+            VView.Rows.UpdateUI(updateAllProps: false);
         }
 
         public override void Dispose()
@@ -591,7 +591,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 return;
             }
 
-            var colElements = Model.mTreeElement.Parent.GetChildrenWithName(Model.DataName.RemoveInternal());
+            var colElements = Model.mTreeElement.Parent.GetChildrenWithName(FormulaUtils.RemoveInternal(Model.DataName));
             var colNames = new Dictionary<string, int>();
 
             // The row's tree element is found by matching its multiplicity to the repeat index.

@@ -32,16 +32,16 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             // A maxlength of -1 is passed when the form sets no limit.
             answerBox.Set(
                 text: Model.AnswerText,
-                hintReady: _ => Model?.IsReadOnly == false ? GetAnswerHint() : null,
+                placeholderFn: _ => Model?.IsReadOnly == false ? GetAnswerHint() : null,
                 fontSize: _AnswerFontSize,
-                onTextChanged: _ => SetAnswer(),
-                onFocused: OnEditStarted,
-                onUnFocused: OnEditEnded,
-                maxCharacters: Model.FormElement.GetAttributeValueInt("maxlength", -1),
-                spellCheck: Model?.FormElement.GetAttributeValueBool("disablePredictiveSpelling") ?? false,
-                visibilityReady: _ => Model?.AppearanceHint?.Contains("islabel") != true,
-                enabledReady: _ => Model?.IsReadOnly == false,
-                cornerRadiusReady: _ => ControlRadius());
+                textChanged: _ => SetAnswer(),
+                editStarted: OnEditStarted,
+                editEnded: OnEditEnded,
+                maxLength: Model.FormElement.GetAttributeValueInt("maxlength", -1),
+                disablePredictiveSpelling: Model?.FormElement.GetAttributeValueBool("disablePredictiveSpelling") ?? false,
+                visibleFn: _ => Model?.AppearanceHint?.Contains("islabel") != true,
+                enabledFn: _ => Model?.IsReadOnly == false,
+                cornerRadiusFn: _ => ControlRadius());
             
             // Inline questions put a right-aligned box in the header row; other layouts give it a
             // full-width row below.
@@ -82,7 +82,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
         {
             VView.GetAnswerBox().Text = null;
             _editInProgress = false;
-            HandleAnswerChangedOnBgWorker(true, false, forceValid: true);
+            HandleAnswerChangedOnBgWorker(true, false, validateConstraintsInline: false);
         }
 
         protected void SetAnswer()
@@ -92,7 +92,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             // Constraints are checked on each keystroke only while the box has focus and inline
             // validation is on.
             HandleAnswerChangedOnBgWorker(false, false,
-                validateConstraints: _editInProgress && ValidateConstraintsInline);
+                validateConstraintsInline: _editInProgress && ValidateConstraintsInline);
         }
 
         public void OnEditStarted()

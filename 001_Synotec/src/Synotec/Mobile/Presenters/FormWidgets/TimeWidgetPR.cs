@@ -34,14 +34,14 @@ public class TimeWidgetPR
         /* Time */
         VView.Time.Set(
             null,
-            answerFontSize: _AnswerFontSize,
-            is24HourClock: Model.FormElement.GetAttributeValue("displayKind") == "24",
-            interval: MinuteInterval,
-            handleTimeChange: v =>
+            fontSize: _AnswerFontSize,
+            display24Hour: Model.FormElement.GetAttributeValue("displayKind") == "24",
+            minuteInterval: MinuteInterval,
+            timeChanged: v =>
             {
                 HandleAnswerChangedOnBgWorker();
             },
-            isEditableCallback: v => !Model.IsReadOnly);
+            enabledFn: v => !Model.IsReadOnly);
 
         // Runs after the picker is configured, so the interval and clock mode already apply to the
         // loaded value.

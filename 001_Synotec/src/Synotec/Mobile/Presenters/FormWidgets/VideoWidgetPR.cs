@@ -28,23 +28,23 @@ public class VideoWidgetPR : BinaryWidgetPR<VideoVWidget>
         
         VView.CaptureBtn.Set(
             size: ButtonSize,
-            visibilityReady: _ => !CanClear && !Model.IsReadOnly,
-            enabledReady: _ => !Model.IsReadOnly,
-            showIcons: AppConfig.WebForm != null,
-            onClick: CaptureTapped);
+            visibleFn: _ => !CanClear && !Model.IsReadOnly,
+            enabledFn: _ => !Model.IsReadOnly,
+            excluded: AppConfig.WebForm != null,
+            tapped: CaptureTapped);
             
         VView.ChooseBtn.Set(
             size: ButtonSize,
-            visibilityReady: _ => !ForceCapture && !CanClear && !Model.IsReadOnly,
-            enabledReady: _ => !Model.IsReadOnly,
-            onClick: ChooseTapped);
+            visibleFn: _ => !ForceCapture && !CanClear && !Model.IsReadOnly,
+            enabledFn: _ => !Model.IsReadOnly,
+            tapped: ChooseTapped);
             
         VView.PlayBtn.Set(
             size: ButtonSize,
-            visibilityReady: _ => _binaryName.HasValue(),
-            enabledReady: _ => !Model.IsReadOnlyIgnoreForce,
-            showIcons: AppConfig.WebForm != null,
-            onClick: PlayTapped);
+            visibleFn: _ => _binaryName.HasValue(),
+            enabledFn: _ => !Model.IsReadOnlyIgnoreForce,
+            excluded: AppConfig.WebForm != null,
+            tapped: PlayTapped);
     }
     
     public void CaptureTapped()

@@ -32,18 +32,18 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             base.InitialiseView();
 
             VView.CaptureBtn.Set(tapped: CaptureTapped, icon: null, fontStyle: null,
-                iconCrisp: null, width: ButtonSize, visibility: v => { return !CanClear && !IsReadOnly; }, enabled: v => { return !IsReadOnly; });
+                iconSize: null, size: ButtonSize, visibleFn: v => { return !CanClear && !IsReadOnly; }, enabledFn: v => { return !IsReadOnly; });
 
-            VView.ChooseBtn.Set(tapped: ChooseTapped, icon: null, fontStyle: null, iconCrisp: null,
-                width: ButtonSize, visibility: v => { return !ForceCapture && !CanClear && !IsReadOnly; }, enabled: v => { return !IsReadOnly; });
+            VView.ChooseBtn.Set(tapped: ChooseTapped, icon: null, fontStyle: null, iconSize: null,
+                size: ButtonSize, visibleFn: v => { return !ForceCapture && !CanClear && !IsReadOnly; }, enabledFn: v => { return !IsReadOnly; });
 
             // The editable text box is shown only in RawText mode. JSON results are stored without
             // being displayed.
             VView.Text.Set(Model?.AnswerText,
-                            placeholder: _ => !Model.IsReadOnly ? T.OcrTextPlaceholder : string.Empty,
+                            placeholderFn: _ => !Model.IsReadOnly ? T.OcrTextPlaceholder : string.Empty,
                             fontSize: _AnswerFontSize,
-                            textChanged: _ => HandleAnswerChangedOnBgWorker(calculate: true),
-                            visibility: _ => ProcessFile && CanClear, enabled: _ => ProcessFile && !IsReadOnly);
+                            textChanged: _ => HandleAnswerChangedOnBgWorker(clearHotData: true),
+                            visibleFn: _ => ProcessFile && CanClear, enabledFn: _ => ProcessFile && !IsReadOnly);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 // cleared in the worker's finally block, or in the outer catch if queueing itself
                 // throws.
                 _isExecuting = true;
-                Parent.SetBusy(true, message: T.ProcessingImage, disabledUI: true); // Block UI input
+                Parent.SetBusy(true, busyMessage: T.ProcessingImage, forceUpdate: true); // Block UI input
                 Parent.BgWorker.Queue(() =>
                 {
                     try
@@ -145,7 +145,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                                 // response string becomes the text box content as is. The file is
                                 // posted under the form field "file".
                                 VView.Text.Text = service.PostFile<string>(url, fs, filename, "application/octet-stream", "file");
-                                HandleAnswerChangedOnBgWorker(calculate: true);
+                                HandleAnswerChangedOnBgWorker(clearHotData: true);
                                 fs.Close();
                             }
                         }
