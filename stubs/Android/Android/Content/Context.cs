@@ -46,6 +46,8 @@ namespace Android.Content
 
         public virtual ContentResolver ContentResolver => ContentResolver.Instance;
 
+        public virtual PackageManager PackageManager => PackageManager.Instance;
+
         public virtual Java.IO.File FilesDir => Dir("files");
 
         public virtual Java.IO.File CacheDir => Dir("cache");

@@ -248,6 +248,12 @@ namespace Android.Content
             return this;
         }
 
+        public Intent PutExtra(string name, IParcelable[] value)
+        {
+            EnsureExtras().PutRaw(name, value);
+            return this;
+        }
+
         public string GetStringExtra(string name) => extras?.GetRaw(name) is object v ? v.ToString() : null;
 
         public bool GetBooleanExtra(string name, bool defaultValue) => extras?.GetRaw(name) is bool b ? b : defaultValue;
@@ -261,6 +267,10 @@ namespace Android.Content
         public string[] GetStringArrayExtra(string name) => extras?.GetRaw(name) as string[];
 
         public Bundle GetBundleExtra(string name) => extras?.GetRaw(name) as Bundle;
+
+        public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetRaw(name) as Java.Lang.Object;
+
+        public IParcelable[] GetParcelableArrayExtra(string name) => extras?.GetRaw(name) as IParcelable[];
 
         public void RemoveExtra(string name) => extras?.Remove(name);
 

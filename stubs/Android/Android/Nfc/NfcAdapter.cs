@@ -8,6 +8,8 @@ namespace Android.Nfc
     public sealed class NfcAdapter : Java.Lang.Object
     {
         public const string ActionTagDiscovered = "android.nfc.action.TAG_DISCOVERED";
+        public const string ExtraTag = "android.nfc.extra.TAG";
+        public const string ExtraNdefMessages = "android.nfc.extra.NDEF_MESSAGES";
 
         NfcAdapter()
         {
@@ -17,6 +19,8 @@ namespace Android.Nfc
         {
             return null;
         }
+
+        public bool IsEnabled => true;
 
         public void EnableForegroundDispatch(Activity activity, PendingIntent intent, IntentFilter[] filters, string[][] techLists)
         {

@@ -21,6 +21,7 @@ namespace Android.StandIn
         static readonly HashSet<string> granted = new HashSet<string>();
         static readonly List<Dialog> dialogs = new List<Dialog>();
         static readonly List<string> toasts = new List<string>();
+        static readonly List<(int Id, string Title, string Text)> notifications = new List<(int Id, string Title, string Text)>();
         static bool everLaunched;
 
         // ---- screen ----
@@ -444,6 +445,24 @@ namespace Android.StandIn
         {
             lock (toasts)
                 toasts.Add(text ?? "");
+        }
+
+        // ---- notifications ----
+
+        /// <summary>Every notification posted so far (NotificationManager.Notify), oldest first: its id, title and text.</summary>
+        public static IReadOnlyList<(int Id, string Title, string Text)> Notifications
+        {
+            get
+            {
+                lock (notifications)
+                    return notifications.ToArray();
+            }
+        }
+
+        internal static void NotificationPosted(int id, string title, string text)
+        {
+            lock (notifications)
+                notifications.Add((id, title ?? "", text ?? ""));
         }
     }
 }

@@ -22,6 +22,7 @@ namespace Android.StandIn
             [Android.Content.Context.ClipboardService] = "Android.Content.ClipboardManager",
             [Android.Content.Context.VibratorService] = "Android.OS.Vibrator",
             [Android.Content.Context.AudioService] = "Android.Media.AudioManager",
+            [Android.Content.Context.PowerService] = "Android.OS.PowerManager",
         };
 
         static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>();

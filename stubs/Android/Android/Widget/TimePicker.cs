@@ -6,21 +6,34 @@ using Android.Util;
 
 namespace Android.Widget
 {
-    /// <summary>Picks a time of day; each change of Hour or Minute raises TimeChanged.</summary>
+    /// <summary>Picks a time of day; each change of Hour or Minute raises TimeChanged. The minute is the value of the minute spinner inside.</summary>
     public class TimePicker : FrameLayout
     {
-        int hour = DateTime.Now.Hour, minute = DateTime.Now.Minute;
+        /// <summary>The id of the minute spinner (the framework's internal id named "minute").</summary>
+        internal const int MinuteId = 16909299;
+
+        int hour = DateTime.Now.Hour;
+        NumberPicker minutePicker;
 
         public TimePicker(Context context) : base(context)
         {
+            AddMinutePicker();
         }
 
         public TimePicker(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            AddMinutePicker();
         }
 
         protected TimePicker(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
         {
+            AddMinutePicker();
+        }
+
+        void AddMinutePicker()
+        {
+            minutePicker = new NumberPicker(Context) { Id = MinuteId, MaxValue = 59, Value = DateTime.Now.Minute };
+            AddView(minutePicker);
         }
 
         public int Hour
@@ -37,12 +50,12 @@ namespace Android.Widget
 
         public int Minute
         {
-            get => minute;
+            get => minutePicker.Value;
             set
             {
-                if (minute == value)
+                if (minutePicker.Value == value)
                     return;
-                minute = value;
+                minutePicker.Value = value;
                 Changed();
             }
         }
@@ -55,7 +68,7 @@ namespace Android.Widget
 
         public Java.Lang.Integer CurrentMinute
         {
-            get => new Java.Lang.Integer(minute);
+            get => new Java.Lang.Integer(Minute);
             set => Minute = value?.IntValue() ?? 0;
         }
 
@@ -71,7 +84,7 @@ namespace Android.Widget
             remove => timeChanged -= value;
         }
 
-        void Changed() => timeChanged?.Invoke(this, new TimeChangedEventArgs(this, hour, minute));
+        void Changed() => timeChanged?.Invoke(this, new TimeChangedEventArgs(this, hour, Minute));
 
         /// <summary>The time changed.</summary>
         public class TimeChangedEventArgs : EventArgs

@@ -47,11 +47,25 @@ namespace Android.Content.Res
             }
             var colon = (defType ?? "").IndexOf(':');
             if (colon >= 0)
+            {
+                defPackage = defType.Substring(0, colon);
                 defType = defType.Substring(colon + 1);
+            }
             if (string.IsNullOrEmpty(defType))
                 return 0;
             var kind = char.ToUpperInvariant(defType[0]) + defType.Substring(1);
+            if (defPackage == "android")
+                return kind == "Id" ? FrameworkViewId(name) : 0;
             return AppResources.GetId(kind, name);
+        }
+
+        /// <summary>A framework view id by its resource name ("content", "text1"... and the time picker's internal "minute"), or 0.</summary>
+        static int FrameworkViewId(string name)
+        {
+            if (name == "minute")
+                return Android.Widget.TimePicker.MinuteId;
+            var field = typeof(Android.Resource.Id).GetField(char.ToUpperInvariant(name[0]) + name.Substring(1));
+            return field == null ? 0 : (int)field.GetValue(null);
         }
 
         public Android.Graphics.Drawables.Drawable GetDrawable(int id, Theme theme)

@@ -1,0 +1,21 @@
+// Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
+using Android.OS;
+
+namespace Android.Nfc
+{
+    /// <summary>
+    /// A tag held to the phone, with the NDEF message it stores. Only the NFC service makes tags, and the phone here
+    /// has none, so no tag ever comes.
+    /// </summary>
+    public sealed class Tag : Java.Lang.Object, IParcelable
+    {
+        internal Tag()
+        {
+        }
+
+        /// <summary>The message stored on the tag (null when it holds none).</summary>
+        internal NdefMessage Message { get; set; }
+
+        internal bool Writable { get; set; } = true;
+    }
+}
