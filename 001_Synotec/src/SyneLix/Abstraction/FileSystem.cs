@@ -9,6 +9,7 @@ using Java.Nio;
 using Synotec.Common.Utils;
 
 using Environment = System.Environment;
+using Stream = System.IO.Stream;
 using static Android.Provider.MediaStore;
 
 namespace SyneLix.Abstraction;

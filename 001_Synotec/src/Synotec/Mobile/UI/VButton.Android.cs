@@ -8,6 +8,7 @@ using SyneLix.UI;
 using Android.Graphics.Drawables;
 using Drawable = Android.Graphics.Drawables.Drawable;
 using System.Runtime.CompilerServices;
+using Size = Synotec.Common.ServiceModel.Screens.Size;
 
 namespace Synotec.Mobile.UI
 {
