@@ -333,7 +333,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                         }
                     };
 
-                    watermarker.ApplyToFile(GetFilePath(filePath.GetMediaFileName()), hypotenuseScaling: false, createFile: false);
+                    watermarker.ApplyToFile(GetFilePath(filePath.GetMediaFileName()), saveImagePath: false, silent: false);
                 }
             }
 
