@@ -52,15 +52,8 @@ namespace Synotec.Stubs.Device
             if (server != null)
                 Environment.SetEnvironmentVariable("SYNOTEC_API_URL", server.TrimEnd('/') + "/api/mobile/v2/");
 
-            // By name until StartupActivity is in the app's build; then typeof(SyneLix.Activities.StartupActivity).
-            var launcher = Type.GetType("SyneLix.Activities.StartupActivity, Synotec");
-            if (launcher == null)
-            {
-                Console.Error.WriteLine("the app's launcher activity SyneLix.Activities.StartupActivity is not in the app's build");
-                return 1;
-            }
             MainThread.Attach();
-            Host.Launch(launcher);
+            Host.Launch(typeof(SyneLix.Activities.StartupActivity));
             Settle();
             Console.Write(screen.Render());
 
