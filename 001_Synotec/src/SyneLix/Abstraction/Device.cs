@@ -34,6 +34,7 @@ namespace SyneLix.Abstraction
         private const int ReplaceableNotificationId = 1;
         private const string PreferencesName = "device";
         private const string SavedPasswordKey = "SavedPassword";
+        private const string DeviceIdKey = "DeviceId";
         /// <summary>
         /// The smallest screen side, in dp, from which the device counts as a tablet.
         /// </summary>
@@ -170,6 +171,22 @@ namespace SyneLix.Abstraction
                     editor.Remove(SavedPasswordKey);
                 editor.Apply();
             }
+        }
+
+        /// <summary>
+        /// A support login's device, else this installation's own id: made once and kept in the
+        /// app's preferences.
+        /// </summary>
+        public override Guid GetDeviceId()
+        {
+            var supportDevice = base.GetDeviceId();
+            if (supportDevice != Guid.Empty)
+                return supportDevice;
+            if (Guid.TryParse(Preferences.GetString(DeviceIdKey, null), out var deviceId))
+                return deviceId;
+            deviceId = Guid.NewGuid();
+            Preferences.Edit().PutString(DeviceIdKey, deviceId.ToString()).Apply();
+            return deviceId;
         }
 
         private ISharedPreferences Preferences => _context.GetSharedPreferences(PreferencesName, FileCreationMode.Private);
