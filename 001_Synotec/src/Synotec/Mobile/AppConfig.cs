@@ -94,10 +94,12 @@ namespace Synotec.Mobile
         public static string WebForm { get; private set; }
 
         /// <summary>
-        /// User data files are encrypted with the key of the signed-in user (set at sign-in), so
-        /// encryption is on whenever that key exists.
+        /// Whether data files are written encrypted. Off: screen layouts written with it are read
+        /// back as plain streams (the icon board, listing and XForm loaders open the files
+        /// directly), so the files stay plain; the user's key still protects the stored ids and
+        /// password.
         /// </summary>
-        public static bool UseEncryption => Crypto != null;
+        public static bool UseEncryption => false;
 
         /// <summary>
         /// True once nobody is signed in (before sign-in or after log-out); background transfers
