@@ -11,6 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ServiceStack;
+using NRosa.Core.Model.Utils;
 
 namespace Synotec.Common.Utils
 {
@@ -19,7 +20,7 @@ namespace Synotec.Common.Utils
     /// name and collection extensions, plus the cultures used to read and write values. The
     /// members that hand on to the form engine and the data-source model are in SharedUtils.2.cs.
     /// </summary>
-    public static partial class SharedUtils
+    public static class SharedUtils
     {
         /// <summary>
         /// Culture for stored and exchanged values (answers, coordinates, formulas): always a dot
@@ -895,5 +896,76 @@ namespace Synotec.Common.Utils
         }
 
         #endregion
+
+        /// <summary>
+        /// Date text as the form engine reads it (DateHelper.ParseDateTime): yyyy-mm-dd or
+        /// dd-mm-yyyy, optionally followed by 'T' or a space and a time. Surrounding white space,
+        /// as left by splitting a list on commas, is ignored. Null when the text is not a date.
+        /// </summary>
+        public static DateTime? ParseDateTime(this string value)
+        {
+            return DateHelper.ParseDateTime(value?.Trim());
+        }
+
+        /// <summary>
+        /// ISO 8601 date and time as the form engine writes it (DateHelper.To8601DateTime).
+        /// </summary>
+        public static string To8601DateTime(this DateTime value)
+        {
+            return DateHelper.To8601DateTime(value);
+        }
+
+        /// <summary>
+        /// Data name inside a {{placeholder}} (FormulaUtils.ExtractDataName), with Qty[2] written
+        /// as the internal name Qtyzz2.
+        /// </summary>
+        public static string ExtractDataName(string placeholder)
+        {
+            return FormulaUtils.ExtractDataName(placeholder);
+        }
+
+        /// <summary>
+        /// Column inside this[...]: a number is taken as the index when the headers have that
+        /// column, and a name is looked up among the headers ignoring case. -1 when neither
+        /// gives a column.
+        /// </summary>
+        public static int ParseIndex(string value, List<HeaderConfig> headers)
+        {
+            var idx = ParseIndex(value);
+            if (idx >= 0)
+                return headers == null || idx < headers.Count ? idx : -1;
+
+            if (headers == null || string.IsNullOrWhiteSpace(value))
+                return -1;
+
+            var name = value.Trim();
+            return headers.FindIndex(h => h.Name.FastEqualsIgnoreCase(name));
+        }
+
+        /// <summary>
+        /// Parameters for opening a form screen, written like a query string: "name=value" pairs
+        /// joined by '&amp;', in order (the order gives PARAM1, PARAM2...). A part without '=' is
+        /// a value with an empty name, so a plain value such as "12345" becomes PARAM1.
+        /// </summary>
+        public static List<KeyValue> ParseKeyValuesForScreenParams(this string value)
+        {
+            var result = new List<KeyValue>();
+            if (string.IsNullOrEmpty(value))
+                return result;
+
+            foreach (var part in value.Split('&'))
+            {
+                if (part.Length == 0)
+                    continue;
+
+                var eq = part.IndexOf('=');
+                if (eq < 0)
+                    result.Add(new KeyValue(string.Empty, part));
+                else
+                    result.Add(new KeyValue(part.Substring(0, eq).Trim(), part.Substring(eq + 1)));
+            }
+
+            return result;
+        }
     }
 }
