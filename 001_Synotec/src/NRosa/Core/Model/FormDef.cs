@@ -29,6 +29,7 @@ namespace NRosa.Core.Model
         private readonly Dictionary<Triggerable, Triggerable> _triggerableSet = new Dictionary<Triggerable, Triggerable>();
         private readonly Dictionary<string, List<Triggerable>> _triggerIndex = new Dictionary<string, List<Triggerable>>();
         private readonly List<Triggerable> _anyChangeTriggerables = new List<Triggerable>();
+        private readonly Dictionary<Triggerable, List<TreeReference>> _triggersOf = new Dictionary<Triggerable, List<TreeReference>>(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<string, Condition.Condition> _relevanceByTarget = new Dictionary<string, Condition.Condition>();
         private List<Triggerable> _orderedTriggerables;
 
@@ -474,6 +475,7 @@ namespace NRosa.Core.Model
             _triggerables.Add(t);
             _triggerableSet[t] = t;
             List<TreeReference> triggers = t.GetTriggers(Instance);
+            _triggersOf[t] = triggers;
             if (triggers == null)
             {
                 _anyChangeTriggerables.Add(t);
@@ -636,7 +638,9 @@ namespace NRosa.Core.Model
 
         /// <summary>
         /// Runs the triggerables in dependency order, each in every context its context reference
-        /// takes around anchorRef.
+        /// takes around anchorRef (the node, or the top of the subtree, that changed); a
+        /// triggerable that reads what changed beyond its own repeat instance runs in every
+        /// context instead (see ReadsOtherInstances).
         /// </summary>
         private void Evaluate(ICollection<Triggerable> toRun, TreeReference anchorRef)
         {
@@ -645,13 +649,66 @@ namespace NRosa.Core.Model
                 return;
             }
             var set = toRun as HashSet<Triggerable> ?? new HashSet<Triggerable>(toRun, ReferenceEqualityComparer.Instance);
+            var changed = new HashSet<string> { RefUtils.Key(anchorRef) };
+            var changedEverywhere = new HashSet<string>();
             foreach (Triggerable t in GetOrderedTriggerables())
             {
                 if (set.Contains(t))
                 {
-                    EvaluateTriggerable(t, anchorRef);
+                    bool everywhere = ReadsOtherInstances(t, anchorRef, changed, changedEverywhere);
+                    EvaluateTriggerable(t, everywhere ? Instance.GetRoot().GetRef() : anchorRef);
+                    foreach (TreeReference target in t.Targets)
+                    {
+                        changed.Add(RefUtils.Key(target));
+                        if (everywhere)
+                        {
+                            changedEverywhere.Add(RefUtils.Key(target));
+                        }
+                    }
                 }
             }
+        }
+
+        /// <summary>
+        /// True when t, run for a change at anchorRef, must run in every instance of its context
+        /// rather than in the anchor's: it reads a node changed in every instance, or reads a
+        /// changed node through a path that leaves the instance it is evaluated in, such as
+        /// sum(/data/rpt/q) or PRIOR('q') inside the repeat rpt (where ../q stays in it).
+        /// </summary>
+        private bool ReadsOtherInstances(Triggerable t, TreeReference anchorRef, HashSet<string> changed, HashSet<string> changedEverywhere)
+        {
+            if (!_triggersOf.TryGetValue(t, out List<TreeReference> triggers) || triggers == null)
+            {
+                return false;
+            }
+            var contextLevels = RefUtils.Levels(t.ContextRef);
+            var anchorLevels = RefUtils.Levels(anchorRef);
+            int anchored = 0;
+            while (anchored < contextLevels.Count && anchored < anchorLevels.Count && contextLevels[anchored].Key == anchorLevels[anchored].Key)
+            {
+                anchored++;
+            }
+            foreach (TreeReference trigger in triggers)
+            {
+                string key = RefUtils.Key(trigger);
+                if (IsAtOrBelow(key, changedEverywhere) || (IsAtOrBelow(key, changed) && XPathConditional.SharedLevels(trigger) < anchored))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private static bool IsAtOrBelow(string key, HashSet<string> keys)
+        {
+            for (string k = key; k.Length > 0; k = k.Substring(0, Math.Max(0, k.LastIndexOf('/'))))
+            {
+                if (keys.Contains(k))
+                {
+                    return true;
+                }
+            }
+            return keys.Contains("/");
         }
 
         private void EvaluateTriggerable(Triggerable t, TreeReference anchorRef)

@@ -331,9 +331,9 @@ namespace NRosa.Form.Api
             {
                 return;
             }
-            // The cast assumes the count answer holds a boxed int; any other value type throws
-            // here.
-            int numRepeats = (int)data.Value;
+            // The count may be any numeric answer (a designer calculation is a decimal), read
+            // as FormDef.CanCreateRepeat reads it.
+            int numRepeats = (int)Convert.ToInt64(data.UnPack(), System.Globalization.CultureInfo.InvariantCulture);
             TreeReference destRef = Form.GetChildInstanceRef(index);
             if (Form.Instance.ResolveReference(destRef) != null)
             {

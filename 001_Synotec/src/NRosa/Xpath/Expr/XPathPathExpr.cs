@@ -153,8 +153,9 @@ namespace NRosa.Xpath.Expr
         }
 
         /// <summary>
-        /// Adds the references this path reads, all multiplicities unbound. Relative paths start
-        /// from contextRef (the step's node inside predicates), current() from currentRef. Predicates add what they read from their step's
+        /// Adds the references this path reads. Relative paths start from contextRef (the step's
+        /// node inside predicates), current() from currentRef, keeping their multiplicities (see
+        /// XPathConditional.GetTriggers); levels the path adds are unbound. Predicates add what they read from their step's
         /// nodes. An attribute step reads its element. Paths that start from an expression add
         /// what that expression reads; wildcard and descendant steps end the path's own reference.
         /// </summary>
@@ -174,10 +175,10 @@ namespace NRosa.Xpath.Expr
                     }
                     return;
                 case XPathPathInit.Context:
-                    steps.AddRange(GenericSteps(contextRef));
+                    steps.AddRange(RefSteps(contextRef));
                     break;
                 case XPathPathInit.Current:
-                    steps.AddRange(GenericSteps(currentRef));
+                    steps.AddRange(RefSteps(currentRef));
                     break;
             }
 
