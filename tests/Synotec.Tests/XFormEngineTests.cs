@@ -350,4 +350,52 @@ public class XFormEngineTests
         Assert.Equal(new[] { "/data/adults", "/data/children", "/data/person/pname", "/data/person[2]/pname", "/data/person[3]/pname" }, names);
         Assert.Equal(AnswerValidationResult.RequiredButEmpty, fc.ValidateAnswer(Find(fc, "/data/person[3]/pname"), new StringData("")));
     }
+
+    [Fact]
+    public void NestedRepeatRowsKeepTheFormsOrderAndSurviveSaveAndRestore()
+    {
+        const string form = """
+            <h:html xmlns="http://www.w3.org/2002/xforms" xmlns:h="http://www.w3.org/1999/xhtml" xmlns:jr="http://openrosa.org/javarosa">
+              <h:head><h:title>T</h:title><model><instance><data id="t">
+                <house jr:template=""><hname/><room jr:template=""><size/></room><area/></house>
+              </data></instance>
+              <bind nodeset="/data/house/room/size" type="int"/>
+              <bind nodeset="/data/house/area" type="int" calculate="sum(../room/size)"/>
+              </model></h:head>
+              <h:body><repeat nodeset="/data/house"><input ref="/data/house/hname"/>
+                <repeat nodeset="/data/house/room"><input ref="/data/house/room/size"/></repeat>
+                <input ref="/data/house/area"/></repeat></h:body>
+            </h:html>
+            """;
+        FormController fc = Load(form);
+        int houses = 0, rooms = 0;
+        Walk(fc, index =>
+        {
+            if (index.GetReference().GetNameLast() == "house")
+            {
+                rooms = 0;
+                return ++houses <= 2;
+            }
+            return ++rooms <= 2;
+        }, p =>
+        {
+            if (p.DataName == "size")
+            {
+                fc.SaveAnswer(p.FormIndex, new IntegerData(houses * 10 + rooms));
+            }
+        });
+        Assert.Equal("23", Answer(fc, "/data/house[1]/area"));
+        Assert.Equal("43", Answer(fc, "/data/house[2]/area"));
+
+        string xml = fc.GetSubmissionXml(null);
+        var house = System.Xml.Linq.XElement.Parse(xml).Elements("house").Last();
+        Assert.Equal(new[] { "hname", "room", "room", "room", "area" }, house.Elements().Select(e => e.Name.LocalName));
+        FormController restored = Load(form, xml);
+        Assert.Equal(xml, restored.GetSubmissionXml(null));
+
+        fc.JumpToIndex(Find(fc, "/data/house[2]/room/size"));
+        fc.DeleteRepeat();
+        Assert.Equal("22", Answer(fc, "/data/house[2]/area"));
+        Assert.Equal("23", Answer(fc, "/data/house[1]/area"));
+    }
 }

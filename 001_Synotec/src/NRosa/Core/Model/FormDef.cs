@@ -1047,7 +1047,9 @@ namespace NRosa.Core.Model
         }
 
         /// <summary>
-        /// Appends one instance to the repeat at repeatRef (whose parent must exist).
+        /// Appends one instance to the repeat at repeatRef (whose parent must exist). The copy
+        /// keeps the templates of repeats inside it, as restored instances do, so their rows go
+        /// where the form puts them.
         /// </summary>
         private TreeElement CreateRepeatInstance(TreeReference repeatRef)
         {
@@ -1071,7 +1073,7 @@ namespace NRosa.Core.Model
                     mult = Math.Max(mult, child.Multiplicity + 1);
                 }
             }
-            TreeElement node = template.DeepCopy(false);
+            TreeElement node = template.DeepCopy(true);
             if (template.Multiplicity >= 0)
             {
                 ClearValues(node);
