@@ -5,10 +5,12 @@ using NRosa.Core.Model.Data;
 using NRosa.Core.Model.Data.Helper;
 using NRosa.Core.Model.Instance;
 using NRosa.Form.Api;
+using NRosa.Formmanager.View;
 using NRosa.Xform.Util;
 using NRosa.Xpath;
 using ODKCollect.Logic;
 using Synotec.Common;
+using Synotec.Common.Utils;
 using Synotec.Mobile.Workers;
 
 namespace Synotec.Tests;
@@ -148,6 +150,63 @@ public class XFormEngineTests
         return value == null ? null : XFormAnswerDataSerializer.SerializeAnswerData(value);
     }
 
+    private static FormController LoadBody(string instance, string binds, string body)
+    {
+        return Load($"""
+            <h:html xmlns="http://www.w3.org/2002/xforms" xmlns:h="http://www.w3.org/1999/xhtml" xmlns:jr="http://openrosa.org/javarosa">
+              <h:head><h:title>T</h:title><model><instance><data id="t">{instance}</data></instance>{binds}</model></h:head>
+              <h:body>{body}</h:body>
+            </h:html>
+            """);
+    }
+
+    /// <summary>
+    /// Walks the whole form once, adding repeat rows at the "add another?" prompts while
+    /// addRow says so, and calling answer at each question.
+    /// </summary>
+    private static void Walk(FormController fc, Func<FormIndex, bool> addRow, Action<FormEntryPrompt> answer = null)
+    {
+        fc.JumpToIndex(FormIndex.CreateBeginningOfFormIndex());
+        int evt;
+        while ((evt = fc.StepToNextEvent(FormController.STEP_INTO_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
+        {
+            if (evt == FormEntryController.EVENT_PROMPT_NEW_REPEAT && addRow(fc.FormIndex))
+            {
+                fc.NewRepeat();
+            }
+            else if (evt == FormEntryController.EVENT_QUESTION)
+            {
+                answer?.Invoke(fc.QuestionPrompt);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The position of an existing node, relevant or not.
+    /// </summary>
+    private static FormIndex Find(FormController fc, string reference)
+    {
+        var model = new FormEntryModel(fc.FormDef, false);
+        for (FormIndex index = model.IncrementIndex(FormIndex.CreateBeginningOfFormIndex()); !index.IsEndOfFormIndex(); index = model.IncrementIndex(index))
+        {
+            if (index.GetReference()?.ToString() == reference)
+            {
+                return index;
+            }
+        }
+        throw new InvalidOperationException("No position " + reference);
+    }
+
+    private sealed class Widget : IQuestionWidget
+    {
+        public List<FormElementStateChange> Heard { get; } = new List<FormElementStateChange>();
+
+        public void RefreshWidget(FormElementStateChange changeFlag)
+        {
+            Heard.Add(changeFlag);
+        }
+    }
+
     [Fact]
     public void FormIsAnsweredThroughFormControllerAndItsInstanceComesBackThroughRestoreDataModel()
     {
@@ -218,51 +277,8 @@ public class XFormEngineTests
             Assert.Equal(value, Answer(restored, path));
         }
         Assert.StartsWith("-33.86 151.21 5 12", Answer(restored, "/data/location"));
+        Assert.Equal("Blue", restored.GetQuestionPrompt(Find(restored, "/data/colour")).AnswerText);
         Assert.Equal(xml, restored.GetSubmissionXml(null));
-    }
-
-    private static FormController LoadBody(string instance, string binds, string body)
-    {
-        return Load($"""
-            <h:html xmlns="http://www.w3.org/2002/xforms" xmlns:h="http://www.w3.org/1999/xhtml" xmlns:jr="http://openrosa.org/javarosa">
-              <h:head><h:title>T</h:title><model><instance><data id="t">{instance}</data></instance>{binds}</model></h:head>
-              <h:body>{body}</h:body>
-            </h:html>
-            """);
-    }
-
-    /// <summary>
-    /// Walks the whole form once, adding repeat rows at the "add another?" prompts while
-    /// addRow says so, and calling answer at each question.
-    /// </summary>
-    private static void Walk(FormController fc, Func<FormIndex, bool> addRow, Action<FormEntryPrompt> answer = null)
-    {
-        fc.JumpToIndex(FormIndex.CreateBeginningOfFormIndex());
-        int evt;
-        while ((evt = fc.StepToNextEvent(FormController.STEP_INTO_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
-        {
-            if (evt == FormEntryController.EVENT_PROMPT_NEW_REPEAT && addRow(fc.FormIndex))
-            {
-                fc.NewRepeat();
-            }
-            else if (evt == FormEntryController.EVENT_QUESTION)
-            {
-                answer?.Invoke(fc.QuestionPrompt);
-            }
-        }
-    }
-
-    private static FormIndex Find(FormController fc, string reference)
-    {
-        fc.JumpToIndex(FormIndex.CreateBeginningOfFormIndex());
-        while (fc.StepToNextEvent(FormController.STEP_INTO_GROUP) != FormEntryController.EVENT_END_OF_FORM)
-        {
-            if (fc.FormIndex.GetReference().ToString() == reference)
-            {
-                return fc.FormIndex;
-            }
-        }
-        throw new InvalidOperationException("No position " + reference);
     }
 
     [Fact]
@@ -397,5 +413,106 @@ public class XFormEngineTests
         fc.DeleteRepeat();
         Assert.Equal("22", Answer(fc, "/data/house[2]/area"));
         Assert.Equal("23", Answer(fc, "/data/house[1]/area"));
+    }
+
+    private const string PartsInstance = """
+        <name>Ann</name><age>40</age><price>2.5</price><when>2024-02-29</when><fruits>apple|plum</fruits><empty/>
+        <items jr:template=""><item_name/><qty>1</qty></items>
+        <items><item_name>Bolt</item_name><qty>4</qty></items>
+        <items><item_name>Nut</item_name><qty>1</qty></items>
+        <items><item_name>Pin</item_name><qty>3</qty></items>
+        """;
+
+    private const string PartsBinds = """
+        <bind nodeset="/data/age" type="int"/><bind nodeset="/data/price" type="decimal"/>
+        <bind nodeset="/data/when" type="date"/><bind nodeset="/data/fruits" type="select"/>
+        <bind nodeset="/data/items/qty" type="int"/>
+        """;
+
+    private const string PartsBody = """
+        <input ref="/data/name"/><input ref="/data/age"/>
+        <group ref="/data/items"><repeat nodeset="/data/items"><input ref="/data/items/item_name"/><input ref="/data/items/qty"/></repeat></group>
+        """;
+
+    [Theory]
+    [InlineData("1 + 2 * 3 - -1", "8")]
+    [InlineData("10 div 4 + 7 mod 3 - 8 div 2 div 2", "1.5")]
+    [InlineData("1 = 1 or 1 = 2 and 1 = 2", "true")]
+    [InlineData("/data/age > '9' and /data/price = '2.5'", "true")]
+    [InlineData("/data/empty >= 18 or /data/nosuch = 1", "false")]
+    [InlineData("/data/items/qty = 3 and /data/items/qty != 3", "true")]
+    [InlineData("/data/items[2]/item_name", "Nut")]
+    [InlineData("/data/items[qty > 1][2]/item_name", "Pin")]
+    [InlineData("/data/items[item_name = 'Nut']/qty + /data/items[position() = 1]/qty", "5")]
+    [InlineData("count(/data/items[qty > 2]) + count(/data/*) * 10", "92")]
+    [InlineData("sum(/data/items[qty > 1]/qty) - count(/data/age | /data/price)", "5")]
+    [InlineData("/data/items[2]/../name", "Ann")]
+    [InlineData("concat(/data/name, '-', /data/age * /data/price)", "Ann-100")]
+    [InlineData("if(selected(/data/fruits, 'plum'), count-selected(/data/fruits), 0)", "2")]
+    [InlineData("round(sum(/data/items/qty) div count(/data/items), 2)", "2.67")]
+    [InlineData("coalesce(/data/empty, string-length(/data/name))", "3")]
+    [InlineData("format-date(dateadd(/data/when, 1, 'dd'), 'yyyy-MM-dd')", "2024-03-01")]
+    [InlineData("JOIN(', ', /data/items/item_name)", "Bolt, Nut, Pin")]
+    public void XPathEvaluatesPathsOperatorsAndFunctionsAgainstTheInstance(string expression, string expected)
+    {
+        FormController fc = LoadBody(PartsInstance, PartsBinds, PartsBody);
+        Assert.Equal(expected, fc.FormDef.EvalExpression(expression, fc.Instance.GetRoot().GetRef()));
+    }
+
+    [Fact]
+    public void FormulasWithDataNamesAreEvaluatedForTheQuestionsRow()
+    {
+        FormController fc = LoadBody(PartsInstance, PartsBinds, PartsBody);
+        FormEntryPrompt qty = fc.GetQuestionPrompt(Find(fc, "/data/items[3]/qty"));
+        Assert.Equal("6", qty.EvalFormula("{{qty}} * 2"));
+        Assert.Equal("adult", qty.EvalFormula("IF({{age}} >= 18, 'adult', 'child')"));
+        Assert.Equal("3 of 3", qty.EvalFormula("CONCAT(POSITION(..), ' of ', COUNT(/data/items))"));
+        Assert.Equal("1", qty.EvalFormula("PRIOR('qty', 1)"));
+        Assert.Equal("Pin for Ann: adult", qty.EvalText("{{item_name}} for {{name}}: {(IF({{age}} >= 18, 'adult', 'child'))}"));
+    }
+
+    [Fact]
+    public void RelevanceRequiredAndReadonlyFollowTheirExpressionsAndReachTheWidgets()
+    {
+        FormController fc = LoadBody(
+            """<age/><pets>no</pets><note/><mand/><grp><pet_name/></grp>""",
+            """
+            <bind nodeset="/data/age" type="int"/>
+            <bind nodeset="/data/pets" type="select1"/>
+            <bind nodeset="/data/note" type="string" relevant="/data/age &gt;= 18"/>
+            <bind nodeset="/data/mand" type="string" required="/data/age &gt; 50" readonly="/data/age = 7"/>
+            <bind nodeset="/data/grp" relevant="/data/pets = 'yes'"/>
+            <bind nodeset="/data/grp/pet_name" type="string" required="true()"/>
+            """,
+            """
+            <input ref="/data/age"/>
+            <select1 ref="/data/pets"><item><value>yes</value></item><item><value>no</value></item></select1>
+            <input ref="/data/note"/><input ref="/data/mand"/>
+            <group ref="/data/grp"><input ref="/data/grp/pet_name"/></group>
+            """);
+        FormIndex age = Find(fc, "/data/age"), pets = Find(fc, "/data/pets");
+        FormIndex note = Find(fc, "/data/note"), mand = Find(fc, "/data/mand"), petName = Find(fc, "/data/grp/pet_name");
+        var noteWidget = new Widget();
+        var mandWidget = new Widget();
+        var petWidget = new Widget();
+        fc.GetQuestionPrompt(note).Register(noteWidget);
+        fc.GetQuestionPrompt(mand).Register(mandWidget);
+        fc.GetQuestionPrompt(petName).Register(petWidget);
+        Assert.False(fc.IsIndexRelevant(petName));
+
+        fc.SaveAnswer(age, new IntegerData(60));
+        fc.SaveAnswer(pets, new SelectOneData(new Selection("yes")));
+        Assert.True(fc.IsIndexRelevant(note));
+        Assert.True(fc.GetQuestionPrompt(mand).IsRequired);
+        Assert.True(fc.IsIndexRelevant(petName));
+        Assert.Equal(new[] { FormElementStateChange.Relevant }, noteWidget.Heard);
+        Assert.Equal(new[] { FormElementStateChange.Required }, mandWidget.Heard);
+        Assert.Equal(new[] { FormElementStateChange.Relevant }, petWidget.Heard);
+
+        fc.SaveAnswer(age, new IntegerData(7));
+        Assert.False(fc.IsIndexRelevant(note));
+        Assert.False(fc.GetQuestionPrompt(mand).IsRequired);
+        Assert.True(fc.GetQuestionPrompt(mand).IsReadOnly);
+        Assert.Equal(new[] { FormElementStateChange.Required, FormElementStateChange.Required, FormElementStateChange.Enabled }, mandWidget.Heard);
     }
 }
