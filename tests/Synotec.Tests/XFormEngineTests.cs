@@ -96,12 +96,15 @@ public class XFormEngineTests
         """;
 
     /// <summary>
-    /// Joins the engine the way FormLoader does: parse, form-wide context, entry model and
-    /// controller, saved answers through FormLoader.ImportData, then Initialize.
+    /// Joins the engine the way FormLoader does: parse the stored layout (the app's file system
+    /// keeps text as UTF-16 with a byte order mark, whatever the XML declaration says), form-wide
+    /// context, entry model and controller, saved answers through FormLoader.ImportData, then
+    /// Initialize.
     /// </summary>
     private static FormController Load(string xform, string savedInstanceXml = null)
     {
-        FormDef formDef = XFormUtils.GetFormFromInputStream(new MemoryStream(Encoding.UTF8.GetBytes(xform)), new Dictionary<string, IDataSource>(), false);
+        var stored = new MemoryStream(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(xform)).ToArray());
+        FormDef formDef = XFormUtils.GetFormFromInputStream(stored, new Dictionary<string, IDataSource>(), false);
         formDef.SetEvaluationContext(new EvaluationContext(formDef.Instance?.GetRoot()?.GetRef()));
         var fec = new FormEntryController(new FormEntryModel(formDef, false));
         if (savedInstanceXml != null)

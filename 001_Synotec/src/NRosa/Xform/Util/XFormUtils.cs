@@ -22,14 +22,19 @@ namespace NRosa.Xform.Util
 
         /// <summary>
         /// Reads an XForm into a form definition. sources are the stored lists the form's
-        /// questions may use (by list id); the last argument is not used.
+        /// questions may use (by list id); the last argument is not used. The text's encoding is
+        /// taken from its byte order mark (the app stores text files as UTF-16 while layouts
+        /// declare utf-8), UTF-8 without one.
         /// </summary>
         public static FormDef GetFormFromInputStream(Stream s, Dictionary<string, IDataSource> sources, bool b)
         {
             XDocument doc;
             try
             {
-                doc = XDocument.Load(s, LoadOptions.PreserveWhitespace);
+                using (var reader = new StreamReader(s, System.Text.Encoding.UTF8, true, 4096, true))
+                {
+                    doc = XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+                }
             }
             catch (XmlException e)
             {
