@@ -1,0 +1,4 @@
+namespace Synotec.Tests;
+
+[CollectionDefinition("App", DisableParallelization = true)]
+public class AppCollection { }
