@@ -1,13 +1,14 @@
 using Android.StandIn;
 using Synotec.Mobile;
+using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages;
 using Synotec.Mobile.UI;
 
 namespace Synotec.Tests;
 
 /// <summary>
-/// The flex layout of a real page: the start screen's icon board after sign-in, laid out by
-/// FlexEngine through its root and applied to the Android views.
+/// The flex layout of real pages after sign-in (the start screen's icon board, the tasks page),
+/// laid out by FlexEngine through their root and applied to the Android views.
 /// </summary>
 [Collection("App")]
 public class FlexLayoutTests
@@ -52,9 +53,9 @@ public class FlexLayoutTests
         Assert.Equal(F(scroller)[3] + 10, F(tasks)[1], 2);
         Assert.Equal(F(tasks)[1] + 50 + 15 + 10, F(tray)[1], 2);
 
-        // The task summary has no width: it is as wide as its icon, its text column and padding,
+        // The task summary's width is 0: it is as wide as its icon, its text column and padding,
         // centred between its margins; the column is as wide as its longer label, whose width is
-        // its text's.
+        // its text's, and as high as the summary, its labels centred in it.
         var text = (IFlexItem)tasks.Children[1];
         Assert.Equal("2 tasks outstanding", page.TasksTitle.Text);
         var titleWidth = (float)Math.Ceiling(TextMeasure.Width(page.TasksTitle.Text, page.TasksTitle.FontSize)) + 2;
@@ -64,7 +65,9 @@ public class FlexLayoutTests
         Assert.Equal(8 + 32 + 4 + titleWidth + 8, F(tasks)[2]);
         Assert.Equal((width - F(tasks)[2]) / 2, F(tasks)[0], 2);
         Assert.True(F(page.TasksTitle)[3] >= TextMeasure.LineHeight(page.TasksTitle.FontSize));
-        Assert.Equal(F(page.TasksTitle)[3] + 2, F(page.TasksDetails)[1], 2);
+        Assert.Equal(50, F(text)[3]);
+        Assert.Equal(F(page.TasksTitle)[1] + F(page.TasksTitle)[3] + 2, F(page.TasksDetails)[1], 2);
+        Assert.Equal(50 - F(page.TasksDetails)[1] - F(page.TasksDetails)[3], F(page.TasksTitle)[1], 2);
 
         // The icons wrap into rows evenly spread across the width and down the scroller.
         var icons = page.Icons.Children.OfType<VBadgeButton>().ToList();
@@ -80,5 +83,31 @@ public class FlexLayoutTests
         Assert.Equal((int)(F(tasks)[2] * Host.Density), tasks.NativeView.LayoutParameters.Width);
         Assert.Equal((int)(50 * Host.Density), tasks.NativeView.Height);
         Assert.Equal((int)(F(navBar)[2] * Host.Density), navBar.NativeView.Width);
+    }
+
+    [Fact]
+    public void BoxesWithoutAWidthTakeTheWidthOfACentredColumn()
+    {
+        // The tasks page: under the nav bar a column centres its items; its search row spreads
+        // the two 0.4-wide controls to its ends and the task list takes the width and the height
+        // left below it.
+        RunningApp.SignedInAtStart();
+        RunningApp.Pump(() => AppConfig.Navigation.Navigate(NavigateRequest.To(AppView.Tasks)));
+        var page = Assert.IsType<TasksVPage>(AppConfig.Navigation.CurrentVView);
+        var column = (IFlexContainer)page.Children[1];
+        var width = F(column)[2];
+        Assert.Equal(F(page)[2] - 20, width);
+
+        var row = (IFlexItem)column.Children[0];
+        Assert.Equal(0, F(row)[0]);
+        Assert.Equal(width, F(row)[2]);
+        Assert.Equal(0, F(page.Search)[0]);
+        Assert.Equal(0.4f * width, F(page.Search)[2], 2);
+        Assert.Equal(0.4f * width, F(page.ClaimedStatusSelector)[2], 2);
+        Assert.Equal(width, F(page.ClaimedStatusSelector)[0] + F(page.ClaimedStatusSelector)[2], 2);
+
+        var list = page.TaskList;
+        Assert.Equal(new[] { 0f, F(row)[3] + 5, width, F(column)[3] - F(row)[3] - 5 }, F(list));
+        Assert.Equal((int)(width * Host.Density), list.NativeView.Width);
     }
 }

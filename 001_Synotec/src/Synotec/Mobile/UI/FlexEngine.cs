@@ -419,7 +419,11 @@ namespace Synotec.Mobile.UI
                 slot.MaxCross = Resolve(row ? flex.MaxHeight : flex.MaxWidth, pctCross, slot.MarginCross);
                 slot.Grow = flex.Grow;
                 slot.Shrink = flex.Shrink;
-                slot.Stretch = slot.Align == FlexAlign.Stretch && !Definite(slot.ExplicitCross);
+                // An item with no cross size (NaN) that does not measure itself takes the line's
+                // cross size whatever its alignment, which then only places it within its maximum;
+                // a cross size of 0 sizes it to its content instead.
+                slot.Stretch = !Definite(slot.ExplicitCross)
+                    && (slot.Align == FlexAlign.Stretch || (float.IsNaN(row ? flex.Height : flex.Width) && slot.Item.SelfSize == null));
 
                 // The cross size is known up front when set, or when the item stretches across a
                 // single line of known size.
