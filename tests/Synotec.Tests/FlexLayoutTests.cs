@@ -110,4 +110,17 @@ public class FlexLayoutTests
         Assert.Equal(new[] { 0f, F(row)[3] + 5, width, F(column)[3] - F(row)[3] - 5 }, F(list));
         Assert.Equal((int)(width * Host.Density), list.NativeView.Width);
     }
+
+    [Fact]
+    public void ALabelIsAsWideAsItsLongestLineAndAsHighAsItsLines()
+    {
+        // The settings page's sync status: two lines of small text.
+        RunningApp.SignedInAtStart();
+        RunningApp.Pump(() => AppConfig.Navigation.Navigate(NavigateRequest.To(AppView.Settings)));
+        var label = Assert.IsType<SettingsVPage>(AppConfig.Navigation.CurrentVView).UploadStatus;
+        var lines = label.Text.Split('\n');
+        Assert.Equal(2, lines.Length);
+        Assert.Equal((float)Math.Ceiling(TextMeasure.Width(label.Text, label.FontSize)) + 2, F(label)[2]);
+        Assert.Equal(2 * TextMeasure.LineHeight(label.FontSize) + 1, F(label)[3]);
+    }
 }

@@ -297,11 +297,15 @@ public abstract partial class VTextControl : VControl
         // So, iOS and UIEngine auto uses the breaking algorithm to perform best-fit.
 
         string text = Text.HasValue() && !float.IsNaN(width) ? Text : "A"; // When the text is unbreakable, run evaluation into a placeholder character.
+        // Only the text's height at its own width is kept: the width the cache is read at.
+        var keep = text == Text && width == _cachedTextSize[0];
         // An unset, zero, negative or int.MaxValue width becomes a very large finite width so the
         // layout code gets a usable number.
         width = (width == int.MaxValue || width <= 0 || float.IsNaN(width)) ? int.MaxValue - 1000 : width;
         width--; // for some reason Android must compensate minus 1 pixel here
         float h = GetTextHeightNative(text, width) + 1f; // for some reason Android must compensate plus 1 pixel here
+        if (!keep)
+            return h;
         // Clamps the result so the cached height stays a finite value.
         return _cachedTextSize[1] = h >= float.MaxValue ? float.MaxValue : h;
     }
