@@ -22,6 +22,7 @@ public static class RunningApp
 
     private static readonly object Gate = new();
     private static Microsoft.AspNetCore.Builder.WebApplication _server;
+    private static string _phone;
 
     /// <summary>The backend's API URL the app was started with (SYNOTEC_API_URL).</summary>
     public static string ApiUrl { get; private set; }
@@ -29,19 +30,32 @@ public static class RunningApp
     /// <summary>Exceptions the app left unhandled on the main thread.</summary>
     public static List<Exception> Crashes { get; } = new();
 
+    /// <summary>
+    /// Starts the backend once, and the app on this class's data folder unless it is the one
+    /// running (other tests of the collection may have switched the phone to their own app).
+    /// </summary>
     public static void Start()
     {
         lock (Gate)
         {
-            if (_server != null)
+            if (_server == null)
+            {
+                var root = Path.Combine(Path.GetTempPath(), "synotec-tests-" + Guid.NewGuid().ToString("N"));
+                ServerApp.SeedDataFolder(Path.Combine(root, "server"));
+                _server = ServerApp.Build(Path.Combine(root, "server"), "http://127.0.0.1:0");
+                _server.StartAsync().Wait();
+                ApiUrl = _server.Urls.First().TrimEnd('/') + "/api/mobile/v2/";
+                _phone = Path.GetFullPath(Path.Combine(root, "phone"));
+            }
+            if (Host.DataDirectory == _phone && Host.Activities.Count > 0)
                 return;
-            var root = Path.Combine(Path.GetTempPath(), "synotec-tests-" + Guid.NewGuid().ToString("N"));
-            ServerApp.SeedDataFolder(Path.Combine(root, "server"));
-            _server = ServerApp.Build(Path.Combine(root, "server"), "http://127.0.0.1:0");
-            _server.StartAsync().Wait();
-            ApiUrl = _server.Urls.First().TrimEnd('/') + "/api/mobile/v2/";
 
-            Host.DataDirectory = Path.Combine(root, "phone");
+            // Switched off first: the activities close and the process drops its user.
+            Pump(Host.FinishAll);
+            if (AppConfig.FileSystem != null)
+                AppConfig.SetUser(null);
+
+            Host.DataDirectory = _phone;
             Environment.SetEnvironmentVariable("SYNOTEC_DATA_DIR", Host.DataDirectory);
             // The app's home and documents folders are its own files folder, as on Android.
             var files = Android.App.Application.Context.FilesDir.AbsolutePath;
