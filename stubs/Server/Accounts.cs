@@ -36,7 +36,7 @@ public sealed class Accounts
             ?? throw ApiException.Unauthorized("The access key names an unknown organisation.");
         var user = key.UserId == 0 ? null : _store.FindUser(key.UserId)
             ?? throw ApiException.Unauthorized("The access key names an unknown user.");
-        if (provider != null && user != null && !user.Providers.Contains(provider.Id))
+        if (provider != null && user != null && (!user.Providers.Contains(provider.Id) || user.IdIn(provider.Id) != key.UserId))
         {
             throw ApiException.Unauthorized("The user does not belong to this organisation.");
         }
@@ -54,7 +54,7 @@ public sealed class Accounts
         }
         var provider = _store.Provider(key.ProviderId) ?? throw ApiException.Unauthorized("The access key names an unknown organisation.");
         var user = _store.FindUser(key.UserId) ?? throw ApiException.Unauthorized("The access key names an unknown user.");
-        if (!user.Providers.Contains(provider.Id))
+        if (!user.Providers.Contains(provider.Id) || user.IdIn(provider.Id) != key.UserId)
         {
             throw ApiException.Unauthorized("The user does not belong to this organisation.");
         }

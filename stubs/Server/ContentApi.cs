@@ -238,7 +238,7 @@ public sealed class ContentApi
         }
         var now = DateTime.UtcNow;
         var notices = _store.Notifications(caller.Provider.Id)
-            .Where(n => (n.UserIds == null || n.UserIds.Contains(caller.User.UserId)) && Wire.ToUtc(n.Sent) > since && Wire.ToUtc(n.Sent) <= now)
+            .Where(n => (n.UserIds == null || n.UserIds.Contains(caller.User.IdIn(caller.Provider.Id))) && Wire.ToUtc(n.Sent) > since && Wire.ToUtc(n.Sent) <= now)
             .OrderBy(n => n.Sent)
             .Select(n => new PushMessageWire { Title = n.Title, Body = n.Body, Received = Wire.ToUtc(n.Sent) })
             .ToList();

@@ -107,7 +107,7 @@ public sealed class LoginApi
         Accounts.CheckActive(provider);
         user = CheckTotp(user, provider, login);
         _accounts.RegisterDevice(provider, user, login, false);
-        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, false), Provider = _payloads.Provider(provider, site) });
+        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, provider.Id, false), Provider = _payloads.Provider(provider, site) });
     }
 
     private bool PasswordMatches(UserRecord user, LoginTxWire login)
@@ -197,7 +197,7 @@ public sealed class LoginApi
         }
         Accounts.CheckActive(provider);
         _accounts.RegisterDevice(provider, user, login, true);
-        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, true), Provider = _payloads.Provider(provider, site) });
+        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, provider.Id, true), Provider = _payloads.Provider(provider, site) });
     }
 
     /// <summary>
@@ -209,13 +209,13 @@ public sealed class LoginApi
         var settings = _store.Settings();
         var user = _store.FindUser(login.UserId);
         var provider = _store.Provider(login.SelectedProviderId);
-        if (!PasswordHash.Verify(login.Password, settings.SupportPinHash) || user == null || provider == null || !user.Providers.Contains(provider.Id))
+        if (!PasswordHash.Verify(login.Password, settings.SupportPinHash) || user == null || provider == null || !user.Providers.Contains(provider.Id) || user.IdIn(provider.Id) != login.UserId)
         {
             throw ApiException.Unauthorized("The support login is not valid.");
         }
         Accounts.CheckActive(provider);
         _accounts.RegisterDevice(provider, user, login, true);
-        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, false), Provider = _payloads.Provider(provider, site) });
+        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, provider.Id, false), Provider = _payloads.Provider(provider, site) });
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ public sealed class LoginApi
             u.PasswordHash = PasswordHash.Create(password);
             u.LastPasswordChange = DateTime.UtcNow;
         });
-        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, false), Provider = _payloads.Provider(caller.Provider, site) });
+        return Wire.Json(new LoginTxResponseWire { User = Payloads.LoginUser(user, caller.Provider.Id, false), Provider = _payloads.Provider(caller.Provider, site) });
     }
 
     /// <summary>

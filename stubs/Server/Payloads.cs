@@ -48,11 +48,11 @@ public sealed class Payloads
         };
     }
 
-    public static LoginUserWire LoginUser(UserRecord user, bool isDemo)
+    public static LoginUserWire LoginUser(UserRecord user, int providerId, bool isDemo)
     {
         return new LoginUserWire
         {
-            UserId = user.UserId,
+            UserId = user.IdIn(providerId),
             FirstName = user.FirstName,
             LastName = user.LastName,
             Email = user.Email ?? user.LoginId,

@@ -78,6 +78,21 @@ public sealed class UserRecord
     public List<int> Providers { get; set; } = new();
 
     /// <summary>
+    /// The user's own id in organisations other than the first (provider id -> user id): the app
+    /// keeps one account per organisation, stored by user id, so a person in two organisations
+    /// has an id in each. Organisations not named here use UserId.
+    /// </summary>
+    public Dictionary<int, int> ProviderUserIds { get; set; }
+
+    /// <summary>
+    /// The user's id in that organisation.
+    /// </summary>
+    public int IdIn(int providerId)
+    {
+        return ProviderUserIds != null && ProviderUserIds.TryGetValue(providerId, out var id) ? id : UserId;
+    }
+
+    /// <summary>
     /// Direct, Oidc, WebForm or TypeSelect, as GET loginmethod answers it.
     /// </summary>
     public string AuthMethod { get; set; } = "Direct";

@@ -93,7 +93,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         Assert.Equal(new[] { 1, 2 }, choice.Providers.Select(p => p.Id));
 
         var picked = Login("sam@example.com", "Coastal2!", selectedProvider: 2);
-        Assert.Equal(102, picked.User.UserId);
+        Assert.Equal(104, picked.User.UserId);
         Assert.Equal("Coastal Inspections", picked.Provider.Name);
 
         // The organisations are not shown before the password is right.
@@ -123,7 +123,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
 
         var support = client.PutAsync<LoginTxResponse>("login", new LoginTx
         {
-            AccessKey = Key(0, 0), LoginId = "supportlogin@service.example", Password = "246810", UserId = 102, SelectedProviderId = 2, DeviceId = Guid.NewGuid(),
+            AccessKey = Key(0, 0), LoginId = "supportlogin@service.example", Password = "246810", UserId = 104, SelectedProviderId = 2, DeviceId = Guid.NewGuid(),
         }).Result;
         Assert.Equal("sam@example.com", support.User.LoginId);
         Assert.Equal(2, support.Provider.Id);
@@ -145,7 +145,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         Assert.Equal("TOTPEnrollmentException", enrol.ErrorCode);
         var enrolPage = http.GetStringAsync($"{_site}/AppRedirect/EnrollApp2Fa?sessionKey={enrol.ErrorMessage}").Result;
         var secret = System.Text.RegularExpressions.Regex.Match(enrolPage, "<code id=\"secret\">(\\w+)</code>").Groups[1].Value;
-        Assert.Equal(102, Login("sam@example.com", "Coastal2!", selectedProvider: 2, totp: Totp.Code(secret, DateTime.UtcNow)).User.UserId);
+        Assert.Equal(104, Login("sam@example.com", "Coastal2!", selectedProvider: 2, totp: Totp.Code(secret, DateTime.UtcNow)).User.UserId);
         Assert.Equal("TOTPRequiredException", Assert.Throws<WebServiceException>(() => Login("sam@example.com", "Coastal2!", selectedProvider: 1)).ErrorCode);
     }
 
