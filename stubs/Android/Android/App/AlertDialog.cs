@@ -50,13 +50,13 @@ namespace Android.App
 
         public void SetButton3(string text, EventHandler<DialogClickEventArgs> handler) => SetButton((int)DialogButtonType.Neutral, text, handler);
 
-        /// <summary>The buttons' texts by 'which' (-1 positive, -2 negative, -3 neutral).</summary>
-        public IReadOnlyDictionary<int, string> ButtonTexts => buttons.ToDictionary(b => b.Key, b => b.Value.Text);
+        /// <summary>The shown buttons' texts by 'which' (-1 positive, -2 negative, -3 neutral); as on Android, a button without text is not shown.</summary>
+        public IReadOnlyDictionary<int, string> ButtonTexts => buttons.Where(b => !string.IsNullOrEmpty(b.Value.Text)).ToDictionary(b => b.Key, b => b.Value.Text);
 
         /// <summary>Presses a button: its listener runs with this 'which', then the dialog is dismissed. False when there is no such button.</summary>
         public bool PerformButtonClick(int which)
         {
-            if (!buttons.TryGetValue(which, out var b))
+            if (!buttons.TryGetValue(which, out var b) || string.IsNullOrEmpty(b.Text))
                 return false;
             b.Handler?.Invoke(this, new DialogClickEventArgs(which));
             Dismiss();
