@@ -22,7 +22,7 @@ namespace Synotec.Stubs.Device
         /// <summary>Longest wait for idle after a command (something may keep posting).</summary>
         const int SettleLimitMillis = 10000;
 
-        static readonly Screen screen = new Screen();
+        internal static readonly Screen screen = new Screen();
 
         static int Main(string[] args)
         {
@@ -40,21 +40,7 @@ namespace Synotec.Stubs.Device
                 }
             }
 
-            // Set before the app starts: its storage, and the backend setting AppConfig.Initialise reads.
-            if (data != null)
-                Host.DataDirectory = data;
-            Environment.SetEnvironmentVariable("SYNOTEC_DATA_DIR", Host.DataDirectory);
-            // On Android the home and documents folders are the app's own files folder; the app keeps its files
-            // there (FileSystem.AppRoot, the crash log).
-            var files = Application.Context.FilesDir.AbsolutePath;
-            Environment.SetEnvironmentVariable("HOME", files);
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
-            if (server != null)
-                Environment.SetEnvironmentVariable("SYNOTEC_API_URL", server.TrimEnd('/') + "/api/mobile/v2/");
-
-            MainThread.Attach();
-            Host.Launch(typeof(SyneLix.Activities.StartupActivity));
-            Settle();
+            Start(data, server);
             Console.Write(screen.Render());
 
             string line;
@@ -77,8 +63,28 @@ namespace Synotec.Stubs.Device
             return 0;
         }
 
+        /// <summary>Switches the phone on: the app's data folder and backend setting, then the launcher activity, until idle.</summary>
+        internal static void Start(string data, string server)
+        {
+            // Set before the app starts: its storage, and the backend setting AppConfig.Initialise reads.
+            if (data != null)
+                Host.DataDirectory = data;
+            Environment.SetEnvironmentVariable("SYNOTEC_DATA_DIR", Host.DataDirectory);
+            // On Android the home and documents folders are the app's own files folder; the app keeps its files
+            // there (FileSystem.AppRoot, the crash log).
+            var files = Application.Context.FilesDir.AbsolutePath;
+            Environment.SetEnvironmentVariable("HOME", files);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
+            if (server != null)
+                Environment.SetEnvironmentVariable("SYNOTEC_API_URL", server.TrimEnd('/') + "/api/mobile/v2/");
+
+            MainThread.Attach();
+            Host.Launch(typeof(SyneLix.Activities.StartupActivity));
+            Settle();
+        }
+
         /// <summary>Carries out one command; returns what to tell the user when it can't be done, else null.</summary>
-        static string Run(string line)
+        internal static string Run(string line)
         {
             var space = line.IndexOfAny(new[] { ' ', '\t' });
             var word = space < 0 ? line : line.Substring(0, space);
@@ -191,7 +197,7 @@ namespace Synotec.Stubs.Device
         }
 
         /// <summary>Pumps the main thread until it stays quiet for a while.</summary>
-        static void Settle()
+        internal static void Settle()
         {
             var limit = MainThread.UptimeMillis + SettleLimitMillis;
             while (RunFor(QuietMillis) > 0 && MainThread.UptimeMillis < limit)
