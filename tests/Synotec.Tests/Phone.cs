@@ -10,18 +10,10 @@ using ServerApp = Synotec.Stubs.Server.ServerApp;
 namespace Synotec.Tests;
 
 /// <summary>
-/// Tests that start the app: it keeps static state (AppConfig, the Android stand-in's main thread
-/// and activity stack), so they run one at a time.
-/// </summary>
-[CollectionDefinition("App", DisableParallelization = true)]
-public sealed class AppCollection
-{
-}
-
-/// <summary>
 /// A fresh phone (its own data folder) against a fresh backend stand-in (its own copy of the
 /// example data), driven with the phone program's commands (stubs/Device): "type N text",
-/// "tap N", "back". Entries are found by the text or hint the screen shows.
+/// "tap N", "back". Entries are found by the text or hint the screen shows. The test thread pumps
+/// the main thread's queue; its own synchronisation context is put back after each step.
 /// </summary>
 public sealed class Phone : IDisposable
 {
@@ -32,11 +24,10 @@ public sealed class Phone : IDisposable
     {
         ServerData = ServerApp.SeedDataFolder(Path.Combine(_root, "server"));
         _server = ServerApp.Build(ServerData, "http://127.0.0.1:0");
-        // off this thread: once it is the app's UI thread, its SynchronizationContext waits for the pump
-        System.Threading.Tasks.Task.Run(() => _server.StartAsync()).Wait();
+        _server.StartAsync().Wait();
         Site = _server.Urls.First().TrimEnd('/');
         SwitchOff();
-        Program.Start(Path.Combine(_root, "phone"), Site);
+        OnMainThread(() => Program.Start(Path.Combine(_root, "phone"), Site));
     }
 
     public string ServerData { get; }
@@ -55,9 +46,13 @@ public sealed class Phone : IDisposable
     public Phone Do(string command)
     {
         command = Regex.Replace(command, @"\{([^}]+)\}", m => Number(m.Groups[1].Value).ToString());
-        MainThread.Attach();
-        Assert.Null(Program.Run(command));
-        Program.Settle();
+        string error = null;
+        OnMainThread(() =>
+        {
+            error = Program.Run(command);
+            Program.Settle();
+        });
+        Assert.Null(error);
         return this;
     }
 
@@ -69,11 +64,10 @@ public sealed class Phone : IDisposable
     /// <summary>Pumps until the condition holds (the app works on worker threads).</summary>
     public void WaitFor(Func<bool> done)
     {
-        MainThread.Attach();
         var until = DateTime.UtcNow.AddSeconds(30);
         while (!done() && DateTime.UtcNow < until)
         {
-            Program.Settle();
+            OnMainThread(Program.Settle);
         }
         Assert.True(done(), "still waiting; the screen:\n" + Screen);
     }
@@ -102,9 +96,9 @@ public sealed class Phone : IDisposable
         SwitchOff();
         if (!online)
         {
-            System.Threading.Tasks.Task.Run(() => _server.StopAsync()).Wait();
+            _server.StopAsync().Wait();
         }
-        Program.Start(Path.Combine(_root, "phone"), Site);
+        OnMainThread(() => Program.Start(Path.Combine(_root, "phone"), Site));
     }
 
     public void EditServer(string relativePath, Action<JsonObject> edit)
@@ -118,23 +112,36 @@ public sealed class Phone : IDisposable
     public void Dispose()
     {
         SwitchOff();
-        System.Threading.Tasks.Task.Run(async () =>
-        {
-            await _server.StopAsync();
-            await _server.DisposeAsync();
-        }).Wait();
+        _server.StopAsync().Wait();
+        _server.DisposeAsync().AsTask().Wait();
         Directory.Delete(_root, true);
     }
 
     /// <summary>Closes every activity and drops what the process held (signed-in user, open databases).</summary>
     private static void SwitchOff()
     {
-        MainThread.Attach();
-        Host.FinishAll();
-        Program.Settle();
+        OnMainThread(() =>
+        {
+            Host.FinishAll();
+            Program.Settle();
+        });
         if (AppConfig.FileSystem != null)
         {
             AppConfig.SetUser(null);
+        }
+    }
+
+    private static void OnMainThread(Action body)
+    {
+        var saved = SynchronizationContext.Current;
+        MainThread.Attach();
+        try
+        {
+            body();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(saved);
         }
     }
 }
