@@ -99,7 +99,7 @@ namespace Synotec.Mobile.Presenters  {
             Page.Lines.Clear();
             // Spacers are dropped here so that _lineControls holds only the controls that can
             // become lines. HandleTapped indexes into this same list.
-            _lineControls = Model.Layout.Controls.Where(c => (DetailDesignControlType)c.Type != DetailDesignControlType.spacer).ToList();
+            _lineControls = Model.Layout.Controls.Where(c => (DetailDesignControlType)c.Type != DetailDesignControlType.spacer && c.Type != DetailDesignControlType.titleBar).ToList();
             foreach (var control in _lineControls) {
                 if (!string.IsNullOrEmpty(control.Visibility)) {
                     var isVisible = new RowFormula(control.Visibility, FormulaPlaceholderType.This, _dsHeaders).IsTrueForFormula(_dsItem, _dsHeaders);
@@ -130,7 +130,7 @@ namespace Synotec.Mobile.Presenters  {
                 }
 
                 if (SharedUtils.HasValue(rbTitle)) {
-                    line.TitleRight.Set(rbTitle, index: index);
+                    line.TitleRight.Set(rbTitle, index: index, excluded: false);
                     line.TitleRight.ApplyDesignStyle(rbTitleStyle);
                 }
 
@@ -150,7 +150,7 @@ namespace Synotec.Mobile.Presenters  {
                         line.TitleRight.Set(null, fontStyle: FontStyle.None, visibility: Visibility.Hidden);
                         line.RightBtn.ApplyDesign(control.RightBtn0, Size.Medium, index);
                         line.RightBtn.ApplyDesignStyle(rbTitleStyle);
-                        line.RightBtn.Set(rbTitle, size: isPrimary ? Size.Medium : Size.Small);
+                        line.RightBtn.Set(rbTitle, size: isPrimary ? Size.Medium : Size.Small, excluded: false);
                     }
                 }
 
@@ -239,7 +239,7 @@ namespace Synotec.Mobile.Presenters  {
 
             var title = control.DeprecatedDetailText != null ? control.DeprecatedDetailText.GetDefaultText() : String.Empty;
             if (SharedUtils.HasValue(title)) {
-                vline.TitleRight.Text = title;
+                vline.TitleRight.Set(title, excluded: false);
             }
 
             var isSectionHeader = control.Type == DetailDesignControlType.sectionHeader;
@@ -262,7 +262,7 @@ namespace Synotec.Mobile.Presenters  {
             if (bindIndex != -1) {
                 // The right title is cleared whenever a valid bind exists, even if this row holds
                 // fewer cells than the bind index.
-                vline.TitleRight.Set(String.Empty);
+                vline.TitleRight.Set(String.Empty, excluded: false);
 
                 // Rows can be shorter than the header list, so a missing cell leaves the text
                 // empty instead of throwing.
@@ -359,9 +359,9 @@ namespace Synotec.Mobile.Presenters  {
         /// </summary>
         public void AssignTapHandler(VDetailLine line) {
             VLabel label = null;
-            if (line.RightBtn.Visible) {
+            if (!line.RightBtn.Excluded && line.RightBtn.Visible) {
                 label = line.RightBtn;
-            } else if (line.TitleRight.Visible) {
+            } else if (!line.TitleRight.Excluded && line.TitleRight.Visible) {
                 label = line.TitleRight;
                 // Screens last updated before this date show tappable right titles in the
                 // hyperlink colour, as before.
