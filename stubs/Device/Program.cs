@@ -110,7 +110,11 @@ namespace Synotec.Stubs.Device
                     var entry = Find(rest, out var error);
                     if (entry == null)
                         return error;
-                    if (entry.Dialog != null && entry.Item >= 0)
+                    if (entry.Marker != null)
+                        MainThread.Post(() => entry.Map.ClickMarker(entry.Marker));
+                    else if (entry.Map != null)
+                        MainThread.Post(() => entry.Map.ClickInfoWindow());
+                    else if (entry.Dialog != null && entry.Item >= 0)
                         MainThread.Post(() => entry.Dialog.PerformItemClick(entry.Item));
                     else if (entry.Dialog != null)
                         MainThread.Post(() => entry.Dialog.PerformButtonClick(entry.Button));

@@ -1,5 +1,8 @@
 // Part of the stand-in for the phone (see Program.cs): what the phone's screen shows, written as numbered lines.
+using System.Globalization;
 using System.Text;
+using Android.Gms.Maps;
+using Android.Gms.Maps.Model;
 using Android.App;
 using Android.StandIn;
 using Android.Views;
@@ -9,7 +12,7 @@ namespace Synotec.Stubs.Device
 {
     /// <summary>
     /// The screen as text: the current activity, the visible views of its window numbered depth first (layout
-    /// containers without a line of their own), the top dialog with its message, views, items and buttons, the toasts
+    /// containers without a line of their own), the pins and open popup of a map shown in it, the top dialog with its message, views, items and buttons, the toasts
     /// shown since the last look, and the outside app on top, if any. The numbers stay the same while nothing changes;
     /// <see cref="Entries"/> maps them back to what a finger touches.
     /// </summary>
@@ -23,6 +26,8 @@ namespace Synotec.Stubs.Device
             public AlertDialog Dialog;
             public int Item = -1;
             public int Button;
+            public GoogleMap Map;
+            public Marker Marker;
         }
 
         readonly List<Entry> entries = new List<Entry>();
@@ -43,6 +48,9 @@ namespace Synotec.Stubs.Device
             text.AppendLine(Host.HasExited ? "== (the app has exited) ==" : "== " + (activity == null ? "(no activity)" : Kind(activity)) + " ==");
             if (activity != null)
                 Walk(activity.Window.DecorView, 0, false);
+            var map = GoogleMap.Current;
+            if (activity != null && map != null && map.Activity == activity)
+                MapLines(map);
             var dialog = Host.TopDialog;
             if (dialog != null)
                 DialogLines(dialog);
@@ -111,6 +119,17 @@ namespace Synotec.Stubs.Device
                     return Kind(v) + " [image]" + (string.IsNullOrEmpty(image.ContentDescription) ? "" : " " + Quote(image.ContentDescription));
             }
             return Kind(v);
+        }
+
+        /// <summary>The map the app shows in this activity: its markers (tap: a finger on the pin) and the open info window (tap: a finger on the popup).</summary>
+        void MapLines(GoogleMap map)
+        {
+            foreach (var marker in map.Markers)
+                Line(new Entry { Map = map, Marker = marker }, 0, "pin " + Quote(marker.Title) + (marker.Snippet == null ? "" : " " + Quote(marker.Snippet))
+                    + " at " + marker.Position.Latitude.ToString("0.####", CultureInfo.InvariantCulture) + ", " + marker.Position.Longitude.ToString("0.####", CultureInfo.InvariantCulture));
+            var open = map.Markers.FirstOrDefault(m => m.IsInfoWindowShown);
+            if (open != null)
+                Line(new Entry { Map = map }, 0, "popup " + Quote(map.InfoWindow == null ? open.Title + (open.Snippet == null ? "" : " | " + open.Snippet) : string.Join(" | ", Texts(map.InfoWindow))));
         }
 
         void DialogLines(Dialog dialog)

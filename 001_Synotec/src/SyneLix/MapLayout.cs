@@ -538,6 +538,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
                         title.SetTextSize(ComplexUnitType.Sp, marketInfo.Title.FontSize);
                         title.SetTextColor(Utils.DroidUtils.ToColor(marketInfo.Title.FontColor));
                         title.ApplyFontStyle(marketInfo.Title.FontStyle);
+                        title.Text = marketInfo.Title.Text;
                         content.AddView(title);
                     }
 
@@ -546,6 +547,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
                         subtitle.SetTextSize(ComplexUnitType.Sp, marketInfo.Subtitle.FontSize);
                         subtitle.SetTextColor(marketInfo.Subtitle.FontColor.ToColor());
                         subtitle.ApplyFontStyle(marketInfo.Subtitle.FontStyle);
+                        subtitle.Text = marketInfo.Subtitle.Text;
                         content.AddView(subtitle);
                     }
                     layout.AddView(content);

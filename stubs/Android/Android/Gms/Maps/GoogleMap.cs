@@ -49,6 +49,9 @@ namespace Android.Gms.Maps
             internal set => current = value;
         }
 
+        /// <summary>Host hook: the activity whose map fragment holds this map.</summary>
+        public Android.App.Activity Activity { get; internal set; }
+
         /// <summary>Size of the map view in pixels.</summary>
         internal int Width { get; }
 

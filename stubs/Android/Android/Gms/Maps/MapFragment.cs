@@ -29,6 +29,7 @@ namespace Android.Gms.Maps
                     var metrics = (Activity ?? Android.App.Application.Context)?.Resources?.DisplayMetrics;
                     map = new GoogleMap(options, metrics?.WidthPixels ?? Host.ScreenWidthPixels, metrics?.HeightPixels ?? Host.ScreenHeightPixels, metrics?.Density ?? Host.Density);
                 }
+                map.Activity = Activity;
                 GoogleMap.Current = map;
                 callback.OnMapReady(map);
             });
