@@ -193,9 +193,9 @@ public sealed class ContentApi
     }
 
     /// <summary>
-    /// POST datasources: each asked-for list of the provider in full, unless the device's ETag is
-    /// current; unknown ids in Deleteds (the app's own lists, ids 00000000-0000-0000-0000-..., are
-    /// never named).
+    /// POST datasources: each asked-for list of the provider, unless the device's ETag is current: only
+    /// what changed since the rows sent under the device's ETag (same headers), else in full; unknown
+    /// ids in Deleteds (the app's own lists, ids 00000000-0000-0000-0000-..., are never named).
     /// </summary>
     public async Task<IResult> DataSources(HttpRequest request)
     {
@@ -217,6 +217,11 @@ public sealed class ContentApi
             var data = Payloads.DataSource(list, caller.Provider.Id);
             if (!deviceTags.TryGetValue(id, out var etag) || string.IsNullOrEmpty(etag) || etag != data.ETag)
             {
+                _store.SaveSentRows(caller.Provider.Id, id, data.ETag, new SentRowsRecord { HeadersJsv = data.HeadersJsv, Rows = list.Rows });
+                if (!string.IsNullOrEmpty(etag))
+                {
+                    Payloads.ToDelta(data, list, _store.SentRows(caller.Provider.Id, id, etag));
+                }
                 response.Updateds.Add(data);
             }
         }

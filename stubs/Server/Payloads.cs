@@ -172,4 +172,36 @@ public sealed class Payloads
             ApplyFiltersToAllScreens = list.ApplyFiltersToAllScreens,
         };
     }
+
+    /// <summary>
+    /// Turns a full list payload into the change since rows sent earlier with the same headers: the rows that are
+    /// new or differ (by key, the first cell) in NewItemsJsv and the keys no longer there in DeletedItems. False,
+    /// and the payload stays full, when the headers differ.
+    /// </summary>
+    public static bool ToDelta(DataSourceDataWire data, DataSourceRecord list, SentRowsRecord sent)
+    {
+        if (sent == null || sent.HeadersJsv != data.HeadersJsv)
+        {
+            return false;
+        }
+        var before = new Dictionary<string, List<string>>();
+        foreach (var row in sent.Rows.Where(r => r != null && r.Count > 0))
+        {
+            before[row[0] ?? ""] = row;
+        }
+        var keys = new HashSet<string>();
+        var changed = new List<RowDataWire>();
+        foreach (var row in list.Rows.Where(r => r != null && r.Count > 0))
+        {
+            keys.Add(row[0] ?? "");
+            if (!before.TryGetValue(row[0] ?? "", out var old) || !old.SequenceEqual(row))
+            {
+                changed.Add(new RowDataWire { Data = row });
+            }
+        }
+        data.ItemsJsv = null;
+        data.NewItemsJsv = changed.Count > 0 ? Jsv.Serialize(changed) : null;
+        data.DeletedItems = before.Keys.Where(k => !keys.Contains(k)).ToList();
+        return true;
+    }
 }

@@ -299,6 +299,17 @@ public sealed class DataSourceRecord
     public bool ApplyFiltersToAllScreens { get; set; } = true;
 }
 
+/// <summary>
+/// providers/{id}/datasources-sent/{listId}/{etag}.json, written by the server: a list's headers and rows as sent
+/// under that ETag.
+/// </summary>
+public sealed class SentRowsRecord
+{
+    public string HeadersJsv { get; set; }
+
+    public List<List<string>> Rows { get; set; } = new();
+}
+
 public sealed class TaskActivityRecord
 {
     public int SeqNo { get; set; }

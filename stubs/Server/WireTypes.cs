@@ -319,6 +319,8 @@ public sealed class DataSourceDataWire
     public string ExternalId { get; set; }
     public string HeadersJsv { get; set; }
     public string ItemsJsv { get; set; }
+    public string NewItemsJsv { get; set; }
+    public List<string> DeletedItems { get; set; }
     public string Interaction { get; set; }
     public string InteractTarget { get; set; }
     public int InteractColumn { get; set; }
