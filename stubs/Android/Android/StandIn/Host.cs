@@ -282,6 +282,9 @@ namespace Android.StandIn
             if (activity.State == Activity.LifecycleState.Started || activity.State == Activity.LifecycleState.Paused)
                 activity.PerformStop();
             activity.PerformDestroy();
+            // as the window manager does with a destroyed activity's windows: its dialogs leave the screen (no dismiss)
+            lock (dialogs)
+                dialogs.RemoveAll(d => d.Context == activity);
         }
 
         // ---- input ----
