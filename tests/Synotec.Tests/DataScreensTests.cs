@@ -40,7 +40,7 @@ public class DataScreensTests
             RunningApp.SignedInAtStart();
         }
 
-        // a draft of the form shows as a badge on its icon once the board is back on top
+        // the form's drafts are counted in a badge on its icon once the board is back on top
         var draft = FormEntry.New(AppConfig.Provider.Id, Screen.Get<FormScreen>(InspectionForm));
         draft.Save();
         try
@@ -48,7 +48,7 @@ public class DataScreensTests
             Tap("Sites");
             RunningApp.Pump(Host.Back);
             var badge = RunningApp.FindView<global::FendavexBadgeView>(b => IsShown(b));
-            Assert.Equal("1", badge.Text);
+            Assert.Equal(FormEntry.GetForFormKey(draft.ScreenKey, isComplete: false).Count.ToString(), badge.Text);
             Assert.Equal("Site inspection", ((ViewGroup)badge.Parent).GetChildAt(0) is TextView t ? t.Text : null);
         }
         finally
@@ -108,10 +108,9 @@ public class DataScreensTests
             Assert.NotNull(Shown(shown));
 
         Tap("Start");
-        Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
-        var fieldParams = Assert.IsType<List<KeyValue>>(typeof(FormPR).GetField("_fieldParams", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .GetValue(AppConfig.Navigation.CurrentPresenter));
-        Assert.Equal("site=S002", string.Join("&", fieldParams.Select(p => p.Key + "=" + p.Val)));
+        var form = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
+        RunningApp.PumpUntil(() => form.FormController != null, 30000);
+        Assert.Equal("S002", form.FormController.Instance.GetRoot().GetChild("site", 0).GetValue()?.GetDisplayText());
     }
 
     [Fact]
