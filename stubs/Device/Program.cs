@@ -2,7 +2,7 @@
 // over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
 // and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
 // screen as text and turns the commands read from standard input into the user's taps, typing and back key and the
-// answers of outside apps (camera, file picker).
+// answers of outside apps (camera, file picker), and opens links in the app as another app would.
 using System.Globalization;
 using Android.App;
 using Android.Content;
@@ -14,7 +14,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT | back | show | wait SECONDS | result FILE | quit";
+        const string Usage = "commands: tap N | type N TEXT | back | show | wait SECONDS | result FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -146,6 +146,13 @@ namespace Synotec.Stubs.Device
                 }
                 case "result":
                     return rest.Length == 0 ? Usage : Deliver(rest);
+                case "link":
+                    // another app opens a link the app takes: the system hands it to the app's link activity
+                    if (rest.Length == 0)
+                        return Usage;
+                    Host.Open(new Intent(Application.Context, typeof(SyneLix.Activities.AppLinksActivity))
+                        .SetAction(Intent.ActionView).SetData(Android.Net.Uri.Parse(rest)));
+                    return null;
                 default:
                     return Usage;
             }

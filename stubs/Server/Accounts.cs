@@ -123,9 +123,9 @@ public sealed class Accounts
     }
 
     /// <summary>
-    /// Notes a sync from the device: when, and its push id when it sent one.
+    /// Notes a sync from the device: when, and its push id when it sent one; returns its record.
     /// </summary>
-    public void Touch(Caller caller, string pnsId)
+    public DeviceRecord Touch(Caller caller, string pnsId)
     {
         lock (_store.Gate)
         {
@@ -137,6 +137,7 @@ public sealed class Accounts
                 record.PnsId = pnsId;
             }
             _store.SaveDevices(caller.Provider.Id, devices);
+            return record;
         }
     }
 }

@@ -30,7 +30,7 @@ public sealed class ContentApi
 
     /// <summary>
     /// POST usercontent: screens (all ids, changed ones in full), documents, provider, app
-    /// settings, translations and the user's details.
+    /// settings, translations, the user's details and the device's support dump request.
     /// </summary>
     public async Task<IResult> UserContent(HttpRequest request)
     {
@@ -38,7 +38,7 @@ public sealed class ContentApi
         var caller = _accounts.RequireUser(AccessKey.From(request, tx.AccessKey));
         var provider = caller.Provider;
         var user = caller.User;
-        _accounts.Touch(caller, tx.PnsId);
+        var device = _accounts.Touch(caller, tx.PnsId);
         if (tx.Location != null)
         {
             var line = JsonSerializer.Serialize(new { Received = DateTime.UtcNow, user.UserId, caller.Key.DeviceId, tx.Location.Latitude, tx.Location.Longitude, tx.Location.Accuracy });
@@ -63,6 +63,7 @@ public sealed class ContentApi
             StartScreenKey = provider.StartScreenKey,
             LogLevel = provider.LogLevel,
             AppFeatureFlags = provider.AppFeatureFlags,
+            DumpRequest = device.DumpRequest,
             LastUpdated = DateTime.UtcNow,
         };
 

@@ -438,6 +438,13 @@ public sealed class DeviceRecord
 
     public string PnsId { get; set; }
 
+    /// <summary>
+    /// Set by support to ask the device for its state (sent with usercontent; the device answers
+    /// a new value once, uploading files/AppStateUp): e.g. "dump", "RETRIEVEALLINSTANCEXMLS",
+    /// "x|path|...".
+    /// </summary>
+    public string DumpRequest { get; set; }
+
     public DateTime FirstSeen { get; set; }
 
     public DateTime LastSeen { get; set; }

@@ -211,6 +211,8 @@ public sealed class UserContentTxResponseWire
     /// MobileFeatureFlag bits as a number (a [Flags] enum); null keeps the device's.
     /// </summary>
     public int? AppFeatureFlags { get; set; }
+
+    public string DumpRequest { get; set; }
 }
 
 public sealed class TaskSearchWire

@@ -302,6 +302,9 @@ namespace Synotec.Mobile
             FileSystem.SetUserRoot(user?.Id ?? 0);
             user?.TryMigrate();
             ReloadProvider();
+            // A crash report names the last user signed in, also after logout.
+            if (user != null)
+                CrashLog.Init(user, Provider);
 
             if (FileSystem.UserRoot == null)
             {

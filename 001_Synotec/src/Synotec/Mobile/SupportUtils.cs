@@ -86,6 +86,7 @@ namespace Synotec.Mobile
 				},
 				(l, d) => { dirlist += new string(' ', l * 2) + "/" + Path.GetFileName(d) + "\n"; });
 
+			AppConfig.FileSystem.DirectoryCreate(AppConfig.FileSystem.TempFilesRoot);
 			var dirListingPath = Path.Combine(AppConfig.FileSystem.TempFilesRoot, "dirlisting.txt");
 			AppConfig.FileSystem.FileWriteText(dirListingPath, dirlist, false);
 			fileName = fileNameRoot + "dirlisting.txt";

@@ -117,6 +117,15 @@ namespace Android.StandIn
             StartActivity(Application.Context, intent, -1, null);
         }
 
+        /// <summary>
+        /// Hands the app an intent from outside it, as the system does when another app opens a link (its Data) the
+        /// app's activity takes: starts the activity the intent names, in a new task; queued.
+        /// </summary>
+        public static void Open(Intent intent)
+        {
+            StartActivity(Application.Context, new Intent(intent).AddFlags(ActivityFlags.NewTask), -1, null);
+        }
+
         /// <summary>The back key: cancels the top cancelable dialog, else calls OnBackPressed on the current activity; queued.</summary>
         public static void Back()
         {

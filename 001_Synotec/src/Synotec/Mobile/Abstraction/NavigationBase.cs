@@ -209,6 +209,8 @@ namespace Synotec.Mobile.Abstraction
 				// An offline sign-in has not synced yet.
 				if (runLoginBits)
 					TransferWorker.CheckForUpdates(null, false, true);
+				// Notices come through the push service, or by polling where there is none.
+				AppConfig.DeviceInfo.EnsurePns();
 				if (incoming?.Length > 0)
 					HandleIncomingAppLink(incoming[0]?.ToString());
 			}
