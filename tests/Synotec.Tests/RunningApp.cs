@@ -27,6 +27,9 @@ public static class RunningApp
     /// <summary>The backend's API URL the app was started with (SYNOTEC_API_URL).</summary>
     public static string ApiUrl { get; private set; }
 
+    /// <summary>The backend's data folder (tests change the server's data there while it runs).</summary>
+    public static string ServerData { get; private set; }
+
     /// <summary>Exceptions the app left unhandled on the main thread.</summary>
     public static List<Exception> Crashes { get; } = new();
 
@@ -41,8 +44,8 @@ public static class RunningApp
             if (_server == null)
             {
                 var root = Path.Combine(Path.GetTempPath(), "synotec-tests-" + Guid.NewGuid().ToString("N"));
-                ServerApp.SeedDataFolder(Path.Combine(root, "server"));
-                _server = ServerApp.Build(Path.Combine(root, "server"), "http://127.0.0.1:0");
+                ServerData = ServerApp.SeedDataFolder(Path.Combine(root, "server"));
+                _server = ServerApp.Build(ServerData, "http://127.0.0.1:0");
                 _server.StartAsync().Wait();
                 ApiUrl = _server.Urls.First().TrimEnd('/') + "/api/mobile/v2/";
                 _phone = Path.GetFullPath(Path.Combine(root, "phone"));
