@@ -13,9 +13,9 @@ namespace Synotec.Stubs.Server;
 /// </summary>
 public sealed class ContentApi
 {
-    private static readonly Guid FirstAvailableId = Guid.Parse("00000000-0000-0000-0000-000000000101");
-    private static readonly Guid FirstToClaimId = Guid.Parse("00000000-0000-0000-0000-000000000102");
-    private static readonly Guid AllToCompleteId = Guid.Parse("00000000-0000-0000-0000-000000000103");
+    public static readonly Guid FirstAvailableId = Guid.Parse("00000000-0000-0000-0000-000000000101");
+    public static readonly Guid FirstToClaimId = Guid.Parse("00000000-0000-0000-0000-000000000102");
+    public static readonly Guid AllToCompleteId = Guid.Parse("00000000-0000-0000-0000-000000000103");
 
     private readonly DataStore _store;
     private readonly Accounts _accounts;
@@ -48,6 +48,8 @@ public sealed class ContentApi
         var deviceTags = (tx.ScreenTags ?? new List<EntityTagWire>())
             .GroupBy(t => t.Id).ToDictionary(g => g.Key, g => g.First().ETag);
         var screens = _store.Screens(provider.Id).Where(s => Payloads.IsDelivered(s.Record)).ToList();
+        var docTags = (tx.DocTags ?? new List<EntityTagWire>()).GroupBy(t => t.Id).ToDictionary(g => g.Key, g => g.First().ETag);
+        var docs = _store.Docs(provider.Id).Select(d => Payloads.Doc(d.Doc, d.Text, d.Folder, provider.Id)).ToList();
         var response = new UserContentTxResponseWire
         {
             ScreenIds = screens.Select(s => s.Record.Id).ToList(),
@@ -55,8 +57,8 @@ public sealed class ContentApi
                 .Where(s => !deviceTags.TryGetValue(s.Record.Id, out var etag) || etag != s.ETag)
                 .Select(s => Payloads.Screen(s, provider.Id))
                 .ToList(),
-            // No documents in this stand-in's data yet: the device keeps none.
-            DocIds = new List<Guid>(),
+            DocIds = docs.Select(d => d.Id).ToList(),
+            NewDocs = docs.Where(d => !docTags.TryGetValue(d.Id, out var etag) || etag != d.ETag).ToList(),
             MetaDataJsv = Jsv.Serialize(Payloads.KeyValues(user.MetaData)),
             UserGroupsJsv = Jsv.Serialize(Payloads.KeyValues(user.Groups)),
             ConfigJsv = Payloads.UserConfigJsv(user),
@@ -88,8 +90,8 @@ public sealed class ContentApi
     }
 
     /// <summary>
-    /// POST tasksearch: the user's current tasks (all ids, new or changed ones in full) and the
-    /// user's details.
+    /// POST tasksearch: the user's current tasks (all ids, new or changed ones in full, at most
+    /// TaskPageSize of them: HasMoreTasks asks the device to search again) and the user's details.
     /// </summary>
     public async Task<IResult> TaskSearch(HttpRequest request)
     {
@@ -97,19 +99,22 @@ public sealed class ContentApi
         var caller = _accounts.RequireUser(AccessKey.From(request, tx.AccessKey));
         var provider = caller.Provider;
         var screens = _store.Screens(provider.Id);
+        var docs = _store.Docs(provider.Id);
         var deviceTags = (tx.TaskTags ?? new List<EntityTagWire>()).GroupBy(t => t.Id).ToDictionary(g => g.Key, g => g.First());
 
         var tasks = _store.Tasks(provider.Id)
             .Where(t => IsCurrent(t.Task) && IsFor(t.Task, caller.User))
-            .Select(t => TaskData(t.Task, t.Text, t.Folder, provider.Id, screens))
+            .Select(t => TaskData(t.Task, t.Text, t.Folder, provider.Id, screens, docs))
             .ToList();
+        var changed = tasks.Where(t => !deviceTags.TryGetValue(t.Id, out var tag) || tag.ETag != t.ETag || tag.Status != t.Status).ToList();
+        var pageSize = Math.Max(1, _store.Settings().TaskPageSize ?? 50);
         return Wire.Json(new TaskSearchResponseWire
         {
             TaskIds = tasks.Select(t => t.Id).ToList(),
-            NewTasks = tasks.Where(t => !deviceTags.TryGetValue(t.Id, out var tag) || tag.ETag != t.ETag || tag.Status != t.Status).ToList(),
+            NewTasks = changed.Take(pageSize).ToList(),
             LastUpdated = DateTime.UtcNow,
             UserData = Payloads.UserTx(caller.User),
-            HasMoreTasks = false,
+            HasMoreTasks = changed.Count > pageSize,
         });
     }
 
@@ -122,18 +127,21 @@ public sealed class ContentApi
     /// <summary>
     /// A task of this user, or one offered to every user of the provider.
     /// </summary>
-    private static bool IsFor(TaskRecord task, UserRecord user)
+    public static bool IsFor(TaskRecord task, UserRecord user)
     {
         return task.AppUserId == user.AppUserId
             || task.AppUserId == FirstAvailableId || task.AppUserId == FirstToClaimId || task.AppUserId == AllToCompleteId;
     }
 
-    private static TaskDataWire TaskData(TaskRecord task, string text, string folder, int providerId, List<StoredScreen> screens)
+    private static TaskDataWire TaskData(TaskRecord task, string text, string folder, int providerId, List<StoredScreen> screens,
+        List<(DocRecord Doc, string Text, string Folder)> docs)
     {
         var activities = new List<TaskActivityWire>();
         foreach (var activity in task.Activities ?? new List<TaskActivityRecord>())
         {
             ScreenDataWire form = null;
+            DocDefinitionDataWire doc = null;
+            var relatedId = activity.RelatedId;
             if (string.Equals(activity.ActivityType, "FillOutForm", StringComparison.OrdinalIgnoreCase))
             {
                 var screen = screens.FirstOrDefault(s => s.Record.Id == activity.RelatedId);
@@ -144,17 +152,31 @@ public sealed class ContentApi
                 }
                 form = Payloads.Screen(screen, providerId);
             }
+            else if (string.Equals(activity.ActivityType, "ReadDoc", StringComparison.OrdinalIgnoreCase))
+            {
+                // The latest version of the document (RelatedId is its key, or the id of a version).
+                var stored = docs.Where(d => d.Doc.DocKey == activity.RelatedId || d.Doc.Id == activity.RelatedId)
+                    .OrderByDescending(d => d.Doc.VersionNo).FirstOrDefault();
+                if (stored.Doc == null)
+                {
+                    // The app needs the document of a ReadDoc step; one whose document is gone is left out.
+                    continue;
+                }
+                doc = Payloads.Doc(stored.Doc, stored.Text, stored.Folder, providerId);
+                relatedId = doc.DocKey;
+            }
             activities.Add(new TaskActivityWire
             {
                 SeqNo = activity.SeqNo,
                 ActivityType = activity.ActivityType,
                 Details = activity.Details,
-                RelatedId = activity.RelatedId,
+                RelatedId = relatedId,
                 OutcomeId = activity.OutcomeId,
-                ETag = Jsv.ETag(JsonSerializer.Serialize(activity, DataStore.JsonOptions), form?.ETag),
+                ETag = Jsv.ETag(JsonSerializer.Serialize(activity, DataStore.JsonOptions), form?.ETag, doc?.ETag),
                 IsComplete = activity.IsComplete,
                 IsOptional = activity.IsOptional,
                 Form = form,
+                Doc = doc,
             });
         }
         var files = (task.Files ?? new List<TaskFileRecord>()).Select(f => new TaskFileWire

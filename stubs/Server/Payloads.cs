@@ -148,6 +148,35 @@ public sealed class Payloads
             || string.Equals(screen.Status, "TestLocked", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// A document as the app gets it; text is its record file, folder holds its file.
+    /// </summary>
+    public static DocDefinitionDataWire Doc(DocRecord doc, string text, string folder, int providerId)
+    {
+        var path = Path.Combine(folder, DataStore.SafeFileName(doc.FileName));
+        return new DocDefinitionDataWire
+        {
+            Id = doc.Id,
+            ProviderId = providerId,
+            DocKey = doc.DocKey,
+            ExternalId = doc.ExternalId,
+            Name = doc.Name,
+            VersionNo = doc.VersionNo,
+            Description = doc.Description,
+            LanguagePref = doc.LanguagePref,
+            LastUpdated = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.UnixEpoch,
+            LogUserHasRead = doc.LogUserHasRead,
+            DownloadOnDemand = doc.DownloadOnDemand,
+            ReadWithin = doc.ReadWithin,
+            Icon = doc.Icon,
+            DisplayOrder = doc.DisplayOrder,
+            IsHidden = doc.IsHidden,
+            FileName = doc.FileName,
+            RelatedFormId = doc.RelatedFormId,
+            ETag = Jsv.ETag(text, File.Exists(path) ? File.ReadAllBytes(path) : null),
+        };
+    }
+
     public static DataSourceDataWire DataSource(DataSourceRecord list, int providerId)
     {
         var headersJsv = Jsv.FromJson(list.Headers) ?? "[]";

@@ -41,6 +41,11 @@ public sealed class ServerSettings
     /// Lowest OS version signed in, by OS name ("Android": "8"); lower gets BelowMinOSLevelException.
     /// </summary>
     public Dictionary<string, string> MinOSVersions { get; set; }
+
+    /// <summary>
+    /// Most new or changed tasks in one tasksearch answer (HasMoreTasks says more follow); 50 when unset.
+    /// </summary>
+    public int? TaskPageSize { get; set; }
 }
 
 public sealed class KeyValueRecord
@@ -315,7 +320,7 @@ public sealed class TaskActivityRecord
     public int SeqNo { get; set; }
 
     /// <summary>
-    /// FillOutForm (RelatedId = form screen id), ReadDoc, Instruction or ScreenEntry.
+    /// FillOutForm (RelatedId = form screen id), ReadDoc (RelatedId = document key) or Instruction.
     /// </summary>
     public string ActivityType { get; set; }
 
@@ -394,12 +399,56 @@ public sealed class TaskRecord
 
     public DateTime? CompleteTime { get; set; }
 
+    public double? ActualCompleteLat { get; set; }
+
+    public double? ActualCompleteLon { get; set; }
+
     /// <summary>
     /// Files in the task's folder tasks/{name}/.
     /// </summary>
     public List<TaskFileRecord> Files { get; set; }
 
     public List<TaskActivityRecord> Activities { get; set; } = new();
+}
+
+/// <summary>
+/// providers/{id}/docs/{name}.json: a published document; its file is docs/{name}/{FileName}.
+/// Versions of one document share the DocKey.
+/// </summary>
+public sealed class DocRecord
+{
+    public Guid Id { get; set; }
+
+    public Guid DocKey { get; set; }
+
+    public string ExternalId { get; set; }
+
+    public string Name { get; set; }
+
+    public int VersionNo { get; set; } = 1;
+
+    public string Description { get; set; }
+
+    public string LanguagePref { get; set; }
+
+    public bool LogUserHasRead { get; set; }
+
+    public bool DownloadOnDemand { get; set; }
+
+    public double ReadWithin { get; set; }
+
+    public string Icon { get; set; }
+
+    public int DisplayOrder { get; set; }
+
+    /// <summary>
+    /// Not shown on the icon board (e.g. read only from a task).
+    /// </summary>
+    public bool IsHidden { get; set; }
+
+    public string FileName { get; set; }
+
+    public Guid RelatedFormId { get; set; }
 }
 
 /// <summary>

@@ -47,6 +47,8 @@ public static class ServerApp
         var login = new LoginApi(store, accounts, payloads, new Sessions(), enrolments, resets);
         var content = new ContentApi(store, accounts, payloads);
         var files = new FileApi(store, accounts);
+        var tasks = new TaskApi(store, accounts);
+        var downloads = new DownloadApi(store, accounts);
         var pages = new Pages(store, enrolments, resets);
 
         app.Use(async (context, next) =>
@@ -75,6 +77,11 @@ public static class ServerApp
         api.MapPost("/events", login.Events);
         api.MapPost("/usercontent", content.UserContent);
         api.MapPost("/tasksearch", content.TaskSearch);
+        api.MapPut("/taskclaim", tasks.Claim);
+        api.MapPut("/taskreassign", tasks.Reassign);
+        api.MapPost("/taskupdate", tasks.Update);
+        api.MapPost("/download", downloads.Start);
+        api.MapGet("/download", downloads.Part);
         api.MapPost("/datasources", content.DataSources);
         api.MapGet("/notifications", content.Notifications);
         api.MapGet("/files/{transferType}", (HttpRequest r, string transferType) => files.Download(r, transferType, null));

@@ -196,6 +196,7 @@ public sealed class UserContentTxResponseWire
     public List<Guid> ScreenIds { get; set; }
     public List<ScreenDataWire> NewScreens { get; set; }
     public List<Guid> DocIds { get; set; }
+    public List<DocDefinitionDataWire> NewDocs { get; set; }
     public Dictionary<string, object> AppConfig { get; set; }
     public ProviderWire ProviderUpdate { get; set; }
     public string NewTranslationJsv { get; set; }
@@ -241,6 +242,7 @@ public sealed class TaskActivityWire
     public bool IsComplete { get; set; }
     public bool IsOptional { get; set; }
     public ScreenDataWire Form { get; set; }
+    public DocDefinitionDataWire Doc { get; set; }
 }
 
 public sealed class TaskDataWire
@@ -290,6 +292,116 @@ public sealed class TaskSearchResponseWire
     public DateTime LastUpdated { get; set; }
     public UserTxWire UserData { get; set; }
     public bool HasMoreTasks { get; set; }
+}
+
+public sealed class TaskClaimWire
+{
+    public string AccessKey { get; set; }
+    public Guid TaskId { get; set; }
+}
+
+public sealed class TaskClaimResponseWire
+{
+    public bool Success { get; set; }
+}
+
+public sealed class TaskReassignWire
+{
+    public string AccessKey { get; set; }
+    public Guid TaskId { get; set; }
+    public Guid? ReassignTo { get; set; }
+    public string UserNotes { get; set; }
+}
+
+/// <summary>
+/// KeyValue as the app reads it: Key = the user's AppUserId, Val = the name shown.
+/// </summary>
+public sealed class KeyValueWire
+{
+    public string Key { get; set; }
+    public string Val { get; set; }
+}
+
+public sealed class TaskReassignResponseWire
+{
+    public List<KeyValueWire> AvailableUsers { get; set; }
+    public bool Success { get; set; }
+}
+
+/// <summary>
+/// TaskData as the app uploads it (Task.ToDTO).
+/// </summary>
+public sealed class TaskUpdateDataWire
+{
+    public Guid Id { get; set; }
+    public int ProviderId { get; set; }
+    public Guid AppUserId { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime CompleteTime { get; set; }
+    public double ActualCompleteLat { get; set; }
+    public double ActualCompleteLon { get; set; }
+    public string Status { get; set; }
+    public string StatusReason { get; set; }
+    public string UserNotes { get; set; }
+    public List<TaskActivityUpdateWire> Activities { get; set; }
+}
+
+/// <summary>
+/// TaskActivityData as the app uploads it (TaskActivity.ToDTO).
+/// </summary>
+public sealed class TaskActivityUpdateWire
+{
+    public int SeqNo { get; set; }
+    public Guid OutcomeId { get; set; }
+    public DateTime CompleteTime { get; set; }
+}
+
+public sealed class TaskUpdateWire
+{
+    public string AccessKey { get; set; }
+    public TaskUpdateDataWire Task { get; set; }
+}
+
+public sealed class DocDefinitionDataWire
+{
+    public Guid Id { get; set; }
+    public int ProviderId { get; set; }
+    public Guid DocKey { get; set; }
+    public string ExternalId { get; set; }
+    public string Name { get; set; }
+    public int VersionNo { get; set; }
+    public string Description { get; set; }
+    public string LanguagePref { get; set; }
+    public DateTime LastUpdated { get; set; }
+    public bool LogUserHasRead { get; set; }
+    public bool DownloadOnDemand { get; set; }
+    public double ReadWithin { get; set; }
+    public string Icon { get; set; }
+    public int DisplayOrder { get; set; }
+    public bool IsHidden { get; set; }
+    public string FileName { get; set; }
+    public Guid RelatedFormId { get; set; }
+    public string ETag { get; set; }
+}
+
+public sealed class DownloadTxWire
+{
+    public string AccessKey { get; set; }
+    public Guid Id { get; set; }
+    public string Filename { get; set; }
+    public string Type { get; set; }
+}
+
+/// <summary>
+/// Filename is the name the parts are fetched under (GET download?Filename&amp;Partno).
+/// </summary>
+public sealed class DownloadTxResponseWire
+{
+    public string Filename { get; set; }
+    public long Bytes { get; set; }
+    public int Parts { get; set; }
+    public string Type { get; set; }
+    public Guid Id { get; set; }
 }
 
 public sealed class PushMessageWire

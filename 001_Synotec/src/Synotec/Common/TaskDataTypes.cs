@@ -13,8 +13,7 @@ namespace Synotec.Common
         FillOutForm,
         [Display(Name = "Read Doc")]
         ReadDoc,
-        Instruction,
-        ScreenEntry
+        Instruction
     }
     
     /// <summary>

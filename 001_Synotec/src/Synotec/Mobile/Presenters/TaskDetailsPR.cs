@@ -416,7 +416,7 @@ namespace Synotec.Mobile.Presenters
                         AppConfig.Navigation.Navigate(nav);
                     }
                 }
-                else if (_selectedActivity.ActivityType == TaskActivityType.ScreenEntry && !_selectedActivity.IsComplete)
+                else if (_selectedActivity.ActivityType == TaskActivityType.FillOutForm && !_selectedActivity.IsComplete)
                 {
                     
                     // A pending form-entry file download blocks opening the form; the transfer
