@@ -81,7 +81,8 @@ namespace Synotec.Mobile.Presenters
             
             p.AccepRejectHeader.Set(visible: false, visibleFn: e => Model.UserCanReject && !Model.Status.In(new[] { TaskStatus.Accepted, TaskStatus.InProgress }));
             p.Accept.Set(enabledFn: e => Model.StatusReason.IsNullOrEmpty(), tapped: Accept);
-            p.Reject.Set(enabledFn: e => Model.StatusReason.IsNullOrEmpty(), tapped: Reject);
+            // The reason typed in the box fills StatusReason: Reject stays enabled while the box is shown, to send it.
+            p.Reject.Set(enabledFn: e => showRejectReason || Model.StatusReason.IsNullOrEmpty(), tapped: Reject);
             p.RejectReason.Set(visibleFn: e => showRejectReason, textChanged:  (text) => { Model.StatusReason = text; } );
 
             p.CompleteAt.Set(Model.CompleteAtText, visible: Model.CompleteAtText.HasValue());
