@@ -54,17 +54,21 @@ namespace Android.Widget
                 observed.DataSetChanged += OnDataChanged;
                 observed.DataSetInvalidated += OnDataChanged;
             }
-            OnDataChanged();
+            ClampSelection();
+            QueuePopulate();
         }
 
-        void OnDataChanged()
+        /// <summary>As on Android, a change of the adapter's data keeps the selection until the next layout (Populate), so
+        /// clearing and refilling the rows in one go leaves the selected position where it was.</summary>
+        void OnDataChanged() => QueuePopulate();
+
+        void ClampSelection()
         {
             var count = RawAdapter?.Count ?? 0;
             if (selectedPosition >= count)
                 selectedPosition = count - 1;
             if (selectedPosition < 0 && count > 0 && SelectsFirstItem)
                 selectedPosition = 0;
-            QueuePopulate();
         }
 
         internal virtual bool SelectsFirstItem => false;
@@ -108,6 +112,7 @@ namespace Android.Widget
             {
                 populating = false;
             }
+            ClampSelection();
             CheckSelectionChanged();
         }
 
