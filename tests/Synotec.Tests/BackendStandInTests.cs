@@ -186,7 +186,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         Assert.Equal("#1565C0", first.AppConfig.IconColor);
         Assert.Equal("dd-MM-yyyy HH:mm", first.AppConfig.GetDateTimeFormat());
         Assert.NotNull(first.ProviderUpdate);
-        Assert.Empty(first.DocIds);
+        Assert.Equal("Pump station safety notes", first.NewDocs.Single(d => d.Id == Assert.Single(first.DocIds)).Name);
         var form = first.NewScreens.Single(s => s.ScreenType == Synotec.Common.ServiceModel.Screens.ScreenType.Form);
         Assert.Contains("http://www.w3.org/2002/xforms", form.LayoutJsv);
         Assert.True(TypeSerializer.DeserializeFromString<FormConfig>(form.ConfigJsv).CanKeepHistory);
