@@ -1,8 +1,9 @@
 // Stand-in for the phone: Android does not run here, so this console program plays the device the app runs on,
 // over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
 // and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
-// screen as text and turns the commands read from standard input into the user's taps, typing and back key and the
-// answers of outside apps (camera, file picker), and opens links in the app as another app would.
+// screen as text and turns the commands read from standard input into the user's taps, typing, drawing and back key,
+// the phone's position fixes and the answers of outside apps (camera, file picker), and opens links in the app as
+// another app would.
 using System.Globalization;
 using Android.App;
 using Android.Content;
@@ -14,7 +15,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT | back | show | wait SECONDS | result FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -128,9 +129,31 @@ namespace Synotec.Stubs.Device
                     var entry = Find(cut < 0 ? rest : rest.Substring(0, cut), out var error);
                     if (entry == null)
                         return error;
+                    var typed = cut < 0 ? "" : rest.Substring(cut + 1);
+                    // a date or time picker: as a finger turns its wheels to the value
+                    if (entry.View is DatePicker datePicker)
+                    {
+                        if (!DateTime.TryParseExact(typed, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
+                            return "type: a date picker takes yyyy-MM-dd";
+                        MainThread.Post(() => datePicker.UpdateDate(day.Year, day.Month - 1, day.Day));
+                        return null;
+                    }
+                    if (entry.View is TimePicker timePicker)
+                    {
+                        if (!TimeSpan.TryParseExact(typed, "hh\\:mm", CultureInfo.InvariantCulture, out var time))
+                            return "type: a time picker takes HH:mm";
+                        MainThread.Post(() =>
+                        {
+                            timePicker.Hour = time.Hours;
+                            timePicker.Minute = time.Minutes;
+                        });
+                        return null;
+                    }
                     if (!(entry.View is EditText edit))
                         return "type: " + rest.Split(' ')[0] + " is not an edit box";
-                    var typed = cut < 0 ? "" : rest.Substring(cut + 1);
+                    // a box that can't take the focus can't take the keyboard either
+                    if (!edit.Enabled || !edit.Focusable || !edit.FocusableInTouchMode)
+                        return "type: " + rest.Split(' ')[0] + " is read-only";
                     // as a finger and the keyboard do: tap the box, enter the text, press the keyboard's action key
                     MainThread.Post(() => Host.Tap(edit));
                     RunUntilIdle();
@@ -142,6 +165,32 @@ namespace Synotec.Stubs.Device
                     RunUntilIdle();
                     var action = edit.ImeOptions & ImeAction.ImeMaskAction;
                     MainThread.Post(() => edit.OnEditorAction(action == ImeAction.Unspecified ? ImeAction.Done : action));
+                    return null;
+                }
+                case "draw":
+                {
+                    // a finger drawn across the view (a signature, a sketch)
+                    var entry = Find(rest, out var error);
+                    if (entry == null)
+                        return error;
+                    if (entry.View == null)
+                        return "draw: " + rest + " is not a view";
+                    var view = entry.View;
+                    MainThread.Post(() => Host.Drag(view, view.Width * 0.2f, view.Height * 0.7f, view.Width * 0.8f, view.Height * 0.3f));
+                    return null;
+                }
+                case "gps":
+                {
+                    // the phone's position fix, handed to whatever listens for location updates
+                    var parts = rest.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length < 2 || parts.Length > 3
+                        || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
+                        || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
+                        return Usage;
+                    float accuracy = 5;
+                    if (parts.Length == 3 && !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out accuracy))
+                        return Usage;
+                    Android.Gms.Location.LocationServices.DeliverLocation(new Android.Locations.Location("fused") { Latitude = latitude, Longitude = longitude, Accuracy = accuracy });
                     return null;
                 }
                 case "result":

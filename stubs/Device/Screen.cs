@@ -13,7 +13,7 @@ namespace Synotec.Stubs.Device
     /// <summary>
     /// The screen as text: the current activity, the visible views of its window numbered depth first (layout
     /// containers without a line of their own), the pins and open popup of a map shown in it, the top dialog with its message, views, items and buttons, the toasts
-    /// and notifications shown since the last look, and the outside app on top, if any. The numbers stay the same while nothing changes;
+    /// and notifications shown since the last look, what was printed since (written to printouts/ in the data folder), and the outside app on top, if any. The numbers stay the same while nothing changes;
     /// <see cref="Entries"/> maps them back to what a finger touches.
     /// </summary>
     sealed class Screen
@@ -32,7 +32,7 @@ namespace Synotec.Stubs.Device
 
         readonly List<Entry> entries = new List<Entry>();
         readonly StringBuilder text = new StringBuilder();
-        int toastsSeen, requestsSeen, notificationsSeen;
+        int toastsSeen, requestsSeen, notificationsSeen, printsSeen;
 
         /// <summary>What the last <see cref="Render"/> numbered, number 1 first.</summary>
         public IReadOnlyList<Entry> Entries => entries;
@@ -67,12 +67,27 @@ namespace Synotec.Stubs.Device
                 if (!requests[i].ForResult)
                     Line(null, 0, "outside app: " + requests[i].Intent);
             requestsSeen = requests.Count;
+            var prints = Android.Print.PrintManager.Jobs;
+            for (int i = printsSeen; i < prints.Count; i++)
+                Line(null, 0, "printed " + Quote(prints[i].Name) + ": " + PrintOut(prints[i], i + 1));
+            printsSeen = prints.Count;
             var waiting = WaitingRequest();
             if (waiting != null)
                 Line(null, 0, "outside app on top, waiting for its result: " + waiting.Intent
                     + (waiting.Intent.Extras?.Get("output") is Android.Net.Uri output ? " output=" + output : "")
                     + " (result FILE answers, back cancels)");
             return text.ToString();
+        }
+
+        /// <summary>The phone's printer: the printed page goes to printouts/ in the data folder; returns where.</summary>
+        static string PrintOut(Android.Print.PrintJob job, int number)
+        {
+            var folder = Path.Combine(Host.DataDirectory, "printouts");
+            Directory.CreateDirectory(folder);
+            var name = string.Concat((job.Name ?? "").Select(c => char.IsLetterOrDigit(c) ? c : '-'));
+            var path = Path.Combine(folder, number + "-" + name + ".html");
+            File.WriteAllText(path, job.Document?.Html ?? job.Document?.Url ?? "");
+            return path;
         }
 
         void Walk(View v, int depth, bool inDialog)
@@ -118,7 +133,8 @@ namespace Synotec.Stubs.Device
                 case CompoundButton check:
                     return Kind(v) + (check.Checked ? " [x] " : " [ ] ") + Quote(check.Text);
                 case TextView label:
-                    return Kind(v) + " " + Quote(label.Text) + (label.Text.Length == 0 && !string.IsNullOrEmpty(label.Hint) ? " hint " + Quote(label.Hint) : "");
+                    return Kind(v) + " " + Quote(label.Text) + (label.Text.Length == 0 && !string.IsNullOrEmpty(label.Hint) ? " hint " + Quote(label.Hint) : "")
+                        + (v is EditText && v.Enabled && !(v.Focusable && v.FocusableInTouchMode) ? " (read-only)" : "");
                 case ImageView image:
                     return Kind(v) + " [image]" + (string.IsNullOrEmpty(image.ContentDescription) ? "" : " " + Quote(image.ContentDescription));
             }

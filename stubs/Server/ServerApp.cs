@@ -49,6 +49,7 @@ public static class ServerApp
         var files = new FileApi(store, accounts);
         var tasks = new TaskApi(store, accounts);
         var downloads = new DownloadApi(store, accounts);
+        var entries = new EntryApi(store, accounts);
         var pages = new Pages(store, enrolments, resets);
 
         app.Use(async (context, next) =>
@@ -88,6 +89,10 @@ public static class ServerApp
         api.MapGet("/files/{transferType}/{filename}", (HttpRequest r, string transferType, string filename) => files.Download(r, transferType, filename));
         api.MapPost("/files/{transferType}", (HttpRequest r, string transferType) => files.Upload(r, transferType, null));
         api.MapPost("/files/{transferType}/{filename}", (HttpRequest r, string transferType, string filename) => files.Upload(r, transferType, filename));
+        api.MapPost("/formentry", entries.FormEntry);
+        api.MapPost("/upload/chunkedfileinfo", entries.ChunkedFileInfo);
+        api.MapPost("/upload", entries.StartUpload);
+        api.MapPost("/upload/{partName}", (HttpRequest r, string partName) => entries.Part(r, partName));
         // Anything else under the API answers in the app's error format.
         api.Map("/{**rest}", (HttpRequest r) => Wire.Error(ApiException.NotFound($"{r.Method} {r.Path} is not served by this stand-in.")));
 

@@ -459,3 +459,64 @@ public sealed class RowDataWire
 {
     public List<string> Data { get; set; }
 }
+
+public sealed class FormEntryTxWire
+{
+    public string AccessKey { get; set; }
+    public FormEntryDataWire Data { get; set; }
+}
+
+/// <summary>
+/// A completed entry: the submission XML, the names of its files (sent after it), the step result.
+/// </summary>
+public sealed class FormEntryDataWire
+{
+    public Guid Id { get; set; }
+    public int ProviderId { get; set; }
+    public Guid FormId { get; set; }
+    public Guid ScreenKey { get; set; }
+    public Guid DeviceId { get; set; }
+    public int UserId { get; set; }
+    public double Latitude { get; set; }
+    public double Longitude { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime CompleteTime { get; set; }
+    public string XmlData { get; set; }
+    public List<string> FileNames { get; set; }
+    public string EmailTo { get; set; }
+    public string StepsJsv { get; set; }
+    public Dictionary<string, string> StepResult { get; set; }
+    public Guid? TaskId { get; set; }
+}
+
+public sealed class ChunkedFileInfoTxWire
+{
+    public string AccessKey { get; set; }
+    public List<UploadFileInfoWire> ChunkedFileInfos { get; set; }
+}
+
+public sealed class UploadFileInfoWire
+{
+    public Guid EntryId { get; set; }
+    public int ProviderId { get; set; }
+    public string FileName { get; set; }
+    public int Bytes { get; set; }
+    public string Type { get; set; }
+}
+
+public sealed class UploadTxWire
+{
+    public string AccessKey { get; set; }
+    public Guid Id { get; set; }
+    public string Filename { get; set; }
+    public int Bytes { get; set; }
+    public string Type { get; set; }
+}
+
+public sealed class UploadTxResponseWire
+{
+    public string UploadName { get; set; }
+    public int Parts { get; set; }
+    public int ChunkSize { get; set; }
+    public ResponseStatusWire ResponseStatus { get; set; }
+}

@@ -340,6 +340,44 @@ namespace Android.StandIn
             }
         }
 
+        /// <summary>
+        /// Draws a finger across the view, as Tap does a touch: down at from, moves in steps, up at to (points relative
+        /// to the view's top left corner), all through the activity's DispatchTouchEvent to the view. Returns whether
+        /// the up event was handled. Call it on the UI thread.
+        /// </summary>
+        public static bool Drag(Android.Views.View view, float fromX, float fromY, float toX, float toY, int steps = 10)
+        {
+            if (view == null)
+                throw new ArgumentNullException(nameof(view));
+            var loc = new int[2];
+            view.GetLocationOnScreen(loc);
+            var activity = CurrentActivity;
+            var now = MainThread.UptimeMillis;
+            var saved = touchTarget;
+            touchTarget = view;
+            try
+            {
+                bool Send(Android.Views.MotionEventActions action, float at)
+                {
+                    float x = loc[0] + fromX + (toX - fromX) * at, y = loc[1] + fromY + (toY - fromY) * at;
+                    var e = Android.Views.MotionEvent.Obtain(now, MainThread.UptimeMillis, action, x, y, 0);
+                    if (activity != null && view.OwnerWindow == activity.Window)
+                        return activity.DispatchTouchEvent(e);
+                    var root = view.RootView;
+                    e.SetLocation(x - root.Left, y - root.Top);
+                    return root.DispatchTouchEvent(e);
+                }
+                Send(Android.Views.MotionEventActions.Down, 0);
+                for (int i = 1; i < steps; i++)
+                    Send(Android.Views.MotionEventActions.Move, i / (float)steps);
+                return Send(Android.Views.MotionEventActions.Up, 1);
+            }
+            finally
+            {
+                touchTarget = saved;
+            }
+        }
+
         // ---- outside apps ----
 
         /// <summary>Intents sent to outside apps, oldest first.</summary>
