@@ -85,10 +85,10 @@ public abstract class FileSystemBase
             try
             {
                 // Any mode other than Open gets write-only access while letting others read; Open
-                // uses default access.
+                // reads and lets others read too, so a file being uploaded can still be printed.
                 return mode != System.IO.FileMode.Open
                     ? File.Open(filePath, mode, System.IO.FileAccess.Write, FileShare.Read)
-                    : File.Open(filePath, mode);
+                    : File.Open(filePath, mode, System.IO.FileAccess.Read, FileShare.Read);
             }
             catch (IOException)
             {
