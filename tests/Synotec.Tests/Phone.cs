@@ -18,12 +18,21 @@ namespace Synotec.Tests;
 public sealed class Phone : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "synotec-app-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> _requests = new();
     private WebApplication _server;
 
     public Phone()
     {
         ServerData = ServerApp.SeedDataFolder(Path.Combine(_root, "server"));
         _server = ServerApp.Build(ServerData, "http://127.0.0.1:0");
+        _server.Use(async (context, next) =>
+        {
+            lock (_requests)
+            {
+                _requests.Add(context.Request.Method + " " + context.Request.Path.Value!.Replace(ServerApp.ApiBase + "/", ""));
+            }
+            await next(context);
+        });
         _server.StartAsync().Wait();
         Site = _server.Urls.First().TrimEnd('/');
         SwitchOff();
@@ -31,6 +40,18 @@ public sealed class Phone : IDisposable
     }
 
     public string ServerData { get; }
+
+    /// <summary>The requests the server got, oldest first: method and path (under the API without its base).</summary>
+    public IReadOnlyList<string> Requests
+    {
+        get
+        {
+            lock (_requests)
+            {
+                return _requests.ToList();
+            }
+        }
+    }
 
     public string Site { get; }
 
