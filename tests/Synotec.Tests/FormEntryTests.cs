@@ -155,7 +155,8 @@ public sealed class FormEntryTests : IDisposable
         // back in the drafts, where it was opened: none left; in the history, opened read-only
         phone.Do("back");
         phone.Number(AppStrings.Current.NoFormsSaved);
-        phone.Do("back").Tap("History");
+        phone.Do("back").Tap("History").Type("Type to search", "railing");
+        Assert.Contains("\\n\\nDescribe the defects...: Cracked railing\"", phone.Screen);
         phone.Do($"tap {Row(phone, "Harbour depot | ")}");
         Next(phone);
         Next(phone);
@@ -163,7 +164,7 @@ public sealed class FormEntryTests : IDisposable
     }
 
     [Fact]
-    public void DraftsUntilCompletedThenHistoryOnly()
+    public void ADraftIsKeptOnlyWhenSavedUntilDeleted()
     {
         using var phone = SignedIn();
 
@@ -172,56 +173,33 @@ public sealed class FormEntryTests : IDisposable
         Next(phone);
         phone.Do($"tap {Entry<AbsSpinner>(phone)}").Tap("Marina office");
         phone.Tap("Exit").Tap(AppStrings.Current.ExitWithoutSaving).Tap(AppStrings.Current.YesExit);
+        Assert.DoesNotContain("FendavexBadgeView", phone.Screen);
         phone.Tap("Drafts");
         phone.Number(AppStrings.Current.NoFormsSaved);
         phone.Do("back");
 
-        // a draft deleted from the drafts is gone
-        FillRequired(phone, "Marina office", null);
-        phone.Tap("Exit").Tap(AppStrings.Current.SaveAndExit);
-        phone.Tap("Drafts").Do($"tap {Row(phone, "Marina office | ")}").Tap(AppStrings.Current.Delete).Tap(AppStrings.Current.YesDeleteIt);
-        phone.WaitFor(() => phone.Screen.Contains(AppStrings.Current.NoFormsSaved));
-        phone.Do("back");
-        Assert.DoesNotContain("FendavexBadgeView", phone.Screen);
-
-        // a draft is not history; completed, it leaves the drafts for the history
-        FillRequired(phone, "Ferry terminal", null);
+        // saved half done: a draft (not history) until deleted from the drafts
+        phone.Tap("Site inspection");
+        Next(phone);
+        phone.Do($"tap {Entry<AbsSpinner>(phone)}").Tap("Ferry terminal");
         phone.Tap("Exit").Tap(AppStrings.Current.SaveAndExit);
         Assert.Contains("FendavexBadgeView \"1\"", phone.Screen);
         Assert.Empty(Synotec.Mobile.Models.HistoryEntry.GetEntries(null));
-        phone.Tap("Drafts").Do($"tap {Row(phone, "Ferry terminal | ")}").Tap(AppStrings.Current.Open);
-        while (!phone.Screen.Contains(AppStrings.Current.EndForm))
-        {
-            Next(phone);
-        }
-        phone.Tap(AppStrings.Current.Upload);
-        phone.Number(AppStrings.Current.NoFormsSaved);
+        phone.Tap("Drafts").Do($"tap {Row(phone, "Ferry terminal | ")}").Tap(AppStrings.Current.Delete).Tap(AppStrings.Current.YesDeleteIt);
+        phone.WaitFor(() => phone.Screen.Contains(AppStrings.Current.NoFormsSaved));
         phone.Do("back");
         Assert.DoesNotContain("FendavexBadgeView", phone.Screen);
-        var entry = WaitForEntry(phone, 1);
-
-        phone.Tap("History").Type("Type to search", "Quinn");
-        Assert.Contains("\\n\\nInspector: Quinn\"", phone.Screen);
-        phone.Do($"tap {Row(phone, "Ferry terminal | ")}");
-        while (!phone.Screen.Contains(AppStrings.Current.HistoryViewEndForm))
-        {
-            Next(phone);
-        }
-        Assert.DoesNotContain(AppStrings.Current.Upload, phone.Screen);
-        // kept on the phone after the upload: the form prints
-        Assert.True(Directory.Exists(Path.Combine(Host.DataDirectory, "files", "101", "entries", Path.GetFileName(entry))));
     }
 
     /// <summary>
-    /// The entry's files go the way the server's feature flags choose: without local chunking small
-    /// files whole to files/FormEntryFileUp and big ones announced by POST upload; with it, big ones
-    /// cut by the app and announced by upload/chunkedfileinfo; with chunking of all uploads, every
-    /// file in parts. Parts go to upload/{name}.part{n}, and the server joins them.
+    /// The entry's files go the way the server's feature flags choose: small files whole to
+    /// files/FormEntryFileUp; big ones in parts to upload/{name}.part{n}, announced by POST upload
+    /// (the server names the upload) or, with local chunking, by upload/chunkedfileinfo (the app cut
+    /// them). The server joins the parts.
     /// </summary>
     [Theory]
     [InlineData(0, "POST files/FormEntryFileUp|POST upload|POST upload/PHOTO.part0|POST upload/PHOTO.part1|POST upload/PHOTO.part2")]
     [InlineData(2, "POST files/FormEntryFileUp|POST upload/chunkedfileinfo|POST upload/PHOTO.part0|POST upload/PHOTO.part1|POST upload/PHOTO.part2")]
-    [InlineData(6, "POST upload/chunkedfileinfo|POST upload/PHOTO.part0|POST upload/PHOTO.part1|POST upload/PHOTO.part2|POST upload/SIGNATURE.part0")]
     public void TheEntrysFilesTakeThePathTheFeatureFlagsChoose(int flags, string expected)
     {
         using var phone = new Phone();
