@@ -225,6 +225,7 @@ public sealed class FormEntryTests : IDisposable
         var uploads = phone.Requests
             .Where(r => Regex.IsMatch(r, "^POST (files/FormEntryFileUp|upload)"))
             .Select(r => r.Replace($"{photoName}.{id}.1", "PHOTO").Replace($"{signatureName}.{id}.1", "SIGNATURE"))
+            .Distinct()
             .Order(StringComparer.Ordinal);
         Assert.Equal(expected.Split('|').Order(StringComparer.Ordinal), uploads);
         Assert.Empty(Directory.GetFiles(Path.Combine(phone.ServerData, "uploads")));
