@@ -15,7 +15,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | map LAT LON | back | show | wait SECONDS | result FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -191,6 +191,19 @@ namespace Synotec.Stubs.Device
                     if (parts.Length == 3 && !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out accuracy))
                         return Usage;
                     Android.Gms.Location.LocationServices.DeliverLocation(new Android.Locations.Location("fused") { Latitude = latitude, Longitude = longitude, Accuracy = accuracy });
+                    return null;
+                }
+                case "map":
+                {
+                    // a finger pressed and held on the shown map at that place (the app picks places by a long press)
+                    var parts = rest.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
+                        || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
+                        return Usage;
+                    var map = Android.Gms.Maps.GoogleMap.Current;
+                    if (map == null || map.Activity != Host.CurrentActivity || Host.TopDialog != null || Screen.WaitingRequest() != null)
+                        return "map: no map within reach on the screen";
+                    MainThread.Post(() => map.LongClick(new Android.Gms.Maps.Model.LatLng(latitude, longitude)));
                     return null;
                 }
                 case "result":

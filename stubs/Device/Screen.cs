@@ -12,7 +12,7 @@ namespace Synotec.Stubs.Device
 {
     /// <summary>
     /// The screen as text: the current activity, the visible views of its window numbered depth first (layout
-    /// containers without a line of their own), the pins and open popup of a map shown in it, the top dialog with its message, views, items and buttons, the toasts
+    /// containers without a line of their own), the pins, routes and open popup of a map shown in it, the top dialog with its message, views, items and buttons, the toasts
     /// and notifications shown since the last look, what was printed since (written to printouts/ in the data folder), and the outside app on top, if any. The numbers stay the same while nothing changes;
     /// <see cref="Entries"/> maps them back to what a finger touches.
     /// </summary>
@@ -141,16 +141,20 @@ namespace Synotec.Stubs.Device
             return Kind(v);
         }
 
-        /// <summary>The map the app shows in this activity: its markers (tap: a finger on the pin) and the open info window (tap: a finger on the popup).</summary>
+        /// <summary>The map the app shows in this activity: its markers (tap: a finger on the pin), the lines drawn on it and the open info window (tap: a finger on the popup).</summary>
         void MapLines(GoogleMap map)
         {
             foreach (var marker in map.Markers)
                 Line(new Entry { Map = map, Marker = marker }, 0, "pin " + Quote(marker.Title) + (marker.Snippet == null ? "" : " " + Quote(marker.Snippet))
-                    + " at " + marker.Position.Latitude.ToString("0.####", CultureInfo.InvariantCulture) + ", " + marker.Position.Longitude.ToString("0.####", CultureInfo.InvariantCulture));
+                    + " at " + Place(marker.Position));
+            foreach (var line in map.Polylines.Where(l => l.Points.Count > 0))
+                Line(null, 0, "route " + line.Points.Count + " points from " + Place(line.Points[0]) + " to " + Place(line.Points[line.Points.Count - 1]));
             var open = map.Markers.FirstOrDefault(m => m.IsInfoWindowShown);
             if (open != null)
                 Line(new Entry { Map = map }, 0, "popup " + Quote(map.InfoWindow == null ? open.Title + (open.Snippet == null ? "" : " | " + open.Snippet) : string.Join(" | ", Texts(map.InfoWindow))));
         }
+
+        static string Place(LatLng p) => p.Latitude.ToString("0.####", CultureInfo.InvariantCulture) + ", " + p.Longitude.ToString("0.####", CultureInfo.InvariantCulture);
 
         void DialogLines(Dialog dialog)
         {

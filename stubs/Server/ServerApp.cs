@@ -51,6 +51,7 @@ public static class ServerApp
         var downloads = new DownloadApi(store, accounts);
         var entries = new EntryApi(store, accounts);
         var pages = new Pages(store, enrolments, resets);
+        var routes = new RouteApi(accounts);
 
         app.Use(async (context, next) =>
         {
@@ -85,6 +86,7 @@ public static class ServerApp
         api.MapGet("/download", downloads.Part);
         api.MapPost("/datasources", content.DataSources);
         api.MapGet("/notifications", content.Notifications);
+        api.MapGet("/maprouting", routes.MapRouting);
         api.MapGet("/files/{transferType}", (HttpRequest r, string transferType) => files.Download(r, transferType, null));
         api.MapGet("/files/{transferType}/{filename}", (HttpRequest r, string transferType, string filename) => files.Download(r, transferType, filename));
         api.MapPost("/files/{transferType}", (HttpRequest r, string transferType) => files.Upload(r, transferType, null));

@@ -704,7 +704,9 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
             navButton.SetTextColor(Color.White);
             navButton.Background = new RadiusDrawable((int)DroidUtils.ToColor(AppConfig.Styles.Color_DefaultBtnBg), AppConfig.Styles.CornersAll, 0);
             navButton.Visibility = ViewStates.Visible;
-            // The handler is removed again in Dispose through _navButton.
+            // The handler is removed again in Dispose through _navButton; one from an earlier route
+            // is taken off first, so a tap navigates once.
+            navButton.Click -= NavigateClicked;
             navButton.Click += NavigateClicked;
         }
 
