@@ -180,14 +180,14 @@ public sealed class BackendStandInTests : IAsyncLifetime
         var request = new UserContentTx { AccessKey = Key(1, 101), ScreenTags = new List<EntityTag>(), DocTags = new List<EntityTag>() };
 
         var first = client.Post<UserContentTxResponse>("usercontent", request);
-        Assert.Equal(5, first.ScreenIds.Count);
-        Assert.Equal(5, first.NewScreens.Count);
+        Assert.Equal(6, first.ScreenIds.Count);
+        Assert.Equal(6, first.NewScreens.Count);
         Assert.Equal(first.NewScreens.Single(s => s.ScreenType == Synotec.Common.ServiceModel.Screens.ScreenType.IconBoard).ScreenKey, first.StartScreenKey);
         Assert.Equal("#1565C0", first.AppConfig.IconColor);
         Assert.Equal("dd-MM-yyyy HH:mm", first.AppConfig.GetDateTimeFormat());
         Assert.NotNull(first.ProviderUpdate);
         Assert.Equal("Pump station safety notes", first.NewDocs.Single(d => d.Id == Assert.Single(first.DocIds)).Name);
-        var form = first.NewScreens.Single(s => s.ScreenType == Synotec.Common.ServiceModel.Screens.ScreenType.Form);
+        var form = first.NewScreens.Single(s => s.Name == "Site inspection");
         Assert.Contains("http://www.w3.org/2002/xforms", form.LayoutJsv);
         Assert.True(TypeSerializer.DeserializeFromString<FormConfig>(form.ConfigJsv).CanKeepHistory);
         Assert.Equal("signature", TypeSerializer.DeserializeFromString<List<FormElement>>(form.ElementsJsv)[11].Name);

@@ -59,7 +59,7 @@ public class DataScreensTests
         // a board without a design lists the screens, but not hidden ones nor details bound to a list
         RunningApp.Pump(() => AppConfig.Navigation.Navigate(NavigateRequest.To(AppView.IconBoard, Guid.Empty)));
         var board = Assert.IsType<IconBoardPR>(AppConfig.Navigation.CurrentPresenter);
-        Assert.Equal(new[] { "Site inspection", "Sites", "Sites map" }, board.Page.Icons.OfType<Synotec.Mobile.UI.VBadgeButton>().Select(i => i.Text));
+        Assert.Equal(new[] { "Site inspection", "Sites", "Sites map", "Asset survey" }, board.Page.Icons.OfType<Synotec.Mobile.UI.VBadgeButton>().Select(i => i.Text));
         Assert.NotNull(Shown("Site inspection"));
         Tap("Sites map");
         Assert.IsType<MappingPR>(AppConfig.Navigation.CurrentPresenter);

@@ -44,7 +44,7 @@ public sealed class SignInTests
         Assert.Equal(101, user.Id);
         Assert.False(user.NeedToCompleteLogin);
         Assert.Equal("Harbour Field Services", AppConfig.Provider.Name);
-        Assert.Equal(5, Screen.GetAll<Screen>().Count);
+        Assert.Equal(6, Screen.GetAll<Screen>().Count);
         Assert.Equal(Screen.GetAll<Screen>(ScreenType.IconBoard).Single().ScreenKey, user.StartScreenKey);
         Assert.Contains("Español", VirtualUI.T.GetTranslationNames());
     }
