@@ -71,10 +71,9 @@ public class FlexLayoutTests
 
         // The icons wrap into rows evenly spread across the width and down the scroller.
         var icons = page.Icons.Children.OfType<VBadgeButton>().ToList();
-        Assert.Equal(new[] { "Site inspection", "Sites", "Sites map", "Tasks" }, icons.Select(i => i.Text));
+        Assert.Equal(new[] { "Site inspection", "Asset survey", "Sites", "Sites map", "Tasks" }, icons.Select(i => i.Text));
         var rows = icons.GroupBy(i => F(i)[1]).ToList();
-        Assert.Equal(2, rows.Count);
-        Assert.All(rows, r => Assert.Equal(2, r.Count()));
+        Assert.Equal(new[] { 2, 2, 1 }, rows.Select(r => r.Count()));
         Assert.True(rows[1].Key >= rows[0].Key + F(icons[0])[3]);
         Assert.Equal(F(page.Icons)[2], width);
         Assert.Equal(width - F(icons[1])[0] - F(icons[1])[2], F(icons[0])[0], 2);
