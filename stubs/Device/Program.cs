@@ -15,7 +15,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | drag N X1 Y1 X2 Y2 (fractions 0..1 of the view) | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -177,6 +177,22 @@ namespace Synotec.Stubs.Device
                         return "draw: " + rest + " is not a view";
                     var view = entry.View;
                     MainThread.Post(() => Host.Drag(view, view.Width * 0.2f, view.Height * 0.7f, view.Width * 0.8f, view.Height * 0.3f));
+                    return null;
+                }
+                case "drag":
+                {
+                    // a finger drawn between two chosen points (fractions of the view's width and height), e.g. a crop corner moved
+                    var parts = rest.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    var at = new float[4];
+                    if (parts.Length != 5 || !Enumerable.Range(0, 4).All(i => float.TryParse(parts[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out at[i]) && at[i] >= 0 && at[i] <= 1))
+                        return Usage;
+                    var entry = Find(parts[0], out var error);
+                    if (entry == null)
+                        return error;
+                    if (entry.View == null)
+                        return "drag: " + parts[0] + " is not a view";
+                    var view = entry.View;
+                    MainThread.Post(() => Host.Drag(view, view.Width * at[0], view.Height * at[1], view.Width * at[2], view.Height * at[3]));
                     return null;
                 }
                 case "gps":

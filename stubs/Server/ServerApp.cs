@@ -51,6 +51,7 @@ public static class ServerApp
         var downloads = new DownloadApi(store, accounts);
         var entries = new EntryApi(store, accounts);
         var pages = new Pages(store, enrolments, resets);
+        var ocr = new OcrApi(store, accounts);
 
         app.Use(async (context, next) =>
         {
@@ -89,6 +90,7 @@ public static class ServerApp
         api.MapGet("/files/{transferType}/{filename}", (HttpRequest r, string transferType, string filename) => files.Download(r, transferType, filename));
         api.MapPost("/files/{transferType}", (HttpRequest r, string transferType) => files.Upload(r, transferType, null));
         api.MapPost("/files/{transferType}/{filename}", (HttpRequest r, string transferType, string filename) => files.Upload(r, transferType, filename));
+        api.MapPost("/ocr", ocr.Recognise);
         api.MapPost("/formentry", entries.FormEntry);
         api.MapPost("/upload/chunkedfileinfo", entries.ChunkedFileInfo);
         api.MapPost("/upload", entries.StartUpload);

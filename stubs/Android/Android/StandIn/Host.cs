@@ -456,14 +456,22 @@ namespace Android.StandIn
             }
         }
 
-        /// <summary>The newest dialog on screen, or null.</summary>
+        /// <summary>The newest dialog on screen, or null; a dialog of an activity under the current one is hidden behind it.</summary>
         public static Dialog TopDialog
         {
             get
             {
+                var current = CurrentActivity;
                 lock (dialogs)
-                    return dialogs.Count == 0 ? null : dialogs[dialogs.Count - 1];
+                    return dialogs.LastOrDefault(d => OwnerOf(d.Context) is not Activity a || a == current);
             }
+        }
+
+        static Activity OwnerOf(Context c)
+        {
+            while (c is not Activity && c is ContextWrapper w)
+                c = w.BaseContext;
+            return c as Activity;
         }
 
         internal static void DialogShown(Dialog d)

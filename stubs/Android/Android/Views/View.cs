@@ -273,13 +273,26 @@ namespace Android.Views
 
         public void ForceLayout() => layoutRequested = true;
 
+        bool drawQueued;
+
+        /// <summary>Queues a draw pass, as the next frame does: a view that paints itself (overrides OnDraw) draws onto a bitmap of its size while shown.</summary>
         public void Invalidate()
         {
+            if (drawQueued || GetType().GetMethod(nameof(OnDraw), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, new[] { typeof(Canvas) })?.DeclaringType == typeof(View))
+                return;
+            drawQueued = true;
+            MainThread.Post(() =>
+            {
+                drawQueued = false;
+                if (!IsAttachedToWindow || !IsShown || width <= 0 || height <= 0)
+                    return;
+                using (var bitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888))
+                using (var canvas = new Canvas(bitmap))
+                    Draw(canvas);
+            }, this);
         }
 
-        public void PostInvalidate()
-        {
-        }
+        public void PostInvalidate() => Invalidate();
 
         public void Layout(int l, int t, int r, int b)
         {
@@ -292,7 +305,10 @@ namespace Android.Views
             laidOut = true;
             layoutRequested = false;
             if (changed && (oldW != width || oldH != height))
+            {
                 OnSizeChanged(width, height, oldW, oldH);
+                Invalidate();
+            }
             OnLayout(changed, l, t, r, b);
         }
 

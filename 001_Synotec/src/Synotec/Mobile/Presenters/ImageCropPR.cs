@@ -93,7 +93,17 @@ namespace Synotec.Mobile.Presenters
             // The answer is saved before navigating back so the cropped image persists with the
             // screen.
             BinaryPR.Parent.SaveAnswersForCurrentScreen(false);
-            NavBackBtnTapped();
+            base.NavBackBtnTapped();
+        }
+
+        /// <summary>
+        /// Leaving without a crop (cancel, back): no image comes back, so the widget and its form stop waiting.
+        /// </summary>
+        protected override void NavBackBtnTapped()
+        {
+            BinaryPR.IsWaitingForData = false;
+            BinaryPR.Parent.SetBusy(false, null, true);
+            base.NavBackBtnTapped();
         }
 
         public override void Dispose()

@@ -60,7 +60,7 @@ public class SketchPR : PagePresenterBase<object, SketchVPage>
 				Page.AnnoImages.Visibility = Visibility.Visible;
 		});
 
-		Page.ScaleModeBtn.Set(null, "#FFFFFF", fontSize: S.FontSize_M, borderColor: "#A9A9A9", borderWidth: 1, 
+		Page.ScaleModeBtn.Set(null, "#FFFFFF", fontSize: S.FontSize_M, borderColor: "#A9A9A9", borderWidth: 1, visible: false,
 			tapped: () =>
 			{
 				Page.DrawArea.InStretchMode = !Page.DrawArea.InStretchMode;
