@@ -2,7 +2,7 @@
 // over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
 // and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
 // screen as text and turns the commands read from standard input into the user's taps, typing, drawing and back key,
-// the phone's position fixes and the answers of outside apps (camera, file picker), and opens links in the app as
+// the phone's position fixes, what its camera sees, the answers of outside apps (camera, file picker), and opens links in the app as
 // another app would.
 using System.Globalization;
 using Android.App;
@@ -10,12 +10,13 @@ using Android.Content;
 using Android.StandIn;
 using Android.Views.InputMethods;
 using Android.Widget;
+using SkiaSharp;
 
 namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | gps LAT LON [ACCURACY] | back | show | wait SECONDS | result FILE | camera FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -195,6 +196,8 @@ namespace Synotec.Stubs.Device
                 }
                 case "result":
                     return rest.Length == 0 ? Usage : Deliver(rest);
+                case "camera":
+                    return rest.Length == 0 ? Usage : Camera(rest);
                 case "link":
                     // another app opens a link the app takes: the system hands it to the app's link activity
                     if (rest.Length == 0)
@@ -254,6 +257,71 @@ namespace Synotec.Stubs.Device
                 data.SetData(Android.Net.Uri.FromFile(new Java.IO.File(path)));
             Host.DeliverResult(Result.Ok, data);
             return null;
+        }
+
+        /// <summary>
+        /// The phone's camera sees the image in the file, held upright: a picture being taken gets it as a JPEG, else the
+        /// running preview gets one NV21 frame of it (fitted into the preview size on white). Both come as the sensor,
+        /// mounted turned by CameraInfo.Orientation, gives them: turned back by that much.
+        /// </summary>
+        static string Camera(string file)
+        {
+            var camera = Android.Hardware.Camera.Current;
+            if (camera == null)
+                return "camera: no camera is open";
+            if (!File.Exists(file))
+                return "camera: no such file: " + file;
+            using var seen = SKBitmap.Decode(file);
+            if (seen == null)
+                return "camera: not an image: " + file;
+            var info = new Android.Hardware.Camera.CameraInfo();
+            Android.Hardware.Camera.GetCameraInfo(0, info);
+            var turn = info.Orientation % 180 != 0;
+            using var sensor = new SKBitmap(turn ? seen.Height : seen.Width, turn ? seen.Width : seen.Height);
+            using (var canvas = new SKCanvas(sensor))
+            {
+                canvas.Translate(sensor.Width / 2f, sensor.Height / 2f);
+                canvas.RotateDegrees(-info.Orientation);
+                canvas.DrawBitmap(seen, -seen.Width / 2f, -seen.Height / 2f);
+            }
+            if (camera.IsTakingPicture)
+            {
+                using var jpeg = sensor.Encode(SKEncodedImageFormat.Jpeg, 95);
+                camera.DeliverPicture(jpeg.ToArray());
+                return null;
+            }
+            var size = camera.GetParameters().PreviewSize;
+            return camera.DeliverPreviewFrame(Nv21(sensor, size.Width, size.Height)) ? null : "camera: the camera takes no picture and shows no preview";
+        }
+
+        /// <summary>The image fitted into width x height (centred on white) as an NV21 frame: the Y plane, then V,U pairs at half size.</summary>
+        static byte[] Nv21(SKBitmap image, int width, int height)
+        {
+            using var frame = new SKBitmap(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Opaque));
+            using (var canvas = new SKCanvas(frame))
+            {
+                canvas.Clear(SKColors.White);
+                var scale = Math.Min((float)width / image.Width, (float)height / image.Height);
+                var w = image.Width * scale;
+                var h = image.Height * scale;
+                using var paint = new SKPaint { IsAntialias = true };
+                using var fitted = SKImage.FromBitmap(image);
+                canvas.DrawImage(fitted, SKRect.Create((width - w) / 2, (height - h) / 2, w, h), new SKSamplingOptions(SKFilterMode.Linear), paint);
+            }
+            var rgba = frame.GetPixelSpan();
+            var nv21 = new byte[width * height * 3 / 2];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    int i = (y * width + x) * 4, r = rgba[i], g = rgba[i + 1], b = rgba[i + 2];
+                    nv21[y * width + x] = (byte)Math.Clamp(0.299 * r + 0.587 * g + 0.114 * b, 0, 255);
+                    if ((x | y) % 2 != 0)
+                        continue;
+                    int c = width * height + y / 2 * width + x;
+                    nv21[c] = (byte)Math.Clamp(128 + 0.5 * r - 0.4187 * g - 0.0813 * b, 0, 255);
+                    nv21[c + 1] = (byte)Math.Clamp(128 - 0.1687 * r - 0.3313 * g + 0.5 * b, 0, 255);
+                }
+            return nv21;
         }
 
         /// <summary>Pumps the main thread until it stays quiet for a while.</summary>

@@ -121,27 +121,28 @@ namespace Android.Hardware
                     current = null;
         }
 
-        /// <summary>Host hook: hands one preview frame (NV21 bytes of the preview size) to the preview callback.</summary>
-        public void DeliverPreviewFrame(byte[] data)
+        /// <summary>Host hook: hands one preview frame (NV21 bytes of the preview size) to the preview callback; false when none runs.</summary>
+        public bool DeliverPreviewFrame(byte[] data)
         {
             var cb = previewCallback;
             if (cb == null || !IsPreviewing)
-                return;
+                return false;
             MainThread.Post(() =>
             {
                 if (!released)
                     cb.OnPreviewFrame(data, this);
             });
+            return true;
         }
 
         /// <summary>
         /// Host hook: completes a TakePicture with these JPEG bytes: shutter, then the raw callback (raw data is
-        /// not kept, so it gets null), then the JPEG callback.
+        /// not kept, so it gets null), then the JPEG callback. False when no picture is being taken.
         /// </summary>
-        public void DeliverPicture(byte[] jpeg)
+        public bool DeliverPicture(byte[] jpeg)
         {
             if (!IsTakingPicture)
-                return;
+                return false;
             var shutter = shutterCallback;
             var raw = rawCallback;
             var jpegCb = jpegCallback;
@@ -157,6 +158,7 @@ namespace Android.Hardware
                 raw?.OnPictureTaken(null, this);
                 jpegCb?.OnPictureTaken(jpeg, this);
             });
+            return true;
         }
 
         /// <summary>A picture or preview size.</summary>

@@ -2,7 +2,7 @@
 
 namespace Android.Views
 {
-    /// <summary>Surface lifecycle callbacks (a surface is never created here, so they are not called unless a host drives them).</summary>
+    /// <summary>Surface lifecycle callbacks, called by SurfaceView.</summary>
     public interface ISurfaceHolderCallback : Android.Runtime.IJavaObject
     {
         void SurfaceCreated(ISurfaceHolder holder);
