@@ -32,7 +32,8 @@ public sealed class CameraTests : IDisposable
     [Fact]
     public void AScannedCode128BeepsAndAnswersTheAssetTag()
     {
-        OpenAssetSurvey();
+        RunningApp.SignedInAtStart();
+        RunningApp.OpenFormPage("Asset survey", "Asset tag");
         Tap("Scan barcode");
         Assert.IsType<BarcodeCapturePR>(AppConfig.Navigation.CurrentPresenter);
         var tones = ToneGenerator.Played.Count;
@@ -42,7 +43,7 @@ public sealed class CameraTests : IDisposable
         for (int y = 0; y < matrix.Height; y++)
             for (int x = 0; x < matrix.Width; x++)
                 code.SetPixel(x, y, matrix[x, y] ? SKColors.Black : SKColors.White);
-        Camera(Save(code, "code.png"));
+        RunningApp.Phone("camera " + Save(code, "code.png"));
 
         var widget = Form.CurrentWidgets.OfType<BarcodeCaptureWidgetPR>().Single();
         Assert.Equal("A-1042", widget.GetAnswer()?.GetDisplayText());
@@ -52,17 +53,16 @@ public sealed class CameraTests : IDisposable
     [Fact]
     public void APhotoFromTheInAppCameraIsScaledWatermarkedAndGeoTagged()
     {
-        OpenAssetSurvey();
-        Next();
-        Next();
+        RunningApp.SignedInAtStart();
+        RunningApp.OpenFormPage("Asset survey", "Photo of the asset");
         Tap("Take photo");
         var capture = Assert.IsType<ImageCapturePR>(AppConfig.Navigation.CurrentPresenter);
-        RunningApp.Pump(() => Assert.Null(Program.Run("gps -33.8568 151.2153 4")));
+        RunningApp.Phone("gps -33.8568 151.2153 4");
         RunningApp.Pump(() => Host.Tap(capture.Page.CaptureBtn.NativeView));
         var blue = new SKColor(30, 120, 200);
         using var photo = new SKBitmap(1200, 1600);
         photo.Erase(blue);
-        Camera(Save(photo, "photo.jpg"));
+        RunningApp.Phone("camera " + Save(photo, "photo.jpg"));
         Tap(AppStrings.Current.Done);
         RunningApp.PumpUntil(() => AppConfig.Navigation.CurrentPresenter is FormPR, 15000);
 
@@ -79,23 +79,12 @@ public sealed class CameraTests : IDisposable
 
     private static FormPR Form => Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
 
-    private static void OpenAssetSurvey()
-    {
-        RunningApp.SignedInAtStart();
-        Tap("Asset survey");
-        Next();
-    }
-
-    private static void Next() => RunningApp.Pump(() => Host.Tap(Form.Page.NavBar.RightBtn1.NativeView));
-
     /// <summary>A finger on the (last) entry of the phone's screen showing this text.</summary>
-    private static void Tap(string text) => RunningApp.Pump(() =>
+    private static void Tap(string text)
     {
         var line = Program.screen.Render().Split('\n').Last(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains("\"" + text + "\""));
-        Assert.Null(Program.Run("tap " + line.Trim().Split(' ')[0]));
-    });
-
-    private static void Camera(string file) => RunningApp.Pump(() => Assert.Null(Program.Run("camera " + file)));
+        RunningApp.Phone("tap " + line.Trim().Split(' ')[0]);
+    }
 
     private string Save(SKBitmap bitmap, string name)
     {

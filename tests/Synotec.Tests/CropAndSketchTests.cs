@@ -1,6 +1,4 @@
 using System.Globalization;
-using Android.StandIn;
-using Android.Views;
 using SkiaSharp;
 using SyneLix.UI;
 using Synotec.Mobile;
@@ -37,17 +35,17 @@ public sealed class CropAndSketchTests : IDisposable
             }
             File.WriteAllBytes(plate, bitmap.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray());
         }
-        OpenPage("Rating plate");
-        Do($"tap {Entry(v => (v as Android.Widget.TextView)?.Text == "Take photo")}");
-        Do("result " + plate);
+        RunningApp.OpenFormPage("Asset survey", "Rating plate");
+        RunningApp.Phone($"tap {RunningApp.Entry(e => (e.View as Android.Widget.TextView)?.Text == "Take photo")}");
+        RunningApp.Phone("result " + plate);
 
         // the photo is fitted into the view and centred; its top left corner goes onto the photo's (200,150)
-        var view = (SKDrawView)Program.screen.Entries[Entry(v => v is SKDrawView) - 1].View;
+        var view = (SKDrawView)Program.screen.Entries[RunningApp.Entry(e => e.View is SKDrawView) - 1].View;
         float scale = Math.Min(view.Width / 800f, view.Height / 600f), left = (view.Width - 800 * scale) / 2, top = (view.Height - 600 * scale) / 2;
         string X(float x) => (x / view.Width).ToString("R", CultureInfo.InvariantCulture);
         string Y(float y) => (y / view.Height).ToString("R", CultureInfo.InvariantCulture);
-        Do($"drag {Entry(v => v == view)} {X(left)} {Y(top)} {X(left + 200 * scale)} {Y(top + 150 * scale)}");
-        Do($"tap {Entry(v => (v as Android.Widget.TextView)?.Text == "Confirm")}");
+        RunningApp.Phone($"drag {RunningApp.Entry(e => e.View == view)} {X(left)} {Y(top)} {X(left + 200 * scale)} {Y(top + 150 * scale)}");
+        RunningApp.Phone($"tap {RunningApp.Entry(e => (e.View as Android.Widget.TextView)?.Text == "Confirm")}");
 
         var form = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
         var ocr = Path.Combine(RunningApp.ServerData, "providers", "1", "ocr");
@@ -67,12 +65,12 @@ public sealed class CropAndSketchTests : IDisposable
     public void ANewDrawingIsSavedAsThePngAnswerOfTheSketch()
     {
         RunningApp.SignedInAtStart();
-        OpenPage("Sketch of the layout");
-        Do($"tap {Entry(v => (v as Android.Widget.TextView)?.Text == "New drawing")}");
+        RunningApp.OpenFormPage("Asset survey", "Sketch of the layout");
+        RunningApp.Phone($"tap {RunningApp.Entry(e => (e.View as Android.Widget.TextView)?.Text == "New drawing")}");
         Assert.IsType<SketchPR>(AppConfig.Navigation.CurrentPresenter);
         // a stroke through the middle, from the bottom left to the top right
-        Do($"draw {Entry(v => v is DrawView)}");
-        Do("back");
+        RunningApp.Phone($"draw {RunningApp.Entry(e => e.View is DrawView)}");
+        RunningApp.Phone("back");
 
         var sketch = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter).CurrentWidgets.OfType<SketchWidgetPR>().Single();
         Assert.EndsWith(".png", sketch.GetAnswer().GetDisplayText());
@@ -83,33 +81,4 @@ public sealed class CropAndSketchTests : IDisposable
 
     private static void AssertNear(SKColor expected, SKColor actual) =>
         Assert.True(Math.Abs(expected.Red - actual.Red) + Math.Abs(expected.Green - actual.Green) + Math.Abs(expected.Blue - actual.Blue) < 60, $"{actual} is not {expected}");
-
-    /// <summary>Opens the Asset survey from the icon board and goes forward to the page of that question.</summary>
-    private static void OpenPage(string label)
-    {
-        Do($"tap {Entry(v => (v as Android.Widget.TextView)?.Text == "Asset survey")}");
-        var form = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
-        for (var pages = 0; Entry(v => (v as Android.Widget.TextView)?.Text == label, false) == 0; pages++)
-        {
-            Assert.True(pages < 8, "no " + label);
-            Do($"tap {Entry(v => v == form.Page.NavBar.RightBtn1.NativeView)}");
-        }
-    }
-
-    /// <summary>The number of the first entry on the screen showing a view that matches (0 if none may be).</summary>
-    private static int Entry(Func<View, bool> match, bool required = true)
-    {
-        var screen = Program.screen.Render();
-        var index = Program.screen.Entries.ToList().FindIndex(e => e.View != null && match(e.View));
-        Assert.True(index >= 0 || !required, "not on the screen:\n" + screen);
-        return index + 1;
-    }
-
-    /// <summary>Runs a phone command on the screen last shown, then lets the app settle.</summary>
-    private static void Do(string command)
-    {
-        string error = null;
-        RunningApp.Pump(() => error = Program.Run(command));
-        Assert.Null(error);
-    }
 }

@@ -25,7 +25,7 @@ public class MapTests
         RunningApp.Pump(() => Host.Tap(RunningApp.FindView<Button>(b => b.Text == AppStrings.Current.Map)));
         Assert.IsType<MapDisplayPR>(AppConfig.Navigation.CurrentPresenter);
         var pin = GoogleMap.Current.Markers.Single(m => m.Position.Latitude == -36.83 && m.Position.Longitude == 174.795);
-        Tap(e => e.Marker == pin);
+        RunningApp.Phone("tap " + RunningApp.Entry(e => e.Marker == pin));
         // asked twice: the second route replaces the first
         for (var i = 0; i < 2; i++)
         {
@@ -38,7 +38,7 @@ public class MapTests
         Assert.Contains("route 4 points from -36.8427, 174.766 to -36.83, 174.795", screen);
         Assert.Contains("\"2.94 km\"", screen);
         var requests = Host.ExternalRequests.Count;
-        Tap(e => (e.View as Button)?.Text == AppStrings.Current.Navigate);
+        RunningApp.Phone("tap " + RunningApp.Entry(e => (e.View as Button)?.Text == AppStrings.Current.Navigate));
         Assert.Equal("http://maps.google.com/maps?daddr=-36.83,174.795", Assert.Single(Host.ExternalRequests.Skip(requests)).Intent.Data.ToString());
     }
 
@@ -46,33 +46,16 @@ public class MapTests
     public void ThePlacePressedOnTheMapIsThePositionAnswer()
     {
         RunningApp.SignedInAtStart();
-        RunningApp.Pump(() => Host.Tap(RunningApp.FindView<Button>(b => b.Text == "Asset survey")));
-        var form = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
-        while (!form.CurrentWidgets.Any(w => w is GeoPointWidgetPR))
-            RunningApp.Pump(() => Host.Tap(form.Page.NavBar.RightBtn1.NativeView));
+        var form = RunningApp.OpenFormPage("Asset survey", "Position");
         RunningApp.Pump(() => Host.Tap(RunningApp.FindView<Button>(b => b.Text == AppStrings.Current.GetMapLocation)));
         Assert.IsType<MapCapturePR>(AppConfig.Navigation.CurrentPresenter);
 
-        Do("map -36.85 174.77");
+        RunningApp.Phone("map -36.85 174.77");
         Assert.Contains("pin \"\" at -36.85, 174.77", Program.screen.Render());
         RunningApp.Pump(Host.Back);
         var widget = form.CurrentWidgets.OfType<GeoPointWidgetPR>().Single();
         Assert.Equal((-36.85, 174.77, 5.0), (widget.Position.Latitude, widget.Position.Longitude, widget.Position.Accuracy));
         Assert.StartsWith("-36.85 174.77", widget.Model.AnswerText);
         Assert.Same(form, AppConfig.Navigation.CurrentPresenter);
-    }
-
-    private static void Tap(Func<Synotec.Stubs.Device.Screen.Entry, bool> match)
-    {
-        _ = Program.screen.Render();
-        Do("tap " + (Program.screen.Entries.ToList().FindIndex(e => match(e)) + 1));
-    }
-
-    private static void Do(string command)
-    {
-        _ = Program.screen.Render();
-        string error = null;
-        RunningApp.Pump(() => error = Program.Run(command));
-        Assert.Null(error);
     }
 }

@@ -124,6 +124,37 @@ public static class RunningApp
         return null;
     }
 
+    /// <summary>Runs a phone program command (stubs/Device) on the screen it shows now, then lets the app settle.</summary>
+    public static void Phone(string command)
+    {
+        _ = Synotec.Stubs.Device.Program.screen.Render();
+        string error = null;
+        Pump(() => error = Synotec.Stubs.Device.Program.Run(command));
+        Assert.Null(error);
+    }
+
+    /// <summary>The phone's number for the first entry on its screen that matches.</summary>
+    internal static int Entry(Func<Synotec.Stubs.Device.Screen.Entry, bool> match)
+    {
+        var screen = Synotec.Stubs.Device.Program.screen.Render();
+        var index = Synotec.Stubs.Device.Program.screen.Entries.ToList().FindIndex(e => match(e));
+        Assert.True(index >= 0, "not on the screen:\n" + screen);
+        return index + 1;
+    }
+
+    /// <summary>Opens the form from the icon board and goes forward to the page showing the question's label.</summary>
+    public static FormPR OpenFormPage(string form, string label)
+    {
+        Pump(() => Host.Tap(FindView<Button>(b => b.Text == form)));
+        var presenter = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
+        for (var pages = 0; FindView<TextView>(v => v.Text == label) == null; pages++)
+        {
+            Assert.True(pages < 8, "no " + label);
+            Pump(() => Host.Tap(presenter.Page.NavBar.RightBtn1.NativeView));
+        }
+        return presenter;
+    }
+
     /// <summary>Runs the action on the main thread, then pumps until nothing has run for half a second.</summary>
     public static void Pump(Action action = null)
     {
