@@ -44,7 +44,8 @@ public sealed class Accounts
 
     /// <summary>
     /// For calls of a signed-in user: the provider and user exist, the user belongs to the
-    /// provider, has signed in from the key's device, and the organisation is not suspended.
+    /// provider, has signed in from the key's device, its OS version is not below the minimum, and
+    /// the organisation is not suspended.
     /// </summary>
     public Caller RequireUser(AccessKey key)
     {
@@ -58,12 +59,37 @@ public sealed class Accounts
         {
             throw ApiException.Unauthorized("The user does not belong to this organisation.");
         }
-        if (!_store.Devices(provider.Id).Any(d => d.DeviceId == key.DeviceId && d.UserId == user.UserId))
-        {
-            throw ApiException.Unauthorized("This device has not signed in as this user.");
-        }
+        var device = _store.Devices(provider.Id).FirstOrDefault(d => d.DeviceId == key.DeviceId && d.UserId == user.UserId)
+            ?? throw ApiException.Unauthorized("This device has not signed in as this user.");
+        CheckOSVersion(device.OS, device.OSVersion);
         CheckActive(provider);
         return new Caller { Key = key, User = user, Provider = provider };
+    }
+
+    /// <summary>
+    /// BelowMinOSLevelException (the minimum as its message) for an OS version under the
+    /// server's minimum for that OS: at sign-in, and on each later call from the version the
+    /// device signed in with.
+    /// </summary>
+    public void CheckOSVersion(string os, string osVersion)
+    {
+        var minimums = _store.Settings().MinOSVersions;
+        if (minimums == null || os == null || !minimums.TryGetValue(os, out var minimum))
+        {
+            return;
+        }
+        if (Version.TryParse(Normalise(minimum), out var required)
+            && Version.TryParse(Normalise(osVersion), out var actual)
+            && actual < required)
+        {
+            throw new ApiException(403, "BelowMinOSLevelException", minimum);
+        }
+
+        static string Normalise(string version)
+        {
+            var text = new string((version ?? string.Empty).TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()).Trim('.');
+            return text.Contains('.') ? text : text + ".0";
+        }
     }
 
     /// <summary>

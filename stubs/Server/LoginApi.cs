@@ -91,7 +91,7 @@ public sealed class LoginApi
         {
             throw ApiException.Unauthorized("The login id or password is incorrect.");
         }
-        CheckOSVersion(login);
+        _accounts.CheckOSVersion(login.OS, login.OSVersion);
 
         var providers = user.Providers.Select(_store.Provider).Where(p => p != null).ToList();
         if (providers.Count == 0)
@@ -123,27 +123,6 @@ public sealed class LoginApi
                 && user.OidcSubject == login.Password;
         }
         return PasswordHash.Verify(login.Password, user.PasswordHash);
-    }
-
-    private void CheckOSVersion(LoginTxWire login)
-    {
-        var minimums = _store.Settings().MinOSVersions;
-        if (minimums == null || login.OS == null || !minimums.TryGetValue(login.OS, out var minimum))
-        {
-            return;
-        }
-        if (Version.TryParse(Normalise(minimum), out var required)
-            && Version.TryParse(Normalise(login.OSVersion), out var actual)
-            && actual < required)
-        {
-            throw new ApiException(403, "BelowMinOSLevelException", minimum);
-        }
-
-        static string Normalise(string version)
-        {
-            var text = new string((version ?? string.Empty).TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()).Trim('.');
-            return text.Contains('.') ? text : text + ".0";
-        }
     }
 
     /// <summary>

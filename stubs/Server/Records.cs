@@ -38,7 +38,7 @@ public sealed class ServerSettings
     public string SupportPinHash { get; set; }
 
     /// <summary>
-    /// Lowest OS version signed in, by OS name ("Android": "8"); lower gets BelowMinOSLevelException.
+    /// Lowest OS version signed in or synced with, by OS name ("Android": "8"); lower gets BelowMinOSLevelException.
     /// </summary>
     public Dictionary<string, string> MinOSVersions { get; set; }
 

@@ -11,7 +11,7 @@ namespace Synotec.Tests;
 
 /// <summary>
 /// Settings through the running app (issue 11, job 16): the password change under the provider's
-/// policy, logging out, and the session time the server sets.
+/// policy, logging out, and the session time the server sets; a sign-out forced by a sync (issue 16).
 /// </summary>
 [Collection("App")]
 public class SettingsTests
@@ -82,6 +82,7 @@ public class SettingsTests
     [Fact]
     public void TheSessionTimeSetOnTheServerSignsOutAnIdleUser()
     {
+        RunningApp.Start();
         var providerFile = Path.Combine(RunningApp.ServerData, "providers", "1", "provider.json");
         var original = File.ReadAllText(providerFile);
         var provider = JsonNode.Parse(original)!;
@@ -98,9 +99,12 @@ public class SettingsTests
             Assert.NotNull(AppConfig.User);
 
             Thread.Sleep(5500);
+            var shown = Host.Toasts.Count;
             Tap("Check for updates");
             Assert.Null(AppConfig.User);
             Assert.IsType<LoginPR>(AppConfig.Navigation.CurrentPresenter);
+            // an expiry is no password change: no message
+            Assert.Equal(shown, Host.Toasts.Count);
         }
         finally
         {
@@ -109,5 +113,28 @@ public class SettingsTests
         // signing in again takes the provider without a session time
         RunningApp.SignedInAtStart();
         Assert.Null(AppConfig.Provider.AppSessionExpiryTicks);
+    }
+
+    [Fact]
+    public void ASyncRefusedForTheDevicesOSVersionSignsOutWithThatMessage()
+    {
+        OpenSettings();
+        var serverFile = Path.Combine(RunningApp.ServerData, "server.json");
+        var original = File.ReadAllText(serverFile);
+        var settings = JsonNode.Parse(original)!;
+        settings["MinOSVersions"] = new JsonObject { ["Android"] = "99" };
+        try
+        {
+            File.WriteAllText(serverFile, settings.ToJsonString());
+            CheckForUpdates(() => AppConfig.User == null);
+            Assert.IsType<LoginPR>(AppConfig.Navigation.CurrentPresenter);
+            // the login screen shows why once it is up
+            RunningApp.PumpUntil(() => Host.Toasts.LastOrDefault() == string.Format(AppStrings.Current.OsVersionTooLow, "99"), 10000);
+        }
+        finally
+        {
+            File.WriteAllText(serverFile, original);
+        }
+        RunningApp.SignedInAtStart();
     }
 }

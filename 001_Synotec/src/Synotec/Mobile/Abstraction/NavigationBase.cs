@@ -50,6 +50,7 @@ namespace Synotec.Mobile.Abstraction
 		readonly List<NavigationAction> _backStack = new List<NavigationAction>();
 		readonly Queue<NavigateRequest> _redirects = new Queue<NavigateRequest>();
 		DateTime _lastActivityUtc = CoreTime.UtcNow;
+		string _logOutMessage;
 
 		/// <summary>
 		/// The platform screen in front (an activity on Android).
@@ -255,15 +256,16 @@ namespace Synotec.Mobile.Abstraction
 			_redirects.Clear();
 			QueueOnUiThread(() =>
 			{
-				var login = ShowRoot(new LoginPR(), Array.Empty<object>());
-				if (message.HasValue())
-					login.ShowAlert(message);
+				// Shown by CheckSessionExpired as the login screen resumes: its toast shows nothing before.
+				_logOutMessage = message;
+				ShowRoot(new LoginPR(), Array.Empty<object>());
 			});
 		}
 
 		/// <summary>
 		/// True, after signing the user out, when the provider's session time has passed since
-		/// the last check; otherwise the session is refreshed.
+		/// the last check; otherwise the session is refreshed and the message of the last sign-out
+		/// shows on the screen now up.
 		/// </summary>
 		public bool CheckSessionExpired()
 		{
@@ -272,7 +274,10 @@ namespace Synotec.Mobile.Abstraction
 			var expired = AppConfig.User != null && expiryTicks > 0 && now - _lastActivityUtc > TimeSpan.FromTicks(expiryTicks);
 			_lastActivityUtc = now;
 			if (expired)
-				LogOut(AppStrings.Current.LogOutRequiredMessage, true);
+				LogOut(null, true);
+			else if (_logOutMessage.HasValue())
+				CurrentPresenter?.ShowAlert(_logOutMessage);
+			_logOutMessage = null;
 			return expired;
 		}
 
