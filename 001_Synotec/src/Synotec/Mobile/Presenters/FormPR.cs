@@ -673,15 +673,10 @@ namespace Synotec.Mobile.Presenters
             try
             {
                 // The list has to exist before RefreshCurrentView, because CreateWidgetPR adds
-                // REST widgets to it. Their requests run only after the whole view is built.
+                // REST widgets to it. SetCurrentView runs their requests once each page's view is
+                // built.
                 this._onLoadRestWidgets = new List<RestWidgetPR>();
                 this.RefreshCurrentView();
-                foreach (var restWidget in this._onLoadRestWidgets)
-                {
-                    restWidget.TryExecuteRequest();
-                }
-
-                this._onLoadRestWidgets.Clear();
             }
             catch (Exception e)
             {
@@ -3475,6 +3470,13 @@ namespace Synotec.Mobile.Presenters
                 // The scroll target is used once.
                 this.ScrollToTextID = string.Empty;
             }
+
+            foreach (var restWidget in this._onLoadRestWidgets)
+            {
+                restWidget.TryExecuteRequest();
+            }
+
+            this._onLoadRestWidgets.Clear();
         }
         #endregion
 

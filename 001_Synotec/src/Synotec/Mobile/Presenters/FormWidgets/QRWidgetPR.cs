@@ -30,8 +30,8 @@ public class QRWidgetPR : BinaryWidgetPR<QRVWidget>
         // Answer changes are debounced through the scheduler with a 500 value, so typing does not
         // redraw the code on every change.
         _dynamicQrScheduler = parent.BgWorker.GetScheduler(GenerateQrCode, 500);
-        qrBackgroundColor = Model.FormElement.Attributes["qrBackground"] ?? "#FFFFFF";
-        qrForegroundColor = Model.FormElement.Attributes["qrForeground"] ?? "#000000";
+        qrBackgroundColor = Model.FormElement.GetAttributeValue("qrBackground") ?? "#FFFFFF";
+        qrForegroundColor = Model.FormElement.GetAttributeValue("qrForeground") ?? "#000000";
     }
 
     protected override void InitialiseView()
