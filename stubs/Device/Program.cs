@@ -2,7 +2,7 @@
 // over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
 // and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
 // screen as text and turns the commands read from standard input into the user's taps, typing, drawing and back key,
-// the phone's position fixes, what its camera sees, the answers of outside apps (camera, file picker), and opens links in the app as
+// the phone's position fixes and the places its geocoder knows, what its camera sees, the answers of outside apps (camera, file picker), and opens links in the app as
 // another app would.
 using System.Globalization;
 using Android.App;
@@ -16,7 +16,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | drag N X1 Y1 X2 Y2 (fractions 0..1 of the view) | gps LAT LON [ACCURACY] | map LAT LON | back | show | wait SECONDS | result FILE | camera FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | drag N X1 Y1 X2 Y2 (fractions 0..1 of the view) | gps LAT LON [ACCURACY] | place LAT LON ADDRESS | map LAT LON | back | show | wait SECONDS | result FILE | camera FILE | link URL | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -208,6 +208,16 @@ namespace Synotec.Stubs.Device
                     if (parts.Length == 3 && !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out accuracy))
                         return Usage;
                     Android.Gms.Location.LocationServices.DeliverLocation(new Android.Locations.Location("fused") { Latitude = latitude, Longitude = longitude, Accuracy = accuracy });
+                    return null;
+                }
+                case "place":
+                {
+                    // a place the phone's geocoder knows from now on (address look-ups find it by its address, position look-ups when nearest)
+                    var parts = rest.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 3 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
+                        || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
+                        return Usage;
+                    Android.Locations.Geocoder.AddPlace(latitude, longitude, parts[2].Trim());
                     return null;
                 }
                 case "map":

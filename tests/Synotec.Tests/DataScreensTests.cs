@@ -114,6 +114,19 @@ public class DataScreensTests
     }
 
     [Fact]
+    public void DetailsAddressButtonShowsTheMapAtThePlaceThePhonesGeocoderKnows()
+    {
+        OpenSites();
+        RunningApp.Phone("place -36.8301 174.7952 12 beach road, devonport 0624");
+        Tap(RowView("North pump station"));
+        Tap("12 Beach Road, Devonport");
+        Assert.IsType<MapDisplayPR>(AppConfig.Navigation.CurrentPresenter);
+        RunningApp.PumpUntil(() => GoogleMap.Current.Markers.Count == 1, 10000);
+        var pin = GoogleMap.Current.Markers.Single();
+        Assert.Equal((-36.8301, 174.7952), (pin.Position.Latitude, pin.Position.Longitude));
+    }
+
+    [Fact]
     public void MappingPutsThePinsOfTheRowsOnTheMapAndOpensAPinsDetail()
     {
         RunningApp.SignedInAtStart();

@@ -22,17 +22,25 @@ public class HandOffTests
     }
 
     [Fact]
-    public void AnInAppWebPageShowsItsAddressAndTitle()
+    public void AnInAppWebPageShowsTheServedPagesTitleAndAnUnreachableOneFails()
     {
         RunningApp.SignedInAtStart();
-        Assert.Null(Run(InteractionType.OpenURLInApp, "https://help.example.com/harbour"));
+        var url = AppConfig.StripAPIFromUrl(RunningApp.ApiUrl) + "/AppRedirect/EnrollApp2Fa?sessionKey=none";
+        Assert.Null(Run(InteractionType.OpenURLInApp, url));
 
         var page = Assert.IsType<WebDisplayPR>(AppConfig.Navigation.CurrentPresenter);
-        var web = RunningApp.FindView<Android.Webkit.WebView>(_ => true);
-        Assert.Equal("https://help.example.com/harbour", web.Url);
-        // the stand-in's page title is its address
-        Assert.Equal(web.Title, page.Title);
+        RunningApp.PumpUntil(() => page.Title != Synotec.Common.AppStrings.Current.Loading, 15000);
+        Assert.Equal(url, RunningApp.FindView<Android.Webkit.WebView>(_ => true).Url);
+        // the backend stand-in's page (an expired enrolment link) gives its <title>
+        Assert.Equal("Two-factor sign-in", page.Title);
         Assert.False(page.IsPageLoading);
+
+        // a host the phone can't reach: the page can't be loaded, and the dialog goes back
+        Assert.Null(Run(InteractionType.OpenURLInApp, "https://help.example.com/harbour"));
+        RunningApp.PumpUntil(() => Host.TopDialog != null, 35000);
+        Assert.Contains(string.Format(Synotec.Common.AppStrings.Current.WebNavigationFailed, "net::ERR_"), Synotec.Stubs.Device.Program.screen.Render());
+        RunningApp.Phone("tap " + RunningApp.Entry(e => e.InDialog && e.View?.Parent is Android.Widget.AdapterView));
+        Assert.Same(page, AppConfig.Navigation.CurrentPresenter);
     }
 
     [Fact]

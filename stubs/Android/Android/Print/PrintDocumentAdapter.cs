@@ -18,7 +18,7 @@ namespace Android.Print
         /// <summary>Host hook: the page URL.</summary>
         public string Url { get; }
 
-        /// <summary>Host hook: the page HTML (null when the page was loaded by URL).</summary>
+        /// <summary>Host hook: the page HTML (null when the page was loaded by URL and not fetched).</summary>
         public string Html { get; }
     }
 }

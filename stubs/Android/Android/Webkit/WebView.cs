@@ -1,7 +1,9 @@
 // Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Android.Content;
 using Android.Print;
 using Android.Runtime;
@@ -12,13 +14,28 @@ using Android.Views;
 namespace Android.Webkit
 {
     /// <summary>
-    /// A web view that renders nothing and fetches nothing: loading a URL or HTML puts it in the history and, on the
-    /// main thread, runs the page events a device would (page started, progress 100, title, page finished). The
-    /// title is the HTML's &lt;title&gt;, else the URL. <see cref="Url"/> shows the host what is loaded.
+    /// A web view that renders nothing: loading a URL or HTML puts it in the history and, on the main thread, runs the
+    /// page events a device would (page started, progress 100, title, page finished). An http(s) URL is fetched first,
+    /// as a browser asks for a page (redirects followed, cookies kept); a failed fetch (no such host, no network)
+    /// goes to the client's OnReceivedError before the page finishes. The title is the HTML's &lt;title&gt;, else the
+    /// URL. <see cref="Url"/> shows the host what is loaded.
     /// </summary>
     public class WebView : ViewGroup
     {
         const string Blank = "about:blank";
+
+        static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+        static WebView()
+        {
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Linux; Android 14; wv) AppleWebKit/537.36 (KHTML, like Gecko) Version/4.0 Chrome/120.0.0.0 Mobile Safari/537.36");
+            http.DefaultRequestHeaders.Accept.ParseAdd("text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8");
+        }
+
+        sealed class Request : Java.Lang.Object, IWebResourceRequest
+        {
+            public Android.Net.Uri Url { get; set; }
+        }
 
         sealed class Page
         {
@@ -84,9 +101,14 @@ namespace Android.Webkit
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl)
         {
             var html = data ?? "";
-            var match = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             var url = string.IsNullOrEmpty(baseUrl) ? Blank : baseUrl;
-            Open(new Page { Url = url, Html = html, Title = match.Success ? System.Net.WebUtility.HtmlDecode(match.Groups[1].Value.Trim()) : url });
+            Open(new Page { Url = url, Html = html, Title = TitleOf(html, url) });
+        }
+
+        static string TitleOf(string html, string url)
+        {
+            var match = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return match.Success ? System.Net.WebUtility.HtmlDecode(match.Groups[1].Value.Trim()) : url;
         }
 
         public bool CanGoBack() => index > 0;
@@ -112,7 +134,56 @@ namespace Android.Webkit
                 history.RemoveRange(index + 1, history.Count - index - 1);
             history.Add(page);
             index = history.Count - 1;
-            RunPageEvents(page);
+            if (page.Html == null && (page.Url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || page.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
+                Fetch(page);
+            else
+                RunPageEvents(page);
+        }
+
+        /// <summary>Page started, then the page asked for on a worker thread; its HTML and title (or the error) come back on the main thread.</summary>
+        void Fetch(Page page)
+        {
+            MainThread.Post(() =>
+            {
+                if (!IsDisposed && index >= 0 && history[index] == page)
+                    client.OnPageStarted(this, page.Url, null);
+            });
+            Task.Run(async () =>
+            {
+                string html = null, error;
+                try
+                {
+                    using var response = await http.GetAsync(page.Url);
+                    // an HTTP error status still shows the page the server sent
+                    html = await response.Content.ReadAsStringAsync();
+                    error = null;
+                }
+                catch (TaskCanceledException)
+                {
+                    error = "net::ERR_TIMED_OUT";
+                }
+                catch (Exception e)
+                {
+                    var reason = (e as HttpRequestException)?.HttpRequestError;
+                    error = reason == HttpRequestError.NameResolutionError ? "net::ERR_NAME_NOT_RESOLVED"
+                        : reason == HttpRequestError.ConnectionError ? "net::ERR_CONNECTION_REFUSED" : "net::ERR_FAILED";
+                }
+                MainThread.Post(() =>
+                {
+                    if (IsDisposed || index < 0 || history[index] != page)
+                        return;
+                    if (error != null)
+                        client.OnReceivedError(this, new Request { Url = Android.Net.Uri.Parse(page.Url) }, new WebResourceError(error));
+                    else
+                    {
+                        page.Html = html;
+                        page.Title = TitleOf(html, page.Url);
+                        chromeClient.OnProgressChanged(this, 100);
+                        chromeClient.OnReceivedTitle(this, page.Title);
+                    }
+                    client.OnPageFinished(this, page.Url);
+                });
+            });
         }
 
         void RunPageEvents(Page page)
