@@ -55,6 +55,11 @@ public sealed class LoginApi
         }
         var config = (Dictionary<string, object>)Jsv.ToPlain(provider.Oidc);
         config["Session"] = _oidcSessions.Issue(user.LoginId, SessionLifetime);
+        if (config.TryGetValue("Authority", out var authority) && authority is string path && path.StartsWith('/'))
+        {
+            // an Authority on this server (its identity provider stand-in)
+            config["Authority"] = Payloads.Site(request) + path;
+        }
         return Wire.Json(new LoginMethodTxResponseWire { Method = method, OidcConfig = config });
     }
 

@@ -104,6 +104,16 @@ public static class ServerApp
         app.MapGet("/AppRedirect/EnrollApp2Fa", pages.Enrol);
         app.MapGet("/account/reset", pages.ResetForm);
         app.MapPost("/account/reset", pages.Reset).DisableAntiforgery();
+        // No identity provider can be had here: a plain stand-in of one at /oidc (an Authority "/oidc"
+        // in a provider's Oidc settings), enough for the app to start a sign-in. It signs nobody in:
+        // its sign-in page is only opened outside the app, it has no keys and refuses every code.
+        app.MapGet("/oidc/.well-known/openid-configuration", (HttpRequest r) =>
+        {
+            var issuer = Payloads.Site(r) + "/oidc";
+            return Wire.Json(new Dictionary<string, string> { ["issuer"] = issuer, ["authorization_endpoint"] = issuer + "/authorize", ["token_endpoint"] = issuer + "/token", ["jwks_uri"] = issuer + "/jwks" });
+        });
+        app.MapGet("/oidc/jwks", () => Wire.Json(new Dictionary<string, object> { ["keys"] = new object[0] }));
+        app.MapPost("/oidc/token", () => Wire.Json(new Dictionary<string, string> { ["error"] = "invalid_grant" }, 400));
         return app;
     }
 

@@ -95,6 +95,19 @@ public sealed class SignInTests
     }
 
     [Fact]
+    public void ASingleSignOnRefusedThroughTheReturnLinkStaysOnTheLoginScreen()
+    {
+        using var phone = new Phone();
+        phone.Type("Login ID", "robin@example.com");
+        // the identity provider's sign-in page is open outside the app; it sends the refusal back as the app's link
+        phone.WaitFor(() => phone.Activity == "AppLinksActivity");
+        phone.Do("link melvilia://oidc?error=access_denied");
+        Assert.Equal(AppStrings.Current.SSOLoginFailed, phone.LastToast);
+        Assert.Equal("LoginActivity", phone.Activity);
+        phone.Number("robin@example.com");
+    }
+
+    [Fact]
     public void ForgotPasswordMailsAResetLink()
     {
         using var phone = new Phone();

@@ -17,6 +17,7 @@ namespace SyneLix.Activities;
 /// Holding activity: it reads an incoming link or NFC tag, hands it to navigation or to
 /// StartupActivity, and always finishes itself.
 /// </summary>
+[Activity(LaunchMode = Android.Content.PM.LaunchMode.SingleTask)]
 public class AppLinksActivity : Activity
 {
     private bool _isLaunchingCustomTab;

@@ -25,5 +25,7 @@ namespace Android.App
         public bool Exported { get; set; }
 
         public ScreenOrientation ScreenOrientation { get; set; }
+
+        public LaunchMode LaunchMode { get; set; }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Android.App;
 using Android.Content;
 
@@ -179,9 +180,11 @@ namespace Android.StandIn
             var top = CurrentActivity;
             var flags = intent.Flags;
 
-            // an existing instance takes the intent: SINGLE_TOP on the top one, CLEAR_TOP further down
+            // an existing instance takes the intent: SINGLE_TOP on the top one, CLEAR_TOP or a singleTask activity further down
             if (((flags & ActivityFlags.SingleTop) != 0 && top != null && top.GetType() == type && !top.IsFinishing)
-                || ((flags & ActivityFlags.ClearTop) != 0 && (flags & ActivityFlags.SingleTop) != 0 && Activities.Any(a => a.GetType() == type && !a.IsFinishing)))
+                || (((flags & ActivityFlags.ClearTop) != 0 && (flags & ActivityFlags.SingleTop) != 0
+                        || type.GetCustomAttribute<ActivityAttribute>(false)?.LaunchMode == Android.Content.PM.LaunchMode.SingleTask)
+                    && Activities.Any(a => a.GetType() == type && !a.IsFinishing)))
             {
                 var target = Activities.Last(a => a.GetType() == type && !a.IsFinishing);
                 foreach (var above in Activities.SkipWhile(a => a != target).Skip(1).Reverse())
@@ -190,7 +193,9 @@ namespace Android.StandIn
                 if (resumed)
                     target.PerformPause();
                 target.PerformNewIntent(intent);
-                BringUp(target);
+                // as Android does, one that finished in OnNewIntent is not resumed
+                if (!target.IsFinishing)
+                    BringUp(target);
                 Changed();
                 return;
             }
