@@ -2,8 +2,8 @@
 // over the Android stand-in (stubs/Android). It does the host's part and no more: it gives the app its data folder
 // and the backend URL setting, launches the launcher activity, keeps the main thread's queue running, shows the
 // screen as text and turns the commands read from standard input into the user's taps, typing, drawing and back key,
-// the phone's position fixes, what its camera sees, the answers of outside apps (camera, file picker), and opens links in the app as
-// another app would.
+// the phone's position fixes, what its camera sees, NFC tags held to it, the answers of outside apps (camera, file picker), and opens
+// links in the app as another app would.
 using System.Globalization;
 using Android.App;
 using Android.Content;
@@ -16,7 +16,7 @@ namespace Synotec.Stubs.Device
 {
     static class Program
     {
-        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | drag N X1 Y1 X2 Y2 (fractions 0..1 of the view) | gps LAT LON [ACCURACY] | map LAT LON | back | show | wait SECONDS | result FILE | camera FILE | link URL | quit";
+        const string Usage = "commands: tap N | type N TEXT (a date picker: yyyy-MM-dd, a time picker: HH:mm) | draw N | drag N X1 Y1 X2 Y2 (fractions 0..1 of the view) | gps LAT LON [ACCURACY] | map LAT LON | back | show | wait SECONDS | result FILE | camera FILE | link URL | nfc MIMETYPE TEXT | quit";
 
         /// <summary>The app is idle once this long passes with nothing run on the main thread (it works on worker threads and posts back).</summary>
         const int QuietMillis = 500;
@@ -234,6 +234,23 @@ namespace Synotec.Stubs.Device
                     Host.Open(new Intent(Application.Context, typeof(SyneLix.Activities.AppLinksActivity))
                         .SetAction(Intent.ActionView).SetData(Android.Net.Uri.Parse(rest)));
                     return null;
+                case "nfc":
+                {
+                    // a tag storing one NDEF record of that MIME type with the text, held to the phone
+                    var cut = rest.IndexOfAny(new[] { ' ', '\t' });
+                    if (cut < 0)
+                        return Usage;
+                    Android.Nfc.NdefRecord record;
+                    try
+                    {
+                        record = Android.Nfc.NdefRecord.CreateMime(rest.Substring(0, cut), System.Text.Encoding.UTF8.GetBytes(rest.Substring(cut + 1)));
+                    }
+                    catch (ArgumentException e)
+                    {
+                        return "nfc: " + e.Message;
+                    }
+                    return Android.Nfc.NfcAdapter.HoldTag(new Android.Nfc.NdefMessage(new[] { record })) ? null : "nfc: nothing on the screen reads tags";
+                }
                 default:
                     return Usage;
             }

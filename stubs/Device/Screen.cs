@@ -13,7 +13,7 @@ namespace Synotec.Stubs.Device
     /// <summary>
     /// The screen as text: the current activity, the visible views of its window numbered depth first (layout
     /// containers without a line of their own), the pins, routes and open popup of a map shown in it, the top dialog with its message, views, items and buttons, the toasts
-    /// and notifications shown and tones played since the last look, what was printed since (written to printouts/ in the data folder), and the outside app on top, if any. The numbers stay the same while nothing changes;
+    /// and notifications shown, tones played and NFC tags written since the last look, what was printed since (written to printouts/ in the data folder), and the outside app on top, if any. The numbers stay the same while nothing changes;
     /// <see cref="Entries"/> maps them back to what a finger touches.
     /// </summary>
     sealed class Screen
@@ -32,7 +32,7 @@ namespace Synotec.Stubs.Device
 
         readonly List<Entry> entries = new List<Entry>();
         readonly StringBuilder text = new StringBuilder();
-        int toastsSeen, requestsSeen, notificationsSeen, printsSeen, tonesSeen;
+        int toastsSeen, requestsSeen, notificationsSeen, printsSeen, tonesSeen, tagWritesSeen;
 
         /// <summary>What the last <see cref="Render"/> numbered, number 1 first.</summary>
         public IReadOnlyList<Entry> Entries => entries;
@@ -66,6 +66,10 @@ namespace Synotec.Stubs.Device
             for (int i = tonesSeen; i < tones.Count; i++)
                 Line(null, 0, "sound: tone " + tones[i]);
             tonesSeen = tones.Count;
+            var tagWrites = Android.Nfc.NfcAdapter.TagWrites;
+            for (int i = tagWritesSeen; i < tagWrites.Count; i++)
+                Line(null, 0, "nfc tag " + tagWrites[i]);
+            tagWritesSeen = tagWrites.Count;
             var requests = Host.ExternalRequests;
             for (int i = requestsSeen; i < requests.Count; i++)
                 if (!requests[i].ForResult)

@@ -3,10 +3,7 @@ using Android.OS;
 
 namespace Android.Nfc
 {
-    /// <summary>
-    /// A tag held to the phone, with the NDEF message it stores. Only the NFC service makes tags, and the phone here
-    /// has none, so no tag ever comes.
-    /// </summary>
+    /// <summary>A tag held to the phone, with the NDEF message it stores (made by NfcAdapter.HoldTag).</summary>
     public sealed class Tag : Java.Lang.Object, IParcelable
     {
         internal Tag()

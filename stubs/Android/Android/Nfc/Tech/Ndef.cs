@@ -1,4 +1,6 @@
 // Part of the stand-in for the Android platform API (no registry serves Mono.Android for .NET here).
+using System.Linq;
+using System.Text;
 
 namespace Android.Nfc.Tech
 {
@@ -43,6 +45,7 @@ namespace Android.Nfc.Tech
             if (!tag.Writable)
                 throw new Java.IO.IOException("Tag is read-only");
             tag.Message = msg;
+            NfcAdapter.TagWritten("written: " + string.Join(", ", msg.GetRecords().Select(r => r.ToMimeType() + " \"" + Encoding.UTF8.GetString(r.GetPayload()) + "\"")));
         }
 
         public bool CanMakeReadOnly() => true;
@@ -51,6 +54,7 @@ namespace Android.Nfc.Tech
         {
             CheckConnected();
             tag.Writable = false;
+            NfcAdapter.TagWritten("locked");
             return true;
         }
 
