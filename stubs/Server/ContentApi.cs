@@ -237,6 +237,12 @@ public sealed class ContentApi
                 }
                 continue;
             }
+            if (list.ConnectorType == "HostedGet")
+            {
+                // Its rows come from its connector (HostedListApi), whose URL starts with "~/" for this server.
+                list.Rows = new List<List<string>>();
+                list.ConnectorConfig = list.ConnectorConfig?.Replace("~/", Payloads.Site(request) + "/");
+            }
             var data = Payloads.DataSource(list, caller.Provider.Id);
             if (!deviceTags.TryGetValue(id, out var etag) || string.IsNullOrEmpty(etag) || etag != data.ETag)
             {

@@ -297,8 +297,14 @@ public sealed class DataSourceRecord
     /// </summary>
     public JsonArray SortOrder { get; set; }
 
+    /// <summary>
+    /// HostedGet: the app gets the rows from the connector (HostedListApi), not with the list.
+    /// </summary>
     public string ConnectorType { get; set; }
 
+    /// <summary>
+    /// JSV, e.g. {TargetUrl:~/hosted/lists}: "~/" is sent as this server's own address.
+    /// </summary>
     public string ConnectorConfig { get; set; }
 
     public bool ApplyFiltersToAllScreens { get; set; } = true;

@@ -53,6 +53,7 @@ public static class ServerApp
         var pages = new Pages(store, enrolments, resets);
         var routes = new RouteApi(accounts);
         var ocr = new OcrApi(store, accounts);
+        var hostedLists = new HostedListApi(store);
 
         app.Use(async (context, next) =>
         {
@@ -101,6 +102,7 @@ public static class ServerApp
         api.Map("/{**rest}", (HttpRequest r) => Wire.Error(ApiException.NotFound($"{r.Method} {r.Path} is not served by this stand-in.")));
 
         app.MapMethods("/entrymedia/{providerId:int}/{**rest}", new[] { "GET", "HEAD" }, (int providerId, string rest) => files.EntryMedia(providerId, rest));
+        app.MapGet("/hosted/lists", hostedLists.Lists);
         app.MapGet("/AppRedirect/EnrollApp2Fa", pages.Enrol);
         app.MapGet("/account/reset", pages.ResetForm);
         app.MapPost("/account/reset", pages.Reset).DisableAntiforgery();
