@@ -263,7 +263,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         var content = client.Post<UserContentTxResponse>("usercontent", new UserContentTx { AccessKey = Key(1, 101) });
         Assert.Equal(MobileFeatureFlag.ApiHeaderAccessKeys, content.AppFeatureFlags);
 
-        var listId = TypeSerializer.DeserializeFromString<List<Guid>>(content.NewScreens.First(s => s.DataSourceJsv != null).DataSourceJsv)[0];
+        var listId = TypeSerializer.DeserializeFromString<List<Guid>>(content.NewScreens.First(s => s.Name == "Sites").DataSourceJsv)[0];
         var appList = Guid.Parse("00000000-0000-0000-0000-000000000004");
         var gone = Guid.NewGuid();
         var lists = client.Post<DataSourceTxResponse>("datasources", new DataSourceTx { AccessKey = Key(1, 101), Ids = new List<Guid> { listId, appList, gone } });
