@@ -43,6 +43,17 @@ public class MapTests
     }
 
     [Fact]
+    public void EachPinOfTheTasksMapOpensItsOwnPopup()
+    {
+        RunningApp.SignedInAtStart();
+        RunningApp.Pump(() => Host.Tap(RunningApp.FindView<Button>(b => b.Text == "Tasks")));
+        RunningApp.Pump(() => Host.Tap(RunningApp.FindView<Button>(b => b.Text == AppStrings.Current.Map)));
+        var second = GoogleMap.Current.Markers.Single(m => m.Position.Latitude == -36.8425 && m.Position.Longitude == 174.768);
+        RunningApp.Phone("tap " + RunningApp.Entry(e => e.Marker == second));
+        Assert.Contains("popup \"99 Quay Street, Auckland | Due by", Program.screen.Render());
+    }
+
+    [Fact]
     public void ThePlacePressedOnTheMapIsThePositionAnswer()
     {
         RunningApp.SignedInAtStart();

@@ -82,7 +82,8 @@ namespace Synotec.Mobile.Presenters
 
             Page.Map.OverlayGeo = OverlayGeo;
             // The lambda parameter p shadows the local page variable p from here on.
-            Page.Map.Annotations.AddRange(_locations.Select(p => p.ToVMapAnnotation()));
+            // Each pin is numbered by its place in the list: its marker finds its own popup by that Index.
+            Page.Map.Annotations.AddRange(_locations.Select((p, i) => { var annotation = p.ToVMapAnnotation(); annotation.Index = i; return annotation; }));
             // The region is fitted to the saved points plus the user position when known, with a
             // factor of 2.0 passed to the region calculation.
             Page.Map.Region = MappingUtils.CalculateRegion(allActivePoints, 2.0);
