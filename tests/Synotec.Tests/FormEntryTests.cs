@@ -7,6 +7,7 @@ using SkiaSharp;
 using Synotec.Common;
 using Synotec.Mobile;
 using Synotec.Mobile.Presenters;
+using Synotec.Mobile.Workers;
 using Program = Synotec.Stubs.Device.Program;
 
 namespace Synotec.Tests;
@@ -229,6 +230,40 @@ public sealed class FormEntryTests : IDisposable
             .Order(StringComparer.Ordinal);
         Assert.Equal(expected.Split('|').Order(StringComparer.Ordinal), uploads);
         Assert.Empty(Directory.GetFiles(Path.Combine(phone.ServerData, "uploads")));
+    }
+
+    [Fact]
+    public void AnEntryUploadedAndPrintedIsNotSentAgainAtTheNextStart()
+    {
+        using var phone = SignedIn();
+        FillRequired(phone, "Marina office", null);
+        var jobs = Android.Print.PrintManager.Jobs.Count;
+        phone.Tap(AppStrings.Current.UploadAndPrint);
+        phone.WaitFor(() => phone.Activity == "FormEntryPrintActivity" && Android.Print.PrintManager.Jobs.Count > jobs);
+        WaitForEntry(phone, 1);
+        phone.WaitFor(() => !TransferWorker.IsRunning);
+
+        // started again on the same data folder: the start's sync sends what still needs sending
+        phone.Restart();
+        phone.Type("Login ID", RunningApp.LoginId).Type("Password", RunningApp.Password);
+        phone.WaitFor(() => phone.Activity == "IconBoardActivity" && phone.Requests.Count(r => r == "POST tasksearch") > 1 && !TransferWorker.IsRunning);
+        Assert.Single(phone.Requests, r => r == "POST formentry");
+    }
+
+    [Fact]
+    public void HistorysClearAllAsksThenEmptiesTheList()
+    {
+        using var phone = SignedIn();
+        FillRequired(phone, "Marina office", null);
+        phone.Tap(AppStrings.Current.Upload);
+        phone.WaitFor(() => phone.Activity == "IconBoardActivity");
+        phone.Tap("History");
+        Row(phone, "Marina office | ");
+        phone.Tap(AppStrings.Current.ClearAll);
+        Assert.Contains(AppStrings.Current.ClearHistory, phone.Screen);
+        phone.Tap(AppStrings.Current.ClearAll);
+        phone.Tap("History");
+        phone.Number(AppStrings.Current.NoFormsSaved);
     }
 
     private static Phone SignedIn()

@@ -153,6 +153,8 @@ namespace Synotec.Mobile.Presenters
             // Records which template key this cache was built from so IsLastTemplateValid can
             // detect staleness.
             Model.LastTemplateGenerateKey = Model.TemplateGenerateKey;
+            // The upload may have marked the stored entry sent since Model was loaded: keep that mark.
+            Model.NeedsTransfer = FormEntry.Get(Model.Id)?.NeedsTransfer ?? Model.NeedsTransfer;
             Model.Save();
         }
 

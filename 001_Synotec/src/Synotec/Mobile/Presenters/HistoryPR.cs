@@ -60,6 +60,7 @@ namespace Synotec.Mobile.Presenters
         {
             base.SetNavBar();
             
+            Page.NavBar.RightBtn1.Visible = true;
             Page.NavBar.RightBtn1.Set(T.ClearAll, null, null, null, null, 
                 tapped: ShowClearHistoryDialog);
             Page.NavBar.RightBtn1.ApplyDesignStyle(VirtualUI.P.Config.NavStyle);
