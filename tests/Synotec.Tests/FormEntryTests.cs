@@ -162,6 +162,15 @@ public sealed class FormEntryTests : IDisposable
         Next(phone);
         Next(phone);
         Assert.Contains("EditText \"Alex Harper\" (read-only)", phone.Screen);
+
+        // Clear all asks, then empties the history
+        for (var i = 0; i < 3 && phone.Activity != "HistoryActivity"; i++)
+            phone.Do("back");
+        phone.Tap(AppStrings.Current.ClearAll);
+        Assert.Contains(AppStrings.Current.ClearHistory, phone.Screen);
+        phone.Tap(AppStrings.Current.ClearAll);
+        phone.Tap("History");
+        phone.Number(AppStrings.Current.NoFormsSaved);
     }
 
     [Fact]
@@ -248,22 +257,6 @@ public sealed class FormEntryTests : IDisposable
         phone.Type("Login ID", RunningApp.LoginId).Type("Password", RunningApp.Password);
         phone.WaitFor(() => phone.Activity == "IconBoardActivity" && phone.Requests.Count(r => r == "POST tasksearch") > 1 && !TransferWorker.IsRunning);
         Assert.Single(phone.Requests, r => r == "POST formentry");
-    }
-
-    [Fact]
-    public void HistorysClearAllAsksThenEmptiesTheList()
-    {
-        using var phone = SignedIn();
-        FillRequired(phone, "Marina office", null);
-        phone.Tap(AppStrings.Current.Upload);
-        phone.WaitFor(() => phone.Activity == "IconBoardActivity");
-        phone.Tap("History");
-        Row(phone, "Marina office | ");
-        phone.Tap(AppStrings.Current.ClearAll);
-        Assert.Contains(AppStrings.Current.ClearHistory, phone.Screen);
-        phone.Tap(AppStrings.Current.ClearAll);
-        phone.Tap("History");
-        phone.Number(AppStrings.Current.NoFormsSaved);
     }
 
     private static Phone SignedIn()

@@ -132,7 +132,8 @@ public class NavigationTests
             Assert.Null(AppConfig.User);
             Assert.IsType<LoginPR>(Nav.CurrentPresenter);
             Assert.Equal(new[] { typeof(LoginActivity) }, Host.Activities.Select(a => a.GetType()));
-            Assert.Equal(AppStrings.Current.LogOutRequiredMessage, Nav.CurrentPresenter.VPage.Toast.Message);
+            // an expiry is no password change: signed out without a message
+            Assert.Null(Nav.CurrentPresenter.VPage.Toast.Message);
         }
         finally
         {
