@@ -65,11 +65,12 @@ public sealed class HostedListApi(DataStore store)
         var keys = new HashSet<string>();
         foreach (var row in list.Rows.Where(r => r != null && r.Count > 0))
         {
-            keys.Add(row[0] ?? "");
-            if (!history.Rows.TryGetValue(row[0] ?? "", out var seen) || !seen.Cells.SequenceEqual(row))
+            var key = row[0] ?? "";
+            keys.Add(key);
+            if (!history.Rows.TryGetValue(key, out var seen) || !seen.Cells.SequenceEqual(row))
             {
-                history.Rows[row[0] ?? ""] = new HostedRowRecord { Cells = row, Changed = now };
-                history.Removed.Remove(row[0] ?? "");
+                history.Rows[key] = new HostedRowRecord { Cells = row, Changed = now };
+                history.Removed.Remove(key);
                 changed = true;
             }
         }
