@@ -1,13 +1,11 @@
 using Android.Media;
 using Android.StandIn;
-using System.Text.RegularExpressions;
 using SkiaSharp;
 using Synotec.Common;
 using Synotec.Mobile;
 using Synotec.Mobile.Presenters;
 using Synotec.Mobile.Presenters.FormWidgets;
 using ZXing;
-using Program = Synotec.Stubs.Device.Program;
 
 namespace Synotec.Tests;
 
@@ -23,9 +21,7 @@ public sealed class CameraTests : IDisposable
     public void Dispose()
     {
         // the form is left without saving, for the next test on the shared app
-        Tap("Exit");
-        Tap(AppStrings.Current.ExitWithoutSaving);
-        Tap(AppStrings.Current.YesExit);
+        RunningApp.ExitFormWithoutSaving();
         Directory.Delete(_files, true);
     }
 
@@ -34,7 +30,7 @@ public sealed class CameraTests : IDisposable
     {
         RunningApp.SignedInAtStart();
         RunningApp.OpenFormPage("Asset survey", "Asset tag");
-        Tap("Scan barcode");
+        RunningApp.TapShown("Scan barcode");
         Assert.IsType<BarcodeCapturePR>(AppConfig.Navigation.CurrentPresenter);
         var tones = ToneGenerator.Played.Count;
 
@@ -55,7 +51,7 @@ public sealed class CameraTests : IDisposable
     {
         RunningApp.SignedInAtStart();
         RunningApp.OpenFormPage("Asset survey", "Photo of the asset");
-        Tap("Take photo");
+        RunningApp.TapShown("Take photo");
         var capture = Assert.IsType<ImageCapturePR>(AppConfig.Navigation.CurrentPresenter);
         RunningApp.Phone("gps -33.8568 151.2153 4");
         RunningApp.Pump(() => Host.Tap(capture.Page.CaptureBtn.NativeView));
@@ -63,7 +59,7 @@ public sealed class CameraTests : IDisposable
         using var photo = new SKBitmap(1200, 1600);
         photo.Erase(blue);
         RunningApp.Phone("camera " + Save(photo, "photo.jpg"));
-        Tap(AppStrings.Current.Done);
+        RunningApp.TapShown(AppStrings.Current.Done);
         RunningApp.PumpUntil(() => AppConfig.Navigation.CurrentPresenter is FormPR, 15000);
 
         var path = Form.CurrentWidgets.OfType<ImageWidgetPR>().Single().BinaryPath;
@@ -78,13 +74,6 @@ public sealed class CameraTests : IDisposable
     }
 
     private static FormPR Form => Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
-
-    /// <summary>A finger on the (last) entry of the phone's screen showing this text.</summary>
-    private static void Tap(string text)
-    {
-        var line = Program.screen.Render().Split('\n').Last(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains("\"" + text + "\""));
-        RunningApp.Phone("tap " + line.Trim().Split(' ')[0]);
-    }
 
     private string Save(SKBitmap bitmap, string name)
     {

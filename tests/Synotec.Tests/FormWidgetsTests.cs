@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Android.StandIn;
 using Android.Widget;
 using SkiaSharp;
@@ -12,7 +11,6 @@ using Synotec.Mobile.Presenters.FormWidgets;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
-using Program = Synotec.Stubs.Device.Program;
 
 namespace Synotec.Tests;
 
@@ -85,9 +83,7 @@ public sealed class FormWidgetsTests : IDisposable
         try
         {
             // the form is left without saving, for the next test on the shared app
-            Tap("Exit");
-            Tap(AppStrings.Current.ExitWithoutSaving);
-            Tap(AppStrings.Current.YesExit);
+            RunningApp.ExitFormWithoutSaving();
         }
         finally
         {
@@ -129,12 +125,5 @@ public sealed class FormWidgetsTests : IDisposable
     {
         RunningApp.Pump(() => Host.Tap(Form.Page.NavBar.RightBtn1.NativeView));
         RunningApp.PumpUntil(shown, 15000);
-    }
-
-    /// <summary>A finger on the (last) entry of the phone's screen showing this text.</summary>
-    private static void Tap(string text)
-    {
-        var line = Program.screen.Render().Split('\n').Last(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains("\"" + text + "\""));
-        RunningApp.Phone("tap " + line.Trim().Split(' ')[0]);
     }
 }

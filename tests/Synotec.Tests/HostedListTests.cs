@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Android.App;
 using Android.StandIn;
 using ServiceStack;
@@ -7,7 +6,6 @@ using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
 using Synotec.Mobile;
 using Synotec.Mobile.Models;
-using Program = Synotec.Stubs.Device.Program;
 
 namespace Synotec.Tests;
 
@@ -75,15 +73,7 @@ public sealed class HostedListTests
         RunningApp.Phone($"tap {RunningApp.Entry(e => e.View is SyneLix.UI.MultiSelectSpinner)}");
         var choices = Assert.IsType<AlertDialog>(Host.TopDialog).Items.Where(i => i != "").ToArray();
         RunningApp.Phone("back");
-        Tap("Exit");
-        Tap(AppStrings.Current.ExitWithoutSaving);
-        Tap(AppStrings.Current.YesExit);
+        RunningApp.ExitFormWithoutSaving();
         return choices;
-    }
-
-    static void Tap(string text)
-    {
-        var line = Program.screen.Render().Split('\n').Last(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains("\"" + text + "\""));
-        RunningApp.Phone("tap " + line.Trim().Split(' ')[0]);
     }
 }

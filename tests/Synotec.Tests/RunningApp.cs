@@ -155,6 +155,21 @@ public static class RunningApp
         return presenter;
     }
 
+    /// <summary>A finger on the (last) entry of the phone's screen showing this text.</summary>
+    public static void TapShown(string text)
+    {
+        var line = Synotec.Stubs.Device.Program.screen.Render().Split('\n').Last(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains("\"" + text + "\""));
+        Phone("tap " + line.Trim().Split(' ')[0]);
+    }
+
+    /// <summary>Leaves the open form without saving (Exit, then both questions), for the next test on the shared app.</summary>
+    public static void ExitFormWithoutSaving()
+    {
+        TapShown("Exit");
+        TapShown(Synotec.Common.AppStrings.Current.ExitWithoutSaving);
+        TapShown(Synotec.Common.AppStrings.Current.YesExit);
+    }
+
     /// <summary>Runs the action on the main thread, then pumps until nothing has run for half a second.</summary>
     public static void Pump(Action action = null)
     {
