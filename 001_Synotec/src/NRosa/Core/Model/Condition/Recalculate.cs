@@ -116,7 +116,7 @@ namespace NRosa.Core.Model.Condition
             if (Constants.DATATYPE_CHOICE == dataType)
             {
                 //Singleselect is basically the text of the select
-                return new SelectOneData(new Selection(val as string));
+                return new SelectOneData(new Selection(Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture)));
             }
             else if (Constants.DATATYPE_CHOICE_LIST == dataType)
             {
