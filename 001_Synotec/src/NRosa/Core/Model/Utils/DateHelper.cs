@@ -100,9 +100,9 @@ namespace NRosa.Core.Model.Utils
                 {
                     return null;
                 }
-                // Any zone shift from ParseTime is already in the time fields, but the day is not
-                // moved with it.
-                return new DateTime(date.Value.Year, date.Value.Month, date.Value.Day, time.Value.Hour, time.Value.Minute, time.Value.Second, time.Value.Millisecond);
+                // Any zone shift from ParseTime is already in the time fields, and a day rollover
+                // shows as a change from the placeholder date, which is applied to the day here.
+                return new DateTime(date.Value.Year, date.Value.Month, date.Value.Day, time.Value.Hour, time.Value.Minute, time.Value.Second, time.Value.Millisecond).AddDays((time.Value.Date - DateUtils.IrrelevantDateTime.Date).Days);
             }
             else
             {
