@@ -55,12 +55,16 @@ namespace NRosa.Xform.Util
                         else
                         {
                             // Whole-number fallback rounds the parsed double to nearest even, so
-                            // "12.5" becomes 12 and "13.5" becomes 14. Out-of-range values throw
-                            // OverflowException, which is not caught.
+                            // "12.5" becomes 12 and "13.5" becomes 14. Out-of-range values yield
+                            // null.
                             return new IntegerData(Convert.ToInt64(double.Parse(t, SharedUtils.FormatCulture)));
                         }
                     }
                     catch (FormatException)
+                    {
+                        return null;
+                    }
+                    catch (OverflowException)
                     {
                         return null;
                     }
