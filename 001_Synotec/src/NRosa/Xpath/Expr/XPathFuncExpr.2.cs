@@ -604,7 +604,7 @@ namespace NRosa.Xpath.Expr
 
                     try
                     {
-                        var salList = stringList.OrderBy(s => s.IsEmpty() ? 0 : double.Parse(s, SharedUtils.FormatCulture)).ToList();
+                        var salList = stringList.Select(s => s.IsNullOrEmpty() ? 0 : double.Parse(s, SharedUtils.FormatCulture)).OrderBy(x => x).ToList();
                         double mid = (salList.Count - 1) / 2.0;
                         return (Convert.ToDouble(salList[(int)(mid)]) + Convert.ToDouble(salList[(int)(mid + .5)])) / 2;
                     }
