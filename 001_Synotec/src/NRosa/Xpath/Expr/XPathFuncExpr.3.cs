@@ -240,6 +240,7 @@ namespace NRosa.Xpath.Expr
                 || dbl <= long.MinValue)
                 return dbl;
 
+            dbl = Math.Truncate(dbl);
             if (dbl == 0)
                 if (dbl < 0
                     || dbl == 0)
