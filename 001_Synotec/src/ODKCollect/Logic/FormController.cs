@@ -712,7 +712,7 @@ namespace ODKCollect.Logic
 				// a null set
 				if (multiplicity.Count == 1)
 				{
-					instanceId = (String)((StringData)multiplicity[0].GetValue()).Value;
+					instanceId = (String)((StringData)multiplicity[0].GetValue())?.Value;
 				}
 			}
 
