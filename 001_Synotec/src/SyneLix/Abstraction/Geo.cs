@@ -59,9 +59,9 @@ namespace SyneLix.Abstraction
 		{
 			// Only one geocode request is tracked at a time; a pending caller is answered with
 			// null before being replaced.
-			if (_geocodeCallback != null)
-				_geocodeCallback(null);
-			_geocodeCallback = callback;
+			var pendingCallback = Interlocked.Exchange(ref _geocodeCallback, callback);
+			if (pendingCallback != null)
+				pendingCallback(null);
 
 			// Geocoder blocks on network I/O, so the lookup runs on its own thread and the
 			// callback is invoked on that thread, not the UI thread.
@@ -72,7 +72,8 @@ namespace SyneLix.Abstraction
 					var results = new Geocoder(context.Context as Context).GetFromLocationName(addressText, 10);
 					if (results == null || results.Count == 0)
 					{
-						_geocodeCallback(null);
+						if (Interlocked.CompareExchange(ref _geocodeCallback, null, callback) == callback)
+							callback(null);
 						return;
 					}
 
@@ -80,18 +81,19 @@ namespace SyneLix.Abstraction
 					foreach (var res in results)
 						list.Add(new GeoPosition { Latitude = res.Latitude, Longitude = res.Longitude, Title = res.FeatureName });
 
-					_geocodeCallback(list);
+					if (Interlocked.CompareExchange(ref _geocodeCallback, null, callback) == callback)
+						callback(list);
 				}
 				catch (System.Exception exc)
 				{
 					AppConfig.Logger.Error("Geocode", exc);
-					if (_geocodeCallback != null)
-						_geocodeCallback(null);
+					if (Interlocked.CompareExchange(ref _geocodeCallback, null, callback) == callback)
+						callback(null);
 				}
 				finally
 				{
-					// Clears the shared field even when a newer request has already replaced it.
-					_geocodeCallback = null;
+					// Clears the shared field only while it still holds this request's callback.
+					Interlocked.CompareExchange(ref _geocodeCallback, null, callback);
 				}
 			}).Start();
 		}
@@ -100,9 +102,9 @@ namespace SyneLix.Abstraction
 		{
 			// Only one reverse lookup is tracked at a time; a pending caller gets null before the
 			// new callback takes its place.
-			if (_reverseGeocodeCallback != null)
-				_reverseGeocodeCallback(null);
-			_reverseGeocodeCallback = callback;
+			var pendingCallback = Interlocked.Exchange(ref _reverseGeocodeCallback, callback);
+			if (pendingCallback != null)
+				pendingCallback(null);
 
 			new Thread(() =>
 			{
@@ -112,7 +114,8 @@ namespace SyneLix.Abstraction
 					var results = new Geocoder(context.Context as Context).GetFromLocation(pos.Latitude, pos.Longitude, 1);
 					if (results == null || results.Count == 0)
 					{
-						_reverseGeocodeCallback(null);
+						if (Interlocked.CompareExchange(ref _reverseGeocodeCallback, null, callback) == callback)
+							callback(null);
 						return;
 					}
 
@@ -126,17 +129,18 @@ namespace SyneLix.Abstraction
 						PostalCode = results[0].PostalCode,
 						CountryISO = results[0].CountryCode
 					};
-					_reverseGeocodeCallback(addy);
+					if (Interlocked.CompareExchange(ref _reverseGeocodeCallback, null, callback) == callback)
+						callback(addy);
 				}
 				catch (System.Exception exc)
 				{
 					AppConfig.Logger.Error("ReverseGeocode", exc);
-					if (_reverseGeocodeCallback != null)
-						_reverseGeocodeCallback(null);
+					if (Interlocked.CompareExchange(ref _reverseGeocodeCallback, null, callback) == callback)
+						callback(null);
 				}
 				finally
 				{
-					_reverseGeocodeCallback = null;
+					Interlocked.CompareExchange(ref _reverseGeocodeCallback, null, callback);
 				}
 			}).Start();
 		}
