@@ -13,7 +13,8 @@ namespace SyneLix.Activities
             base.OnCreate(savedInstanceState);
             // The base class subscribes this in OnCreate. Removing it here stops visible-height
             // resizing while cropping.
-            WindowRoot.ViewTreeObserver.GlobalLayout -= CheckIfVisibleScreenSizeChanged; // cropper screws this up
+            if (WindowRoot != null)
+                WindowRoot.ViewTreeObserver.GlobalLayout -= CheckIfVisibleScreenSizeChanged; // cropper screws this up
         }
     }
 }
