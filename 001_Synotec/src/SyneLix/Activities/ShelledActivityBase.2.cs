@@ -198,9 +198,9 @@ namespace SyneLix.Activities
                     return;
 
                 // SingleTop makes tag intents reach this running instance instead of starting a
-                // new one. Immutable pending intents are required on recent Android versions.
+                // new one. The pending intent must be mutable so the system can add the tag extras.
                 var intent = new Intent(this, this.GetType()).AddFlags(ActivityFlags.SingleTop);
-                var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.Immutable);
+                var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.Mutable);
                 var tagDetected = new IntentFilter(NfcAdapter.ActionTagDiscovered);
                 NfcAdapter.EnableForegroundDispatch(this, pendingIntent, new[] { tagDetected }, null);
             }
