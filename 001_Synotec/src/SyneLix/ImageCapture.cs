@@ -73,6 +73,7 @@ namespace SyneLix {
 
         void Camera.IPictureCallback.OnPictureTaken(byte[] data, Camera camera) {
             if (data != null) {
+                var saved = false;
                 try {
                     try {
                         var bitmap = BitmapFactory.DecodeByteArray(data, 0, data.Length);
@@ -108,8 +109,11 @@ namespace SyneLix {
 						}
 
 						exif.SaveAttributes();
+						saved = true;
 					}
-					catch { }
+					catch (Exception ex) {
+						AppConfig.Logger.Error("ImageCapture.OnPictureTaken", ex);
+					}
                 }
                 catch (Java.IO.FileNotFoundException e) {
                     Console.Out.WriteLine(e.Message);
@@ -118,10 +122,16 @@ namespace SyneLix {
                     Console.Out.WriteLine(e.Message);
                 }
 
-                // Raised whenever data is non-null, even if decoding or saving threw. Orientation
-                // tracking stops until the next StartPreview.
+                // Raised only when the image was decoded and saved; otherwise the preview starts
+                // again for another try. Orientation tracking stops until the next StartPreview.
+                _isPreviewing = false;
                 _orientationEventListener?.Disable();
-                _activity.RunOnUiThread(() => { ImageCaptured?.Invoke(AppConfig.TempImageCapturePath); });
+                if (saved) {
+                    _activity.RunOnUiThread(() => { ImageCaptured?.Invoke(AppConfig.TempImageCapturePath); });
+                }
+                else {
+                    StartPreview();
+                }
             }
         }
 
@@ -365,6 +375,10 @@ namespace SyneLix {
             // started by StartPreview completes asynchronously.
             if (_camera == null && _permissionAllowed) {
                 _camera = Camera.Open(0);
+            }
+
+            if (_camera == null) {
+                return null;
             }
 
             var parameters = _camera.GetParameters();
