@@ -137,9 +137,8 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
             // With nothing to show, nudging bearing and zoom by a tiny amount and moving the
             // camera forces a camera move and idle pass, so the cluster manager, which listens for
             // camera idle, redraws after its items were cleared.
-            _map.CameraPosition.Bearing += 0.01f;
-            _map.CameraPosition.Zoom += 0.001f;
-            _map.MoveCamera(CameraUpdateFactory.NewCameraPosition(_map.CameraPosition));
+            var pos = _map.CameraPosition;
+            _map.MoveCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(pos.Target, pos.Zoom + 0.001f, pos.Tilt, pos.Bearing + 0.01f)));
             return;
         }
 
@@ -223,7 +222,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
     {
         // Any opacity that fails to parse counts as fully opaque. Example: "0.5" gives alpha
         // (int)(0.5 * 255) = 127; "abc" gives 255.
-        var tryOpacity = double.TryParse(opacityString, out double opacity);
+        var tryOpacity = double.TryParse(opacityString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double opacity);
         opacity = tryOpacity ? opacity : 1;
         var alpha = (int)(opacity * 255);
         // ParseColor throws for a string it cannot read; in AddFeaturesToMap that exception ends
@@ -244,7 +243,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
                 GeoJsonPolygonStyle polygonStyle = new GeoJsonPolygonStyle();
                 // Convert.ToInt32 rounds a decimal string such as "2.5" and throws on text that is
                 // not a number.
-                if (feature.HasProperty("stroke-width")) polygonStyle.SetPolygonStrokeWidth(Convert.ToInt32(feature.GetProperty("stroke-width")));
+                if (feature.HasProperty("stroke-width")) polygonStyle.SetPolygonStrokeWidth(Convert.ToInt32(Convert.ToDouble(feature.GetProperty("stroke-width"), System.Globalization.CultureInfo.InvariantCulture)));
                 if (feature.HasProperty("stroke")) polygonStyle.StrokeColor = (int)GetColor(feature.GetProperty("stroke"), feature.HasProperty("stroke-opacity") ? feature.GetProperty("stroke-opacity") : "1");
                 if (feature.HasProperty("fill")) polygonStyle.FillColor = (int)GetColor(feature.GetProperty("fill"), feature.HasProperty("fill-opacity") ? feature.GetProperty("fill-opacity") : "1");
                 feature.PolygonStyle = polygonStyle;
@@ -252,7 +251,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
             if (feature.Geometry is GeoJsonLineString)
             {
                 GeoJsonLineStringStyle lineStyle = new GeoJsonLineStringStyle();
-                if (feature.HasProperty("stroke-width")) lineStyle.SetPolygonStrokeWidth(Convert.ToInt32(feature.GetProperty("stroke-width")));
+                if (feature.HasProperty("stroke-width")) lineStyle.SetPolygonStrokeWidth(Convert.ToInt32(Convert.ToDouble(feature.GetProperty("stroke-width"), System.Globalization.CultureInfo.InvariantCulture)));
                 if (feature.HasProperty("stroke")) lineStyle.Color = (int)GetColor(feature.GetProperty("stroke"), feature.HasProperty("stroke-opacity") ? feature.GetProperty("stroke-opacity") : "1");
                 feature.LineStringStyle = lineStyle;
             }
@@ -375,7 +374,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
         DisplayMetrics displayMetrics = Resources.DisplayMetrics;
         // Clustering is computed against the screen size in pixels, so only markers within the
         // visible area are clustered.
-        _clusterManager.SetAlgorithm(new NonHierarchicalViewBasedAlgorithm(displayMetrics.HeightPixels, displayMetrics.WidthPixels));
+        _clusterManager.SetAlgorithm(new NonHierarchicalViewBasedAlgorithm(displayMetrics.WidthPixels, displayMetrics.HeightPixels));
 
         _clusterManager.SetOnClusterItemClickListener(this);
         _clusterManager.SetOnClusterItemInfoWindowClickListener(this);
@@ -509,7 +508,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
         if (marker.Snippet == null && marker.Title == null)
             return null;
 
-        using (var layout = new LinearLayout(Context))
+        var layout = new LinearLayout(Context);
         {
             layout.SetPadding(DroidUtils.Dps(10), DroidUtils.Dps(6), DroidUtils.Dps(6), DroidUtils.Dps(6));
 
@@ -668,7 +667,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
     {
         // Any previous route is removed first, even when the new route cannot be drawn.
         if (_routeLine != null) _routeLine.Remove();
-        if (_mapFragment == null || _map == null || _locations?.Count == 0) return;
+        if (_mapFragment == null || _map == null || routeWayPoints?.Count == 0) return;
 
         var lineOptions = new PolylineOptions();
         lineOptions.InvokeColor((int)Color.Blue);
@@ -698,7 +697,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
         // the URI. Example: 52.5, 13.4 gives daddr=52.5,13.4.
         _destinationUri = $"http://maps.google.com/maps?daddr={routeWayPoints.Last().Latitude.ToString(SharedUtils.FormatCulture)},{routeWayPoints.Last().Longitude.ToString(SharedUtils.FormatCulture)}";
 
-        using (var navButton = _navButton = _routingInfo.FindViewById<PressedAlphaButton>(Resource.Id.ctrlNavigate))
+        var navButton = _navButton = _routingInfo.FindViewById<PressedAlphaButton>(Resource.Id.ctrlNavigate);
         {
             navButton.Text = AppStrings.Current.Navigate;
             navButton.SetTextColor(Color.White);
@@ -763,7 +762,7 @@ public class MapLayout : FrameLayout, IOnMapReadyCallback, IOnMapsSdkInitialized
 
     public void OnCameraMove()
     {
-        UserInteracted.Invoke();
+        UserInteracted?.Invoke();
         // The latest camera is remembered so MapReady can restore it if the map is recreated.
         _lastCameraPosition = _map.CameraPosition;
         (_clusterManager.Renderer as CustomClusterRenderer).SetZoom(_map.CameraPosition.Zoom);
