@@ -58,6 +58,9 @@ public class MultiSelectSpinner : Spinner
         if (!IsMultiSelect)
             return base.PerformClick();
 
+        if (_items == null)
+            return true;
+
         var itemArray = _items.Select(i => i.Text).ToArray();
         var selectedItemArray = _items.Select(i => i.Selected).ToArray();
 
