@@ -305,7 +305,7 @@ namespace Synotec.Common
 
 					// Multi-value results are split on the answer serializer delimiter, with one
 					// row per value.
-					var resultValues = resultStr.Split(XFormAnswerDataSerializer.Delimiter, StringSplitOptions.None);
+					var resultValues = resultStr.Length == 0 ? new string[0] : resultStr.Split(XFormAnswerDataSerializer.Delimiter, StringSplitOptions.None);
 					if (resultValues.Length == 0 && RowValues.Length == 0)
 						return false;
 
