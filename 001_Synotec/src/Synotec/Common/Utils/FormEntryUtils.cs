@@ -415,12 +415,12 @@ namespace Synotec.Common.Utils
             // columns.
             foreach (var repeatName in answers.Where(a => a.Type == FormElementType.RepeatGroup).Select(a => a.Name).Distinct().ToList())
             {
-                var answersWithInstName = answers.Where(a => a.Name == repeatName).SelectMany(a => a.Answers.Select(ans => ans.Name)).Distinct().ToList();
+                var answersWithInstName = answers.Where(a => a.Name == repeatName).SelectMany(a => a.Answers?.Select(ans => ans.Name) ?? Enumerable.Empty<string>()).Distinct().ToList();
                 foreach (var repeatGroup in answers.Where(a => a.Name == repeatName).ToList())
                 {
                     // An instance with no values and no nested groups is removed; ToList above
                     // lets it be removed while iterating.
-                    if (!repeatGroup.Answers.Any(a => a.Value.HasValue() || a.Type.In(FormElementType.Group, FormElementType.RepeatGroup)))
+                    if (!(repeatGroup.Answers?.Any(a => a.Value.HasValue() || a.Type.In(FormElementType.Group, FormElementType.RepeatGroup)) ?? false))
                     {
                         answers.Remove(repeatGroup);
                         continue;
