@@ -195,7 +195,7 @@ public abstract class FormulaHelperBase<TAnswer> where TAnswer : FormAnswerBase<
             CurrentItemNo = 0;
             while (CurrentItemNo < answers.Count)
             {
-                var currText = ReplaceAllPlaceholders(text, answers[CurrentItemNo], replaceWithAnswerText);
+                var currText = ReplaceAllPlaceholders(text, answers[CurrentItemNo], replaceWithAnswerText).Replace("{{", "{*{").Replace("}}", "}*}");
                 // This runs again per entry so hide conditions inside the block are tested against
                 // that entry, not the outer parent.
                 currText = ReplaceHideIfStartEnd(currText, answers[CurrentItemNo]);
@@ -253,7 +253,7 @@ public abstract class FormulaHelperBase<TAnswer> where TAnswer : FormAnswerBase<
                 // Built-in names are looked up without the leading '%', case-insensitively.
                 text = subExpr.GetTextForBuiltin(dataname.Substring(1), replaceWithAnswerText);
             }
-            else if (HasFormAnswers)
+            else if (subExpr.HasFormAnswers)
             {
                 TAnswer? answer = default;
                 TAnswer? parentAnswer = default;
@@ -262,8 +262,9 @@ public abstract class FormulaHelperBase<TAnswer> where TAnswer : FormAnswerBase<
                     var datanameParentResponse = FormEntryUtils.FindParentOfDataName(subExpr.FormAnswers, dataname);
                     var datanameParent = datanameParentResponse?.Name;
                     // With children, an answer is taken only from a child row holding that data
-                    // name. Otherwise it must be a direct answer of the parent.
-                    if ( children.ContainsKey(datanameParent) && children[datanameParent] != null)
+                    // name. A nested group without a row here gives none; other names are found
+                    // as without children.
+                    if (datanameParent != null && children.ContainsKey(datanameParent) && children[datanameParent] != null)
                     {
                         if (children.Any(c => c.Value != null && c.Value.Answers != null && c.Value.Answers.Any(a => a.Name == dataname)))
                         {
@@ -273,7 +274,7 @@ public abstract class FormulaHelperBase<TAnswer> where TAnswer : FormAnswerBase<
                     }
                     else
                     {
-                        if (parent.Answers.Any(a => a.Name == dataname))
+                        if (datanameParent == null || !children.ContainsKey(datanameParent) || parent.Answers.Any(a => a.Name == dataname))
                         {
                             answer = FormEntryUtils.FindAnswerWithin(subExpr.FormAnswers, dataname, parent);
                         }
@@ -553,7 +554,7 @@ public abstract class FormulaHelperBase<TAnswer> where TAnswer : FormAnswerBase<
             {
                 txt = match.Groups[2].Value;
             }
-            return getPlaceholder.Invoke(txt, EvalExpression(txt, parent), null, null, repeatIdx);
+            return getPlaceholder.Invoke(txt, EvalExpression(txt, parent, repeatIdx >= 0 && childrenAndParent != null ? childrenAndParent[repeatIdx].children : null), null, null, repeatIdx);
         });
         text = FormulaUtils.DataNameRegex.Replace(text, match =>
         {
