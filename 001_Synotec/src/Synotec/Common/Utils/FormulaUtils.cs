@@ -172,8 +172,8 @@ namespace Synotec.Common.Utils
 		/// </summary>
 		public static string EvalText(this EvaluationContext ec, string text, RowData row = null, List<HeaderConfig> headers = null, bool decodeUnicode = false, FormDef formDef = null, FormIndex formIndex = null)
 		{
-			// Only eval placeholders that contain a DS function are computed here. Any other eval
-			// text is put back without its brackets.
+			// Every eval placeholder is computed here: ContainsInnerArgFuncNames is true for any
+			// text, so a formula without a DS function is evaluated too.
 			text = EvalRegex.Replace(text, match =>
 			{
 				var val = match.Groups[1].Value;
@@ -196,7 +196,7 @@ namespace Synotec.Common.Utils
 
 					// Row values are inserted as XPath literals (forEval true) so the rest of the
 					// expression can still be parsed.
-					if (row != null)
+					if (row != null && headers.HasValues())
 						subexpr = ReplaceWithRowValues(subexpr, row, headers, FormulaPlaceholderType.This, true);
 					else
 						subexpr = ReplaceDataNames(formDef, subexpr, formIndex, true);
