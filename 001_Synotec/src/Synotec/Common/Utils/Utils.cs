@@ -26,7 +26,7 @@ namespace Synotec.Common.Utils {
         }
 
         public static bool HasHappened(this DateTime utcTime, int olderThanSecs = 0) {
-            return utcTime > SystemStart && utcTime <= CoreTime.UtcNow.AddSeconds(olderThanSecs);
+            return utcTime > SystemStart && utcTime <= CoreTime.UtcNow.AddSeconds(-olderThanSecs);
         }
 
         public static bool EqualsToTheDay(this DateTime date1, DateTime date2, bool checkKind = false) {
