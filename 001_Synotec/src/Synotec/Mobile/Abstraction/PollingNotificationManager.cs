@@ -17,6 +17,7 @@ public class PollingNotificationManager
     /// </summary>
     private const int MAX_POLLING_INTERVAL_MS = 640_000;
     private System.Timers.Timer _notificationTimer;
+    private int _checking;
 
     public PollingNotificationManager() : this(15_000) { }
     public PollingNotificationManager(int minPoll)
@@ -50,6 +51,8 @@ public class PollingNotificationManager
 
     private void HandleTimeElapsed(Object sender, System.Timers.ElapsedEventArgs e)
     {
+        // A tick that arrives while an earlier check is still running is skipped.
+        if (System.Threading.Interlocked.CompareExchange(ref _checking, 1, 0) != 0) return;
         var notificationFound = false;
         try
         {
@@ -73,6 +76,7 @@ public class PollingNotificationManager
                     _notificationTimer.Interval *= 2;
                 }
             }
+            System.Threading.Interlocked.Exchange(ref _checking, 0);
         }
     }
 
