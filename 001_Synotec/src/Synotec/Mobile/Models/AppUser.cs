@@ -327,7 +327,7 @@ namespace Synotec.Mobile.Models
 				AppConfig.Provider.Update();
 			}
 
-			if (AppConfig.Provider.Config.SaveUser) // If set on previous version of provider, update password
+			if (AppConfig.Provider?.Config.SaveUser ?? false) // If set on previous version of provider, update password
 			{
 				AppConfig.DeviceInfo.SavedPassword = newPassword;
 			}
