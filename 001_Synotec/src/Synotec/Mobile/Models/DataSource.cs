@@ -139,11 +139,14 @@ namespace Synotec.Mobile.Models
         private static Dictionary<Guid, object> _lockObjs= new Dictionary<Guid, object>();
         public object GetLockObj()
         {
-            if (!_lockObjs.ContainsKey(this.Id))
+            lock (_lockObjs)
             {
-                _lockObjs.Add(this.Id, new object());
+                if (!_lockObjs.ContainsKey(this.Id))
+                {
+                    _lockObjs.Add(this.Id, new object());
+                }
+                return _lockObjs[this.Id];
             }
-            return _lockObjs[this.Id];
         }
 
         /// <summary>
@@ -266,7 +269,7 @@ namespace Synotec.Mobile.Models
                     {
                         usedCols.AddIfNotExists(filter.Header);
                     }
-                    else if (filter.FormulaRowVars != null)
+                    if (filter.FormulaRowVars != null)
                     {
                         foreach (var col in filter.FormulaRowVars.Keys)
                         {
@@ -720,6 +723,12 @@ namespace Synotec.Mobile.Models
                     var path = this.ColFilePath(i);
                     AppConfig.FileSystem.FileWriteText(path, data.ShardedJsvColumns[i], AppConfig.UseEncryption);
                 }
+                if (data.ShardedJsvColumns.Count > 0)
+                {
+                    this.RowCount = data.ShardedJsvColumns[0]?.FromJsv<List<string>>()?.Count ?? 0;
+                }
+                RemoveCachedRows();
+                this.Update();
             }
             else if (!string.IsNullOrEmpty(data.ItemsJsv))
             {
@@ -865,7 +874,18 @@ namespace Synotec.Mobile.Models
 
         public static void ClearRowCache()
         {
-            _rowCache?.Clear();
+            lock (_rowCache)
+            {
+                _rowCache?.Clear();
+            }
+        }
+
+        private void RemoveCachedRows()
+        {
+            lock (_rowCache)
+            {
+                _rowCache.Remove(this.Id);
+            }
         }
         
         /// <summary>
@@ -942,7 +962,7 @@ namespace Synotec.Mobile.Models
                 }
 
                 // do last incase shards fail, keep using old rows
-                _rowCache.Remove(this.Id);
+                RemoveCachedRows();
             }
             // RowCount is saved only after every shard was written. Update persists it along with
             // the rest of the record.
@@ -1009,7 +1029,12 @@ namespace Synotec.Mobile.Models
                 catch (Exception)
                 {
                     // jsv failing to deserialize due to bad/corrupted download or differences between jsv loaded from disk and jsv generated
-                    if (!_rowCache.ContainsKey(this.Id))
+                    bool hasCache;
+                    lock (_rowCache)
+                    {
+                        hasCache = _rowCache.ContainsKey(this.Id);
+                    }
+                    if (!hasCache)
                     {
                         // With no cache to blame, the second attempt would read the same files, so
                         // the error goes straight to the outer handler.
@@ -1017,7 +1042,7 @@ namespace Synotec.Mobile.Models
                     }
 
                     // in case a cached row is broken jsv wise
-                    _rowCache.Remove(this.Id);
+                    RemoveCachedRows();
                     _lastColLoaded = 0;
                     return LoadRowsFromShardsInternal(columns);
                 }
@@ -1027,7 +1052,7 @@ namespace Synotec.Mobile.Models
                 // probably jsv corruption reading from disk now, re-download ds
                 // should be caught this when displaying DS but for table lookups it occurs here
                 this.ReDownload(10);
-                _rowCache.Remove(this.Id);
+                RemoveCachedRows();
 
                 AppConfig.Logger.Error("DataSource.LoadFromShards", ex, null);
                 throw new ArgumentException(AppStrings.Current.FailedToLoadColumn.FormatWith(_lastColLoaded, Name));
@@ -1067,9 +1092,15 @@ namespace Synotec.Mobile.Models
         {
             DataSourceRowCache cached = null;
             var remainingColumnsToRead = columns.ToList();
-            if (_rowCache.ContainsKey(this.Id))
+            lock (_rowCache)
             {
-                cached = _rowCache[this.Id];
+                if (_rowCache.ContainsKey(this.Id))
+                {
+                    cached = _rowCache[this.Id];
+                }
+            }
+            if (cached != null)
+            {
                 if (cached.ColumnsLoaded.ContainsAll(columns))
                 {
                     // Every requested column is already cached. Only the list is copied; its
@@ -1156,8 +1187,11 @@ namespace Synotec.Mobile.Models
             {
                 remainingColumnsToRead.AddRange(cached.ColumnsLoaded);
             }
-            CacheRows(rows, remainingColumnsToRead);
-            return _rowCache[this.Id].Rows.ToList();
+            lock (_rowCache)
+            {
+                CacheRows(rows, remainingColumnsToRead);
+                return _rowCache[this.Id].Rows.ToList();
+            }
         }
 
         /// <summary>
