@@ -201,6 +201,7 @@ public class FormEntry : IDisplayable
         {
             var fn = SharedUtils.SubstringSafe(url, idx + 36);
             var path = GetFilePath(entryId, fn);
+            if (!IsInsideDirectory(GetDataDirectory(entryId), path)) return null;
                 
             if (!AppConfig.FileSystem.FileExists(path)) return null;
                 
