@@ -64,12 +64,12 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             new VButton {
                                 // An icon is taken from the mapping only when it has more than one
                                 // entry, so a mapping with exactly one entry gives no icon even if
-                                // that entry is "Barcode"; when the check passes, a missing
-                                // "Barcode" key is still looked up directly.
+                                // that entry is "Barcode"; a mapping without a "Barcode" key gives
+                                // none either.
                                 Name = nameof(ScanBtn),
                                 BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                                 FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                                Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                                Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                                 Flex = {
                                     AlignSelf = FlexAlign.Stretch,
                                     Margin = FlexExtensions.AllButTop(10),
@@ -80,7 +80,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                                 Name = nameof(ExternalScannerSaveBtn),
                                 BgColor = VirtualUI.S.Color_PrimaryBtnBg,
                                 FontColor = AppConfig.Provider.Config.BtnPrimaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                                Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Barcode"] : string.Empty,
+                                Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                                 Flex = {
                                     AlignSelf = FlexAlign.Stretch,
                                     Margin = FlexExtensions.All(10),
@@ -91,7 +91,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                                 Name = "ClearBtn",
                                 BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                                 FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                                Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                                Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                                 Flex = {
                                     AlignSelf = FlexAlign.Stretch,
                                     Margin = FlexExtensions.AllButTop(10),
@@ -126,7 +126,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             },
                             BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                             FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                             Text = VirtualUI.T.Clear,
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
@@ -138,7 +138,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             Name = nameof(ExternalScannerSaveBtn),
                             BgColor = VirtualUI.S.Color_PrimaryBtnBg,
                             FontColor = AppConfig.Provider.Config.BtnPrimaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                            Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Barcode"] : string.Empty,
+                            Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                             Text = VirtualUI.T.Save,
                         },
                         new BinaryVWidget.VBinaryButton (
@@ -149,7 +149,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             Name = nameof(ScanBtn),
                             BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                             FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                         },
                     }
                 });
@@ -193,7 +193,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             },
                             BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                             FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                            Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                             Text = VirtualUI.T.Clear,
                             CornerRadius = VirtualUI.S.CornersAll,
                         },
@@ -205,7 +205,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                             Name = nameof(ExternalScannerSaveBtn),
                             BgColor = VirtualUI.S.Color_PrimaryBtnBg,
                             FontColor = AppConfig.Provider.Config.BtnPrimaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                            Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Barcode"] : string.Empty,
+                            Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                             Text = VirtualUI.T.Save,
                         },
                     }
@@ -224,7 +224,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                         Name = nameof(ScanBtn),
                         BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                         FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                        Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                        Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                     },
                 });
                 // A second AddRange keeps the body order: scan button, then result label, then
