@@ -397,9 +397,10 @@ namespace Synotec.Mobile.Presenters  {
                         interactValue = FormulaUtils.ReplaceWithRowValues(control.DeprecatedInteraction.InteractValue, _dsItem, _dsHeaders, FormulaPlaceholderType.This, hasFormula);
                     } else if (control.DeprecatedInteraction.InteractValueBind.HasValue) {
                         var bindIndex = control.DeprecatedInteraction.InteractValueBind.Value;
-                        // The bind index is not range checked here. A bind beyond this row's cells
-                        // throws.
-                        interactValue = _dsItem.Data[bindIndex];
+                        // A bind beyond this row's cells leaves the interact value as it is.
+                        if (bindIndex < _dsItem.Data.Count) {
+                            interactValue = _dsItem.Data[bindIndex];
+                        }
                     }
                 }
             }
@@ -454,10 +455,11 @@ namespace Synotec.Mobile.Presenters  {
                     }
 
                     // Only a changed data source triggers a forced reload. An error alone just
-                    // alerts, and the busy state set on start is expected to be cleared by the
-                    // reload.
+                    // alerts, and the busy state set on start is cleared here when no reload runs.
                     if (m.DataSourceChanged) {
                         Reload(true, true);
+                    } else {
+                        SetBusy(false);
                     }
                 });
             }
