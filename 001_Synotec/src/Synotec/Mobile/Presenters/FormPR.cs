@@ -2423,6 +2423,7 @@ namespace Synotec.Mobile.Presenters
                 }
                 else if (interaction.InteractionType == InteractionType.UploadAndPrintForm)
                 {
+                    saveInteractionResult?.Invoke(null);
                     if (this.FormEntry.FormScreen.HasPrintingTemplate)
                     {
                         this.CompleteAndUpload(true);
