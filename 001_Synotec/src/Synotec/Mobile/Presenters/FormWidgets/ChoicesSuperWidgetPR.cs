@@ -606,7 +606,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 {
                     Index = filteredIdx,
                     Text = Model.GetDisplayTextForChoice(FilteredChoices[filteredIdx], RowDisplayPosition.Title),
-                    Selected = selectedIndex == filteredIdx
+                    Selected = selectedIndex == filteredIdx + 1
                 });
             }
 
