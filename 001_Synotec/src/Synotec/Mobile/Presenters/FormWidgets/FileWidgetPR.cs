@@ -177,8 +177,8 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             Parent.SetBusy(true, VirtualUI.T.Downloading);
 
-            // Declared outside the worker so the finally block can tell whether a temp path was
-            // chosen.
+            // Declared outside the worker so the finally block can tell whether a file was
+            // downloaded.
             var tempFile = (string)null;
             Parent.BgWorker.Queue(() =>
             {
@@ -219,6 +219,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     ex.Data["TargetUrl"] = targetUrl;
                     AppConfig.Logger.Error("FileWidget.FetchAnswerFromUrl", ex);
                     Parent.ShowAlert(VirtualUI.T.FileNotDownloaded);
+                    tempFile = null;
                 }
                 finally
                 {
