@@ -82,7 +82,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             {
                 // Defaults to 10 when the attribute is missing or not an integer.
                 var accuracy = 10;
-                if (Model.FormElement.Attributes.ContainsKey("accuracy"))
+                if (Model.ParentTableOrGallery.Attributes.ContainsKey("accuracy"))
                     int.TryParse(Model.ParentTableOrGallery.Attributes["accuracy"], out accuracy);
 
                 return accuracy;
@@ -450,7 +450,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 _binaryName = parts[0];
                 _geoData = parts[1];
             }
-            else _binaryName = Model.AnswerText;
+            else
+            {
+                _binaryName = Model.AnswerText;
+                _geoData = null;
+            }
             
             DynamicImageScheduler?.ScheduleOrRunNow(Parent.IsSavingCurrentScreen);
             VView.UpdateUI(false);
