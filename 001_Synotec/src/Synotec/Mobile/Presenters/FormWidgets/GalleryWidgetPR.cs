@@ -351,7 +351,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             // protect against TFO-sent extras
             if (filePaths.Count > slots)
-                filePaths.RemoveRange(slots - 1, filePaths.Count - slots);
+                filePaths.RemoveRange(slots, filePaths.Count - slots);
 
             // Image Capture hot data should be used until galleryMetaData is fully implemented
             // in the image capture app
