@@ -197,6 +197,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 if (!AppConfig.Geo.HasGPS)
                 {
                     Parent.ShowAlert(VirtualUI.T.EnableGPS);
+                    IsWaitingForData = false;
                     return;
                 }
 
@@ -468,7 +469,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 {
                     source = Parent.FormController.GetQuestionPrompts()
                         .FirstOrDefault(p => p.ControlType == Constants.CONTROL_IMAGE_CHOOSE && p.TextID != textId
-                            && SharedUtils.SafeEquals(answerText, _binaryName));
+                            && SharedUtils.SafeEquals(answerText, p.AnswerText));
 
                     if (source != null)
                         break;
@@ -559,6 +560,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 if (ret.Failed)
                 {
                     Parent.ShowAlert(ret.Message.ToString());
+                    IsWaitingForData = false;
                     return;
                 }
             }
