@@ -47,6 +47,11 @@ namespace LegacyServiceStack.NotForNewDevelopment.HttpUtils
             return SendStringToUrl(url, "PATCH", formData, FormUrlEncoded, accept, requestFilter, responseFilter);
         }
 
+        public static string DeleteFromUrl(string url, string accept = "*/*", Action<HttpWebRequest> requestFilter = null, Action<HttpWebResponse> responseFilter = null)
+        {
+            return SendStringToUrl(url, "DELETE", null, null, accept, requestFilter, responseFilter);
+        }
+
         public static string PostJsonToUrl(string url, string json, Action<HttpWebRequest> requestFilter = null, Action<HttpWebResponse> responseFilter = null)
         {
             return SendStringToUrl(url, "POST", json, Json, Json, requestFilter, responseFilter);

@@ -228,9 +228,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                                                 ServiceStackHttpUtils.GetXmlFromUrl(_lastUrl, requestFilter: RequestFilter, responseFilter: ResponseFilter));
                         break;
                     case "DELETE":
-                        // This call gets no request or response filters, so the timeout and
-                        // headers are not applied and the stored status is not updated.
-                        HandleResponse(_lastUrl.DeleteFromUrl());
+                        // The same request and response filters apply, so the timeout, headers
+                        // and stored status are handled as for the other verbs.
+                        HandleResponse(ServiceStackHttpUtils.DeleteFromUrl(_lastUrl, requestFilter: RequestFilter, responseFilter: ResponseFilter));
                         break;
                 }
             }
@@ -241,8 +241,13 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     return;
                 }
                 Parent.ShowAlert(ex.Message.StripSynotecMentions());
-                // The error body and status become the answer, so a failed call is recorded too.
-                SetAnswer(ex.GetResponseBody(), ex.GetStatus());
+                // The error body and status become the answer, so a failed call that returned a
+                // status is recorded too.
+                var status = ex.GetStatus();
+                if (status != null)
+                {
+                    SetAnswer(ex.GetResponseBody(), status);
+                }
             }
             finally
             {
