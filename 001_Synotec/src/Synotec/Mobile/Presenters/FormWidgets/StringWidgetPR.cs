@@ -76,7 +76,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 // is of breaks, not lines: "a\r\nb\nc" gives 2, and the cap keeps pasted text at
                 // 10 or fewer.
                 int numLines = Regex.Matches(answerText, @"(\r\n)|(\r)|(\n)").Count; // Count explicit line-breaks only
-                lines = Math.Max(lines, Math.Min(10, numLines));
+                lines = Math.Max(lines, Math.Min(10, numLines + 1));
             }
             // Missing or non-positive settings with no line breaks fall back to one line.
             if (lines <= 0) { return 1; }
