@@ -177,6 +177,7 @@ namespace Synotec.Mobile.Presenters
 				{
 					_iconDesigns.ForEach(c =>
 					{
+						BackCompat(c);
 						// Only buttons with no background or a transparent one take the configured
 						// icon color; explicit colors are kept.
 						if (string.IsNullOrEmpty(c.IconBtn.BgColor) || c.IconBtn.BgColor == "transparent")
@@ -190,6 +191,7 @@ namespace Synotec.Mobile.Presenters
 				{
 					_trayDesigns.ForEach(c =>
 					{
+						BackCompat(c);
 						if (string.IsNullOrEmpty(c.IconBtn.BgColor) || c.IconBtn.BgColor == "transparent")
 						{
 							c.IconBtn.BgColor = VirtualUI.P.Config.IconColor;	
