@@ -285,7 +285,7 @@ namespace Synotec.Mobile.Presenters
             }
             // OrderBy.Header is clamped through GetColumnIndexIfInRange, so a design bind past the
             // last column cannot index out of range.
-            OrderBy.Header = DataSource.GetColumnIndexIfInRange(OrderBy.Header);
+            OrderBy.Header = DataSource.GetColumnIndexIfInRange(Math.Min(OrderBy.Header, DataSource.Headers.Count - 1));
                       
             GroupBy = FilterBar.DSGroupBind;
             if (GroupBy == null) {
@@ -364,9 +364,11 @@ namespace Synotec.Mobile.Presenters
 
             // Results arrive trimmed to _maxResultsDisplayed + 1, so the extra row only marks that
             // more matches exist. For example, 51 matches show 50 rows plus the "more matches"
-            // note. The count includes any group header rows added in UpdateListUI.
-            if (enforceMaxResults && FilteredRows.Count > _maxResultsDisplayed) {
+            // note. Group header rows added in UpdateListUI are not counted.
+            if (enforceMaxResults && rows.Count > _maxResultsDisplayed) {
                 FilteredRows.RemoveAt(FilteredRows.Count-1);
+                if (FilteredRows.Count > 0 && FilteredRows[FilteredRows.Count-1].Index == -1)
+                    FilteredRows.RemoveAt(FilteredRows.Count-1);
                 Page.MoreInfo.Text = string.Format(VirtualUI.T.MoreMatches, _maxResultsDisplayed);
                 Page.MoreInfo.Visible = true;
             } else {
