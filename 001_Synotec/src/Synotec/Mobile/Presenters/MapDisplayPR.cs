@@ -172,7 +172,7 @@ namespace Synotec.Mobile.Presenters
             SetBusy(true, T.FindingRoute);
             // Without a selection the predicate is true for every item, so the first annotation is
             // taken, matching routeTo below.
-            var selectedAnnotation = Page.Map.Annotations.First(a => Page.Map.Selected != null ? ((a.Latitude == Page.Map.Selected?.Latitude) && (a.Longitude == Page.Map.Selected?.Longitude)) : true);
+            var selectedAnnotation = Page.Map.Annotations.FirstOrDefault(a => Page.Map.Selected != null ? ((a.Latitude == Page.Map.Selected?.Latitude) && (a.Longitude == Page.Map.Selected?.Longitude)) : true);
             var routeFrom = new GeoPoint(AppConfig.Geo.LastPosition.Latitude, AppConfig.Geo.LastPosition.Longitude);
             var routeTo = Page.Map.Selected != null ? new GeoPoint(Page.Map.Selected.Latitude, Page.Map.Selected.Longitude) : new GeoPoint(Page.Map.Annotations[0].Latitude, Page.Map.Annotations[0].Longitude);
             // The route request runs on the background worker with its own busy overlay turned
