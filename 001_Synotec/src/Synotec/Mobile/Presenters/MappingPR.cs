@@ -347,9 +347,9 @@ namespace Synotec.Mobile.Presenters
             // checked twice when both binds resolve to the same index.
             var lookupIndexes = new List<int> { TitleColumnIndex, SubtitleColumnIndex };
             lookupIndexes = lookupIndexes.Distinct().ToList();
-            // The search text is substituted into the configured pattern without escaping, so
-            // characters the user types are read as regex syntax.
-            Regex seachRegex = !string.IsNullOrEmpty(FilterBar.SearchRegex) ? new Regex(FilterBar.SearchRegex.Replace(REGEXSEARCHTERMPARAMETER, seachText),
+            // The search text is escaped before it is substituted into the configured pattern, so
+            // characters the user types are matched literally.
+            Regex seachRegex = !string.IsNullOrEmpty(FilterBar.SearchRegex) ? new Regex(FilterBar.SearchRegex.Replace(REGEXSEARCHTERMPARAMETER, Regex.Escape(seachText)),
                 RegexOptions.IgnoreCase | RegexOptions.Compiled) : null;
             List<RowData> filteredChoices = new List<RowData>();
             foreach (var row in DataSource.Rows)
