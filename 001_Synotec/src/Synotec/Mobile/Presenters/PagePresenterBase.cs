@@ -175,16 +175,18 @@ namespace Synotec.Mobile.Presenters
         {
             // A call that is not parallel updates the overlay straight away and is also counted.
             if (!isParallel) SetBusy(isBusy, busyMessage);
+            int count;
             lock (_busyLock)
             {
                 if (isBusy)
                     _busyCounter++;
                 else
                     _busyCounter--;
+                count = _busyCounter;
             }
-            // The counter is read outside the lock. Parallel callers change the overlay only when
-            // the count is zero or below.
-            if (_busyCounter <= 0) SetBusy(isBusy, busyMessage);
+            // Parallel callers show the overlay when busy and hide it only when the count is zero
+            // or below.
+            if (isBusy || count <= 0) SetBusy(isBusy, busyMessage);
         }
 
         public void AppendBusy(string appendMessage)
