@@ -202,7 +202,7 @@ public abstract class ScreenPresenterBase<M, V> : PagePresenterBase<M, V>, IScre
 
         // The start screen has nothing to go back to, so an exit-all button in slot 0 is hidden
         // even when the design shows it.
-        if (Page.NavBar.LeftBtn0.Visible && IsStartScreen && _navLeft0.Interaction.InteractionType == InteractionType.ExitAllScreens)
+        if (Page.NavBar.LeftBtn0.Visible && IsStartScreen && _navLeft0.Interaction?.InteractionType == InteractionType.ExitAllScreens)
         {
             Page.NavBar.LeftBtn0.Visible = false;
         }
@@ -259,12 +259,12 @@ public abstract class ScreenPresenterBase<M, V> : PagePresenterBase<M, V>, IScre
         if (btn == null)
             return;
 
-        RunInteraction(btn.Interaction, btn.Interaction.InteractValue, this.Title);
+        RunInteraction(btn.Interaction, btn.Interaction?.InteractValue, this.Title);
     }
 
     protected void RunInteraction(ScreenDesignButton btn, Action<string> result = null)
     {
-        RunInteraction(btn.Interaction, btn.Interaction.InteractValue, btn.GetTitleText(EvalContext), result);
+        RunInteraction(btn.Interaction, btn.Interaction?.InteractValue, btn.GetTitleText(EvalContext), result);
     }
 
     protected void RunInteraction(ScreenDesignInteraction interaction, string value, string title, Action<string> result = null)
