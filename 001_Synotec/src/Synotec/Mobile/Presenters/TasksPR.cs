@@ -156,7 +156,8 @@ namespace Synotec.Mobile.Presenters
 			}
 			// Drops the trailing newline added by the loop. A single-line task gives an empty
 			// subtitle, and Substring(0, -1) would then throw.
-			subtitle = subtitle.Substring(0, subtitle.Length - 1);
+			if (subtitle.Length > 0)
+				subtitle = subtitle.Substring(0, subtitle.Length - 1);
 
 			VListItem li = new VListItem();
 			li.Thumb.Set(task.Icon, iconTint: task.IsOverdue ? VirtualUI.S.Color_Overdue : null);
