@@ -474,7 +474,7 @@ namespace Synotec.Mobile.Presenters
             _hasOfflineLogin = existingUsers?.Where(u => !u.NeedToCompleteLogin).Count() == 1;
             if (_hasOfflineLogin)
             {
-                _loginUser = existingUsers.First();
+                _loginUser = existingUsers.First(u => !u.NeedToCompleteLogin);
                 _isNewUser = false;
             }
             else
