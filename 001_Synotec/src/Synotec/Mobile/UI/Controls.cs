@@ -842,7 +842,7 @@ namespace Synotec.Mobile.UI
 			{
 				paint.Color = Color.Transparent;
 				rectF.Set(0, 0, canvas.Width, canvas.Height);
-				canvas.DrawRoundRect(rectF, cornerRadius, cornerRadius, null);
+				canvas.DrawRoundRect(rectF, cornerRadius, cornerRadius, paint);
 			}
 
 			public override int Opacity => 100;
