@@ -27,8 +27,8 @@ namespace Synotec.Mobile.UI
         public Action<bool> CheckedChange { get; set; }
 
         /// <summary>
-        /// Repeated user toggles within 500 ms are dropped. The event is recorded even when the
-        /// value is unchanged.
+        /// Repeated user toggles within 500 ms are dropped, and the box is set back to the value.
+        /// The event is recorded even when the value is unchanged.
         /// </summary>
         public void OnCheckedChange(bool newValue)
         {
@@ -38,6 +38,7 @@ namespace Synotec.Mobile.UI
             }
             if (!CheckedChangedEventThrottler.TryEnter(500))
             {
+                QueueNativeSet(nameof(IsChecked));
                 return;
             }
             RecordUIEvent(newValue);
