@@ -6,6 +6,8 @@ namespace Synotec.Mobile.UI
     public class VDatePickerBase : VTextControl
     {
         private DateTime _Selected;
+        private DateTime _Minimum;
+        private DateTime _Maximum;
 
         public VDatePickerBase()
         {
@@ -19,8 +21,17 @@ namespace Synotec.Mobile.UI
             TextFn = (v) => Selected.ToString(VirtualUI.P?.Config?.DateFormat ?? "dd-MM-yyyy");
         }
 
-        public DateTime Minimum { get; set; }
-        public DateTime Maximum { get; set; }
+        public DateTime Minimum
+        {
+            get => _Minimum;
+            set => AssignAndSet(ref _Minimum, value, nameof(Minimum));
+        }
+
+        public DateTime Maximum
+        {
+            get => _Maximum;
+            set => AssignAndSet(ref _Maximum, value, nameof(Maximum));
+        }
 
         public DateTime Selected
         {
