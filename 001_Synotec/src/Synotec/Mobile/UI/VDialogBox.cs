@@ -70,8 +70,8 @@ namespace Synotec.Mobile.UI
         }
 
         /// <summary>
-        /// List positions match option indices because ShowNative adds options in order and skips
-        /// empty ones only at the end.
+        /// List positions are mapped back to option indices, because ShowNative skips an empty
+        /// Option2 and then lists Option3 at position 1.
         /// </summary>
         private void HandleListViewItemClick(object sender, AdapterView.ItemClickEventArgs e)
         {
@@ -82,7 +82,12 @@ namespace Synotec.Mobile.UI
 
             _listView = null;
 
-            OnOptionSelected(e.Position);
+            var option = e.Position;
+            if (option == 1 && !Option2.HasValue())
+            {
+                option = 2;
+            }
+            OnOptionSelected(option);
         }
 
         public void AssignHost(ShelledActivityBase shell)
