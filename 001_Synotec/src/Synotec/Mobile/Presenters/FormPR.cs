@@ -2611,6 +2611,10 @@ namespace Synotec.Mobile.Presenters
                 this.Page.InputDialog.Option1 = VirtualUI.T.Ok;
                 this.Page.InputDialog.Option2 = VirtualUI.T.Cancel;
                 this.Page.InputDialog.HintText = VirtualUI.T.TextHint;
+                // The dialog is shared with the table cell editor, so its field type and length limit
+                // are cleared here.
+                this.Page.InputDialog.fieldType = VInputDialogBox.FieldType.String;
+                this.Page.InputDialog.MaxInputLength = 0;
                 this.Page.InputDialog.OptionSelected = optResult =>
                 {
                     if (optResult is { Option: DialogOption.Option1 })

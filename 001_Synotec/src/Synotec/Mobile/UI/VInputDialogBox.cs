@@ -7,6 +7,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Content;
 using Android.App;
+using Android.Text;
 
 namespace Synotec.Mobile.UI
 {
@@ -73,6 +74,20 @@ namespace Synotec.Mobile.UI
             // DefaultValue is always assigned, so a reused dialog never shows text left over from
             // an earlier show.
             _alertText.Text = DefaultValue;
+
+            if (fieldType == FieldType.Integer)
+            {
+                _alertText.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagSigned;
+            }
+            else if (fieldType == FieldType.Decimal)
+            {
+                _alertText.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagSigned | InputTypes.NumberFlagDecimal;
+            }
+
+            if (MaxInputLength > 0)
+            {
+                _alertText.SetFilters(new IInputFilter[] { new InputFilterLengthFilter(MaxInputLength) });
+            }
 
             // Built on the current activity, while the inflated view uses the assigned host.
             _alertDialog = new AlertDialog.Builder(DroidUtils.CurrentActivity)

@@ -172,6 +172,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             Parent.Page.InputDialog.Option1 = T.Ok;
             Parent.Page.InputDialog.Option2 = T.Cancel;
             Parent.Page.InputDialog.HintText = T.TextHint;
+            // The dialog is shared with the table cell editor, so its field type and length limit
+            // are cleared here.
+            Parent.Page.InputDialog.fieldType = VInputDialogBox.FieldType.String;
+            Parent.Page.InputDialog.MaxInputLength = 0;
             Parent.Page.InputDialog.OptionSelected = optResult =>
             {
                 // The caption goes to the sibling element named by CaptionDataName. If there is no
