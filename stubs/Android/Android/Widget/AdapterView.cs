@@ -17,6 +17,7 @@ namespace Android.Widget
     public abstract class AdapterView : ViewGroup
     {
         public const int InvalidPosition = -1;
+        public const int ItemViewTypeIgnore = -1;
         public const long InvalidRowId = long.MinValue;
 
         bool populating, populateQueued;

@@ -120,12 +120,11 @@ namespace Synotec.Mobile.UI
         {
             VListItem result = null;
 
-            // Cached rows are detached from whatever view last showed them before being returned;
-            // the caller must attach them again.
+            // Cached rows are returned still attached to whatever view last showed them; callers
+            // that bind them to another view detach them first.
             if (_cachedVListItems.ContainsKey(position))
             {
                 result = _cachedVListItems[position];
-                result.Detach();
             }
             else
             {
@@ -323,8 +322,8 @@ namespace Synotec.Mobile.UI
         protected VListView _vListView;
 
         /// <summary>
-        /// The view type count must cover every distinct ReuseKey; Android requires GetItemViewType
-        /// to stay below ViewTypeCount, and an eleventh key would break that.
+        /// Android requires GetItemViewType to stay below ViewTypeCount, so keys beyond this count
+        /// are reported as ignored view types and their views are not recycled.
         /// </summary>
         const int MAX_REUSEKEY_TYPES = 10;
         protected List<string> _itemKeys = new List<string>(MAX_REUSEKEY_TYPES);
@@ -364,7 +363,8 @@ namespace Synotec.Mobile.UI
             // always has a matching structure.
             if (!_itemKeys.Contains(listItem.ReuseKey))
                 _itemKeys.Add(listItem.ReuseKey);
-            return _itemKeys.IndexOf(listItem.ReuseKey);
+            var index = _itemKeys.IndexOf(listItem.ReuseKey);
+            return index < MAX_REUSEKEY_TYPES ? index : AdapterView.ItemViewTypeIgnore;
         }
 
         public override View GetView(int position, View convertView, Android.Views.ViewGroup parent)
