@@ -100,8 +100,8 @@ namespace Synotec.Mobile.UI
         public bool CanUserCancel { get; set; } = false;
 
         /// <summary>
-        /// Every successful UI update shows the indicator again, so property changes appear on
-        /// screen at once.
+        /// A successful UI update shows the indicator again while it is meant to be showing, so
+        /// property changes appear on screen at once.
         /// </summary>
         public override bool UpdateUI(bool updateAllProps = false)
         {
@@ -110,7 +110,10 @@ namespace Synotec.Mobile.UI
                 return false;
             }
 
-            this.Show();
+            if (this.IsShowing)
+            {
+                this.Show();
+            }
 
             return true;
         }
