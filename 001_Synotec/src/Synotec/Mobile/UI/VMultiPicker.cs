@@ -143,9 +143,9 @@ namespace Synotec.Mobile.UI
         {
             // Selection is matched by position through IndexOf, so for duplicate items only the
             // first position counts, and the lookup is quadratic in the item count. A null
-            // _selectedIndices throws here.
+            // selection yields an empty string.
             get => string.Join(", ", Items
-                .Where(l => _selectedIndices.Contains(Items.IndexOf(l)))
+                .Where(l => SelectedIndices?.Contains(Items.IndexOf(l)) == true)
                 .Select(l => l.Text)) ?? string.Empty;
         }
 
@@ -175,7 +175,7 @@ namespace Synotec.Mobile.UI
 
             // Equal counts with no element missing count as unchanged, so reordering gives no
             // event; for example {1,2} and {2,1} are treated as equal.
-            if (_selectedIndices.Count == newSelecteds.Count && !_selectedIndices.Except(newSelecteds).Any())
+            if (_selectedIndices != null && _selectedIndices.Count == newSelecteds.Count && !_selectedIndices.Except(newSelecteds).Any())
                 return;
 
             // The caller's list is stored as-is, not copied.
