@@ -21,7 +21,7 @@ public class VPasswordBox : VTextBox
         {
             if (NativeView is EditText nv)
             {
-                nv.InputType = Android.Text.InputTypes.TextVariationVisiblePassword;
+                nv.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationVisiblePassword;
                 // Sets the default typeface, since password input types can switch the field to a
                 // monospace font.
                 nv.Typeface = Typeface.Default;
