@@ -137,9 +137,10 @@ namespace Synotec.Mobile.UI
 			get
 			{
 				var items = Items;
+				var index = SelectedIndex;
 				// An index of -1 or past the end, a null list or a null item text all give an
 				// empty string rather than an exception.
-				return (items != null && _SelectedIndex >= 0 && _SelectedIndex < items.Count ? items[_SelectedIndex].Text : null) ?? string.Empty;
+				return (items != null && index >= 0 && index < items.Count ? items[index].Text : null) ?? string.Empty;
 			}
         }
 
