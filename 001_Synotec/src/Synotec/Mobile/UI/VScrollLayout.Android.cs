@@ -63,14 +63,14 @@ namespace Synotec.Mobile.UI
 
         /// <summary>
         /// Touch handler for the horizontal scroll view only. While a gesture is in progress the
-        /// form activity ignores touches, and it clears the flag on Up. The event is then forwarded
-        /// so the view still scrolls.
+        /// form activity ignores touches, and it clears the flag on Up or Cancel. The event is then
+        /// forwarded so the view still scrolls.
         /// </summary>
         void OnTouch(object sender, View.TouchEventArgs e)
         {
             if (GetContext() is FormActivity a)
             {
-                a.IgnoreTouches = !(e.Event.Action == MotionEventActions.Up);
+                a.IgnoreTouches = !(e.Event.Action == MotionEventActions.Up || e.Event.Action == MotionEventActions.Cancel);
             }
             (sender as HorizontalScrollView)?.OnTouchEvent(e.Event);                        
         }
