@@ -98,15 +98,17 @@ public partial class VTextControl
     {
         // Scales the size by the system font scale so the measured size matches what SetTextSize
         // in sp renders, e.g. 14 at scale 1.3 measures as 18.2.
-        TextPaintInstance.TextSize = FontSize * GetContext()!.Resources!.Configuration!.FontScale;
+        TextPaintInstance.TextSize = ((FontSize == default) ? 14 : FontSize) * GetContext()!.Resources!.Configuration!.FontScale;
         if (FontStyle != FontStyle.Normal)
             TextPaintInstance.SetTypeface(Typeface.Create("sans-serif-black", TypefaceStyle.Normal));
+        else
+            TextPaintInstance.SetTypeface(Typeface.Default);
 
         // IsBoring returns metrics only for plain single-line text; for anything else it returns
         // null and the desired width is computed instead.
         BoringLayout.Metrics? metrics = BoringLayout.IsBoring(text, TextPaintInstance);
         float desiredWidth = (metrics == null) ? Layout.GetDesiredWidth(text, TextPaintInstance) : float.NaN;
-        bool hasNoWidthConstraint = (width == float.NaN || width <= 0 || width > 2147473647f);
+        bool hasNoWidthConstraint = (float.IsNaN(width) || width <= 0 || width > 2147473647f);
 
         // Try to make the single line layout
         // Can use android.text.BoringLayout? (width doesn't matter)
