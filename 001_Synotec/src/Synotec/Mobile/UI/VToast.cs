@@ -29,10 +29,10 @@ namespace Synotec.Mobile.UI
 
         protected override bool ShowNative()
         {
-            using var linearLayout = new LinearLayout(_shell);
+            var linearLayout = new LinearLayout(_shell);
 
-            using RadiusDrawable radiusDrawable = new RadiusDrawable(BgColor.ToColor(), this.CornerRadius, BorderColor.ToColor(), BorderWidth);
-            using FendavexTextView textView = new FendavexTextView(_shell);
+            RadiusDrawable radiusDrawable = new RadiusDrawable(BgColor.ToColor(), this.CornerRadius, BorderColor.ToColor(), BorderWidth);
+            FendavexTextView textView = new FendavexTextView(_shell);
             // Message must not be null here, since Trim is called on it.
             textView.Text = Message.Trim();
             textView.SetTextColor(FontColor.ToColor());
