@@ -274,7 +274,7 @@ public abstract class VVisualElement : VElement, IFlexItem
          if (this is VTextControl { Text: { } Text } && Text.HasValue() && (Name.IsNullOrEmpty() || !Name.Contains(Text.Replace(" ", string.Empty))))
             return Text;
 
-         if (this is VButton { Icon: { } Icon } && Icon.HasValue() && !Name.Contains(Icon.Replace(" ", string.Empty)))
+         if (this is VButton { Icon: { } Icon } && Icon.HasValue() && (Name.IsNullOrEmpty() || !Name.Contains(Icon.Replace(" ", string.Empty))))
             return Icon;
 
          return null;
