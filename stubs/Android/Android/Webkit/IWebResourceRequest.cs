@@ -7,5 +7,6 @@ namespace Android.Webkit
     public interface IWebResourceRequest : IJavaObject
     {
         Android.Net.Uri Url { get; }
+        bool IsForMainFrame { get; }
     }
 }

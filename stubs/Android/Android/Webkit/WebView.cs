@@ -35,6 +35,8 @@ namespace Android.Webkit
         sealed class Request : Java.Lang.Object, IWebResourceRequest
         {
             public Android.Net.Uri Url { get; set; }
+            // Only whole pages are loaded here, no sub-resources.
+            public bool IsForMainFrame => true;
         }
 
         sealed class Page

@@ -89,7 +89,7 @@ public class InAppWebViewClient : WebViewClient
 			}
 		}
 
-        view.LoadUrl(url);
+		// An http(s) link is left to the WebView, which loads it once.
 		return false;
 	}
 
@@ -108,7 +108,8 @@ public class InAppWebViewClient : WebViewClient
     public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
     {
         base.OnReceivedError(view, request, error);
-        (view as WebViewWrapper)?.OnPageLoadFailed?.Invoke(error.Description);
+        if (request != null && request.IsForMainFrame)
+            (view as WebViewWrapper)?.OnPageLoadFailed?.Invoke(error.Description);
     }
 }
 
