@@ -375,8 +375,8 @@ namespace Synotec.Mobile.Utils
             var items = new List<ObjectInfo>();
             foreach (var item in value as System.Collections.IEnumerable)
             {
-                // Items use their runtime type, so a null element would throw here.
-                items.Add(new ObjectInfo(item.GetType(), item));
+                // Items use their runtime type; a null element uses the list's element type.
+                items.Add(new ObjectInfo(item?.GetType() ?? type.GenericTypeArguments[0], item));
             }
 
             return items.ToArray();
