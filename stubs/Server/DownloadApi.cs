@@ -104,7 +104,7 @@ public sealed class DownloadApi
     private static long ChunkSize(long bytes) => bytes <= SmallFileLimit ? SmallChunk : LargeChunk;
 
     /// <summary>
-    /// "TaskFile.1.{id:N}.{file name in base64url}": the app puts it unescaped in the part URL and
+    /// "TaskFile.1.{id:N}.{file name in base64url}": the app puts it escaped in the part URL and
     /// uses it as the name of its part files.
     /// </summary>
     private static string PartName(string type, int providerId, Guid id, string fileName)

@@ -97,6 +97,7 @@ namespace Synotec.Mobile.Workers
                     {
                         // A stat file that cannot be read is skipped and the next candidate
                         // fetched.
+                        _failureLog[Path.GetFileName(downloadPath)] = CoreTime.Now;
                         downloadPath = GetNextDownloadFilePath();
                         continue;
                     }
@@ -125,6 +126,8 @@ namespace Synotec.Mobile.Workers
                             // dropped so a later pass downloads it.
                             if (!AppConfig.FileSystem.FileExists(alreadyDownloadedFilePath))
                                 _DownloadedFiles.Remove(alreadyDownloadedFilePath);
+                            else
+                                _failureLog[statFile.GetSelfFileName()] = CoreTime.Now;
                         }
                     }
 
@@ -244,8 +247,8 @@ namespace Synotec.Mobile.Workers
 		public static void DownloadPart(FileStat statFile, int partNo)
 		{
 			// DownloadUrl must be set by SetDownloadUrl or Initialise first; the file name goes
-			// into the query string without escaping.
-			var url = string.Format(DownloadUrl, statFile.FileName, partNo);
+			// into the query string escaped.
+			var url = string.Format(DownloadUrl, Uri.EscapeDataString(statFile.FileName), partNo);
 
 			using (var httpClient = new WebDownload(60000))
 			{
