@@ -34,6 +34,7 @@ namespace Synotec.Mobile.Workers
         public const string DOWNLOADING = "DOWNLOADING";
         private static ConcurrentDictionary<Uri, string> cache;
         private static ConcurrentQueue<Uri> requestQueue;
+        private static ConcurrentDictionary<Uri, Tuple<bool, bool>> requestFlags;
 
         static FileLoader()
         {
@@ -44,6 +45,7 @@ namespace Synotec.Mobile.Workers
             // Concurrency level 1 with an initial capacity of 20 entries.
             cache = new ConcurrentDictionary<Uri, string>(1, 20);
             requestQueue = new ConcurrentQueue<Uri>();
+            requestFlags = new ConcurrentDictionary<Uri, Tuple<bool, bool>>();
             Initialise();
         }
 
@@ -266,6 +268,7 @@ namespace Synotec.Mobile.Workers
                 }
 
                 pendingDownloads.Add(uri);
+                requestFlags[uri] = Tuple.Create(allowRetryOnFailure, noCache);
                 requestQueue.Enqueue(uri);
             }
 
@@ -284,23 +287,32 @@ namespace Synotec.Mobile.Workers
                 downloaderId = ++downloaderCount;
             }
 
-            // Only the retry and noCache flags of the request that started this downloader apply
-            // to every URI it later dequeues.
+            // Each queued URI carries its own retry and noCache flags; the ones passed here are
+            // only used when a URI has none recorded.
             ThreadPool.QueueUserWorkItem(a =>
             {
-                try
+                var keepRunning = true;
+                while (keepRunning)
                 {
-                    RunFileDownloader(downloaderId, allowRetryOnFailure, noCache);
-                }
-                catch (Exception e)
-                {
-                    LogDebug("ThreadPool.QueueUserWorkItem: " + e.Message);
-                }
-                finally
-                {
-                    lock (downloaderLock)
+                    try
                     {
-                        downloaderCount--;
+                        RunFileDownloader(downloaderId, allowRetryOnFailure, noCache);
+                    }
+                    catch (Exception e)
+                    {
+                        keepRunning = false;
+                        LogDebug("ThreadPool.QueueUserWorkItem: " + e.Message);
+                    }
+                    finally
+                    {
+                        lock (downloaderLock)
+                        {
+                            keepRunning = keepRunning && !requestQueue.IsEmpty;
+                            if (!keepRunning)
+                            {
+                                downloaderCount--;
+                            }
+                        }
                     }
                 }
             });
@@ -463,7 +475,8 @@ namespace Synotec.Mobile.Workers
                         ? GetRequestedFilePathForUri(uri) + "." + ext
                         : GetRequestedFilePathForUri(uri);
 
-                    var success = Download(uri, filePath, allowRetryOnFailure, noCache);
+                    var flags = requestFlags.TryRemove(uri, out var uriFlags) ? uriFlags : Tuple.Create(allowRetryOnFailure, noCache);
+                    var success = Download(uri, filePath, flags.Item1, flags.Item2);
                     // notify all callbacks
                     List<Action<string, string>> cbs = null;
                     lock (callbacks)
