@@ -91,7 +91,7 @@ public class FormSaveToDisk : IDisposable
 				FormEntry.DeleteIrrelevantMediaFiles(_entry.Id, visitor.FileNames);
 				if (AppConfig.User.RememberAnswers)
 				{
-					string rememberedInstanceXml = _fc.GetSubmissionXml(visitor, true);
+					string rememberedInstanceXml = _fc.GetSubmissionXml(new FormAnswerVisitor(null, _fc, _pr.Model.Config.HistoryDataName), true);
 					FileSystemBase fs = AppConfig.FileSystem;
 					if (fs.FileExists(_pr.Model.RememberedInstanceXmlPath))
 					{
@@ -325,8 +325,8 @@ public class FormSaveToDisk : IDisposable
 				lock (ds.GetLockObj())
 				{
 					List<int> colsToLoad = ds.AllColumnIndexes;
-					// colsToSave starts as every column. An edit to an existing row narrows it to
-					// that bind's columns, but any added or removed row resets it to all columns
+					// colsToSave starts as every column. Edits to existing rows narrow it to the
+					// edited binds' columns, but any added or removed row resets it to all columns
 					// before the flush.
 					List<int> colsToSave = colsToLoad;
 					bool newRowsAdded = false;
@@ -397,7 +397,9 @@ public class FormSaveToDisk : IDisposable
 							else
 							{
 								//save only columns for this node
-								colsToSave = colBinds.Select(c => c.ColumnIndex).ToList();
+								colsToSave = (colsToSave == colsToLoad
+									? colBinds.Select(c => c.ColumnIndex)
+									: colsToSave.Union(colBinds.Select(c => c.ColumnIndex))).ToList();
 							}
 
 							foreach (DSColumnBind colBind in colBinds)
