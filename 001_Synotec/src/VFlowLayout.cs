@@ -37,7 +37,7 @@ public class VFlowLayout : VLayout
     /// </summary>
     public override void Clear()
     {
-        foreach (var row in Children.OfType<VLayout>())
+        foreach (var row in Children.OfType<VLayout>().Where(r => !VisualElements.Contains(r)))
         {
             foreach (var column in row.Children.OfType<VLayout>())
             {
