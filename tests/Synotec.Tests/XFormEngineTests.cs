@@ -475,6 +475,23 @@ public class XFormEngineTests
     }
 
     [Fact]
+    public void ACalculatedNumberIsStoredAsTheChoiceOfASingleSelect()
+    {
+        FormController fc = LoadBody(
+            "<n/><level/>",
+            """
+            <bind nodeset="/data/n" type="int"/>
+            <bind nodeset="/data/level" type="select1" calculate="/data/n + 1"/>
+            """,
+            """
+            <input ref="/data/n"/>
+            <select1 ref="/data/level"><item><value>2</value></item><item><value>3</value></item></select1>
+            """);
+        fc.SaveAnswer(Find(fc, "/data/n"), new IntegerData(2));
+        Assert.Equal("3", Answer(fc, "/data/level"));
+    }
+
+    [Fact]
     public void RelevanceRequiredAndReadonlyFollowTheirExpressionsAndReachTheWidgets()
     {
         FormController fc = LoadBody(
