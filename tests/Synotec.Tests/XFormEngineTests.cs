@@ -4,6 +4,7 @@ using NRosa.Core.Model.Condition;
 using NRosa.Core.Model.Data;
 using NRosa.Core.Model.Data.Helper;
 using NRosa.Core.Model.Instance;
+using NRosa.Core.Model.Utils;
 using NRosa.Form.Api;
 using NRosa.Formmanager.View;
 using NRosa.Xform.Util;
@@ -489,6 +490,13 @@ public class XFormEngineTests
             """);
         fc.SaveAnswer(Find(fc, "/data/n"), new IntegerData(2));
         Assert.Equal("3", Answer(fc, "/data/level"));
+    }
+
+    [Fact]
+    public void ADateTimeWhoseZoneShiftCrossesMidnightMovesTheDayToo()
+    {
+        Assert.Equal(new DateTime(2024, 3, 2, 1, 30, 0), DateHelper.ParseDateTime("2024-03-01T23:30:00-02:00"));
+        Assert.Equal(new DateTime(2024, 2, 29, 22, 0, 0), DateHelper.ParseDateTime("2024-03-01T01:00:00+03:00"));
     }
 
     [Fact]
