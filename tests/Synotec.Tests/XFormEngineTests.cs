@@ -500,6 +500,13 @@ public class XFormEngineTests
     }
 
     [Fact]
+    public void AWholeNumberPastTheIntegerRangeLoadsAsNoAnswer()
+    {
+        FormController fc = LoadBody("<n>99999999999999999999</n>", """<bind nodeset="/data/n" type="int"/>""", """<input ref="/data/n"/>""");
+        Assert.Null(Answer(fc, "/data/n"));
+    }
+
+    [Fact]
     public void RelevanceRequiredAndReadonlyFollowTheirExpressionsAndReachTheWidgets()
     {
         FormController fc = LoadBody(
