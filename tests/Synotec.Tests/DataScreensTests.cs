@@ -196,6 +196,34 @@ public class DataScreensTests
         }
     }
 
+    [Fact]
+    public void AListDownloadedAgainAsColumnShardsLoadsTheNewRowsAndCountsThem()
+    {
+        RunningApp.SignedInAtStart();
+        var id = Guid.NewGuid();
+        var headers = new List<HeaderConfig> { new HeaderConfig { Name = "Code" }, new HeaderConfig { Name = "Name" } }.ToJsv();
+        DataSourceData Download(params string[][] columns) => new DataSourceData
+        {
+            Id = id, ProviderId = AppConfig.Provider.Id, Name = "Shards", HeadersJsv = headers,
+            ShardedJsvColumns = columns.Select(c => c.ToList().ToJsv()).ToList(),
+        };
+        try
+        {
+            DataSource.FromDownload(Download(new[] { "A1", "A2" }, new[] { "Old one", "Old two" }), CoreTime.UtcNow, 5);
+            DataSource.Get(id).LoadRows(new List<int> { 0, 1 }, false);
+            DataSource.FromDownload(Download(new[] { "B1", "B2", "B3" }, new[] { "New one", "New two", "New three" }), CoreTime.UtcNow, 5);
+
+            var list = DataSource.Get(id);
+            list.LoadRows(new List<int> { 0, 1 }, false);
+            Assert.Equal(new[] { "New one", "New two", "New three" }, list.Rows.Select(r => r.CellString(1)));
+            Assert.Equal(3, list.RowCount);
+        }
+        finally
+        {
+            DataSource.Get(id)?.Delete();
+        }
+    }
+
     static ListingPR OpenSites()
     {
         RunningApp.SignedInAtStart();
