@@ -44,7 +44,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                         },
                         BgColor = VirtualUI.S.Color_SecondaryBtnBg,
                         FontColor = AppConfig.Provider.Config.BtnSecondaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                        Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping["Barcode"] : string.Empty,
+                        Icon = AppConfig.Provider.Config.BtnSecondaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnSecondaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                         Text = VirtualUI.T.Clear,
                         CornerRadius = VirtualUI.S.CornersAll,
                     },
@@ -57,7 +57,7 @@ namespace Synotec.Mobile.Pages.FormWidgets
                         Text = VirtualUI.T.Save,
                         BgColor = VirtualUI.S.Color_PrimaryBtnBg,
                         FontColor = AppConfig.Provider.Config.BtnPrimaryTextColor.ToNullIfEmpty() ?? "#FFFFFF",
-                        Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping["Barcode"] : string.Empty,
+                        Icon = AppConfig.Provider.Config.BtnPrimaryFieldIconMapping?.Count > 1 ? AppConfig.Provider.Config.BtnPrimaryFieldIconMapping.GetValueOrDefault("Barcode", string.Empty) : string.Empty,
                     },
                 }
             });
