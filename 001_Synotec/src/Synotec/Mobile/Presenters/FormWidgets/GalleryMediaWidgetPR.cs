@@ -210,6 +210,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     if (!AppConfig.Geo.HasGPS)
                     {
                         Parent.ShowAlert(T.EnableGPS);
+                        IsWaitingForData = false;
                         return;
                     }
 
