@@ -480,11 +480,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             if (IncludeGeo)
             {
-                // This returns with IsWaitingForData still true and _isCapture set, because the
-                // flags were set above before the GPS check.
                 if (!AppConfig.Geo.HasGPS)
                 {
                     Parent.ShowAlert(VirtualUI.T.EnableGPS);
+                    IsWaitingForData = false;
                     return;
                 }
 
