@@ -259,6 +259,26 @@ public sealed class FormEntryTests : IDisposable
         Assert.Single(phone.Requests, r => r == "POST formentry");
     }
 
+    [Fact]
+    public void CompletingWithRememberedAnswersKeepsEachHistoryAnswerOnce()
+    {
+        using var phone = SignedIn();
+        FillRequired(phone, "Marina office", null);
+        AppConfig.User.RememberAnswers = true;
+        try
+        {
+            phone.Tap(AppStrings.Current.Upload);
+            WaitForEntry(phone, 1);
+            var names = Synotec.Mobile.Models.HistoryEntry.GetEntries(null).Single().Answers.Select(a => a.Name).ToList();
+            Assert.Contains("inspector", names);
+            Assert.Equal(names.Distinct(), names);
+        }
+        finally
+        {
+            AppConfig.User.RememberAnswers = false;
+        }
+    }
+
     private static Phone SignedIn()
     {
         var phone = new Phone();
