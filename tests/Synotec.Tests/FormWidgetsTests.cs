@@ -16,8 +16,9 @@ namespace Synotec.Tests;
 
 /// <summary>
 /// Form widgets of issue 18 on a form of their own published on the backend stand-in: a QR code
-/// question without colour attributes (page 1) and an on-load REST question asking the stand-in's
-/// maprouting (page 2), opened by a link through the phone program.
+/// question without colour attributes (page 1), an on-load REST question asking the stand-in's
+/// maprouting (page 2) and one asking a port nobody listens on (page 3), opened by a link through
+/// the phone program.
 /// </summary>
 [Collection("App")]
 public sealed class FormWidgetsTests : IDisposable
@@ -63,16 +64,18 @@ public sealed class FormWidgetsTests : IDisposable
                 <h:title>Widget check</h:title>
                 <model>
                   <instance>
-                    <data id="widget-check" version="1" rev="107"><code>A-1042</code><route/><meta><instanceID/></meta></data>
+                    <data id="widget-check" version="1" rev="107"><code>A-1042</code><route/><unreached/><meta><instanceID/></meta></data>
                   </instance>
                   <bind nodeset="/data/code" type="binary"/>
                   <bind nodeset="/data/route" type="string"/>
+                  <bind nodeset="/data/unreached" type="string"/>
                   <bind nodeset="/data/meta/instanceID" type="string" readonly="true()" jr:preload="uid"/>
                 </model>
               </h:head>
               <h:body>
                 <upload ref="/data/code" mediatype="image/*" appearance="qr"><label>Asset code</label></upload>
                 <input ref="/data/route" appearance="rest" restRequest='{"url":"{{{url}}}","verb":"GET","format":"Json","body":"","message":{"eng":""}}'><label>Route</label></input>
+                <input ref="/data/unreached" appearance="rest" restRequest='{"url":"http://127.0.0.1:1/nothing","verb":"GET","format":"Json","body":"","message":{"eng":""}}'><label>Unreached</label></input>
               </h:body>
             </h:html>
             """);
@@ -116,9 +119,23 @@ public sealed class FormWidgetsTests : IDisposable
         Assert.Contains("\"Distance\":886", Route());
     }
 
+    [Fact]
+    public void ARestQuestionWhoseServerCantBeReachedKeepsNoAnswer()
+    {
+        Next(() => Form.CurrentWidgets?.OfType<QRWidgetPR>().Any() == true);
+        Next(() => Form.CurrentWidgets?.OfType<RestWidgetPR>().Any() == true);
+        RunningApp.PumpUntil(() => Route() != "", 15000);
+        var toasts = Host.Toasts.Count;
+        Next(() => Host.Toasts.Count > toasts);
+        RunningApp.Pump();
+        Assert.Equal("", Answer("unreached"));
+    }
+
     private static FormPR Form => Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
 
-    private static string Route() => Form.FormController.Instance.GetRoot().GetChild("route", 0).GetValue()?.GetDisplayText() ?? "";
+    private static string Route() => Answer("route");
+
+    private static string Answer(string name) => Form.FormController.Instance.GetRoot().GetChild(name, 0).GetValue()?.GetDisplayText() ?? "";
 
     /// <summary>The form's forward arrow (the title bar's second right button), until the next page is shown.</summary>
     private static void Next(Func<bool> shown)
