@@ -279,6 +279,24 @@ public sealed class FormEntryTests : IDisposable
         }
     }
 
+    [Fact]
+    public void TwoBindsEditingOtherColumnsOfExistingRowsBothReachTheDisk()
+    {
+        using var phone = SignedIn();
+        var sites = Guid.Parse("7e1c0d00-0000-4000-8000-000000000001");
+        DSBind Edit(string code, int column, string value) => new DSBind
+        {
+            Id = sites, BindType = FormElementBindType.Upsert, BoundRowId = code, KeyDataName = "site",
+            ColumnBinds = new List<DSColumnBind> { new DSColumnBind { ColumnIndex = column, Answer = new FormAnswer { Name = "site", Value = value, Type = FormElementType.Text } } },
+        };
+
+        new FormSaveToDisk().ProcessDataSourceBindings(new List<DSBind> { Edit("S001", 5, "Check"), Edit("S002", 4, "2025-01-06") });
+
+        var rows = Synotec.Mobile.Models.DataSource.Get(sites).Rows;
+        Assert.Equal("Check", rows.Single(r => r.Value() == "S001").Data[5]);
+        Assert.Equal("2025-01-06", rows.Single(r => r.Value() == "S002").Data[4]);
+    }
+
     private static Phone SignedIn()
     {
         var phone = new Phone();
