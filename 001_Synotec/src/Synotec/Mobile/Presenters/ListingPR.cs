@@ -529,7 +529,7 @@ namespace Synotec.Mobile.Presenters
             // A fixed InteractValue wins over a bound column.
             if (RowLine.Interaction.InteractValue.HasValue())
                 value = RowLine.Interaction.InteractValue;
-            else if (RowLine.Interaction.InteractValueBind.HasValue)
+            else if (RowLine.Interaction.InteractValueBind.HasValue && RowLine.Interaction.InteractValueBind.Value < _lastSelected.Data.Count)
                 value = _lastSelected.Data[RowLine.Interaction.InteractValueBind.Value];
 
             // The row's value in the sort column is passed along with the interaction.
