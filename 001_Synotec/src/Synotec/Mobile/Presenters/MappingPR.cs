@@ -88,7 +88,7 @@ namespace Synotec.Mobile.Presenters
             {
                 interactionValue = PinControl.Interaction.InteractValue;
             }
-            else if (PinControl.Interaction.InteractValueBind.HasValue)
+            else if (PinControl.Interaction.InteractValueBind.HasValue && PinControl.Interaction.InteractValueBind.Value < _lastSelected.Data.Count)
             {
                 interactionValue = _lastSelected.Data[PinControl.Interaction.InteractValueBind.Value];
             }
