@@ -79,6 +79,26 @@ public sealed class SignInTests
     }
 
     [Fact]
+    public void OfflineSignInTakesTheFinishedAccountNotANewerUnfinishedOne()
+    {
+        using var phone = new Phone();
+        phone.Type("Login ID", "alex@example.com").Type("Password", "Harbour1!");
+        WaitForIconBoard(phone);
+        // a later sign-in of the same account that was never finished is stored beside it
+        var unfinished = Assert.Single(AppUser.GetUsersInOrderOfLastSync("alex@example.com"));
+        unfinished.Id = 901;
+        unfinished.NeedToCompleteLogin = true;
+        unfinished.LastTaskCheck = unfinished.LastTaskCheck.AddDays(1);
+        unfinished.Upsert();
+        Assert.Equal(new[] { 901, 101 }, AppUser.GetUsersInOrderOfLastSync("alex@example.com", "Harbour1!").Select(u => u.Id));
+
+        phone.Restart(online: false);
+        phone.Type("Login ID", "alex@example.com").Type("Password", "Harbour1!");
+        WaitForIconBoard(phone);
+        Assert.Equal(101, AppConfig.User.Id);
+    }
+
+    [Fact]
     public void TotpWhenTheServerAsksForIt()
     {
         using var phone = new Phone();
