@@ -5,8 +5,10 @@ using Android.StandIn;
 using Android.Views;
 using Android.Widget;
 using ServiceStack;
+using ServiceStack.Text;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
+using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Models;
@@ -63,6 +65,33 @@ public class DataScreensTests
         Assert.NotNull(Shown("Site inspection"));
         Tap("Sites map");
         Assert.IsType<MappingPR>(AppConfig.Navigation.CurrentPresenter);
+    }
+
+    [Fact]
+    public void AnIconDesignedBeforeIconButtonsShowsOnTheBoardWithTheIconColour()
+    {
+        RunningApp.SignedInAtStart();
+        var board = Assert.IsType<IconBoardPR>(AppConfig.Navigation.CurrentPresenter);
+        var path = board.Model.LayoutJsvPath;
+        var layout = board.Model.Layout;
+        var original = TypeSerializer.SerializeToString(layout);
+        layout.Controls.Add(new IconBoardDesignControl
+        {
+            Type = IconBoardControlType.iconItem, DeprecatedIconTitle = new ScreenDesignTranslationText("Tide gauge"), DeprecatedDisplayIcon = "Form",
+            DeprecatedInteraction = new ScreenDesignInteraction { InteractionType = InteractionType.None },
+        });
+        AppConfig.FileSystem.FileWriteText(path, TypeSerializer.SerializeToString(layout), AppConfig.UseEncryption);
+        try
+        {
+            RunningApp.Pump(board.OnResume);
+            Assert.NotNull(Shown("Tide gauge"));
+            Assert.Equal(AppConfig.Provider.Config.IconColor, board.Model.Layout.Controls.Last().IconBtn.BgColor);
+        }
+        finally
+        {
+            AppConfig.FileSystem.FileWriteText(path, original, AppConfig.UseEncryption);
+            RunningApp.Pump(board.OnResume);
+        }
     }
 
     [Fact]
