@@ -621,9 +621,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             LastSearch = Search;
             if (SearchRegexPattern.HasValue())
             {
-                // "{{this}}" in the acregex attribute is replaced by the raw search text. Regex
-                // metacharacters typed by the user are therefore interpreted as pattern syntax.
-                var searchRegex = new Regex(SearchRegexPattern.Replace(REGEXSEARCHTERMPARAMETER, Search ?? string.Empty),
+                // "{{this}}" in the acregex attribute is replaced by the escaped search text, so
+                // regex metacharacters typed by the user are matched literally.
+                var searchRegex = new Regex(SearchRegexPattern.Replace(REGEXSEARCHTERMPARAMETER, Regex.Escape(Search ?? string.Empty)),
                     RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
                 SearchedRows = SourceRows.Where(r => r.DisplayRow.MatchesRegex(searchRegex, SearchColumns)).ToList();
