@@ -143,6 +143,20 @@ public class DataScreensTests
     }
 
     [Fact]
+    public void TappingADetailLineBoundPastTheRowsCellsKeepsTheScreen()
+    {
+        OpenSites();
+        Tap(RowView("North pump station"));
+        var detail = Assert.IsType<DetailPR>(AppConfig.Navigation.CurrentPresenter);
+        // an older design: the line's interaction takes its value from a column the list does not have
+        var line = detail.Model.Layout.Controls.First(c => c.Type != DetailDesignControlType.spacer && c.Type != DetailDesignControlType.titleBar);
+        line.RightBtn0 = null;
+        line.DeprecatedInteraction = new ScreenDesignInteraction { InteractionType = InteractionType.None, InteractValueBind = 99 };
+        detail.HandleTapped(0, "Site");
+        Assert.Same(detail, AppConfig.Navigation.CurrentPresenter);
+    }
+
+    [Fact]
     public void DetailsAddressButtonShowsTheMapAtThePlaceThePhonesGeocoderKnows()
     {
         OpenSites();
