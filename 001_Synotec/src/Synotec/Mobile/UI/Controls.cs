@@ -711,9 +711,9 @@ namespace Synotec.Mobile.UI
 
 						// DisablePredictiveSpelling replaces the whole input type with the
 						// email-address variation, so it overrides whatever InputFormat set above.
-						if (DisablePredictiveSpelling && editText.InputType != InputTypes.TextVariationEmailAddress)
+						if (DisablePredictiveSpelling && editText.InputType != (InputTypes.ClassText | InputTypes.TextVariationEmailAddress))
 						{
-							editText.InputType = InputTypes.TextVariationEmailAddress;
+							editText.InputType = InputTypes.ClassText | InputTypes.TextVariationEmailAddress;
 						}
 
 						editText.TextChanged += HandleTextChanged;
