@@ -80,8 +80,8 @@ namespace Synotec.Mobile.UI
             if (GetContext() is FormActivity formActivity)
             {
                 // Form touch handling is suppressed for the whole stroke and restored on
-                // finger-up, so drawing does not also scroll or tap the form.
-                formActivity.IgnoreTouches = e.Event.Action != MotionEventActions.Up;
+                // finger-up or cancel, so drawing does not also scroll or tap the form.
+                formActivity.IgnoreTouches = e.Event.Action != MotionEventActions.Up && e.Event.Action != MotionEventActions.Cancel;
             }
             
             (sender as DrawView).OnTouch(sender as View, e.Event);
