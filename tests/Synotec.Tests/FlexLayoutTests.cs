@@ -1,4 +1,5 @@
 using Android.StandIn;
+using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Pages;
@@ -121,5 +122,26 @@ public class FlexLayoutTests
         Assert.Equal(2, lines.Length);
         Assert.Equal((float)Math.Ceiling(TextMeasure.Width(label.Text, label.FontSize)) + 2, F(label)[2]);
         Assert.Equal(2 * TextMeasure.LineHeight(label.FontSize) + 1, F(label)[3]);
+    }
+
+    [Fact]
+    public void AFlowLayoutWithoutBreakpointsKeepsTheContentOfItsWidgetsWhenItRebuilds()
+    {
+        // Without a breakpoint the widgets stand in the flow layout as one column; a widget that
+        // stops being relevant makes it rebuild, and the widgets left keep their content.
+        RunningApp.SignedInAtStart();
+        var first = new VLayout { Name = "First" };
+        first.Add(new VLabel("FirstLabel"));
+        var second = new VLayout { Name = "Second" };
+        second.Add(new VLabel("SecondLabel"));
+        var flow = new VFlowLayout(new FlowLayoutInfo { LayoutId = "Row" });
+        flow.VisualElements.AddRange(new[] { first, second });
+        flow.UpdateUI();
+        Assert.Equal(new VVisualElement[] { first, second }, flow.Children);
+
+        second.Visible = false;
+        flow.UpdateUI();
+        Assert.Equal(new VVisualElement[] { first }, flow.Children);
+        Assert.Equal("FirstLabel", Assert.Single(first.Children).Name);
     }
 }
