@@ -4,6 +4,7 @@ using Android.Widget;
 using Synotec.Common;
 using Synotec.Mobile;
 using Synotec.Mobile.Abstraction;
+using Synotec.Mobile.Pages;
 using Synotec.Mobile.Presenters;
 using Synotec.Mobile.Workers;
 
@@ -136,5 +137,34 @@ public class SettingsTests
             File.WriteAllText(serverFile, original);
         }
         RunningApp.SignedInAtStart();
+    }
+
+    [Fact]
+    public void ASecondTapOnACheckBoxWithinHalfASecondIsDroppedAndTheBoxShowsTheStoredSetting()
+    {
+        OpenSettings();
+        var page = Assert.IsType<SettingsVPage>(AppConfig.Navigation.CurrentVView);
+        var box = Assert.IsAssignableFrom<CheckBox>(page.RememberAnswers.NativeView);
+        var stored = AppConfig.User.RememberAnswers;
+        Assert.Equal(stored, box.Checked);
+        try
+        {
+            // a double tap: the first tap changes the setting, the second comes too soon
+            RunningApp.Pump(() =>
+            {
+                Host.Tap(box);
+                Host.Tap(box);
+            });
+            Assert.Equal(!stored, AppConfig.User.RememberAnswers);
+            Assert.Equal(!stored, page.RememberAnswers.IsChecked);
+            Assert.Equal(!stored, box.Checked);
+        }
+        finally
+        {
+            // a tap more than half a second later sets it back
+            if (AppConfig.User.RememberAnswers != stored)
+                RunningApp.Pump(() => Host.Tap(box));
+        }
+        Assert.Equal(stored, AppConfig.User.RememberAnswers);
     }
 }
