@@ -5,8 +5,10 @@ using Android.StandIn;
 using Android.Views;
 using Android.Widget;
 using ServiceStack;
+using ServiceStack.Text;
 using Synotec.Common;
 using Synotec.Common.ServiceModel.Mobile;
+using Synotec.Common.ServiceModel.Screens;
 using Synotec.Mobile;
 using Synotec.Mobile.Abstraction;
 using Synotec.Mobile.Models;
@@ -66,6 +68,33 @@ public class DataScreensTests
     }
 
     [Fact]
+    public void AnIconDesignedBeforeIconButtonsShowsOnTheBoardWithTheIconColour()
+    {
+        RunningApp.SignedInAtStart();
+        var board = Assert.IsType<IconBoardPR>(AppConfig.Navigation.CurrentPresenter);
+        var path = board.Model.LayoutJsvPath;
+        var layout = board.Model.Layout;
+        var original = TypeSerializer.SerializeToString(layout);
+        layout.Controls.Add(new IconBoardDesignControl
+        {
+            Type = IconBoardControlType.iconItem, DeprecatedIconTitle = new ScreenDesignTranslationText("Tide gauge"), DeprecatedDisplayIcon = "Form",
+            DeprecatedInteraction = new ScreenDesignInteraction { InteractionType = InteractionType.None },
+        });
+        AppConfig.FileSystem.FileWriteText(path, TypeSerializer.SerializeToString(layout), AppConfig.UseEncryption);
+        try
+        {
+            RunningApp.Pump(board.OnResume);
+            Assert.NotNull(Shown("Tide gauge"));
+            Assert.Equal(AppConfig.Provider.Config.IconColor, board.Model.Layout.Controls.Last().IconBtn.BgColor);
+        }
+        finally
+        {
+            AppConfig.FileSystem.FileWriteText(path, original, AppConfig.UseEncryption);
+            RunningApp.Pump(board.OnResume);
+        }
+    }
+
+    [Fact]
     public void ListingShowsSyncedRowsSearchesFiltersAndClears()
     {
         var listing = OpenSites();
@@ -111,6 +140,20 @@ public class DataScreensTests
         var form = Assert.IsType<FormPR>(AppConfig.Navigation.CurrentPresenter);
         RunningApp.PumpUntil(() => form.FormController != null, 30000);
         Assert.Equal("S002", form.FormController.Instance.GetRoot().GetChild("site", 0).GetValue()?.GetDisplayText());
+    }
+
+    [Fact]
+    public void TappingADetailLineBoundPastTheRowsCellsKeepsTheScreen()
+    {
+        OpenSites();
+        Tap(RowView("North pump station"));
+        var detail = Assert.IsType<DetailPR>(AppConfig.Navigation.CurrentPresenter);
+        // an older design: the line's interaction takes its value from a column the list does not have
+        var line = detail.Model.Layout.Controls.First(c => c.Type != DetailDesignControlType.spacer && c.Type != DetailDesignControlType.titleBar);
+        line.RightBtn0 = null;
+        line.DeprecatedInteraction = new ScreenDesignInteraction { InteractionType = InteractionType.None, InteractValueBind = 99 };
+        detail.HandleTapped(0, "Site");
+        Assert.Same(detail, AppConfig.Navigation.CurrentPresenter);
     }
 
     [Fact]
@@ -193,6 +236,34 @@ public class DataScreensTests
             RunningApp.SignedInAtStart();
             Tap(board.Page.NavBar.LeftBtn1.NativeView);
             RunningApp.PumpUntil(() => DataSource.Get(SitesList).ETag == before, 30000);
+        }
+    }
+
+    [Fact]
+    public void AListDownloadedAgainAsColumnShardsLoadsTheNewRowsAndCountsThem()
+    {
+        RunningApp.SignedInAtStart();
+        var id = Guid.NewGuid();
+        var headers = new List<HeaderConfig> { new HeaderConfig { Name = "Code" }, new HeaderConfig { Name = "Name" } }.ToJsv();
+        DataSourceData Download(params string[][] columns) => new DataSourceData
+        {
+            Id = id, ProviderId = AppConfig.Provider.Id, Name = "Shards", HeadersJsv = headers,
+            ShardedJsvColumns = columns.Select(c => c.ToList().ToJsv()).ToList(),
+        };
+        try
+        {
+            DataSource.FromDownload(Download(new[] { "A1", "A2" }, new[] { "Old one", "Old two" }), CoreTime.UtcNow, 5);
+            DataSource.Get(id).LoadRows(new List<int> { 0, 1 }, false);
+            DataSource.FromDownload(Download(new[] { "B1", "B2", "B3" }, new[] { "New one", "New two", "New three" }), CoreTime.UtcNow, 5);
+
+            var list = DataSource.Get(id);
+            list.LoadRows(new List<int> { 0, 1 }, false);
+            Assert.Equal(new[] { "New one", "New two", "New three" }, list.Rows.Select(r => r.CellString(1)));
+            Assert.Equal(3, list.RowCount);
+        }
+        finally
+        {
+            DataSource.Get(id)?.Delete();
         }
     }
 

@@ -4,6 +4,7 @@ using NRosa.Core.Model.Condition;
 using NRosa.Core.Model.Data;
 using NRosa.Core.Model.Data.Helper;
 using NRosa.Core.Model.Instance;
+using NRosa.Core.Model.Utils;
 using NRosa.Form.Api;
 using NRosa.Formmanager.View;
 using NRosa.Xform.Util;
@@ -472,6 +473,37 @@ public class XFormEngineTests
         Assert.Equal("3 of 3", qty.EvalFormula("CONCAT(POSITION(..), ' of ', COUNT(/data/items))"));
         Assert.Equal("1", qty.EvalFormula("PRIOR('qty', 1)"));
         Assert.Equal("Pin for Ann: adult", qty.EvalText("{{item_name}} for {{name}}: {(IF({{age}} >= 18, 'adult', 'child'))}"));
+    }
+
+    [Fact]
+    public void ACalculatedNumberIsStoredAsTheChoiceOfASingleSelect()
+    {
+        FormController fc = LoadBody(
+            "<n/><level/>",
+            """
+            <bind nodeset="/data/n" type="int"/>
+            <bind nodeset="/data/level" type="select1" calculate="/data/n + 1"/>
+            """,
+            """
+            <input ref="/data/n"/>
+            <select1 ref="/data/level"><item><value>2</value></item><item><value>3</value></item></select1>
+            """);
+        fc.SaveAnswer(Find(fc, "/data/n"), new IntegerData(2));
+        Assert.Equal("3", Answer(fc, "/data/level"));
+    }
+
+    [Fact]
+    public void ADateTimeWhoseZoneShiftCrossesMidnightMovesTheDayToo()
+    {
+        Assert.Equal(new DateTime(2024, 3, 2, 1, 30, 0), DateHelper.ParseDateTime("2024-03-01T23:30:00-02:00"));
+        Assert.Equal(new DateTime(2024, 2, 29, 22, 0, 0), DateHelper.ParseDateTime("2024-03-01T01:00:00+03:00"));
+    }
+
+    [Fact]
+    public void AWholeNumberPastTheIntegerRangeLoadsAsNoAnswer()
+    {
+        FormController fc = LoadBody("<n>99999999999999999999</n>", """<bind nodeset="/data/n" type="int"/>""", """<input ref="/data/n"/>""");
+        Assert.Null(Answer(fc, "/data/n"));
     }
 
     [Fact]

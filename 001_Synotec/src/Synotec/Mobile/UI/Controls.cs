@@ -711,9 +711,9 @@ namespace Synotec.Mobile.UI
 
 						// DisablePredictiveSpelling replaces the whole input type with the
 						// email-address variation, so it overrides whatever InputFormat set above.
-						if (DisablePredictiveSpelling && editText.InputType != InputTypes.TextVariationEmailAddress)
+						if (DisablePredictiveSpelling && editText.InputType != (InputTypes.ClassText | InputTypes.TextVariationEmailAddress))
 						{
-							editText.InputType = InputTypes.TextVariationEmailAddress;
+							editText.InputType = InputTypes.ClassText | InputTypes.TextVariationEmailAddress;
 						}
 
 						editText.TextChanged += HandleTextChanged;
@@ -842,7 +842,7 @@ namespace Synotec.Mobile.UI
 			{
 				paint.Color = Color.Transparent;
 				rectF.Set(0, 0, canvas.Width, canvas.Height);
-				canvas.DrawRoundRect(rectF, cornerRadius, cornerRadius, null);
+				canvas.DrawRoundRect(rectF, cornerRadius, cornerRadius, paint);
 			}
 
 			public override int Opacity => 100;

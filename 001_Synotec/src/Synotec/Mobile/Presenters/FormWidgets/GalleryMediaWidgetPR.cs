@@ -82,7 +82,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             {
                 // Defaults to 10 when the attribute is missing or not an integer.
                 var accuracy = 10;
-                if (Model.FormElement.Attributes.ContainsKey("accuracy"))
+                if (Model.ParentTableOrGallery.Attributes.ContainsKey("accuracy"))
                     int.TryParse(Model.ParentTableOrGallery.Attributes["accuracy"], out accuracy);
 
                 return accuracy;
@@ -172,6 +172,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             Parent.Page.InputDialog.Option1 = T.Ok;
             Parent.Page.InputDialog.Option2 = T.Cancel;
             Parent.Page.InputDialog.HintText = T.TextHint;
+            // The dialog is shared with the table cell editor, so its field type and length limit
+            // are cleared here.
+            Parent.Page.InputDialog.fieldType = VInputDialogBox.FieldType.String;
+            Parent.Page.InputDialog.MaxInputLength = 0;
             Parent.Page.InputDialog.OptionSelected = optResult =>
             {
                 // The caption goes to the sibling element named by CaptionDataName. If there is no
@@ -206,6 +210,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     if (!AppConfig.Geo.HasGPS)
                     {
                         Parent.ShowAlert(T.EnableGPS);
+                        IsWaitingForData = false;
                         return;
                     }
 
@@ -450,7 +455,11 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                 _binaryName = parts[0];
                 _geoData = parts[1];
             }
-            else _binaryName = Model.AnswerText;
+            else
+            {
+                _binaryName = Model.AnswerText;
+                _geoData = null;
+            }
             
             DynamicImageScheduler?.ScheduleOrRunNow(Parent.IsSavingCurrentScreen);
             VView.UpdateUI(false);

@@ -351,7 +351,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             // protect against TFO-sent extras
             if (filePaths.Count > slots)
-                filePaths.RemoveRange(slots - 1, filePaths.Count - slots);
+                filePaths.RemoveRange(slots, filePaths.Count - slots);
 
             // Image Capture hot data should be used until galleryMetaData is fully implemented
             // in the image capture app
@@ -480,11 +480,10 @@ namespace Synotec.Mobile.Presenters.FormWidgets
 
             if (IncludeGeo)
             {
-                // This returns with IsWaitingForData still true and _isCapture set, because the
-                // flags were set above before the GPS check.
                 if (!AppConfig.Geo.HasGPS)
                 {
                     Parent.ShowAlert(VirtualUI.T.EnableGPS);
+                    IsWaitingForData = false;
                     return;
                 }
 
@@ -622,9 +621,9 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             LastSearch = Search;
             if (SearchRegexPattern.HasValue())
             {
-                // "{{this}}" in the acregex attribute is replaced by the raw search text. Regex
-                // metacharacters typed by the user are therefore interpreted as pattern syntax.
-                var searchRegex = new Regex(SearchRegexPattern.Replace(REGEXSEARCHTERMPARAMETER, Search ?? string.Empty),
+                // "{{this}}" in the acregex attribute is replaced by the escaped search text, so
+                // regex metacharacters typed by the user are matched literally.
+                var searchRegex = new Regex(SearchRegexPattern.Replace(REGEXSEARCHTERMPARAMETER, Regex.Escape(Search ?? string.Empty)),
                     RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
                 SearchedRows = SourceRows.Where(r => r.DisplayRow.MatchesRegex(searchRegex, SearchColumns)).ToList();
