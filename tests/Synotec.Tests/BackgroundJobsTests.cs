@@ -10,10 +10,10 @@ using CrashLog = Synotec.Mobile.Utils.CrashLog;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The background jobs through the running app against the backend stand-in (issue 11): a sync
-/// bringing a screen added on the server and its media (jobs 53, 58), a link opening a screen
-/// (job 2), a notice posted on the server (job 60), a crash reaching the server as an event (jobs
-/// 61, 62) and a support dump request (job 63). The server's data is changed while it runs.
+/// The background jobs through the running app against the backend stand-in: a sync
+/// bringing a screen added on the server and its media, a link opening a screen,
+/// a notice posted on the server, a crash reaching the server as an event
+/// and a support dump request. The server's data is changed while it runs.
 /// </summary>
 [Collection("App")]
 public class BackgroundJobsTests

@@ -10,7 +10,7 @@ using ZXing;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The barcode scanner (job 24) and the in-app camera (job 20) on the example form "Asset survey": what the phone's
+/// The barcode scanner and the in-app camera on the example form "Asset survey": what the phone's
 /// camera sees (the phone program's "camera FILE") reaches the app as a preview frame or as the picture taken.
 /// </summary>
 [Collection("App")]

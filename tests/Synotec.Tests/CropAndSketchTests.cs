@@ -9,7 +9,7 @@ using Program = Synotec.Stubs.Device.Program;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The crop (job 21) and drawing (job 23) screens, reached from the Asset survey form with the
+/// The crop and drawing screens, reached from the Asset survey form with the
 /// phone program's commands.
 /// </summary>
 [Collection("App")]

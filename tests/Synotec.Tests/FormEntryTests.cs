@@ -13,7 +13,7 @@ using Program = Synotec.Stubs.Device.Program;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The form entry job (issue 8): the example form "Site inspection" filled in, saved as a draft,
+/// Form entry: the example form "Site inspection" filled in, saved as a draft,
 /// completed, uploaded, looked back at and printed, from the start through the phone program
 /// against the backend stand-in.
 /// </summary>

@@ -15,7 +15,7 @@ using ZXing.QrCode;
 namespace Synotec.Tests;
 
 /// <summary>
-/// Form widgets of issue 18 on a form of their own published on the backend stand-in: a QR code
+/// Form widgets on a form of their own published on the backend stand-in: a QR code
 /// question without colour attributes (page 1), an on-load REST question asking the stand-in's
 /// maprouting (page 2) and one asking a port nobody listens on (page 3), opened by a link through
 /// the phone program.

@@ -7,8 +7,8 @@ using Synotec.Mobile.Presenters;
 namespace Synotec.Tests;
 
 /// <summary>
-/// What a designed button's interaction opens (issue 11): a web page inside the app (job 17) and
-/// the device apps the app hands off to (job 26).
+/// What a designed button's interaction opens: a web page inside the app and
+/// the device apps the app hands off to.
 /// </summary>
 [Collection("App")]
 public class HandOffTests

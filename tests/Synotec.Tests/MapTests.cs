@@ -10,7 +10,7 @@ using Program = Synotec.Stubs.Device.Program;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The maps (jobs 18 and 19) through the phone program's commands: a route from the phone's last
+/// The maps through the phone program's commands: a route from the phone's last
 /// fix to a pin, asked of the server's maprouting, and a place picked on the map as a form answer.
 /// </summary>
 [Collection("App")]

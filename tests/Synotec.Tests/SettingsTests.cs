@@ -11,8 +11,8 @@ using Synotec.Mobile.Workers;
 namespace Synotec.Tests;
 
 /// <summary>
-/// Settings through the running app (issue 11, job 16): the password change under the provider's
-/// policy, logging out, and the session time the server sets; a sign-out forced by a sync (issue 16).
+/// Settings through the running app: the password change under the provider's
+/// policy, logging out, and the session time the server sets; a sign-out forced by a sync.
 /// </summary>
 [Collection("App")]
 public class SettingsTests

@@ -11,7 +11,7 @@ using DeviceRecord = Synotec.Stubs.Server.DeviceRecord;
 namespace Synotec.Tests;
 
 /// <summary>
-/// Signing in and the first sync (issue 6), from the start through the phone program against the
+/// Signing in and the first sync, from the start through the phone program against the
 /// backend stand-in.
 /// </summary>
 [Collection("App")]

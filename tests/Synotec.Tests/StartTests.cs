@@ -3,7 +3,7 @@ using Android.StandIn;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The start (issue 5): StartupActivity through the Android stand-in, as the phone program runs it.
+/// The start: StartupActivity through the Android stand-in, as the phone program runs it.
 /// </summary>
 [Collection("App")]
 public sealed class StartTests

@@ -7,7 +7,7 @@ using Task = Synotec.Mobile.Models.Task;
 namespace Synotec.Tests;
 
 /// <summary>
-/// The transfer queue (job 53) in the running app's database: which transfer runs next, and what
+/// The transfer queue in the running app's database: which transfer runs next, and what
 /// the worker keeps, retries or drops when one fails.
 /// </summary>
 [Collection("App")]
