@@ -18,7 +18,7 @@ namespace Synotec.Common.Utils
     /// <summary>
     /// Helpers shared by the app and the form engine: null-safe string, number, date, URL, file
     /// name and collection extensions, plus the cultures used to read and write values. The
-    /// members that hand on to the form engine and the data-source model are in SharedUtils.2.cs.
+    /// members that hand on to the form engine and the data-source model are at the end of the class.
     /// </summary>
     public static class SharedUtils
     {
