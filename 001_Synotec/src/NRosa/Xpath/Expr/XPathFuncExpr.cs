@@ -135,7 +135,7 @@ namespace NRosa.Xpath.Expr
 
             if (functionHandlers.ContainsKey(FnName))
             {
-                var handler = functionHandlers[FnName] as IFunctionHandler;
+                var handler = functionHandlers[FnName];
                 // An entry that is not an IFunctionHandler is treated as unknown.
                 if (handler != null)
                 {

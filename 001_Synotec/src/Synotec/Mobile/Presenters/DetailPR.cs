@@ -99,7 +99,7 @@ namespace Synotec.Mobile.Presenters  {
             Page.Lines.Clear();
             // Spacers are dropped here so that _lineControls holds only the controls that can
             // become lines. HandleTapped indexes into this same list.
-            _lineControls = Model.Layout.Controls.Where(c => (DetailDesignControlType)c.Type != DetailDesignControlType.spacer && c.Type != DetailDesignControlType.titleBar).ToList();
+            _lineControls = Model.Layout.Controls.Where(c => c.Type != DetailDesignControlType.spacer && c.Type != DetailDesignControlType.titleBar).ToList();
             foreach (var control in _lineControls) {
                 if (!string.IsNullOrEmpty(control.Visibility)) {
                     var isVisible = new RowFormula(control.Visibility, FormulaPlaceholderType.This, _dsHeaders).IsTrueForFormula(_dsItem, _dsHeaders);

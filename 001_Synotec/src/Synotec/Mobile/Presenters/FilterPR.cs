@@ -137,7 +137,7 @@ namespace Synotec.Mobile.Presenters
             {
                 var header = _dataSource.Headers[filter.Header];
                 filter.HeaderName = header.Name;
-                filter.HeaderType = (ItemDataType)header.DataType;
+                filter.HeaderType = header.DataType;
                 filter.InUse = true;
             }
             AppConfig.MessengerHub.Publish(new FilterState { DataSourceId = _dataSource.Id, Filters = filters });

@@ -147,7 +147,7 @@ namespace Synotec.Mobile.Workers
 			if((r != null) && (r.ResponseStatus != null) && (r.ResponseStatus.ErrorCode != null))
 			{
 				_failureLog.AddOrUpdate(partPath, CoreTime.Now, (key, val) => CoreTime.Now);
-				AppConfig.Logger.Error((string)(r.ResponseStatus.ErrorCode + ": " + r.ResponseStatus.Message), (Mobile.Models.AppUser)null, false, "ProcessPartResponse");
+				AppConfig.Logger.Error(r.ResponseStatus.ErrorCode + ": " + r.ResponseStatus.Message, (Mobile.Models.AppUser)null, false, "ProcessPartResponse");
 			}
 			else
 			{

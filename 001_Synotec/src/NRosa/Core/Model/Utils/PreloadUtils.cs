@@ -28,7 +28,7 @@ namespace NRosa.Core.Model.Utils
             {
                 // Only int and long become IntegerData, widened to long. Other numeric types fall
                 // through to StringData.
-                return new IntegerData((long)Convert.ToInt64(o));
+                return new IntegerData(Convert.ToInt64(o));
             }
             else if (o is double)
             {

@@ -1424,7 +1424,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     if (titleLeft.HasValue() && headerIdx > -1 && style != null)
                     {
                         option.TitleLeft.Set(titleLeft, style.Color ?? VirtualUI.S.Color_TextDark,
-                            fontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
+                            fontStyle: style != null ? style.ToVTextStyle() : FontStyle.Regular,
                             fontSize: style != null ? style.ToTextSize() : _AnswerFontSize,
                             null, IsEnabled);
                     }
@@ -1434,7 +1434,7 @@ namespace Synotec.Mobile.Presenters.FormWidgets
                     if (subLeft.HasValue() && headerIdx > -1 && style != null)
                     {
                         option.SubLeft.Set(subLeft, style.Color ?? VirtualUI.S.Color_TextLight,
-                            fontStyle: (FontStyle)(style != null ? style.ToVTextStyle() : FontStyle.Regular),
+                            fontStyle: style != null ? style.ToVTextStyle() : FontStyle.Regular,
                             fontSize: style != null ? style.ToTextSize() : VirtualUI.S.FontSize_S,
                             null, IsEnabled);
                     }
