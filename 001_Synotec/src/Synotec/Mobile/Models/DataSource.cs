@@ -1051,7 +1051,7 @@ namespace Synotec.Mobile.Models
             {
                 // probably jsv corruption reading from disk now, re-download ds
                 // should be caught this when displaying DS but for table lookups it occurs here
-                this.ReDownload(10);
+                this.ReDownload(Transfer.PRIORITY_REALTIME);
                 RemoveCachedRows();
 
                 AppConfig.Logger.Error("DataSource.LoadFromShards", ex, null);

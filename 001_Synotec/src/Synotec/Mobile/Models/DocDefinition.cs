@@ -209,7 +209,7 @@ namespace Synotec.Mobile.Models
 		/// The transfer writes to DocFilePath, so an unsafe FileName throws here before anything is
 		/// queued.
 		/// </summary>
-		public void ScheduleFileDownload(int priority = 1)
+		public void ScheduleFileDownload(int priority = Transfer.PRIORITY_BG_LOW)
 		{
 			var docFileTransfer = new Transfer
 			{

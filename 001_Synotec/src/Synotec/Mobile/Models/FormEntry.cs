@@ -542,7 +542,7 @@ public class FormEntry : IDisplayable
                     TypeId = tmp.Id,
                     ProviderId = tmp.ProviderId,
                     FilePath = filePath,
-                    Priority = 2
+                    Priority = Transfer.PRIORITY_BG_NORMAL
                 };
                 trans.Create();
             }

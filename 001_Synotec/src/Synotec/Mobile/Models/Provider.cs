@@ -252,7 +252,7 @@ namespace Synotec.Mobile.Models
                     TransferType = TransferType.ProviderFile,
                     ProviderId = dbModel.Id,
                     FilePath = path,
-                    Priority = 10
+                    Priority = Transfer.PRIORITY_REALTIME
                 };
                 transfer.Create();
             }

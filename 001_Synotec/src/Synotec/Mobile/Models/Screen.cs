@@ -312,7 +312,7 @@ namespace Synotec.Mobile.Models {
                     AppConfig.FileSystem.FileDelete(screen.GetFilePath(oldTemplateName));
                 // The template is queued with priority 3, while media files use 1. It is queued on
                 // every download that names a template, even when the file already exists.
-                screen.ScheduleFileDownload(data.AppTemplateName, 3);
+                screen.ScheduleFileDownload(data.AppTemplateName, Transfer.PRIORITY_BG_HIGH);
             }
 
             if (screen.DataSourceIds != null)
@@ -345,7 +345,7 @@ namespace Synotec.Mobile.Models {
                     // Only missing media files are queued. Files already on disk are not fetched
                     // again.
                     if (!AppConfig.FileSystem.FileExists(screen.GetFilePath(file)))
-                        screen.ScheduleFileDownload(file, 1);
+                        screen.ScheduleFileDownload(file, Transfer.PRIORITY_BG_LOW);
                 }
             return screen;
         }

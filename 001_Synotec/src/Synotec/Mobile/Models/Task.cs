@@ -391,7 +391,7 @@ namespace Synotec.Mobile.Models
                 {
                     // The document is always taken from the download with a fixed priority of 1,
                     // not the caller's priority.
-                    var doc = DocDefinition.FromDownload(actData.Doc, 1);
+                    var doc = DocDefinition.FromDownload(actData.Doc, Transfer.PRIORITY_BG_LOW);
                     activity.Icon = doc.Icon;
                     activity.Update();
                 } 

@@ -843,9 +843,9 @@ namespace Synotec.Mobile.Presenters
 
             _isSyncing = true;
             SetBusy(true, VirtualUI.T.ReceivingData);
-            TransferScheduler.UserContentSearch(10);
-            TransferScheduler.UserTaskSearch(10);
-            TransferWorker.Start(() => CompleteLogin(false), 2, true);
+            TransferScheduler.UserContentSearch(Models.Transfer.PRIORITY_REALTIME);
+            TransferScheduler.UserTaskSearch(Models.Transfer.PRIORITY_REALTIME);
+            TransferWorker.Start(() => CompleteLogin(false), Models.Transfer.PRIORITY_BG_NORMAL, true);
         }
 
         private void VerifyFail(Exception e)

@@ -210,7 +210,7 @@ namespace Synotec.Mobile.Workers
                             if (statFile.Attempts < 5)
                             {
 							    // This code retries downloading later (waiting for and checking network) so that the missing file has enough time to arrive at the server.
-							    TransferScheduler.FileDownload(statFile.DestinationPath, statFile.Id, statFile.Type, 3, statFile.Attempts + 1);
+							    TransferScheduler.FileDownload(statFile.DestinationPath, statFile.Id, statFile.Type, Models.Transfer.PRIORITY_BG_HIGH, statFile.Attempts + 1);
                             }
 						    else if (AppConfig.Navigation.CurrentPresenter is TaskFilesPR taskFilesPr)
 						    {

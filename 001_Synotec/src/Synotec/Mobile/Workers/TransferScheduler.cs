@@ -28,7 +28,7 @@ public static class TransferScheduler
             TransferType = TransferType.DataSources,
             ProviderId = provider.Id
         };
-        transfer.Priority = 3;
+        transfer.Priority = Transfer.PRIORITY_BG_HIGH;
         transfer.Create();
     }
 
@@ -174,7 +174,7 @@ public static class TransferScheduler
             TransferType = TransferType.FormEntry,
             TypeId = entry.Id,
             ProviderId = entry.ProviderId,
-            Priority = 10
+            Priority = Transfer.PRIORITY_REALTIME
         };
         transfer.Create();
         
@@ -255,7 +255,7 @@ public static class TransferScheduler
         }
     }
 
-    public static void FileDownload(string filePath, Guid relatedId, TransferType type, int priority = 3, int attempts = 0)
+    public static void FileDownload(string filePath, Guid relatedId, TransferType type, int priority = Transfer.PRIORITY_BG_HIGH, int attempts = 0)
     {
         new Transfer()
         {
@@ -275,7 +275,7 @@ public static class TransferScheduler
             TransferType = TransferType.TaskUpdate,
             TypeId = task.Id,
             ProviderId = task.ProviderId,
-            Priority = 3
+            Priority = Transfer.PRIORITY_BG_HIGH
         }.Create();
     }
 
@@ -323,13 +323,13 @@ public static class TransferScheduler
                 TransferType = TransferType.DataSources,
                 TypeId = datasourceId,
                 ProviderId = AppConfig.Provider.Id,
-                Priority = 3
+                Priority = Transfer.PRIORITY_BG_HIGH
             }.Create();
         }
 
         //Only start if already have downloaded something previously. The rest will shortly after
         if (TransferWorker.IsRunning == false && AppConfig.Navigation.CurrentPresenter != null)
-            TransferWorker.Start(null, 3, false);
+            TransferWorker.Start(null, Transfer.PRIORITY_BG_HIGH, false);
         
         //user can request to continue and see the data later
         throw new MissingMemberException(AppStrings.Current.MissingDataSourceMessage);

@@ -85,10 +85,10 @@ namespace Synotec.Mobile.Workers {
         WebServiceCaller.SendEventLogs();
 
         // Top priority is the user content search that ensures screens and docs are up to date.
-        TransferScheduler.UserTaskSearch(10);
+        TransferScheduler.UserTaskSearch(Transfer.PRIORITY_REALTIME);
         // 10 is the priority given to these searches. HandleTransferError deletes priority 10
         // transfers on failure.
-        TransferScheduler.UserContentSearch(10);
+        TransferScheduler.UserContentSearch(Transfer.PRIORITY_REALTIME);
         TransferScheduler.AllDataSourceUpdates();
         foreach (FormEntry f in FormEntry.GetEntries(true).Where(entry => entry.NeedsTransfer)) {
           TransferScheduler.EntryUpload(f);
@@ -155,7 +155,7 @@ namespace Synotec.Mobile.Workers {
       if (callBack != null) HandleCompleteCallback(callBack);
       // Full runs (minPriority below 10) first return stuck InProgress and failed Error transfers
       // to Pending, so they are picked up again.
-      if (minPriority < 10) {
+      if (minPriority < Transfer.PRIORITY_REALTIME) {
         Transfer.ResetInProgressToPending();
         Transfer.ResetErrorsToPending();
       }
@@ -460,7 +460,7 @@ namespace Synotec.Mobile.Workers {
       }
 
       // Necessary or we'll have an infinite loop trying to get UserContentSearch.
-      if (transfer.Priority == 10) {
+      if (transfer.Priority == Transfer.PRIORITY_REALTIME) {
         transfer.Delete();
         return;
       }
@@ -644,7 +644,7 @@ namespace Synotec.Mobile.Workers {
       if (r.NewDocs != null && r.NewDocs.Count > 0) {
         // Download other new Docs
         foreach (var dd in r.NewDocs) {
-          DocDefinition.FromDownload(dd, 1);
+          DocDefinition.FromDownload(dd, Transfer.PRIORITY_BG_LOW);
         }
       }
 
@@ -1013,9 +1013,9 @@ namespace Synotec.Mobile.Workers {
       List<string> fileNames) {
       if (AppConfig.IsFeatureEnabled(MobileFeatureFlag.FileAppLocalChunking)) {
         // File uploads are scheduled at priority 2, after the entry itself.
-        TransferScheduler.InitEntryFileUploads(entry.Id, entry.ProviderId, 2);
+        TransferScheduler.InitEntryFileUploads(entry.Id, entry.ProviderId, Transfer.PRIORITY_BG_NORMAL);
       } else {
-        TransferScheduler.EntryFileUploadBackCompat(fileNames, entry.Id, entry.ProviderId, entry.DataDirectory, 2);
+        TransferScheduler.EntryFileUploadBackCompat(fileNames, entry.Id, entry.ProviderId, entry.DataDirectory, Transfer.PRIORITY_BG_NORMAL);
       }
       // After upload, the local entry is kept only if its screen can print or edit it.
       if (entry.FormScreen == null ||
@@ -1051,7 +1051,7 @@ namespace Synotec.Mobile.Workers {
         }
       }
 
-      TransferScheduler.EntryFileUpload(transfer.TypeId, transfer.ProviderId, 2, filterFileNames: filterFileNames);
+      TransferScheduler.EntryFileUpload(transfer.TypeId, transfer.ProviderId, Transfer.PRIORITY_BG_NORMAL, filterFileNames: filterFileNames);
       CompleteTransfer(transfer);
     }
 
