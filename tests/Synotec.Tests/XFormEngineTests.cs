@@ -127,7 +127,7 @@ public class XFormEngineTests
     private static FormIndex StepTo(FormController fc, string dataName, bool addRepeat = false)
     {
         int evt;
-        while ((evt = fc.StepToNextEvent(FormController.STEP_INTO_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
+        while ((evt = fc.StepToNextEvent(FormController.STEP_OVER_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
         {
             if (evt == FormEntryController.EVENT_PROMPT_NEW_REPEAT && addRepeat)
             {
@@ -172,7 +172,7 @@ public class XFormEngineTests
     {
         fc.JumpToIndex(FormIndex.CreateBeginningOfFormIndex());
         int evt;
-        while ((evt = fc.StepToNextEvent(FormController.STEP_INTO_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
+        while ((evt = fc.StepToNextEvent(FormController.STEP_OVER_GROUP)) != FormEntryController.EVENT_END_OF_FORM)
         {
             if (evt == FormEntryController.EVENT_PROMPT_NEW_REPEAT && addRow(fc.FormIndex))
             {
@@ -245,7 +245,7 @@ public class XFormEngineTests
         fc.SaveAnswer(StepTo(fc, "location"), new GeoPointData(new GeoPosition { Latitude = -33.86, Longitude = 151.21, Altitude = 5, Accuracy = 12 }, null));
 
         // At 12 the adult note is not relevant, so the next step passes it.
-        Assert.Equal(FormEntryController.EVENT_QUESTION, fc.StepToNextEvent(FormController.STEP_INTO_GROUP));
+        Assert.Equal(FormEntryController.EVENT_QUESTION, fc.StepToNextEvent(FormController.STEP_OVER_GROUP));
         Assert.Equal("total", fc.QuestionPrompt.DataName);
         Assert.True(fc.QuestionPrompt.IsReadOnly);
 

@@ -25,8 +25,8 @@ namespace ODKCollect.Logic
 		/// <summary>
 		/// Values for the stepOverGroup argument of StepToNextEvent.
 		/// </summary>
-		public const bool STEP_INTO_GROUP = true;
-		public const bool STEP_OVER_GROUP = false;
+		public const bool STEP_OVER_GROUP = true;
+		public const bool STEP_INTO_GROUP = false;
         private static readonly string INSTANCE_ID = "instanceID";
 
         public FormController(FormEntryController fec)
@@ -250,8 +250,8 @@ namespace ODKCollect.Logic
 			_FormEntryController.JumpToIndex(indicies[indicies.Count - 1]); // step to the last one
 
 			// After jumping to the last descendant, one ordinary step lands on the first event
-			// after the group. STEP_OVER_GROUP stops the recursion here.
-			return StepToNextEvent(FormController.STEP_OVER_GROUP); // get the next event we should be at.
+			// after the group. STEP_INTO_GROUP stops the recursion here.
+			return StepToNextEvent(FormController.STEP_INTO_GROUP); // get the next event we should be at.
 		}
 
 		/// <summary>
