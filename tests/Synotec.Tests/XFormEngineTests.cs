@@ -457,6 +457,7 @@ public class XFormEngineTests
     [InlineData("coalesce(/data/empty, string-length(/data/name))", "3")]
     [InlineData("format-date(dateadd(/data/when, 1, 'dd'), 'yyyy-MM-dd')", "2024-03-01")]
     [InlineData("JOIN(', ', /data/items/item_name)", "Bolt, Nut, Pin")]
+    [InlineData("SUBSTITUTE(/data/name, /data/empty, 'x')", "Ann")]
     public void XPathEvaluatesPathsOperatorsAndFunctionsAgainstTheInstance(string expression, string expected)
     {
         FormController fc = LoadBody(PartsInstance, PartsBinds, PartsBody);
@@ -472,7 +473,20 @@ public class XFormEngineTests
         Assert.Equal("adult", qty.EvalFormula("IF({{age}} >= 18, 'adult', 'child')"));
         Assert.Equal("3 of 3", qty.EvalFormula("CONCAT(POSITION(..), ' of ', COUNT(/data/items))"));
         Assert.Equal("1", qty.EvalFormula("PRIOR('qty', 1)"));
+        Assert.Equal("", qty.EvalFormula("PRIOR('qty', 0)"));
         Assert.Equal("Pin for Ann: adult", qty.EvalText("{{item_name}} for {{name}}: {(IF({{age}} >= 18, 'adult', 'child'))}"));
+    }
+
+    [Fact]
+    public void AQuestionIsInAFieldListByItsOwnGroupWhereverTheFormStands()
+    {
+        FormController fc = LoadBody(
+            "<first/><page><inside/></page>",
+            "",
+            """<input ref="/data/first"/><group ref="/data/page" appearance="field-list"><input ref="/data/page/inside"/></group>""");
+        StepTo(fc, "first");
+        Assert.True(fc.GetIndexIsInFieldList(Find(fc, "/data/page/inside")));
+        Assert.False(fc.IndexIsInFieldList);
     }
 
     [Fact]

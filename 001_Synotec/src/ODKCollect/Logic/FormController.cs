@@ -120,9 +120,8 @@ namespace ODKCollect.Logic
 			int currentEvent = _FormEntryController.Model.GetEvent(index);
 			if (currentEvent == FormEntryController.EVENT_QUESTION)
 			{
-				// The hierarchy is taken from the model's current index, not from index. For a
-				// question, the second-to-last caption is the group that directly encloses it.
-				FormEntryCaption[] hierarchy = _FormEntryController.Model.CaptionHierarchy;
+				// For a question, the second-to-last caption is the group that directly encloses it.
+				FormEntryCaption[] hierarchy = _FormEntryController.Model.GetCaptionHierarchy(index);
 				if (hierarchy.Length < 2)
 				{
 					return false; // can't have a field-list without at least two levels

@@ -144,7 +144,7 @@ namespace NRosa.Xpath.Expr
 
             if (takeCountMax <= 1)
             {
-                return results[0];
+                return results.Count > 0 ? results[0] : string.Empty;
             }
 
             return results;
@@ -543,8 +543,8 @@ namespace NRosa.Xpath.Expr
             var replacement = ToString(o3, true);
 
             // Replaces every occurrence, matched literally and case-sensitively. An empty sequence
-            // makes String.Replace throw ArgumentException.
-            return input.Replace(sequence, replacement);
+            // leaves the input unchanged.
+            return sequence.Length == 0 ? input : input.Replace(sequence, replacement);
         }
 
         public static bool Checklist(Object oMin, Object oMax, Object[] factors)
