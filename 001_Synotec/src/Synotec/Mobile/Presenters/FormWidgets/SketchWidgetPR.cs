@@ -28,8 +28,8 @@ namespace Synotec.Mobile.Presenters.FormWidgets
             if (!AppConfig.FileSystem.FileExists(ImagePath(null)))
             {
                 AppConfig.Logger.Debug("Expected sketch image to exist: " + _binaryName);
-                _backgroundBinaryName = null;
                 if (!IsDynamicImage) _binaryName = null;
+                _backgroundBinaryName = null;
             }
         }
 
