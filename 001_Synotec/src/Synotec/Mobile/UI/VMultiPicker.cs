@@ -87,10 +87,12 @@ namespace Synotec.Mobile.UI
 
             switch (propertyName)
             {
-                // The selected indices are not pushed to the native spinner here; only the items
-                // are reloaded.
+                // The selected indices are marked on the items, and the spinner's text is rebuilt
+                // from them.
                 case nameof(SelectedIndices):
+                    Items?.ForEach(i => i.Selected = SelectedIndices?.Contains(i.Index) == true);
                     spinner.SetItems(Items);
+                    spinner.ResetAdapter();
                     return true;
                 case nameof(Items):
                     // As in the single picker, replacing items can fire a selection callback; the
