@@ -23,6 +23,9 @@ public partial class VNumericTextBox : VTextBox
     /// </summary>
     public VNumericTextBox() : base()
     {
+        // The input format is worked out each time it is read, so a later change to
+        // MaxDecimalFragments switches between integer and decimal input.
+        InputFormatFn = _ =>  (MaxDecimalFragments == 0) ? InputFormat.Integer : InputFormat.Decimal;
     }
 
     /// <summary>
@@ -32,8 +35,5 @@ public partial class VNumericTextBox : VTextBox
     public VNumericTextBox(string name) : this()
     {
         Name = name;
-        // The input format is worked out each time it is read, so a later change to
-        // MaxDecimalFragments switches between integer and decimal input.
-        InputFormatFn = _ =>  (MaxDecimalFragments == 0) ? InputFormat.Integer : InputFormat.Decimal;
     }
 }
