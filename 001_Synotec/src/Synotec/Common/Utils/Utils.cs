@@ -187,9 +187,9 @@ namespace Synotec.Common.Utils {
         public static DateTime EndOfDay(this DateTime theDate) {
             var result = theDate.Date;
             result = result.AddDays(1);
-            // The result is 23:59:00 of the same day, so times within the last minute fall after
-            // it.
-            result = result.AddMinutes(-1);
+            // The result is the last tick of the same day, so every time of the day falls at or
+            // before it.
+            result = result.AddTicks(-1);
             return result;
         }
 
