@@ -106,7 +106,9 @@ namespace Synotec.Mobile.Models {
         public static Dictionary<ScreenType, AppView> ScreenToViewMap = new() {
             {ScreenType.Form, AppView.Form},
             {ScreenType.Detail, AppView.Detail},
-            {ScreenType.Listing, AppView.Listing}
+            {ScreenType.Listing, AppView.Listing},
+            {ScreenType.IconBoard, AppView.IconBoard},
+            {ScreenType.Mapping, AppView.Mapping}
         };
 
         public override string ToString() {
