@@ -170,7 +170,7 @@ namespace Synotec.Mobile.Workers
 			{
 				// Parts still marked "." are fetched; parts already logged as downloaded are not
 				// fetched again.
-				foreach (var part in statFile.PartLog.Where(p => p.Value == "."))
+				foreach (var part in statFile.PartLog.Where(p => p.Value == ".").ToList())
 					DownloadPart(statFile, part.Key);
 
 				// Re-read from disk so the part log written by each DownloadPart is seen.
